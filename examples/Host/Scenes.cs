@@ -1,0 +1,47 @@
+// The scenes of each program, built in code as the scene files would hold them. Fields set here are
+// the scene's serialized values: the engine wakes the objects after they are all in place.
+using UnityEngine;
+
+static class Scenes
+{
+	public static void RegisterServer()
+	{
+		Engine.RegisterScene("SelriliaServer", () => Server());
+		Engine.RegisterScene("NebulaScene", () => Nebula(Server()));
+	}
+
+	/// <summary>CameraRig holding Main Camera, and the server object with its input.</summary>
+	static Transform Server()
+	{
+		var rig = new GameObject("CameraRig");
+		var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+		cam.transform.SetParent(rig.transform, false);
+
+		var server = new GameObject("Selrilia Server");
+		var input = server.AddComponent<SelriliaInputDispatcher>();
+		server.AddComponent<SelriliaLocalInputSource>();
+		// The console shows what reaches the dispatcher's listeners (the per-frame position aside).
+		input.OnInputEvent += e =>
+		{
+			if (e.eventType != SelriliaNative.SelriliaInputEventType.MousePosition)
+				Debug.Log($"[host] input {e.source} {e.eventType} key={e.scancode} button={e.button} pressed={e.pressed} delta={e.delta} wheel={e.wheelDelta}");
+		};
+		return rig.transform;
+	}
+
+	/// <summary>The nebula flythrough: the dolly on CameraRig and the animated set pieces.</summary>
+	static void Nebula(Transform rig)
+	{
+		rig.gameObject.AddComponent<NebulaCameraFly>().Configure(rig, rig.GetChild(0), 1.5f, -20f, 60f);
+		new GameObject("Nebula Core").AddComponent<NebulaSlowSpin>().Configure(new Vector3(0f, 4f, 1f));
+		var ring = new GameObject("Halo Ring");
+		ring.transform.position = new Vector3(0f, 0f, 25f);
+		ring.AddComponent<NebulaRingPulse>().Configure(0.02f, 0.25f);
+		var ship = new GameObject("Courier Ship");
+		ship.transform.position = new Vector3(6f, 2f, 10f);
+		ship.AddComponent<NebulaShipDrift>().Configure(Vector3.forward, 3f, -20f, 60f, 0.5f);
+		var engine = new GameObject("Engine Glow");
+		engine.transform.SetParent(ship.transform, false);
+		engine.AddComponent<NebulaEnginePulse>().Configure(1.5f);
+	}
+}

@@ -1,0 +1,139 @@
+// Stand-in for the engine's services (UnityEngine): Time from a real clock, Application paths set by
+// the host, Debug to the console, Input from the host's commands, Screen, and PlayerPrefs kept in a
+// file of persistentDataPath.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+	public static class Time
+	{
+		public static float time { get; private set; }
+		public static float unscaledTime => time;
+		public static float deltaTime { get; private set; }
+		public static int frameCount { get; private set; }
+
+		internal static void Advance(float now)
+		{
+			deltaTime = frameCount == 0 ? 0.02f : now - time;
+			time = now;
+			frameCount++;
+		}
+	}
+
+	public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
+
+	public static class Application
+	{
+		public static string persistentDataPath { get; set; }
+		public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+		public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
+		public static int targetFrameRate { get; set; } = -1;
+		public static event Action quitting;
+		internal static void RaiseQuitting() => quitting?.Invoke();
+	}
+
+	/// <summary>One line a message on the console, from any thread.</summary>
+	public static class Debug
+	{
+		static readonly object gate = new object();
+		static void Write(string text) { lock (gate) Console.Out.WriteLine(text); }
+		public static void Log(object message) => Write(message?.ToString());
+		public static void LogWarning(object message) => Write("Warning: " + message);
+		public static void LogError(object message) => Write("Error: " + message);
+		public static void LogException(Exception e) => Write("Exception: " + e);
+	}
+
+	public static class Screen
+	{
+		public static int width => 1920;
+		public static int height => 1080;
+	}
+
+	public enum KeyCode
+	{
+		None = 0, Space = 32, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,
+		Delete = 127, Escape = 27, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289,
+		RightControl = 305, LeftControl = 306, LeftShift = 304,
+	}
+
+	/// <summary>Keys and mouse as the host's commands set them: a press is down for one frame and up the next.</summary>
+	public static class Input
+	{
+		static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
+		static readonly bool[] buttonHeld = new bool[3], buttonDown = new bool[3], buttonUp = new bool[3], buttonPressed = new bool[3];
+		static Vector2 pendingScroll;
+
+		public static Vector3 mousePosition { get; private set; }
+		public static Vector2 mouseScrollDelta { get; private set; }
+		public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+		public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+		public static bool GetMouseButtonDown(int button) => buttonDown[button];
+		public static bool GetMouseButtonUp(int button) => buttonUp[button];
+
+		/// <summary>The host's hand on the keyboard and mouse.</summary>
+		public static void Press(KeyCode key) { lock (pressed) pressed.Add(key); }
+		public static void MoveMouse(float x, float y) => mousePosition = new Vector3(x, y, 0f);
+		public static void Click(int button) { lock (pressed) buttonPressed[button] = true; }
+		public static void Scroll(float dy) { lock (pressed) pendingScroll += new Vector2(0f, dy); }
+
+		internal static void BeginFrame()
+		{
+			lock (pressed)
+			{
+				down.Clear(); up.Clear();
+				up.UnionWith(held);
+				held.Clear();
+				down.UnionWith(pressed);
+				held.UnionWith(pressed);
+				pressed.Clear();
+				for (int i = 0; i < 3; i++)
+				{
+					buttonUp[i] = buttonHeld[i];
+					buttonDown[i] = buttonHeld[i] = buttonPressed[i];
+					buttonPressed[i] = false;
+				}
+				mouseScrollDelta = pendingScroll;
+				pendingScroll = Vector2.zero;
+			}
+		}
+	}
+
+	/// <summary>Kept in persistentDataPath/playerprefs.json, written on Save and at quit.</summary>
+	public static class PlayerPrefs
+	{
+		static Dictionary<string, JsonElement> values;
+		static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.json");
+
+		static Dictionary<string, JsonElement> Values
+		{
+			get
+			{
+				if (values == null)
+					values = File.Exists(FilePath)
+						? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath))
+						: new Dictionary<string, JsonElement>();
+				return values;
+			}
+		}
+
+		static void Set<T>(string key, T value) => Values[key] = JsonSerializer.SerializeToElement(value);
+		public static void SetString(string key, string value) => Set(key, value ?? "");
+		public static void SetInt(string key, int value) => Set(key, value);
+		public static string GetString(string key, string defaultValue = "") =>
+			Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue;
+		public static int GetInt(string key, int defaultValue = 0) =>
+			Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : defaultValue;
+		public static void DeleteKey(string key) => Values.Remove(key);
+
+		public static void Save()
+		{
+			if (values == null) return;
+			Directory.CreateDirectory(Application.persistentDataPath);
+			File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
+		}
+	}
+}

@@ -1,0 +1,246 @@
+// Stand-in for the engine's player (UnityEngine): scene loading, the RuntimeInitializeOnLoadMethod
+// hooks, the script messages (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) and
+// the frame loop. Engine itself is the host's handle on it; no script calls it.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+	public static class Engine
+	{
+		static readonly List<GameObject> objects = new List<GameObject>();
+		static readonly List<Object> destroyQueue = new List<Object>();
+		static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
+		static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+		static readonly Stopwatch clock = new Stopwatch();
+		static Assembly scripts;
+		static string pendingScene;
+		static bool loading, quitting;
+		internal static Scene activeScene;
+
+		/// <summary>Registers the objects of a scene, as the scene file would hold them.</summary>
+		public static void RegisterScene(string name, Action build) => scenes[name] = build;
+
+		/// <summary>Runs the BeforeSceneLoad hooks, loads the first scene, then the AfterSceneLoad hooks.</summary>
+		public static void Boot(Assembly scriptAssembly, string firstScene)
+		{
+			scripts = scriptAssembly;
+			clock.Start();
+			RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
+			LoadNow(firstScene);
+			RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
+		}
+
+		static void RunHooks(RuntimeInitializeLoadType when)
+		{
+			foreach (Type t in scripts.GetTypes())
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } a && a.loadType == when)
+						Call(() => m.Invoke(null, null));
+		}
+
+		internal static bool RequestScene(string name)
+		{
+			if (!scenes.ContainsKey(name))
+			{
+				Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+				return false;
+			}
+			pendingScene = name;
+			return true;
+		}
+
+		static void LoadNow(string name)
+		{
+			foreach (GameObject go in objects.ToArray())
+				if (!go.transform.root.gameObject.persistent) DestroyNow(go);
+			string key = scenes.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
+			activeScene = new Scene(key);
+			// Objects of a scene wake together once all of them and their fields are in place.
+			loading = true;
+			int first = objects.Count;
+			try { scenes[key](); }
+			finally { loading = false; }
+			foreach (GameObject go in objects.Skip(first).ToArray())
+				if (go.activeInHierarchy) Wake(go);
+			SceneManager.RaiseLoaded(activeScene);
+		}
+
+		/// <summary>One frame: Start, Update, LateUpdate, then the destroy queue.</summary>
+		public static void Frame()
+		{
+			if (pendingScene != null) { string s = pendingScene; pendingScene = null; LoadNow(s); }
+			Time.Advance((float)clock.Elapsed.TotalSeconds);
+			Input.BeginFrame();
+			foreach (MonoBehaviour b in Behaviours())
+				if (!b.started) { b.started = true; Send(b, "Start"); }
+			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "Update");
+			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
+			foreach (Object o in destroyQueue.ToArray()) DestroyNow(o);
+			destroyQueue.Clear();
+		}
+
+		/// <summary>Runs frames at Application.targetFrameRate (60 when unset) for the given time.</summary>
+		public static void RunFor(double seconds, Func<bool> stop = null)
+		{
+			var wait = Stopwatch.StartNew();
+			do
+			{
+				long start = wait.ElapsedTicks;
+				Frame();
+				int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+				double left = 1.0 / fps - (wait.ElapsedTicks - start) / (double)Stopwatch.Frequency;
+				if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
+			} while (wait.Elapsed.TotalSeconds < seconds && !(stop?.Invoke() ?? false));
+		}
+
+		/// <summary>Application.quitting, OnApplicationQuit and OnDisable/OnDestroy of every object, then PlayerPrefs saved.</summary>
+		public static void Quit()
+		{
+			if (quitting) return;
+			quitting = true;
+			foreach (MonoBehaviour b in Behaviours()) Send(b, "OnApplicationQuit");
+			Call(() => Application.RaiseQuitting());
+			foreach (GameObject go in objects.ToArray()) DestroyNow(go);
+			PlayerPrefs.Save();
+		}
+
+		public static IEnumerable<GameObject> Roots => objects.Where(o => o.transform.parent == null).ToArray();
+
+		internal static IEnumerable<T> Live<T>() where T : Object =>
+			objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g))
+				.OfType<T>().ToArray();
+
+		static MonoBehaviour[] Behaviours() =>
+			objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>()
+				.Where(b => b.enabled && !b.destroyed).ToArray();
+
+		internal static void Register(GameObject go) => objects.Add(go);
+
+		internal static void Added(Component c)
+		{
+			if (!loading && c.gameObject.activeInHierarchy) Wake(c);
+		}
+
+		static void Wake(GameObject go)
+		{
+			foreach (Component c in go.components.ToArray()) Wake(c);
+			foreach (Transform child in go.transform.children.ToArray())
+				if (child.gameObject.activeInHierarchy) Wake(child.gameObject);
+		}
+
+		static void Wake(Component c)
+		{
+			if (!(c is MonoBehaviour b) || b.destroyed) return;
+			if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
+			if (b.enabled && !b.onEnableCalled && !b.destroyed) { b.onEnableCalled = true; Send(b, "OnEnable"); }
+		}
+
+		static void Disable(MonoBehaviour b)
+		{
+			if (!b.onEnableCalled) return;
+			b.onEnableCalled = false;
+			Send(b, "OnDisable");
+		}
+
+		internal static void ActiveChanged(GameObject go, bool active)
+		{
+			if (active) Wake(go);
+			else foreach (MonoBehaviour b in Descendants(go).SelectMany(g => g.components).OfType<MonoBehaviour>()) Disable(b);
+		}
+
+		internal static void EnabledChanged(Behaviour c, bool on)
+		{
+			if (!(c is MonoBehaviour b)) return;
+			if (on) Wake(b); else Disable(b);
+		}
+
+		static IEnumerable<GameObject> Descendants(GameObject go) =>
+			go.transform.children.SelectMany(t => Descendants(t.gameObject)).Prepend(go).ToArray();
+
+		internal static void QueueDestroy(Object o) { if (!destroyQueue.Contains(o)) destroyQueue.Add(o); }
+
+		internal static void DestroyNow(Object o)
+		{
+			if (o.destroyed) return;
+			if (o is GameObject go)
+			{
+				foreach (GameObject child in go.transform.children.Select(t => t.gameObject).ToArray()) DestroyNow(child);
+				go.transform.SetParent(null, false);
+				foreach (Component c in go.components.Skip(1).Reverse().ToArray()) DestroyNow(c);
+				objects.Remove(go);
+				go.destroyed = true;
+			}
+			else if (o is Component c)
+			{
+				if (c is MonoBehaviour b)
+				{
+					Disable(b);
+					if (b.awoken) Send(b, "OnDestroy");
+				}
+				c.destroyed = true;
+				c.gameObject.components.Remove(c);
+			}
+		}
+
+		static void Send(MonoBehaviour b, string message)
+		{
+			Type t = b.GetType();
+			if (!messages.TryGetValue((t, message), out MethodInfo m))
+			{
+				for (Type s = t; s != null && m == null; s = s.BaseType)
+					m = s.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+				messages[(t, message)] = m;
+			}
+			if (m != null) Call(() => m.Invoke(b, null));
+		}
+
+		/// <summary>A script's exception is logged and the loop goes on, as in the engine.</summary>
+		static void Call(Action a)
+		{
+			try { a(); }
+			catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+			catch (Exception e) { Debug.LogException(e); }
+		}
+	}
+
+	public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
+
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
+	{
+		public RuntimeInitializeLoadType loadType;
+		public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
+	}
+}
+
+namespace UnityEngine.SceneManagement
+{
+	public enum LoadSceneMode { Single, Additive }
+
+	public struct Scene
+	{
+		public Scene(string name) { this.name = name; }
+		public string name { get; }
+	}
+
+	public static class SceneManager
+	{
+		public static event Action<Scene, LoadSceneMode> sceneLoaded;
+		/// <summary>Loads at the start of the next frame; an unregistered name logs an error and loads nothing.</summary>
+		public static void LoadScene(string sceneName) => Engine.RequestScene(sceneName);
+		public static Scene GetActiveScene() => Engine.activeScene;
+		internal static void RaiseLoaded(Scene s) => sceneLoaded?.Invoke(s, LoadSceneMode.Single);
+	}
+}
+
+namespace AOT
+{
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class MonoPInvokeCallbackAttribute : Attribute { public MonoPInvokeCallbackAttribute(Type type) { } }
+}

@@ -1,0 +1,194 @@
+// Stand-in for the engine's math types (UnityEngine): left-handed, Euler order Z, X, Y, and a
+// Matrix4x4 laid out column by column as native plugins receive it. Only members that the project calls.
+using System;
+using System.Globalization;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+	public static class Mathf
+	{
+		public const float PI = (float)Math.PI;
+		public const float Deg2Rad = PI / 180f;
+		public const float Rad2Deg = 180f / PI;
+		public static float Sin(float f) => (float)Math.Sin(f);
+		public static float Cos(float f) => (float)Math.Cos(f);
+		public static float Tan(float f) => (float)Math.Tan(f);
+		public static float Abs(float f) => Math.Abs(f);
+		public static float Log(float f, float p) => (float)Math.Log(f, p);
+		public static float Min(float a, float b) => a < b ? a : b;
+		public static int Min(int a, int b) => a < b ? a : b;
+		public static float Max(float a, float b) => a > b ? a : b;
+		public static int Max(int a, int b) => a > b ? a : b;
+		public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+		public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+		public static float Clamp01(float v) => Clamp(v, 0f, 1f);
+		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
+		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+		public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
+	}
+
+	public struct Vector2
+	{
+		public float x, y;
+		public Vector2(float x, float y) { this.x = x; this.y = y; }
+		public static Vector2 zero => new Vector2(0f, 0f);
+		public float sqrMagnitude => x * x + y * y;
+		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+		public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+		public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
+		public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+		public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+		public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
+		public override int GetHashCode() => HashCode.Combine(x, y);
+		public override string ToString() => Text.Format("({0:F2}, {1:F2})", x, y);
+	}
+
+	public struct Vector3
+	{
+		public float x, y, z;
+		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+		public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
+		public static Vector3 zero => new Vector3(0f, 0f, 0f);
+		public static Vector3 one => new Vector3(1f, 1f, 1f);
+		public static Vector3 up => new Vector3(0f, 1f, 0f);
+		public static Vector3 right => new Vector3(1f, 0f, 0f);
+		public static Vector3 forward => new Vector3(0f, 0f, 1f);
+		public float this[int i]
+		{
+			get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException();
+			set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); }
+		}
+		public float sqrMagnitude => x * x + y * y + z * z;
+		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+		public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+		public void Normalize() => this = normalized;
+		public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+		public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+		public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+		public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+		public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+		public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+		public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+		public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+		public static Vector3 operator *(float d, Vector3 a) => a * d;
+		public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+		public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
+		public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+		public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
+		public override int GetHashCode() => HashCode.Combine(x, y, z);
+		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2})", x, y, z);
+	}
+
+	public struct Vector4
+	{
+		public float x, y, z, w;
+		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
+	}
+
+	public struct Quaternion
+	{
+		public float x, y, z, w;
+		public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+		public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+		/// <summary>Z first, then X, then Y, all in degrees, as the engine applies them.</summary>
+		public static Quaternion Euler(float x, float y, float z) =>
+			AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+		public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
+
+		public static Quaternion AngleAxis(float degrees, Vector3 axis)
+		{
+			axis = axis.normalized;
+			double half = degrees * Math.PI / 360.0;
+			float s = (float)Math.Sin(half);
+			return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
+		}
+
+		public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+
+		public Vector3 eulerAngles
+		{
+			get
+			{
+				// Inverse of Euler: pitch from the rotated forward's height, yaw and roll from the rest.
+				Vector3 f = this * Vector3.forward, u = this * Vector3.up, r = this * Vector3.right;
+				float pitch = (float)Math.Asin(Mathf.Clamp(-f.y, -1f, 1f));
+				float yaw = (float)Math.Atan2(f.x, f.z);
+				float roll = (float)Math.Atan2(r.y, u.y);
+				return new Vector3(Wrap(pitch * Mathf.Rad2Deg), Wrap(yaw * Mathf.Rad2Deg), Wrap(roll * Mathf.Rad2Deg));
+			}
+		}
+		static float Wrap(float d) => d < 0f ? d + 360f : d + 0f;
+
+		public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+			a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+			a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
+			a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
+			a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
+		public static Vector3 operator *(Quaternion q, Vector3 v)
+		{
+			// v + 2 * cross(q.xyz, cross(q.xyz, v) + w * v)
+			var u = new Vector3(q.x, q.y, q.z);
+			Vector3 t = Vector3.Cross(u, v) * 2f;
+			return v + t * q.w + Vector3.Cross(u, t);
+		}
+		public override string ToString() => Text.Format("({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
+	}
+
+	/// <summary>Fields in memory column by column (m00, m10, m20, m30, m01, ...), as the native side reads it.</summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct Matrix4x4
+	{
+		public float m00, m10, m20, m30;
+		public float m01, m11, m21, m31;
+		public float m02, m12, m22, m32;
+		public float m03, m13, m23, m33;
+
+		public float this[int row, int column]
+		{
+			get => this[row + column * 4];
+			set => this[row + column * 4] = value;
+		}
+
+		public float this[int index]
+		{
+			get
+			{
+				Matrix4x4 m = this;
+				unsafe { return ((float*)&m)[index]; }
+			}
+			set
+			{
+				if ((uint)index > 15) throw new IndexOutOfRangeException();
+				unsafe { fixed (float* p = &m00) p[index] = value; }
+			}
+		}
+
+		public static Matrix4x4 identity { get { var m = new Matrix4x4(); m.m00 = m.m11 = m.m22 = m.m33 = 1f; return m; } }
+
+		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+		{
+			var r = new Matrix4x4();
+			for (int i = 0; i < 4; i++)
+				for (int j = 0; j < 4; j++)
+				{
+					float s = 0f;
+					for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
+					r[i, j] = s;
+				}
+			return r;
+		}
+	}
+
+	static class Text
+	{
+		public static string Format(string f, params object[] a) => string.Format(CultureInfo.InvariantCulture, f, a);
+	}
+}

@@ -1,0 +1,190 @@
+// Stand-in for the engine's object model (UnityEngine): objects, components and their lifecycle as
+// the engine runs them. Destroyed objects compare equal to null.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+	public enum Space { World, Self }
+	public enum FindObjectsSortMode { None, InstanceID }
+
+	public class Object
+	{
+		static int nextId;
+		readonly int id = ++nextId;
+		internal bool destroyed;
+		string objectName;
+
+		public virtual string name { get => objectName; set => objectName = value; }
+		public int GetInstanceID() => id;
+
+		static bool Alive(Object o) => o is not null && !o.destroyed;
+		public static implicit operator bool(Object o) => Alive(o);
+		public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
+		public static bool operator !=(Object a, Object b) => !(a == b);
+		public override bool Equals(object o) => o is Object other ? this == other : o == null && !Alive(this);
+		public override int GetHashCode() => id;
+		public override string ToString() => name + " (" + GetType().Name + ")";
+
+		/// <summary>Carried out at the end of the frame, as the engine does.</summary>
+		public static void Destroy(Object obj) { if (Alive(obj)) Engine.QueueDestroy(obj); }
+		public static void DestroyImmediate(Object obj) { if (Alive(obj)) Engine.DestroyNow(obj); }
+		public static void DontDestroyOnLoad(Object obj)
+		{
+			GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
+			if (go != null) go.transform.root.gameObject.persistent = true;
+		}
+
+		public static T FindAnyObjectByType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
+		public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Engine.Live<T>().ToArray();
+	}
+
+	public class GameObject : Object
+	{
+		internal readonly List<Component> components = new List<Component>();
+		internal bool persistent;
+		bool activeSelf = true;
+		public string tag = "Untagged";
+		public int layer;
+
+		public GameObject(string name = "New Game Object")
+		{
+			this.name = name;
+			Engine.Register(this);
+			AddComponent<Transform>();
+		}
+
+		public Transform transform => (Transform)components[0];
+		public GameObject gameObject => this;
+		public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+		public void SetActive(bool value)
+		{
+			if (value == activeSelf) return;
+			bool before = activeInHierarchy;
+			activeSelf = value;
+			if (before != activeInHierarchy) Engine.ActiveChanged(this, activeInHierarchy);
+		}
+
+		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+		public Component AddComponent(Type type)
+		{
+			foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
+				if (GetComponent(need.m_Type0) == null) AddComponent(need.m_Type0);
+			var c = (Component)Activator.CreateInstance(type, true);
+			c.owner = this;
+			components.Add(c);
+			Engine.Added(c);
+			return c;
+		}
+
+		public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+		public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+	}
+
+	public class Component : Object
+	{
+		internal GameObject owner;
+		public GameObject gameObject => owner;
+		public Transform transform => owner.transform;
+		public override string name { get => owner.name; set => owner.name = value; }
+		public T GetComponent<T>() => owner.GetComponent<T>();
+	}
+
+	public class Behaviour : Component
+	{
+		bool isEnabled = true;
+		public bool enabled
+		{
+			get => isEnabled;
+			set
+			{
+				if (value == isEnabled) return;
+				isEnabled = value;
+				if (gameObject.activeInHierarchy) Engine.EnabledChanged(this, value);
+			}
+		}
+		public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
+	}
+
+	public class MonoBehaviour : Behaviour
+	{
+		internal bool awoken, started, onEnableCalled;
+	}
+
+	public class Transform : Component
+	{
+		Transform parentTransform;
+		internal readonly List<Transform> children = new List<Transform>();
+		public Vector3 localPosition;
+		public Quaternion localRotation = Quaternion.identity;
+		public Vector3 localScale = Vector3.one;
+
+		public Transform parent
+		{
+			get => parentTransform;
+			set => SetParent(value);
+		}
+
+		public void SetParent(Transform p, bool worldPositionStays = true)
+		{
+			Vector3 pos = position;
+			Quaternion rot = rotation;
+			parentTransform?.children.Remove(this);
+			parentTransform = p;
+			p?.children.Add(this);
+			if (worldPositionStays) { position = pos; rotation = rot; }
+		}
+
+		public Transform root => parentTransform == null ? this : parentTransform.root;
+		public int childCount => children.Count;
+		public Transform GetChild(int i) => children[i];
+
+		public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
+
+		public Vector3 position
+		{
+			get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
+			set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+		}
+
+		public Quaternion rotation
+		{
+			get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
+			set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+		}
+
+		public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+
+		public Vector3 InverseTransformPoint(Vector3 p)
+		{
+			Vector3 local = Quaternion.Inverse(rotation) * (p - position);
+			Vector3 s = lossyScale;
+			return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
+		}
+
+		public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+		{
+			Quaternion q = Quaternion.Euler(eulers);
+			if (relativeTo == Space.Self) localRotation = localRotation * q;
+			else rotation = q * rotation;
+		}
+
+		public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
+	}
+
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+	public sealed class RequireComponent : Attribute
+	{
+		public Type m_Type0;
+		public RequireComponent(Type type) { m_Type0 = type; }
+	}
+
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class DisallowMultipleComponent : Attribute { }
+
+	[AttributeUsage(AttributeTargets.Field)]
+	public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
+}
