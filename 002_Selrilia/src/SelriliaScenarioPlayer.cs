@@ -1383,7 +1383,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 // A file listed by several elements loads once, at the first one's pose.
                 if (full == null || !wanted.Add(full)) continue;
                 // "auto", or a value that does not parse, uses the manager's watch-folder default.
-                var coords = Enum.TryParse(e.Str("coordinates", ""), true, out SourceCoordinates c) && c != SourceCoordinates.auto ? c : manager.watchFolderCoordinates;
+                var coords = Enum.TryParse(e.Str("coordinates", ""), true, out SourceCoordinates c) && c != SourceCoordinates.Unspecified ? c : manager.watchFolderCoordinates;
                 float scale = pose.scale;
                 Vector3 position = pose.position;
                 var h = manager.Loaded.FirstOrDefault(x => string.Equals(x.Path, full, StringComparison.OrdinalIgnoreCase));

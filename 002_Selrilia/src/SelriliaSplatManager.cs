@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Gsplat;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// 
 /// Loads .ply / .spz / .rad Gaussian Splat assets at runtime and tears them down again on demand.

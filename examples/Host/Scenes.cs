@@ -10,14 +10,18 @@ static class Scenes
 		Engine.RegisterScene("NebulaScene", () => Nebula(Server()));
 	}
 
-	/// <summary>CameraRig holding Main Camera, and the server object with its input.</summary>
+	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the splat
+	/// manager (which adds the library and the CUDA splats) and the input.</summary>
 	static Transform Server()
 	{
 		var rig = new GameObject("CameraRig");
 		var cam = new GameObject("Main Camera") { tag = "MainCamera" };
 		cam.transform.SetParent(rig.transform, false);
+		cam.AddComponent<Camera>();
+		cam.AddComponent<Selrilia.VR.SelriliaStereoCameraRig>();
 
 		var server = new GameObject("Selrilia Server");
+		server.AddComponent<SelriliaSplatManager>();
 		var input = server.AddComponent<SelriliaInputDispatcher>();
 		server.AddComponent<SelriliaLocalInputSource>();
 		// The console shows what reaches the dispatcher's listeners (the per-frame position aside).

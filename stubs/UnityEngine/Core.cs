@@ -52,6 +52,15 @@ namespace UnityEngine
 		public static int height => 1080;
 	}
 
+	/// <summary>Set by the host per program, as the player reports its device.</summary>
+	public static class SystemInfo
+	{
+		public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = UnityEngine.Rendering.GraphicsDeviceType.Direct3D12;
+		public static UnityEngine.Rendering.CopyTextureSupport copyTextureSupport =>
+			UnityEngine.Rendering.CopyTextureSupport.Basic | UnityEngine.Rendering.CopyTextureSupport.TextureToRT | UnityEngine.Rendering.CopyTextureSupport.RTToTexture;
+		public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
+	}
+
 	public enum KeyCode
 	{
 		None = 0, Space = 32, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,

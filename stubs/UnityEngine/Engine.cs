@@ -19,6 +19,7 @@ namespace UnityEngine
 		static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 		static readonly Stopwatch clock = new Stopwatch();
 		static Assembly scripts;
+		static readonly MainThread mainThread = new MainThread();
 		static string pendingScene;
 		static bool loading, quitting;
 		internal static Scene activeScene;
@@ -30,6 +31,7 @@ namespace UnityEngine
 		public static void Boot(Assembly scriptAssembly, string firstScene)
 		{
 			scripts = scriptAssembly;
+			SynchronizationContext.SetSynchronizationContext(mainThread);
 			clock.Start();
 			RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
 			LoadNow(firstScene);
@@ -80,7 +82,12 @@ namespace UnityEngine
 			foreach (MonoBehaviour b in Behaviours())
 				if (!b.started) { b.started = true; Send(b, "Start"); }
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "Update");
+			mainThread.Run();
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
+			UnityEngine.Rendering.RenderPipelineManager.RenderCameras();
+			GUI.drawn.Clear();
+			Event.current = new Event { type = EventType.Repaint };
+			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "OnGUI");
 			foreach (Object o in destroyQueue.ToArray()) DestroyNow(o);
 			destroyQueue.Clear();
 		}
@@ -176,7 +183,8 @@ namespace UnityEngine
 				objects.Remove(go);
 				go.destroyed = true;
 			}
-			else if (o is Component c)
+			else if (!(o is Component c)) o.destroyed = true;
+			else
 			{
 				if (c is MonoBehaviour b)
 				{
@@ -201,11 +209,23 @@ namespace UnityEngine
 		}
 
 		/// <summary>A script's exception is logged and the loop goes on, as in the engine.</summary>
-		static void Call(Action a)
+		internal static void Call(Action a)
 		{
 			try { a(); }
 			catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
 			catch (Exception e) { Debug.LogException(e); }
+		}
+	}
+
+	/// <summary>Awaits in scripts resume on the main thread, in the frame after Update, as in the engine.</summary>
+	sealed class MainThread : SynchronizationContext
+	{
+		readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> queue = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+		public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+		public void Run()
+		{
+			for (int n = queue.Count; n > 0 && queue.TryDequeue(out var item); n--)
+				Engine.Call(() => item.Item1(item.Item2));
 		}
 	}
 

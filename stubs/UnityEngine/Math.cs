@@ -15,7 +15,7 @@ namespace UnityEngine
 		public static float Cos(float f) => (float)Math.Cos(f);
 		public static float Tan(float f) => (float)Math.Tan(f);
 		public static float Abs(float f) => Math.Abs(f);
-		public static float Log(float f, float p) => (float)Math.Log(f, p);
+		public static float Log(float f) => (float)Math.Log(f);
 		public static float Min(float a, float b) => a < b ? a : b;
 		public static int Min(int a, int b) => a < b ? a : b;
 		public static float Max(float a, float b) => a > b ? a : b;
@@ -88,6 +88,7 @@ namespace UnityEngine
 	{
 		public float x, y, z, w;
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+		public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
 	}
 
@@ -171,7 +172,64 @@ namespace UnityEngine
 			}
 		}
 
-		public static Matrix4x4 identity { get { var m = new Matrix4x4(); m.m00 = m.m11 = m.m22 = m.m33 = 1f; return m; } }
+		public static Matrix4x4 identity => Scale(Vector3.one);
+
+		public static Matrix4x4 Scale(Vector3 s)
+		{
+			var m = new Matrix4x4();
+			(m.m00, m.m11, m.m22, m.m33) = (s.x, s.y, s.z, 1f);
+			return m;
+		}
+
+		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+		{
+			Vector3 x = q * new Vector3(s.x, 0f, 0f), y = q * new Vector3(0f, s.y, 0f), z = q * new Vector3(0f, 0f, s.z);
+			var m = new Matrix4x4();
+			(m.m00, m.m10, m.m20) = (x.x, x.y, x.z);
+			(m.m01, m.m11, m.m21) = (y.x, y.y, y.z);
+			(m.m02, m.m12, m.m22) = (z.x, z.y, z.z);
+			(m.m03, m.m13, m.m23, m.m33) = (pos.x, pos.y, pos.z, 1f);
+			return m;
+		}
+
+		/// <summary>OpenGL clip space, as the engine's projection matrices are.</summary>
+		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+		{
+			float f = 1f / Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
+			var m = new Matrix4x4();
+			(m.m00, m.m11) = (f / aspect, f);
+			(m.m22, m.m23, m.m32) = (-(zFar + zNear) / (zFar - zNear), -2f * zFar * zNear / (zFar - zNear), -1f);
+			return m;
+		}
+
+		public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+			m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
+		public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+			m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
+
+		/// <summary>Gauss-Jordan elimination with partial pivoting; a singular matrix gives zero.</summary>
+		public Matrix4x4 inverse
+		{
+			get
+			{
+				var a = new double[4, 8];
+				for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = this[r, c]; a[r, r + 4] = 1; }
+				for (int c = 0; c < 4; c++)
+				{
+					int p = c;
+					for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+					if (Math.Abs(a[p, c]) < 1e-12) return new Matrix4x4();
+					for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
+					double d = a[c, c];
+					for (int k = 0; k < 8; k++) a[c, k] /= d;
+					for (int r = 0; r < 4; r++)
+						if (r != c) { double f = a[r, c]; for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k]; }
+				}
+				var m = new Matrix4x4();
+				for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = (float)a[r, c + 4];
+				return m;
+			}
+		}
 
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
 		{
@@ -184,6 +242,46 @@ namespace UnityEngine
 					r[i, j] = s;
 				}
 			return r;
+		}
+	}
+
+	public struct Color
+	{
+		public float r, g, b, a;
+		public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+		public static Color black => new Color(0f, 0f, 0f, 1f);
+	}
+
+	public struct Rect
+	{
+		public float x, y, width, height;
+		public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+	}
+
+	public struct Bounds
+	{
+		public Vector3 center, size;
+		public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+		public Vector3 extents => size * 0.5f;
+		public Vector3 min => center - extents;
+		public Vector3 max => center + extents;
+		public bool Contains(Vector3 p) =>
+			p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+		public static Bounds FromMinMax(Vector3 min, Vector3 max) => new Bounds((min + max) * 0.5f, max - min);
+	}
+
+	public static class GeometryUtility
+	{
+		public static Bounds CalculateBounds(Vector3[] positions, Matrix4x4 transform)
+		{
+			Vector3 min = transform.MultiplyPoint3x4(positions[0]), max = min;
+			foreach (Vector3 p in positions)
+			{
+				Vector3 w = transform.MultiplyPoint3x4(p);
+				min = Vector3.Min(min, w);
+				max = Vector3.Max(max, w);
+			}
+			return Bounds.FromMinMax(min, max);
 		}
 	}
 

@@ -80,6 +80,8 @@ namespace UnityEngine
 			return c;
 		}
 
+		public static GameObject Find(string name) => Engine.Live<GameObject>().FirstOrDefault(g => g.name == name);
+
 		public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 		public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
 	}
@@ -91,6 +93,7 @@ namespace UnityEngine
 		public Transform transform => owner.transform;
 		public override string name { get => owner.name; set => owner.name = value; }
 		public T GetComponent<T>() => owner.GetComponent<T>();
+		public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 	}
 
 	public class Behaviour : Component
@@ -156,6 +159,29 @@ namespace UnityEngine
 			set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
 		}
 
+		public Vector3 eulerAngles => rotation.eulerAngles;
+		public Vector3 forward => rotation * Vector3.forward;
+
+		public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
+		{
+			position = pos;
+			rotation = rot;
+		}
+
+		public Matrix4x4 localToWorldMatrix =>
+			parentTransform == null ? Matrix4x4.TRS(localPosition, localRotation, localScale)
+				: parentTransform.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
+		public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+		/// <summary>A child by name, or a path of names separated by '/'.</summary>
+		public Transform Find(string path)
+		{
+			Transform t = this;
+			foreach (string part in path.Split('/'))
+				if ((t = t.children.FirstOrDefault(c => c.name == part)) == null) return null;
+			return t;
+		}
+
 		public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
 		public Vector3 InverseTransformPoint(Vector3 p)
@@ -175,6 +201,18 @@ namespace UnityEngine
 		public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
 	}
 
+	public class ScriptableObject : Object
+	{
+		public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+	}
+
+	public struct LayerMask
+	{
+		static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+		public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
+		public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
+	}
+
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public sealed class RequireComponent : Attribute
 	{
@@ -185,6 +223,18 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class DisallowMultipleComponent : Attribute { }
 
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class ExecuteAlways : Attribute { }
+
 	[AttributeUsage(AttributeTargets.Field)]
 	public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
+
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+	public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
+
+	[AttributeUsage(AttributeTargets.Field)]
+	public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
+
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,19 +31,74 @@ static class HostRun
 		return d;
 	}
 
-	public static string Run(string args, string input = "", int timeoutMs = 60000)
+	public static string Run(string args, string input = "")
 	{
-		var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Output, "Host.dll")}\" {args}")
+		using var session = new Session(args);
+		session.Send(input);
+		return session.Finish();
+	}
+
+	/// <summary>A running program: commands go in while it runs, and its output can be waited for.</summary>
+	public sealed class Session : IDisposable
+	{
+		readonly Process process;
+		readonly StringBuilder output = new StringBuilder();
+
+		public Session(string args)
 		{
-			RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-			UseShellExecute = false,
-		};
-		using var p = Process.Start(info);
-		var err = p.StandardError.ReadToEndAsync();
-		var output = p.StandardOutput.ReadToEndAsync();
-		p.StandardInput.Write(input);
-		p.StandardInput.Close();
-		if (!p.WaitForExit(timeoutMs)) { p.Kill(true); throw new TimeoutException(args + "\n" + output.Result); }
-		return output.Result + err.Result;
+			var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(HostRun.Output, "Host.dll")}\" {args}")
+			{
+				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+				// The default library folder (Documents/Splatara) falls back to the working folder here.
+				UseShellExecute = false, WorkingDirectory = TempDir(),
+			};
+			process = new Process { StartInfo = info };
+			DataReceivedEventHandler add = (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+			process.OutputDataReceived += add;
+			process.ErrorDataReceived += add;
+			process.Start();
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+		}
+
+		public string Output { get { lock (output) return output.ToString(); } }
+
+		public void Send(string commands)
+		{
+			process.StandardInput.Write(commands);
+			process.StandardInput.Flush();
+		}
+
+		/// <summary>Waits until the output holds the text the given number of times.</summary>
+		public void WaitFor(string text, int times = 1, int timeoutMs = 30000)
+		{
+			var clock = Stopwatch.StartNew();
+			while (Count(Output, text) < times)
+			{
+				if (clock.ElapsedMilliseconds > timeoutMs || process.HasExited) throw new TimeoutException($"no {times} x '{text}' in:\n{Output}");
+				Thread.Sleep(50);
+			}
+		}
+
+		public static int Count(string s, string text)
+		{
+			int n = 0;
+			for (int i = s.IndexOf(text, StringComparison.Ordinal); i >= 0; i = s.IndexOf(text, i + 1, StringComparison.Ordinal)) n++;
+			return n;
+		}
+
+		public string Finish()
+		{
+			process.StandardInput.Close();
+			if (!process.WaitForExit(60000)) throw new TimeoutException(Output);
+			process.WaitForExit();
+			return Output;
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited) process.Kill(true);
+			process.Dispose();
+		}
 	}
 }

@@ -1,0 +1,197 @@
+// Stand-in for the engine's rendering (UnityEngine, UnityEngine.Rendering, URP): cameras, textures,
+// materials and the pipeline's camera callbacks. There is no GPU: what a camera or a shader would draw
+// is a blank placeholder; sizes, settings and material properties are real, and a command buffer's
+// plugin events call the native function as the render thread would.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+	public enum FilterMode { Point, Bilinear, Trilinear }
+	public enum TextureWrapMode { Repeat, Clamp }
+	public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
+	public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
+	public enum RenderTextureReadWrite { Default, Linear, sRGB }
+	[Flags] public enum HideFlags { None = 0, DontSave = 52 }
+
+	public class Texture : Object
+	{
+		public virtual int width { get; protected set; }
+		public virtual int height { get; protected set; }
+		public FilterMode filterMode = FilterMode.Bilinear;
+		public TextureWrapMode wrapMode;
+	}
+
+	public class Texture2D : Texture
+	{
+		/// <summary>Wraps a texture that a native plugin made; its pixels stay on the plugin's side.</summary>
+		public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) =>
+			new Texture2D { width = width, height = height };
+	}
+
+	public class RenderTexture : Texture
+	{
+		bool created;
+		public static RenderTexture active { get; set; }
+		public int antiAliasing = 1;
+		public bool useMipMap;
+		public bool sRGB { get; }
+
+		public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
+		{
+			this.width = width;
+			this.height = height;
+			sRGB = readWrite == RenderTextureReadWrite.sRGB;
+			name = "";
+		}
+
+		public bool Create() => created = true;
+		public void Release() => created = false;
+		public bool IsCreated() => created;
+	}
+
+	public class Shader : Object
+	{
+		/// <summary>The stand-in renderer holds every shader, so any name is found.</summary>
+		public static Shader Find(string name) => new Shader { name = name };
+	}
+
+	public class Material : Object
+	{
+		readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+		public HideFlags hideFlags;
+		public Material(Shader shader) { name = shader.name; }
+		public void SetTexture(string property, Texture value) => properties[property] = value;
+		public void SetFloat(string property, float value) => properties[property] = value;
+	}
+
+	public class Camera : Behaviour
+	{
+		public float depth, fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+		public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+		public Color backgroundColor;
+		public int cullingMask = -1;
+		public Rect rect = new Rect(0f, 0f, 1f, 1f);
+		public bool allowHDR = true;
+		public RenderTexture targetTexture;
+
+		public static Camera[] allCameras => Engine.Live<Camera>().Where(c => c.enabled).ToArray();
+
+		public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
+		public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
+		public float aspect => pixelWidth / (float)pixelHeight;
+		public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+		/// <summary>Camera space looks down -z, as in OpenGL.</summary>
+		public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+
+		/// <summary>Settings, pose and layer of the other camera.</summary>
+		public void CopyFrom(Camera other)
+		{
+			(depth, fieldOfView, nearClipPlane, farClipPlane) = (other.depth, other.fieldOfView, other.nearClipPlane, other.farClipPlane);
+			(clearFlags, backgroundColor, cullingMask, rect, allowHDR, targetTexture) =
+				(other.clearFlags, other.backgroundColor, other.cullingMask, other.rect, other.allowHDR, other.targetTexture);
+			transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+			gameObject.layer = other.gameObject.layer;
+		}
+	}
+
+	public static class GL
+	{
+		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+
+		/// <summary>Direct3D conventions: reversed depth in [0, 1], and y flipped when drawing into a texture.</summary>
+		public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
+		{
+			Matrix4x4 m = proj;
+			for (int c = 0; c < 4; c++)
+			{
+				m[2, c] = 0.5f * proj[3, c] - 0.5f * proj[2, c];
+				if (renderIntoTexture) m[1, c] = -proj[1, c];
+			}
+			return m;
+		}
+	}
+
+	public static class Graphics
+	{
+		public static void Blit(Texture source, RenderTexture dest) { }
+		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+		public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
+			Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
+	}
+}
+
+namespace UnityEngine.Rendering
+{
+	public enum GraphicsDeviceType { Direct3D12 = 18, Vulkan = 21 }
+	[Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+
+	public struct ScriptableRenderContext
+	{
+		public void ExecuteCommandBuffer(CommandBuffer cmd) => cmd.Execute();
+	}
+
+	public class CommandBuffer
+	{
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		delegate void PluginEventAndData(int eventId, IntPtr data);
+		readonly List<Action> commands = new List<Action>();
+		public string name { get; set; }
+
+		public void IssuePluginEventAndData(IntPtr callback, int eventId, IntPtr data) =>
+			commands.Add(() => Marshal.GetDelegateForFunctionPointer<PluginEventAndData>(callback)(eventId, data));
+		internal void Execute() { foreach (Action a in commands) a(); }
+		public void Release() => commands.Clear();
+	}
+
+	public static class RenderPipelineManager
+	{
+		public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+		public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+
+		/// <summary>Every enabled camera by depth; the draw itself is the blank placeholder.</summary>
+		internal static void RenderCameras()
+		{
+			foreach (Camera cam in Camera.allCameras.OrderBy(c => c.depth))
+			{
+				Engine.Call(() => beginCameraRendering?.Invoke(default, cam));
+				Engine.Call(() => endCameraRendering?.Invoke(default, cam));
+			}
+		}
+	}
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+	public enum CameraRenderType { Base, Overlay }
+	public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+	public enum CameraOverrideOption { Off, On, UsePipelineSettings }
+
+	public class UniversalAdditionalCameraData : MonoBehaviour
+	{
+		public CameraRenderType renderType;
+		public bool renderPostProcessing;
+		public AntialiasingMode antialiasing;
+		public bool allowXRRendering = true;
+		public CameraOverrideOption requiresDepthOption = CameraOverrideOption.UsePipelineSettings;
+	}
+}
+
+namespace UnityEngine
+{
+	public class ComputeShader : Object { }
+
+	/// <summary>A GPU buffer's contents, kept in memory.</summary>
+	public class GraphicsBuffer
+	{
+		readonly Array data;
+		public GraphicsBuffer(Array data) { this.data = data; }
+		public int count => data.Length;
+		public void GetData(Array destination) => Array.Copy(data, destination, Math.Min(data.Length, destination.Length));
+		public void GetData(Array destination, int managedStart, int bufferStart, int count) => Array.Copy(data, bufferStart, destination, managedStart, count);
+	}
+}
