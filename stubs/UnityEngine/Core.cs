@@ -23,14 +23,13 @@ namespace UnityEngine
 		}
 	}
 
-	public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
+	public enum RuntimePlatform { WindowsPlayer = 2 }
 
 	public static class Application
 	{
 		public static string persistentDataPath { get; set; }
 		public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
-		public static int targetFrameRate { get; set; } = -1;
 		public static event Action quitting;
 		internal static void RaiseQuitting() => quitting?.Invoke();
 	}
@@ -43,7 +42,7 @@ namespace UnityEngine
 		public static void Log(object message) => Write(message?.ToString());
 		public static void LogWarning(object message) => Write("Warning: " + message);
 		public static void LogError(object message) => Write("Error: " + message);
-		public static void LogException(Exception e) => Write("Exception: " + e);
+		internal static void LogException(Exception e) => Write("Exception: " + e);
 	}
 
 	public static class Screen
@@ -56,16 +55,13 @@ namespace UnityEngine
 	public static class SystemInfo
 	{
 		public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = UnityEngine.Rendering.GraphicsDeviceType.Direct3D12;
-		public static UnityEngine.Rendering.CopyTextureSupport copyTextureSupport =>
-			UnityEngine.Rendering.CopyTextureSupport.Basic | UnityEngine.Rendering.CopyTextureSupport.TextureToRT | UnityEngine.Rendering.CopyTextureSupport.RTToTexture;
+		public static UnityEngine.Rendering.CopyTextureSupport copyTextureSupport => UnityEngine.Rendering.CopyTextureSupport.Basic;
 		public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
 	}
 
 	public enum KeyCode
 	{
-		None = 0, Space = 32, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,
-		Delete = 127, Escape = 27, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289,
-		RightControl = 305, LeftControl = 306, LeftShift = 304,
+		Space = 32, R = 114, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, LeftControl = 306,
 	}
 
 	/// <summary>Keys and mouse as the host's commands set them: a press is down for one frame and up the next.</summary>

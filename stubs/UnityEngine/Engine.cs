@@ -59,8 +59,7 @@ namespace UnityEngine
 
 		static void LoadNow(string name)
 		{
-			foreach (GameObject go in objects.ToArray())
-				if (!go.transform.root.gameObject.persistent) DestroyNow(go);
+			foreach (GameObject go in objects.ToArray()) DestroyNow(go);
 			string key = scenes.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
 			activeScene = new Scene(key);
 			// Objects of a scene wake together once all of them and their fields are in place.
@@ -74,7 +73,7 @@ namespace UnityEngine
 		}
 
 		/// <summary>One frame: Start, Update, LateUpdate, then the destroy queue.</summary>
-		public static void Frame()
+		static void Frame()
 		{
 			if (pendingScene != null) { string s = pendingScene; pendingScene = null; LoadNow(s); }
 			Time.Advance((float)clock.Elapsed.TotalSeconds);
@@ -92,7 +91,7 @@ namespace UnityEngine
 			destroyQueue.Clear();
 		}
 
-		/// <summary>Runs frames at Application.targetFrameRate (60 when unset) for the given time.</summary>
+		/// <summary>Runs frames at 60 a second for the given time.</summary>
 		public static void RunFor(double seconds, Func<bool> stop = null)
 		{
 			var wait = Stopwatch.StartNew();
@@ -100,8 +99,7 @@ namespace UnityEngine
 			{
 				long start = wait.ElapsedTicks;
 				Frame();
-				int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
-				double left = 1.0 / fps - (wait.ElapsedTicks - start) / (double)Stopwatch.Frequency;
+				double left = 1.0 / 60 - (wait.ElapsedTicks - start) / (double)Stopwatch.Frequency;
 				if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
 			} while (wait.Elapsed.TotalSeconds < seconds && !(stop?.Invoke() ?? false));
 		}

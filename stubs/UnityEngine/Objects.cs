@@ -7,7 +7,6 @@ using System.Linq;
 namespace UnityEngine
 {
 	public enum Space { World, Self }
-	public enum FindObjectsSortMode { None, InstanceID }
 
 	public class Object
 	{
@@ -30,20 +29,13 @@ namespace UnityEngine
 		/// <summary>Carried out at the end of the frame, as the engine does.</summary>
 		public static void Destroy(Object obj) { if (Alive(obj)) Engine.QueueDestroy(obj); }
 		public static void DestroyImmediate(Object obj) { if (Alive(obj)) Engine.DestroyNow(obj); }
-		public static void DontDestroyOnLoad(Object obj)
-		{
-			GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
-			if (go != null) go.transform.root.gameObject.persistent = true;
-		}
 
 		public static T FindAnyObjectByType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
-		public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Engine.Live<T>().ToArray();
 	}
 
 	public class GameObject : Object
 	{
 		internal readonly List<Component> components = new List<Component>();
-		internal bool persistent;
 		bool activeSelf = true;
 		public string tag = "Untagged";
 		public int layer;
@@ -141,7 +133,6 @@ namespace UnityEngine
 			if (worldPositionStays) { position = pos; rotation = rot; }
 		}
 
-		public Transform root => parentTransform == null ? this : parentTransform.root;
 		public int childCount => children.Count;
 		public Transform GetChild(int i) => children[i];
 
@@ -193,9 +184,7 @@ namespace UnityEngine
 
 		public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
 		{
-			Quaternion q = Quaternion.Euler(eulers);
-			if (relativeTo == Space.Self) localRotation = localRotation * q;
-			else rotation = q * rotation;
+			localRotation = localRotation * Quaternion.Euler(eulers);
 		}
 
 		public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);

@@ -127,8 +127,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-	public enum GraphicsDeviceType { Direct3D12 = 18, Vulkan = 21 }
-	[Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+	public enum GraphicsDeviceType { Direct3D12 = 18 }
+	[Flags] public enum CopyTextureSupport { None = 0, Basic = 1 }
 
 	public struct ScriptableRenderContext
 	{

@@ -1,5 +1,5 @@
-// Stand-in for the engine's uGUI (UnityEngine.UI) and IMGUI (UnityEngine.GUI): the controls store their
-// values; what IMGUI draws in a frame is recorded for the host's screen.
+// Stand-in for the engine's uGUI (UnityEngine.UI) and IMGUI (UnityEngine.GUI): what IMGUI draws in a
+// frame is recorded for the host's screen.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,10 +20,8 @@ namespace UnityEngine
 			drawn.Add($"texture {image.name} {image.width}x{image.height}");
 	}
 }
+
 namespace UnityEngine.UI
 {
-	public class Text : MonoBehaviour
-	{
-		public string text;
-	}
+	public class Text : MonoBehaviour { }
 }
