@@ -1,6 +1,6 @@
 // Stand-in for the engine's player (UnityEngine): scene loading, the RuntimeInitializeOnLoadMethod
-// hooks, the script messages (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) and
-// the frame loop. Engine itself is the host's handle on it; no script calls it.
+// hooks, the script messages (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy)
+// and the frame loop. Engine itself is the host's handle on it; no script calls it.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -72,7 +72,8 @@ namespace UnityEngine
 			SceneManager.RaiseLoaded(activeScene);
 		}
 
-		/// <summary>One frame: Start, Update, LateUpdate, then the destroy queue.</summary>
+		/// <summary>One frame: Start, Update, the awaits that resume, LateUpdate, the cameras, OnGUI, then
+		/// the destroy queue.</summary>
 		static void Frame()
 		{
 			if (pendingScene != null) { string s = pendingScene; pendingScene = null; LoadNow(s); }
@@ -104,7 +105,7 @@ namespace UnityEngine
 			} while (wait.Elapsed.TotalSeconds < seconds && !(stop?.Invoke() ?? false));
 		}
 
-		/// <summary>Application.quitting, OnApplicationQuit and OnDisable/OnDestroy of every object, then PlayerPrefs saved.</summary>
+		/// <summary>OnApplicationQuit, Application.quitting and OnDisable/OnDestroy of every object, then PlayerPrefs saved.</summary>
 		public static void Quit()
 		{
 			if (quitting) return;
