@@ -46,15 +46,10 @@ namespace UnityEngine
 						Call(() => m.Invoke(null, null));
 		}
 
-		internal static bool RequestScene(string name)
+		internal static void RequestScene(string name)
 		{
-			if (!scenes.ContainsKey(name))
-			{
-				Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-				return false;
-			}
-			pendingScene = name;
-			return true;
+			if (scenes.ContainsKey(name)) pendingScene = name;
+			else Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
 		}
 
 		static void LoadNow(string name)

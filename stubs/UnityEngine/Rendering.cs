@@ -188,8 +188,7 @@ namespace UnityEngine
 	/// <summary>A GPU buffer's contents, kept in memory.</summary>
 	public class GraphicsBuffer
 	{
-		readonly Array data;
-		public GraphicsBuffer(Array data) { this.data = data; }
+		readonly Array data = Array.Empty<float>();
 		public int count => data.Length;
 		public void GetData(Array destination) => Array.Copy(data, destination, Math.Min(data.Length, destination.Length));
 		public void GetData(Array destination, int managedStart, int bufferStart, int count) => Array.Copy(data, bufferStart, destination, managedStart, count);

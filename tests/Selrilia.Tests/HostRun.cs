@@ -80,7 +80,7 @@ static class HostRun
 			}
 		}
 
-		public static int Count(string s, string text)
+		static int Count(string s, string text)
 		{
 			int n = 0;
 			for (int i = s.IndexOf(text, StringComparison.Ordinal); i >= 0; i = s.IndexOf(text, i + 1, StringComparison.Ordinal)) n++;

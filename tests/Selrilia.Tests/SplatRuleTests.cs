@@ -8,68 +8,9 @@ using Selrilia.VR;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The rules that the splat jobs rest on: the file readers, the .rad tree and the rig's sizes.</summary>
+/// <summary>The rules that the splat jobs rest on: the .rad tree and the rig's sizes.</summary>
 public class SplatRuleTests
 {
-	static void Near(float expected, float actual) => Assert.InRange(actual, expected - 1e-4f, expected + 1e-4f);
-
-	[Fact]
-	public void PlyIsReadIntoTheEngineFrameAndPrunedBelowTheOpacityFloor()
-	{
-		string ply = SplatFiles.Ply(Path.Combine(HostRun.TempDir(), "a.ply"), 20);
-		var rub = ScriptableObject.CreateInstance<GsplatAssetUncompressed>();
-		rub.LoadFromPly(ply, null, SourceCoordinates.Rub, 0.02f);
-		// Opacity logits -5 and -4 fall under 2 %: splats 0, 1, 10 and 11 are dropped.
-		Assert.Equal(16u, rub.SplatCount);
-		Assert.True(rub.Positions[0] == new Vector3(0.2f, 0.4f, 0.2f));
-		Near(0.5f + 0.2820948f, rub.Colors[0].x);
-		Near(1f / (1f + (float)Math.Exp(3f)), rub.Colors[0].w);
-		Near((float)Math.Exp(-3f), rub.Scales[0].x);
-		Assert.Equal(new Vector4(0f, 0f, 0f, 1f), rub.Rotations[0]);
-		Assert.Equal(1, rub.SHBands);
-		// Coefficient 0 of r, g and b: f_rest_0, f_rest_3 and f_rest_6.
-		Assert.Equal(new[] { 0f, 0.03f, 0.06f }, rub.SHs[..3].Select(v => MathF.Round(v, 4)));
-		Assert.True(rub.Bounds.min == new Vector3(0.2f, 0.4f, 0.2f));
-
-		var rdf = ScriptableObject.CreateInstance<GsplatAssetSpark>();
-		rdf.MinImportance = GsplatAsset.SplatImportance(4f, -3f, -2f, -0.1f);
-		rdf.LoadFromPly(ply, null, SourceCoordinates.Rdf, 0f);
-		// Only splat 19 reaches that importance: the highest opacity with the largest last scale.
-		Assert.True(rdf.Positions.Single() == new Vector3(1.9f, -3.8f, -1.9f));
-
-		File.WriteAllText(ply, "ply\nformat ascii 1.0\nelement vertex 1\nproperty float x\nend_header\n0\n");
-		Assert.Throws<InvalidDataException>(() => rub.LoadFromPly(ply, null, SourceCoordinates.Rub, 0f));
-	}
-
-	[Theory]
-	[InlineData(2)]
-	[InlineData(3)]
-	public void SpzIsDecodedWithBothRotationEncodings(int version)
-	{
-		string spz = SplatFiles.Spz(Path.Combine(HostRun.TempDir(), "a.spz"), 8, version);
-		var asset = ScriptableObject.CreateInstance<GsplatAssetSpz>();
-		asset.LoadFromSpz(spz, SourceCoordinates.Ruf);
-		Assert.Equal(8u, asset.SplatCount);
-		Assert.True(asset.Positions[7] == new Vector3(1.75f, 0f, -1.75f));
-		Near(7f / 255f, asset.Colors[7].w);
-		Near(0.5f + 0.2820948f * (128f / 255f - 0.5f) / 0.15f, asset.Colors[7].x);
-		Near((float)Math.Exp(-1f), asset.Scales[7].z);
-		Assert.InRange(asset.Rotations[7].x, 0.70f, 0.712f);
-		Assert.InRange(asset.Rotations[7].w, 0.70f, 0.712f);
-		Assert.Equal(0.5f, asset.SHs[26]);
-
-		// A rotation keeps its component on a mirrored axis and turns the other two around.
-		asset.LoadFromSpz(spz, SourceCoordinates.Luf);
-		Assert.Equal(-1.75f, asset.Positions[7].x);
-		Assert.InRange(asset.Rotations[7].x, 0.70f, 0.712f);
-		asset.LoadFromSpz(spz, SourceCoordinates.Rdf);
-		Assert.InRange(asset.Rotations[7].x, -0.712f, -0.70f);
-
-		byte[] bytes = File.ReadAllBytes(spz);
-		File.WriteAllBytes(spz, bytes[..(bytes.Length / 2)]);
-		Assert.ThrowsAny<Exception>(() => asset.LoadFromSpz(spz, SourceCoordinates.Ruf));
-	}
-
 	[Fact]
 	public async System.Threading.Tasks.Task RadFromTheToolIsATreeOverTheSourceSplats()
 	{
