@@ -139,7 +139,8 @@ public class SplatJobTests
 	public void EyeCamerasAndTheStereoTargetTakeThePresetAndTheFlags()
 	{
 		string dir = HostRun.TempDir();
-		string standard = HostRun.Run(Server(dir), "show\n");
+		// The screen holds what the first frame drew.
+		string standard = HostRun.Run(Server(dir), "wait 0.1\nshow\n");
 		Assert.Contains("LeftEyeCamera pos (-0.03, 0.00, 0.00) rot (0.00, 0.00, 0.00) scale (1.00, 1.00, 1.00) [Camera(depth -1, 1152x1152 LeftEyeRT)", standard);
 		Assert.Contains("screen: texture StereoSBSTargetRT 3840x2048", standard);
 
