@@ -141,6 +141,8 @@ public class SelriliaInputDispatcher : MonoBehaviour {
             break;
 
          case SelriliaNative.SelriliaInputEventType.MouseMove:
+            // The local source sends the absolute position first, which already holds this move.
+            if (evt.source == SelriliaNative.SelriliaInputSource.LocalUnity) break;
             // The delta is in remote pixels, and y is subtracted because normalized y grows
             // upward. dx = 96 on a 1920-wide surface moves x by 0.05; the result is clamped to
             // 0..1.

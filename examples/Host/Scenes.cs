@@ -10,8 +10,8 @@ static class Scenes
 		Engine.RegisterScene("NebulaScene", () => Nebula(Server()));
 	}
 
-	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the splat
-	/// manager (which adds the library and the CUDA splats) and the input.</summary>
+	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the stream
+	/// plugin, the splat manager (which adds the library and the CUDA splats) and the input.</summary>
 	static Transform Server()
 	{
 		var rig = new GameObject("CameraRig");
@@ -21,6 +21,7 @@ static class Scenes
 		cam.AddComponent<Selrilia.VR.SelriliaStereoCameraRig>();
 
 		var server = new GameObject("Selrilia Server");
+		server.AddComponent<SelriliaStreamPlugin>();
 		server.AddComponent<SelriliaSplatManager>();
 		var input = server.AddComponent<SelriliaInputDispatcher>();
 		server.AddComponent<SelriliaLocalInputSource>();
@@ -33,10 +34,12 @@ static class Scenes
 		return rig.transform;
 	}
 
-	/// <summary>The nebula flythrough: the dolly on CameraRig and the animated set pieces.</summary>
+	/// <summary>The nebula flythrough: the dolly on CameraRig, the animated set pieces, and the headset
+	/// receiver on Main Camera (the first scene's auto-attached one goes with that scene).</summary>
 	static void Nebula(Transform rig)
 	{
 		rig.gameObject.AddComponent<NebulaCameraFly>().Configure(rig, rig.GetChild(0), 1.5f, -20f, 60f);
+		rig.GetChild(0).gameObject.AddComponent<Selrilia.VR.SelriliaVRServerReceiver>();
 		new GameObject("Nebula Core").AddComponent<NebulaSlowSpin>().Configure(new Vector3(0f, 4f, 1f));
 		var ring = new GameObject("Halo Ring");
 		ring.transform.position = new Vector3(0f, 0f, 25f);

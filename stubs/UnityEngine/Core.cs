@@ -14,6 +14,7 @@ namespace UnityEngine
 		public static float unscaledTime => time;
 		public static float deltaTime { get; private set; }
 		public static int frameCount { get; private set; }
+		public static double realtimeSinceStartupAsDouble => Engine.Clock.Elapsed.TotalSeconds;
 
 		internal static void Advance(float now)
 		{
@@ -30,6 +31,8 @@ namespace UnityEngine
 		public static string persistentDataPath { get; set; }
 		public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
+		/// <summary>Paces the frame loop; 60 frames a second when unset.</summary>
+		public static int targetFrameRate { get; set; } = -1;
 		public static event Action quitting;
 		internal static void RaiseQuitting() => quitting?.Invoke();
 	}

@@ -18,6 +18,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
 		static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 		static readonly Stopwatch clock = new Stopwatch();
+		internal static Stopwatch Clock => clock;
 		static Assembly scripts;
 		static readonly MainThread mainThread = new MainThread();
 		static string pendingScene;
@@ -87,7 +88,7 @@ namespace UnityEngine
 			destroyQueue.Clear();
 		}
 
-		/// <summary>Runs frames at 60 a second for the given time.</summary>
+		/// <summary>Runs frames at Application.targetFrameRate (60 when unset) for the given time.</summary>
 		public static void RunFor(double seconds, Func<bool> stop = null)
 		{
 			var wait = Stopwatch.StartNew();
@@ -95,7 +96,7 @@ namespace UnityEngine
 			{
 				long start = wait.ElapsedTicks;
 				Frame();
-				double left = 1.0 / 60 - (wait.ElapsedTicks - start) / (double)Stopwatch.Frequency;
+				double left = 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60) - (wait.ElapsedTicks - start) / (double)Stopwatch.Frequency;
 				if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
 			} while (wait.Elapsed.TotalSeconds < seconds && !(stop?.Invoke() ?? false));
 		}
@@ -117,9 +118,11 @@ namespace UnityEngine
 			objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g))
 				.OfType<T>().ToArray();
 
+		/// <summary>By DefaultExecutionOrder, then in scene order.</summary>
 		static MonoBehaviour[] Behaviours() =>
 			objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>()
-				.Where(b => b.enabled && !b.destroyed).ToArray();
+				.Where(b => b.enabled && !b.destroyed)
+				.OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0).ToArray();
 
 		internal static void Register(GameObject go) => objects.Add(go);
 
@@ -221,6 +224,13 @@ namespace UnityEngine
 			for (int n = queue.Count; n > 0 && queue.TryDequeue(out var item); n--)
 				Engine.Call(() => item.Item1(item.Item2));
 		}
+	}
+
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class DefaultExecutionOrder : Attribute
+	{
+		public int order;
+		public DefaultExecutionOrder(int order) { this.order = order; }
 	}
 
 	public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }

@@ -10,9 +10,12 @@ namespace UnityEngine
 	{
 		public const float PI = (float)Math.PI;
 		public const float Deg2Rad = PI / 180f;
+		public const float Rad2Deg = 180f / PI;
 		public static float Sin(float f) => (float)Math.Sin(f);
 		public static float Cos(float f) => (float)Math.Cos(f);
 		public static float Tan(float f) => (float)Math.Tan(f);
+		public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+		public static float Sign(float f) => f >= 0f ? 1f : -1f;
 		public static float Abs(float f) => Math.Abs(f);
 		public static float Log(float f) => (float)Math.Log(f);
 		public static float Min(float a, float b) => a < b ? a : b;
@@ -25,6 +28,12 @@ namespace UnityEngine
 		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 		public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
+		/// <summary>The shortest difference between two angles, in -180..180.</summary>
+		public static float DeltaAngle(float current, float target)
+		{
+			float d = Repeat(target - current, 360f);
+			return d > 180f ? d - 360f : d;
+		}
 	}
 
 	public struct Vector2
@@ -33,6 +42,8 @@ namespace UnityEngine
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero => new Vector2(0f, 0f);
 		public float sqrMagnitude => x * x + y * y;
+		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
 		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
 		public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 		public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
@@ -57,11 +68,13 @@ namespace UnityEngine
 			set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); }
 		}
 		public float sqrMagnitude => x * x + y * y + z * z;
-		float magnitude => (float)Math.Sqrt(sqrMagnitude);
+		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 		public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 		public void Normalize() => this = normalized;
 		public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 		public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+		public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
+		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 		public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 		public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
 		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -95,7 +108,7 @@ namespace UnityEngine
 			AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 		public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
-		static Quaternion AngleAxis(float degrees, Vector3 axis)
+		public static Quaternion AngleAxis(float degrees, Vector3 axis)
 		{
 			axis = axis.normalized;
 			double half = degrees * Math.PI / 360.0;
@@ -103,7 +116,28 @@ namespace UnityEngine
 			return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
 		}
 
-		internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+		public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+
+		public void ToAngleAxis(out float angle, out Vector3 axis)
+		{
+			float w = Mathf.Clamp(this.w, -1f, 1f), s = (float)Math.Sqrt(1f - w * w);
+			angle = 2f * (float)Math.Acos(w) * Mathf.Rad2Deg;
+			axis = s > 1e-5f ? new Vector3(x / s, y / s, z / s) : Vector3.right;
+		}
+
+		/// <summary>Along the shorter arc, t clamped to 0..1.</summary>
+		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+		{
+			t = Mathf.Clamp01(t);
+			float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+			if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
+			double theta = Math.Acos(Math.Min(1.0, dot)), sin = Math.Sin(theta);
+			float wa = sin < 1e-5 ? 1f - t : (float)(Math.Sin((1 - t) * theta) / sin);
+			float wb = sin < 1e-5 ? t : (float)(Math.Sin(t * theta) / sin);
+			var q = new Quaternion(wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w);
+			float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+			return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
+		}
 
 		public Vector3 eulerAngles
 		{

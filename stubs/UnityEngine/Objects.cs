@@ -86,6 +86,10 @@ namespace UnityEngine
 		public override string name { get => owner.name; set => owner.name = value; }
 		public T GetComponent<T>() => owner.GetComponent<T>();
 		public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
+		/// <summary>On this object or an active child, depth first.</summary>
+		public T GetComponentInChildren<T>() where T : Component =>
+			GetComponent<T>() ?? transform.children.Where(c => c.gameObject.activeInHierarchy)
+				.Select(c => c.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
 	}
 
 	public class Behaviour : Component
@@ -174,6 +178,8 @@ namespace UnityEngine
 		}
 
 		public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+
+		public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
 		public Vector3 InverseTransformPoint(Vector3 p)
 		{

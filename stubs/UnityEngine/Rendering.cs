@@ -14,7 +14,7 @@ namespace UnityEngine
 	public enum FilterMode { Point, Bilinear, Trilinear }
 	public enum TextureWrapMode { Repeat, Clamp }
 	public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
-	public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
+	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
 	public enum RenderTextureReadWrite { Default, Linear, sRGB }
 	[Flags] public enum HideFlags { None = 0, DontSave = 52 }
 
@@ -24,6 +24,8 @@ namespace UnityEngine
 		public virtual int height { get; protected set; }
 		public FilterMode filterMode = FilterMode.Bilinear;
 		public TextureWrapMode wrapMode;
+		/// <summary>A handle that names this texture to native plugins; there is no device memory behind it.</summary>
+		public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
 	}
 
 	public class Texture2D : Texture
@@ -79,6 +81,7 @@ namespace UnityEngine
 		public bool allowHDR = true;
 		public RenderTexture targetTexture;
 
+		public static Camera main => allCameras.FirstOrDefault(c => c.gameObject.tag == "MainCamera");
 		public static Camera[] allCameras => Engine.Live<Camera>().Where(c => c.enabled).ToArray();
 
 		public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
@@ -103,6 +106,14 @@ namespace UnityEngine
 	{
 		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
 
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		delegate void PluginEvent(int eventId);
+		/// <summary>Calls the native function with the event id, as the render thread would.</summary>
+		public static void IssuePluginEvent(IntPtr callback, int eventId)
+		{
+			if (callback != IntPtr.Zero) Marshal.GetDelegateForFunctionPointer<PluginEvent>(callback)(eventId);
+		}
+
 		/// <summary>Direct3D conventions: reversed depth in [0, 1], and y flipped when drawing into a texture.</summary>
 		public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
 		{
@@ -120,6 +131,7 @@ namespace UnityEngine
 	{
 		public static void Blit(Texture source, RenderTexture dest) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+		public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
 		public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
 			Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
 	}

@@ -97,7 +97,8 @@ static class HostRun
 
 		public void Dispose()
 		{
-			if (!process.HasExited) process.Kill(true);
+			// Waited for, so the next program finds its ports free.
+			if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
 			process.Dispose();
 		}
 	}

@@ -52,7 +52,7 @@ public class StartTests
 	[Fact]
 	public void KeysAndMouseFromTheHostReachTheInputDispatcher()
 	{
-		string output = HostRun.Run($"server --data {HostRun.TempDir()}", "mouse 960 270 1\nkey space\nkey f5\nscroll 1\nshow\n");
+		string output = HostRun.Run($"server --data {HostRun.TempDir()}", "mouse 960 270 1\nkey space\nkey f5\nscroll 1\nshow\nmouse 480 810 0\nshow\n");
 		Assert.Contains("[host] input LocalUnity MouseButton key=0 button=1 pressed=True", output);
 		Assert.Contains("[host] input LocalUnity MouseButton key=0 button=1 pressed=False", output);
 		Assert.Contains("[host] input LocalUnity Keyboard key=57 button=0 pressed=True", output);
@@ -60,6 +60,8 @@ public class StartTests
 		// Only Space and R are forwarded: F5 reaches no listener.
 		Assert.Equal(2, Regex.Matches(output, "Keyboard").Count);
 		Assert.Contains("input: mouse (0.50, 0.25)", output);
+		// In the frame of a move, the position is where the mouse is, the move not added twice.
+		Assert.Contains("input: mouse (0.25, 0.75)", output.Split("[show]")[2]);
 	}
 
 	[Fact]
