@@ -307,7 +307,11 @@ public class SelriliaControlPanel : MonoBehaviour
             position = current.position,
             yaw = current.yaw,
             scale = current.scale,
-            coordinates = current.coordinates
+            coordinates = current.coordinates,
+            hasView = current.hasView,
+            viewPosition = current.viewPosition,
+            viewDirection = current.viewDirection,
+            viewTanHalf = current.viewTanHalf
         };
         edited.position.x = Nudge("Left / right (m)", current.position.x, 0.1f);
         edited.position.y = Nudge("Height (m)", current.position.y, 0.1f);

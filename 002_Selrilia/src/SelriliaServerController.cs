@@ -100,7 +100,7 @@ public class SelriliaServerController : MonoBehaviour
             receiver.snapTurnDegrees = settings.snapTurnDegrees;
             receiver.groupMovement = settings.groupMovement;
             receiver.groupSteering = settings.groupHostSteers
-                ? SelriliaVRServerReceiver.GroupSteering.Host : SelriliaVRServerReceiver.GroupSteering.Average;
+                ? SelriliaVRServerReceiver.GroupSteering.Host : SelriliaVRServerReceiver.GroupSteering.Everyone;
             receiver.portalAtHand = settings.portalAtHand;
             // The same range as PortalDistanceMin and PortalDistanceMax.
             receiver.portalDistance = Mathf.Clamp(settings.portalDistance, 0.5f, 4f);
@@ -118,13 +118,12 @@ public class SelriliaServerController : MonoBehaviour
         int sh = settings.shDegree, sort = settings.sortEveryNFrames;
         foreach (string a in args)
         {
-            // The length of "--selrilia-sh=" is 11 and of "--selrilia-sort-every=" is 19. A value that
-            // does not parse leaves int.TryParse's 0 in place of the saved setting. Neither value
-            // is clamped here or written to the settings.
+            // A value that does not parse leaves int.TryParse's 0 in place of the saved setting.
+            // Neither value is clamped here or written to the settings.
             if (a.StartsWith("--selrilia-sh=", System.StringComparison.Ordinal))
-                int.TryParse(a.Substring(11), out sh);
+                int.TryParse(a.Substring("--selrilia-sh=".Length), out sh);
             else if (a.StartsWith("--selrilia-sort-every=", System.StringComparison.Ordinal))
-                int.TryParse(a.Substring(19), out sort);
+                int.TryParse(a.Substring("--selrilia-sort-every=".Length), out sort);
         }
         if (splats != null) splats.SetRenderSettings(sh, sort);
 
@@ -653,7 +652,7 @@ public class SelriliaServerController : MonoBehaviour
         {
             if (receiver == null || value == HostSteers) return;
             receiver.groupSteering = value ? SelriliaVRServerReceiver.GroupSteering.Host
-                                           : SelriliaVRServerReceiver.GroupSteering.Average;
+                                           : SelriliaVRServerReceiver.GroupSteering.Everyone;
             settings.groupHostSteers = value;
             Notify();
         }
@@ -834,9 +833,11 @@ public class SelriliaServerController : MonoBehaviour
         SelriliaSplatLibrary library = SelriliaSplatLibrary.Instance;
         if (library == null) return;
         SelriliaSplatLibrary.Placement now = item.Placement ?? new SelriliaSplatLibrary.Placement();
-        // Position, yaw and scale are kept; "auto" or null is stored as empty coordinates.
+        // Position, yaw, scale and the thumbnail view are kept; "auto" or null is stored as empty
+        // coordinates.
         var placement = new SelriliaSplatLibrary.Placement { position = now.position, yaw = now.yaw, scale = now.scale,
-            coordinates = frame == null || frame == "auto" ? "" : frame };
+            coordinates = frame == null || frame == "auto" ? "" : frame, hasView = now.hasView,
+            viewPosition = now.viewPosition, viewDirection = now.viewDirection, viewTanHalf = now.viewTanHalf };
         library.SetPlacement(item, placement);
         // Unloading and loading again makes the file be read in the new frame.
         library.Unload(item.Name);

@@ -109,18 +109,17 @@ public class SelriliaStreamPlugin : MonoBehaviour
 
     /// <summary>What the host headset sees: the main rig's stereo target.</summary>
     public RenderTexture PreviewTexture => stereoRig != null ? stereoRig.stereoTargetTexture : null;
-    /// <summary>Both eyes, without the tag band above them.</summary>
-    public Rect PreviewUV => stereoRig != null
-        ? new Rect(0f, 0f, 1f, stereoRig.eyeHeight / (float)stereoRig.stereoHeight) : new Rect(0f, 0f, 1f, 1f);
-    public float PreviewAspect => stereoRig != null ? stereoRig.stereoWidth / (float)stereoRig.eyeHeight : 16f / 9f;
+    /// <summary>The left eye: the left half, above the tag band at the bottom.</summary>
+    public Rect PreviewUV => EyeUV(PreviewAspect);
+    public float PreviewAspect => stereoRig != null ? stereoRig.eyeWidth / (float)stereoRig.eyeHeight : 16f / 9f;
 
     /// <summary>The middle of the left eye at the given aspect, in the stereo target's UV.</summary>
     public Rect EyeUV(float aspect)
     {
         if (stereoRig == null) return new Rect(0f, 0f, 1f, 1f);
-        float w = stereoRig.eyeWidth, h = stereoRig.eyeHeight;
+        float w = stereoRig.eyeWidth, h = stereoRig.eyeHeight, band = stereoRig.stereoHeight - h;
         float cropW = Mathf.Min(w, h * aspect), cropH = Mathf.Min(h, w / aspect);
-        return new Rect((w - cropW) * 0.5f / stereoRig.stereoWidth, (h - cropH) * 0.5f / stereoRig.stereoHeight,
+        return new Rect((w - cropW) * 0.5f / stereoRig.stereoWidth, (band + (h - cropH) * 0.5f) / stereoRig.stereoHeight,
             cropW / stereoRig.stereoWidth, cropH / stereoRig.stereoHeight);
     }
 

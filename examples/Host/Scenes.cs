@@ -11,7 +11,8 @@ static class Scenes
 	}
 
 	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the stream
-	/// plugin, the splat manager (which adds the library and the CUDA splats) and the input.</summary>
+	/// plugin, the controller, the pairing server, the splat manager (which adds the library and the
+	/// CUDA splats) and the input.</summary>
 	static Transform Server()
 	{
 		var rig = new GameObject("CameraRig");
@@ -22,6 +23,8 @@ static class Scenes
 
 		var server = new GameObject("Selrilia Server");
 		server.AddComponent<SelriliaStreamPlugin>();
+		server.AddComponent<SelriliaServerController>();
+		server.AddComponent<SelriliaPairingServer>();
 		server.AddComponent<SelriliaSplatManager>();
 		var input = server.AddComponent<SelriliaInputDispatcher>();
 		server.AddComponent<SelriliaLocalInputSource>();
@@ -34,12 +37,14 @@ static class Scenes
 		return rig.transform;
 	}
 
-	/// <summary>The nebula flythrough: the dolly on CameraRig, the animated set pieces, and the headset
-	/// receiver on Main Camera (the first scene's auto-attached one goes with that scene).</summary>
+	/// <summary>The nebula flythrough: the dolly on CameraRig, the animated set pieces, the headset
+	/// receiver on Main Camera (the first scene's auto-attached one goes with that scene), and the
+	/// IMGUI control panel as the window.</summary>
 	static void Nebula(Transform rig)
 	{
 		rig.gameObject.AddComponent<NebulaCameraFly>().Configure(rig, rig.GetChild(0), 1.5f, -20f, 60f);
 		rig.GetChild(0).gameObject.AddComponent<Selrilia.VR.SelriliaVRServerReceiver>();
+		GameObject.Find("Selrilia Server").AddComponent<SelriliaControlPanel>();
 		new GameObject("Nebula Core").AddComponent<NebulaSlowSpin>().Configure(new Vector3(0f, 4f, 1f));
 		var ring = new GameObject("Halo Ring");
 		ring.transform.position = new Vector3(0f, 0f, 25f);

@@ -13,6 +13,8 @@ namespace UnityEngine
 		public static float time { get; private set; }
 		public static float unscaledTime => time;
 		public static float deltaTime { get; private set; }
+		public static float unscaledDeltaTime => deltaTime;
+		public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
 		public static int frameCount { get; private set; }
 		public static double realtimeSinceStartupAsDouble => Engine.Clock.Elapsed.TotalSeconds;
 
@@ -22,6 +24,18 @@ namespace UnityEngine
 			time = now;
 			frameCount++;
 		}
+	}
+
+	/// <summary>There is no GPU, so no frame ever has GPU timings to give.</summary>
+	public struct FrameTiming
+	{
+		public double gpuFrameTime, cpuFrameTime, cpuMainThreadFrameTime, cpuRenderThreadFrameTime, cpuMainThreadPresentWaitTime;
+	}
+
+	public static class FrameTimingManager
+	{
+		public static void CaptureFrameTimings() { }
+		public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
 	}
 
 	public enum RuntimePlatform { WindowsPlayer = 2 }
@@ -34,6 +48,8 @@ namespace UnityEngine
 		/// <summary>Paces the frame loop; 60 frames a second when unset.</summary>
 		public static int targetFrameRate { get; set; } = -1;
 		public static event Action quitting;
+		/// <summary>There is no desktop to open it on: the URL is logged.</summary>
+		public static void OpenURL(string url) => Debug.Log("[host] open " + url);
 		internal static void RaiseQuitting() => quitting?.Invoke();
 	}
 
@@ -64,7 +80,7 @@ namespace UnityEngine
 
 	public enum KeyCode
 	{
-		Space = 32, R = 114, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, LeftControl = 306,
+		Space = 32, R = 114, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, LeftControl = 306,
 	}
 
 	/// <summary>Keys and mouse as the host's commands set them: a press is down for one frame and up the next.</summary>

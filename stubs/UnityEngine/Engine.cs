@@ -81,7 +81,7 @@ namespace UnityEngine
 			mainThread.Run();
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
 			UnityEngine.Rendering.RenderPipelineManager.RenderCameras();
-			GUI.drawn.Clear();
+			GUI.BeginFrame();
 			Event.current = new Event { type = EventType.Repaint };
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "OnGUI");
 			foreach (Object o in destroyQueue.ToArray()) DestroyNow(o);

@@ -7,6 +7,7 @@ using System.Linq;
 namespace UnityEngine
 {
 	public enum Space { World, Self }
+	public enum FindObjectsSortMode { None, InstanceID }
 
 	public class Object
 	{
@@ -14,6 +15,7 @@ namespace UnityEngine
 		readonly int id = ++nextId;
 		internal bool destroyed;
 		string objectName;
+		public HideFlags hideFlags;
 
 		public virtual string name { get => objectName; set => objectName = value; }
 		public int GetInstanceID() => id;
@@ -31,6 +33,7 @@ namespace UnityEngine
 		public static void DestroyImmediate(Object obj) { if (Alive(obj)) Engine.DestroyNow(obj); }
 
 		public static T FindAnyObjectByType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
+		public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Live<T>().ToArray();
 	}
 
 	public class GameObject : Object

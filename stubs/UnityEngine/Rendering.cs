@@ -13,10 +13,10 @@ namespace UnityEngine
 	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 	public enum FilterMode { Point, Bilinear, Trilinear }
 	public enum TextureWrapMode { Repeat, Clamp }
-	public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
+	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
 	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
 	public enum RenderTextureReadWrite { Default, Linear, sRGB }
-	[Flags] public enum HideFlags { None = 0, DontSave = 52 }
+	[Flags] public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
 	public class Texture : Object
 	{
@@ -28,11 +28,66 @@ namespace UnityEngine
 		public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
 	}
 
+	/// <summary>Real pixels, bottom row first (the engine's origin is bottom left); files through the image packages.</summary>
 	public class Texture2D : Texture
 	{
+		Color32[] pixels;
+
+		public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true, bool linear = false)
+		{
+			this.width = width;
+			this.height = height;
+			pixels = new Color32[width * height];
+		}
+
 		/// <summary>Wraps a texture that a native plugin made; its pixels stay on the plugin's side.</summary>
 		public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) =>
-			new Texture2D { width = width, height = height };
+			new Texture2D(width, height);
+
+		public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+		public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+		{
+			var block = new Color[blockWidth * blockHeight];
+			for (int row = 0; row < blockHeight; row++)
+				for (int col = 0; col < blockWidth; col++) block[row * blockWidth + col] = pixels[(y + row) * width + x + col];
+			return block;
+		}
+		public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
+		public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+		public void SetPixels32(Color32[] colors) => colors.CopyTo(pixels, 0);
+		public void Apply(bool updateMipmaps = true) { }
+
+		/// <summary>From RenderTexture.active, whose pixels are blank: there is no GPU to draw them.</summary>
+		public void ReadPixels(Rect source, int destX, int destY)
+		{
+			for (int row = 0; row < (int)source.height; row++)
+				for (int col = 0; col < (int)source.width; col++) pixels[(destY + row) * width + destX + col] = new Color32(0, 0, 0, 255);
+		}
+
+		public bool LoadImage(byte[] data)
+		{
+			StbImageSharp.ImageResult image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+			(width, height, pixels) = (image.Width, image.Height, new Color32[image.Width * image.Height]);
+			for (int i = 0; i < pixels.Length; i++)
+			{
+				int src = ((height - 1 - i / width) * width + i % width) * 4;
+				pixels[i] = new Color32(image.Data[src], image.Data[src + 1], image.Data[src + 2], image.Data[src + 3]);
+			}
+			return true;
+		}
+
+		public byte[] EncodeToJPG(int quality)
+		{
+			var rgba = new byte[pixels.Length * 4];
+			for (int i = 0; i < pixels.Length; i++)
+			{
+				Color32 c = pixels[(height - 1 - i / width) * width + i % width];
+				(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]) = (c.r, c.g, c.b, c.a);
+			}
+			using var stream = new System.IO.MemoryStream();
+			new StbImageWriteSharp.ImageWriter().WriteJpg(rgba, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+			return stream.ToArray();
+		}
 	}
 
 	public class RenderTexture : Texture
@@ -51,6 +106,14 @@ namespace UnityEngine
 			name = "";
 		}
 
+		public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+		{
+			var rt = new RenderTexture(width, height, depthBuffer, format, readWrite);
+			rt.Create();
+			return rt;
+		}
+		public static void ReleaseTemporary(RenderTexture temp) => temp.Release();
+
 		public bool Create() => created = true;
 		public void Release() => created = false;
 		public bool IsCreated() => created;
@@ -60,15 +123,17 @@ namespace UnityEngine
 	{
 		/// <summary>The stand-in renderer holds every shader, so any name is found.</summary>
 		public static Shader Find(string name) => new Shader { name = name };
+		static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+		public static int PropertyToID(string name) { lock (ids) return ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1; }
 	}
 
 	public class Material : Object
 	{
 		readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-		public HideFlags hideFlags;
 		public Material(Shader shader) { name = shader.name; }
 		public void SetTexture(string property, Texture value) => properties[property] = value;
 		public void SetFloat(string property, float value) => properties[property] = value;
+		public void SetVector(int nameID, Vector4 value) => properties["#" + nameID] = value;
 	}
 
 	public class Camera : Behaviour
@@ -87,6 +152,13 @@ namespace UnityEngine
 		public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
 		public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
 		public float aspect => pixelWidth / (float)pixelHeight;
+		/// <summary>From the camera through a viewport point (0..1, origin bottom left).</summary>
+		public Ray ViewportPointToRay(Vector3 pos)
+		{
+			float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+			var local = new Vector3((2f * pos.x - 1f) * tan * aspect, (2f * pos.y - 1f) * tan, 1f);
+			return new Ray(transform.position, (transform.rotation * local).normalized);
+		}
 		public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 		/// <summary>Camera space looks down -z, as in OpenGL.</summary>
 		public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
