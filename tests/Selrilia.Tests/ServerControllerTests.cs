@@ -65,7 +65,7 @@ public class ServerControllerTests
 			Assert.False(headset.Ask(new P.Message { type = P.Type.Discover, questId = 0x51 }).paired);
 			int code = headset.Start(0x51, "Quest 3 · 0051");
 			Assert.Equal(P.Status.None, headset.Poll().status);
-			server.Send("show\n");
+			server.Send("wait 0.2\nshow\n");
 			server.WaitFor($"Quest 3 · 0051 wants to pair. Code: {P.FormatCode(code)}");
 			server.Send("click Accept\n");
 			P.Message result = headset.Poll();
@@ -78,7 +78,7 @@ public class ServerControllerTests
 			Assert.True(headset.Ask(new P.Message { type = P.Type.Discover, questId = 0x51 }).paired);
 
 			refused.Start(0x52, "Quest 3 · 0052");
-			server.Send("show\nclick Refuse\n");
+			server.Send("click Refuse\n");
 			P.Message refusal = refused.Poll();
 			for (int i = 0; i < 25 && refusal.status == P.Status.None; i++, Thread.Sleep(200)) refusal = refused.Poll();
 			Assert.Equal(P.Status.Refused, refusal.status);
