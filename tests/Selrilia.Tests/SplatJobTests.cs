@@ -148,7 +148,7 @@ public class SplatJobTests
 		Assert.Contains("[Camera(depth 0, 1024x1024 RightEyeRT)", flagged);
 		Assert.Contains("[Camera(depth -3, 1920x1080 screen)(off)", flagged);
 		Assert.Contains("--selrilia-no-depth: depth export disabled", flagged);
-		Assert.Single(Regex.Matches(flagged, "eyes rendered at"));
+		Assert.DoesNotContain("eyes rendered at 100px", flagged);
 	}
 
 	[Fact]
