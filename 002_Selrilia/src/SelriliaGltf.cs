@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
-using JObj = SelriliaJson.SelriliaJsonObject;
 using JArr = System.Collections.Generic.List<object>;
 
 // glTF 2.0 loader. Everything is built at run time out of plain Unity meshes,

@@ -1,7 +1,8 @@
 // Stand-in for the engine's player (UnityEngine): scene loading, the RuntimeInitializeOnLoadMethod
-// hooks, the script messages (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy)
-// and the frame loop. Engine itself is the host's handle on it; no script calls it.
+// hooks, the script messages (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy),
+// coroutines and the frame loop. Engine itself is the host's handle on it; no script calls it.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -68,8 +69,8 @@ namespace UnityEngine
 			SceneManager.RaiseLoaded(activeScene);
 		}
 
-		/// <summary>One frame: Start, Update, the awaits that resume, LateUpdate, the cameras, OnGUI, then
-		/// the destroy queue.</summary>
+		/// <summary>One frame: Start, Update, the coroutines and awaits that resume, the animations,
+		/// LateUpdate, the cameras, OnGUI, then the destroy queue.</summary>
 		static void Frame()
 		{
 			if (pendingScene != null) { string s = pendingScene; pendingScene = null; LoadNow(s); }
@@ -78,7 +79,9 @@ namespace UnityEngine
 			foreach (MonoBehaviour b in Behaviours())
 				if (!b.started) { b.started = true; Send(b, "Start"); }
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "Update");
+			ResumeCoroutines();
 			mainThread.Run();
+			foreach (Animation a in Live<Animation>()) if (a.enabled) Call(() => a.Step(Time.deltaTime));
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
 			UnityEngine.Rendering.RenderPipelineManager.RenderCameras();
 			GUI.BeginFrame();
@@ -86,6 +89,20 @@ namespace UnityEngine
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "OnGUI");
 			foreach (Object o in destroyQueue.ToArray()) DestroyNow(o);
 			destroyQueue.Clear();
+		}
+
+		/// <summary>Each coroutine that did not run this frame goes on to its next yield, unless it waits
+		/// for an AsyncOperation that is not done.</summary>
+		static void ResumeCoroutines()
+		{
+			foreach (MonoBehaviour b in Behaviours())
+				foreach ((IEnumerator c, int frame) in b.coroutines.ToArray())
+				{
+					if (frame == Time.frameCount || c.Current is AsyncOperation op && !op.isDone) continue;
+					bool more = false;
+					Call(() => more = c.MoveNext());
+					if (more) b.coroutines[c] = Time.frameCount; else b.coroutines.Remove(c);
+				}
 		}
 
 		/// <summary>Runs frames at Application.targetFrameRate (60 when unset) for the given time.</summary>
@@ -176,21 +193,26 @@ namespace UnityEngine
 			{
 				foreach (GameObject child in go.transform.children.Select(t => t.gameObject).ToArray()) DestroyNow(child);
 				go.transform.SetParent(null, false);
-				foreach (Component c in go.components.Skip(1).Reverse().ToArray()) DestroyNow(c);
+				// Every script hears OnDisable and OnDestroy while its siblings are still there.
+				Component[] parts = go.components.Skip(1).Reverse().ToArray();
+				foreach (MonoBehaviour b in parts.OfType<MonoBehaviour>()) if (!b.destroyed) Retire(b);
+				foreach (Component c in parts) { c.destroyed = true; go.components.Remove(c); }
 				objects.Remove(go);
 				go.destroyed = true;
 			}
 			else if (!(o is Component c)) o.destroyed = true;
 			else
 			{
-				if (c is MonoBehaviour b)
-				{
-					Disable(b);
-					if (b.awoken) Send(b, "OnDestroy");
-				}
+				if (c is MonoBehaviour b) Retire(b);
 				c.destroyed = true;
 				c.gameObject.components.Remove(c);
 			}
+		}
+
+		static void Retire(MonoBehaviour b)
+		{
+			Disable(b);
+			if (b.awoken) Send(b, "OnDestroy");
 		}
 
 		static void Send(MonoBehaviour b, string message)
@@ -224,6 +246,12 @@ namespace UnityEngine
 			for (int n = queue.Count; n > 0 && queue.TryDequeue(out var item); n--)
 				Engine.Call(() => item.Item1(item.Item2));
 		}
+	}
+
+	/// <summary>A coroutine that yields one waits until it is done.</summary>
+	public class AsyncOperation
+	{
+		public bool isDone { get; internal set; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]

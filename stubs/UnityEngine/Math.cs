@@ -18,6 +18,7 @@ namespace UnityEngine
 		public static float Atan(float f) => (float)Math.Atan(f);
 		public static float Sign(float f) => f >= 0f ? 1f : -1f;
 		public static float Abs(float f) => Math.Abs(f);
+		public static float Sqrt(float f) => (float)Math.Sqrt(f);
 		public static float Log(float f) => (float)Math.Log(f);
 		public static float Min(float a, float b) => a < b ? a : b;
 		public static int Min(int a, int b) => a < b ? a : b;
@@ -27,6 +28,13 @@ namespace UnityEngine
 		public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 		public static float Clamp01(float v) => Clamp(v, 0f, 1f);
 		public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+		public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+		public static float SmoothStep(float from, float to, float t)
+		{
+			t = Clamp01(t);
+			t = t * t * (3f - 2f * t);
+			return from + (to - from) * t;
+		}
 		public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
 		public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
 		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
@@ -45,6 +53,7 @@ namespace UnityEngine
 		public float x, y;
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero => new Vector2(0f, 0f);
+		public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 		public float sqrMagnitude => x * x + y * y;
 		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
@@ -81,6 +90,8 @@ namespace UnityEngine
 			(float)Math.Acos(Mathf.Clamp((from.x * to.x + from.y * to.y + from.z * to.z) / Math.Max(1e-15f, from.magnitude * to.magnitude), -1f, 1f)) * Mathf.Rad2Deg;
 		public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+		public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
+		public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 		public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 		public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
 		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -95,11 +106,21 @@ namespace UnityEngine
 		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2})", x, y, z);
 	}
 
+	public struct Vector3Int : IEquatable<Vector3Int>
+	{
+		public int x, y, z;
+		public static Vector3Int RoundToInt(Vector3 v) => new Vector3Int { x = Mathf.RoundToInt(v.x), y = Mathf.RoundToInt(v.y), z = Mathf.RoundToInt(v.z) };
+		public bool Equals(Vector3Int o) => x == o.x && y == o.y && z == o.z;
+		public override int GetHashCode() => HashCode.Combine(x, y, z);
+	}
+
 	public struct Vector4
 	{
 		public float x, y, z, w;
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+		public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 		public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+		public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
 	}
 
@@ -108,6 +129,15 @@ namespace UnityEngine
 		public float x, y, z, w;
 		public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 		public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+		public float this[int i] => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException();
+		public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+
+		/// <summary>z along forward, y as near upwards as that allows (x is up cross forward).</summary>
+		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+		{
+			Vector3 z = forward.normalized, x = Vector3.Cross(upwards, z).normalized;
+			return new Matrix4x4(x, Vector3.Cross(z, x), z, new Vector4(0f, 0f, 0f, 1f)).rotation;
+		}
 
 		/// <summary>Z first, then X, then Y, all in degrees, as the engine applies them.</summary>
 		public static Quaternion Euler(float x, float y, float z) =>
@@ -183,6 +213,38 @@ namespace UnityEngine
 		public float m01, m11, m21, m31;
 		public float m02, m12, m22, m32;
 		public float m03, m13, m23, m33;
+
+		public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+		{
+			(m00, m10, m20, m30) = (column0.x, column0.y, column0.z, column0.w);
+			(m01, m11, m21, m31) = (column1.x, column1.y, column1.z, column1.w);
+			(m02, m12, m22, m32) = (column2.x, column2.y, column2.z, column2.w);
+			(m03, m13, m23, m33) = (column3.x, column3.y, column3.z, column3.w);
+		}
+
+		public static Matrix4x4 identity => new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
+		public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
+		/// <summary>The lengths of the first three columns.</summary>
+		public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+
+		/// <summary>The rotation of the upper 3x3 once each column's scale is divided out.</summary>
+		public Quaternion rotation
+		{
+			get
+			{
+				Matrix4x4 m = this;
+				Vector3 s = lossyScale;
+				float M(int r, int c) => m[r, c] / s[c];
+				float trace = M(0, 0) + M(1, 1) + M(2, 2), k;
+				if (trace > 0f)
+					return new Quaternion((M(2, 1) - M(1, 2)) * (k = 0.5f / Mathf.Sqrt(trace + 1f)), (M(0, 2) - M(2, 0)) * k, (M(1, 0) - M(0, 1)) * k, 0.25f / k);
+				if (M(0, 0) > M(1, 1) && M(0, 0) > M(2, 2))
+					return new Quaternion(0.25f / (k = 0.5f / Mathf.Sqrt(1f + M(0, 0) - M(1, 1) - M(2, 2))), (M(0, 1) + M(1, 0)) * k, (M(0, 2) + M(2, 0)) * k, (M(2, 1) - M(1, 2)) * k);
+				if (M(1, 1) > M(2, 2))
+					return new Quaternion((M(0, 1) + M(1, 0)) * (k = 0.5f / Mathf.Sqrt(1f + M(1, 1) - M(0, 0) - M(2, 2))), 0.25f / k, (M(1, 2) + M(2, 1)) * k, (M(0, 2) - M(2, 0)) * k);
+				return new Quaternion((M(0, 2) + M(2, 0)) * (k = 0.5f / Mathf.Sqrt(1f + M(2, 2) - M(0, 0) - M(1, 1))), (M(1, 2) + M(2, 1)) * k, 0.25f / k, (M(1, 0) - M(0, 1)) * k);
+			}
+		}
 
 		public float this[int row, int column]
 		{
@@ -281,6 +343,8 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 		public static Color black => new Color(0f, 0f, 0f, 1f);
 		public static Color white => new Color(1f, 1f, 1f, 1f);
+		public float maxColorComponent => Math.Max(Math.Max(r, g), b);
+		public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
 		public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 	}
 
@@ -314,6 +378,7 @@ namespace UnityEngine
 		public bool Contains(Vector3 p) =>
 			p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 		internal static Bounds FromMinMax(Vector3 min, Vector3 max) => new Bounds((min + max) * 0.5f, max - min);
+		public void Encapsulate(Bounds b) => this = FromMinMax(Vector3.Min(min, b.min), Vector3.Max(max, b.max));
 	}
 
 	public static class GeometryUtility

@@ -1,6 +1,7 @@
 // Stand-in for the engine's object model (UnityEngine): objects, components and their lifecycle as
 // the engine runs them. Destroyed objects compare equal to null.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -39,7 +40,7 @@ namespace UnityEngine
 	public class GameObject : Object
 	{
 		internal readonly List<Component> components = new List<Component>();
-		bool activeSelf = true;
+		public bool activeSelf { get; private set; } = true;
 		public string tag = "Untagged";
 		public int layer;
 
@@ -77,8 +78,22 @@ namespace UnityEngine
 
 		public static GameObject Find(string name) => Engine.Live<GameObject>().FirstOrDefault(g => g.name == name);
 
+		/// <summary>With the engine's mesh, a renderer with the default material, and a collider.</summary>
+		public static GameObject CreatePrimitive(PrimitiveType type)
+		{
+			var go = new GameObject(type.ToString());
+			go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+			go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+			go.AddComponent<Collider>();
+			return go;
+		}
+
 		public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 		public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+		/// <summary>On this object and its descendants, depth first; inactive ones only when asked.</summary>
+		public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
+			(includeInactive || activeInHierarchy ? components.Where(c => !c.destroyed).OfType<T>() : Enumerable.Empty<T>())
+				.Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
 	}
 
 	public class Component : Object
@@ -114,9 +129,19 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal bool awoken, started, onEnableCalled;
+		/// <summary>Each running coroutine with the frame it last ran in.</summary>
+		internal readonly Dictionary<IEnumerator, int> coroutines = new Dictionary<IEnumerator, int>();
+
+		/// <summary>Runs to its first yield now; the frame loop resumes it after Update in a later frame.</summary>
+		public void StartCoroutine(IEnumerator routine)
+		{
+			bool more = false;
+			Engine.Call(() => more = routine.MoveNext());
+			if (more) coroutines[routine] = Time.frameCount;
+		}
 	}
 
-	public class Transform : Component
+	public class Transform : Component, IEnumerable
 	{
 		Transform parentTransform;
 		internal readonly List<Transform> children = new List<Transform>();
@@ -142,6 +167,13 @@ namespace UnityEngine
 
 		public int childCount => children.Count;
 		public Transform GetChild(int i) => children[i];
+		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+		public bool IsChildOf(Transform parent)
+		{
+			for (Transform t = this; t != null; t = t.parentTransform) if (t == parent) return true;
+			return false;
+		}
 
 		public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 

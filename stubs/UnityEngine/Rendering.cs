@@ -1,7 +1,8 @@
-// Stand-in for the engine's rendering (UnityEngine, UnityEngine.Rendering, URP): cameras, textures,
-// materials and the pipeline's camera callbacks. There is no GPU: what a camera or a shader would draw
-// is a blank placeholder; sizes, settings and material properties are real, and a command buffer's
-// plugin events call the native function as the render thread would.
+// Stand-in for the engine's rendering (UnityEngine, UnityEngine.Rendering, URP): cameras, lights,
+// textures, materials, shaders (found by name or as resources) and the pipeline's camera callbacks.
+// There is no GPU: what a camera or a shader would draw is a blank placeholder; sizes, settings and
+// material properties are real, and a command buffer's plugin events call the native function as the
+// render thread would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace UnityEngine
 {
 	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 	public enum FilterMode { Point, Bilinear, Trilinear }
-	public enum TextureWrapMode { Repeat, Clamp }
+	public enum TextureWrapMode { Repeat, Clamp, Mirror }
 	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
 	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
 	public enum RenderTextureReadWrite { Default, Linear, sRGB }
@@ -23,7 +24,9 @@ namespace UnityEngine
 		public virtual int width { get; protected set; }
 		public virtual int height { get; protected set; }
 		public FilterMode filterMode = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode;
+		public TextureWrapMode wrapModeU, wrapModeV;
+		public int anisoLevel = 1;
+		public TextureWrapMode wrapMode { get => wrapModeU; set => wrapModeU = wrapModeV = value; }
 		/// <summary>A handle that names this texture to native plugins; there is no device memory behind it.</summary>
 		public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
 	}
@@ -64,9 +67,12 @@ namespace UnityEngine
 				for (int col = 0; col < (int)source.width; col++) pixels[(destY + row) * width + destX + col] = new Color32(0, 0, 0, 255);
 		}
 
+		/// <summary>PNG or JPEG (what the image package reads); false, and the texture as it was, otherwise.</summary>
 		public bool LoadImage(byte[] data)
 		{
-			StbImageSharp.ImageResult image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+			StbImageSharp.ImageResult image;
+			try { image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+			catch (Exception) { return false; }
 			(width, height, pixels) = (image.Width, image.Height, new Color32[image.Width * image.Height]);
 			for (int i = 0; i < pixels.Length; i++)
 			{
@@ -88,6 +94,11 @@ namespace UnityEngine
 			new StbImageWriteSharp.ImageWriter().WriteJpg(rgba, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
 			return stream.ToArray();
 		}
+	}
+
+	public static class ImageConversion
+	{
+		public static bool LoadImage(Texture2D tex, byte[] data) => tex.LoadImage(data);
 	}
 
 	public class RenderTexture : Texture
@@ -127,13 +138,50 @@ namespace UnityEngine
 		public static int PropertyToID(string name) { lock (ids) return ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1; }
 	}
 
+	public static class Resources
+	{
+		/// <summary>Shaders only: the stand-in renderer holds every shader, so any name is found.</summary>
+		public static T Load<T>(string path) where T : Object => Shader.Find(path) as T;
+	}
+
+	public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
+
+	/// <summary>Properties, keywords, tags and the queue are stored and read back; a property never set
+	/// reads as zero, as one that the shader lacks.</summary>
 	public class Material : Object
 	{
 		readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+		readonly HashSet<string> keywords = new HashSet<string>();
+		readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+		/// <summary>-1: the shader's own queue.</summary>
+		public int renderQueue = -1;
+		public MaterialGlobalIlluminationFlags globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 		public Material(Shader shader) { name = shader.name; }
 		public void SetTexture(string property, Texture value) => properties[property] = value;
 		public void SetFloat(string property, float value) => properties[property] = value;
+		public void SetColor(string property, Color value) => properties[property] = value;
+		public void SetVector(string property, Vector4 value) => properties[property] = value;
 		public void SetVector(int nameID, Vector4 value) => properties["#" + nameID] = value;
+		public void SetMatrix(string property, Matrix4x4 value) => properties[property] = value;
+		public bool HasProperty(string property) => properties.ContainsKey(property);
+		public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0f;
+		public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : default;
+		public void EnableKeyword(string keyword) => keywords.Add(keyword);
+		public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+		public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+		public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+	}
+
+	public enum LightType { Directional = 1, Point = 2 }
+	public enum LightShadows { None }
+
+	public class Light : Behaviour
+	{
+		public LightType type = LightType.Point;
+		public float intensity = 1f;
+		public Color color = Color.white;
+		public int cullingMask = -1;
+		public LightShadows shadows;
 	}
 
 	public class Camera : Behaviour
@@ -151,7 +199,9 @@ namespace UnityEngine
 
 		public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
 		public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
-		public float aspect => pixelWidth / (float)pixelHeight;
+		float? aspectSet;
+		/// <summary>The target's width over height, until one is set.</summary>
+		public float aspect { get => aspectSet ?? pixelWidth / (float)pixelHeight; set => aspectSet = value; }
 		/// <summary>From the camera through a viewport point (0..1, origin bottom left).</summary>
 		public Ray ViewportPointToRay(Vector3 pos)
 		{
@@ -212,6 +262,9 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
 	public enum GraphicsDeviceType { Direct3D12 = 18 }
+	public enum RenderQueue { AlphaTest = 2450, Transparent = 3000 }
+	public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+	public enum CullMode { Back = 2 }
 	[Flags] public enum CopyTextureSupport { None = 0, Basic = 1 }
 
 	public struct ScriptableRenderContext
@@ -262,6 +315,14 @@ namespace UnityEngine.Rendering.Universal
 		public AntialiasingMode antialiasing;
 		public bool allowXRRendering = true;
 		public CameraOverrideOption requiresDepthOption = CameraOverrideOption.UsePipelineSettings;
+		public bool renderShadows = true;
+	}
+
+	public static class CameraExtensions
+	{
+		/// <summary>The camera's URP data, added the first time it is asked for.</summary>
+		public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
+			camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
 	}
 }
 
