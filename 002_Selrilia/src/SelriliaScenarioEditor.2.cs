@@ -23,7 +23,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         var names = new List<string>();
         try {
             if (ScenarioFolder != null && Directory.Exists(ScenarioFolder))
-                names = Directory.GetFiles(ScenarioFolder, "*.scenario.json").Select(Path.GetFileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+                names = Directory.GetFiles(ScenarioFolder, "*.scenario.json").Select(f => Path.GetFileName(f)[..^SelriliaScenarioSchema.FileSuffix.Length]).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
         } catch (Exception e) { Status(e.Message); }
         if (names.Count == 0) { Status("No saved scenario in this library yet."); return; }
         OpenMenu(anchor, names.Select(n => (n, n)), fileName, OpenScenario);
@@ -186,7 +186,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
                 .Append(st.crossed.Count).Append(':').Append(string.Join(".", st.inside)).Append(';');
         }
         foreach (var v in player.Variables) s.Append(v.Key).Append('=').Append(SelriliaJson.ValueText(v.Value));
-        foreach (var b in player.OperatorButtons()) s.Append(b.id);
+        foreach (var b in player.OperatorButtons()) s.Append(b.rule);
         return s.ToString();
     }
 
@@ -341,7 +341,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         row.style.marginLeft = depth * 16;
         rowById[id] = row;
         row.RegisterCallback<PointerDownEvent>(ev => OnTreePointerDown(id, ev));
-        row.RegisterCallback<ClickEvent>(ev => { Select(id); if (ev.clickCount == 2) Focus(id); });
+        row.RegisterCallback<ClickEvent>(ev => { Select(id, null); if (ev.clickCount == 2) Focus(id); });
         row.tooltip = "Double click: frame it  ·  drag: into a group (on it) or before / after another";
 
         if (isGroup) {

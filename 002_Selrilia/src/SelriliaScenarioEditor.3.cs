@@ -94,12 +94,11 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                         JObj moved = Element(obj.Str("target", ""));
                         if (moved != null)
                         {
-                            Btn(parent, "Use its current place", "k-button k-button--small", delegate
+                            Btn(parent, "Use its current place", "k-button k-button--small", () => Edit(delegate
                             {
                                 v3["x"] = Position(moved)[0]; v3["y"] = Position(moved)[1];
                                 v3["z"] = Position(moved)[2];
-                                Edit(null);
-                            }).tooltip = "Copy the element's position and heading here";
+                            })).tooltip = "Copy the element's position and heading here";
                         }
                     }
                     break;

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using static SelriliaUi;
 
 public partial class SelriliaScenarioEditor : MonoBehaviour {
     void SimulationPanel() {
@@ -110,9 +109,9 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             foreach (float sp in new[] { 0.5f, 1f, 2f, 5f }) {
                 var s = sp;
                 Btn(speed, "×" + s.ToString(CultureInfo.InvariantCulture), "k-tab",
-                    () => player.SetSpeed(s)).EnableInClassList("k-tab--selected", Mathf.Approximately(player.Speed, s));
+                    () => player.Speed = s).EnableInClassList("k-tab--selected", Mathf.Approximately(player.Speed, s));
             }
-            Btn(bottomHead, player.Paused ? "Resume" : "Pause", "k-button k-button--small", player.TogglePause).tooltip = "Space";
+            Btn(bottomHead, player.Paused ? "Resume" : "Pause", "k-button k-button--small", () => player.Paused = !player.Paused).tooltip = "Space";
             Btn(bottomHead, "Restart", "k-button k-button--small", StartPlaying);
             Btn(bottomHead, "Back to editing", "k-button k-button--small k-button--primary", StopPlaying);
         } else {
@@ -141,7 +140,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         var log = Add(Div(bottomBody, "ed-column ed-column--side"), new ScrollView(), "k-pages");
         if (!player.Playing) {
             // File names match regardless of case.
-            var files = new HashSet<string>(LibraryFiles().Select(f => f.file), StringComparer.OrdinalIgnoreCase);
+            var files = new HashSet<string>(LibraryFiles().Select(f => f.name), StringComparer.OrdinalIgnoreCase);
             // With no library files listed, null is passed instead of a lookup that would answer
             // false for every file.
             var issues = SelriliaScenarioSchema.Validate(scenario, files.Count > 0 ? (Func<string, bool>)(f => files.Contains(f)) : null);

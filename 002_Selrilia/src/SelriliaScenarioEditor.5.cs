@@ -10,9 +10,6 @@ using UnityEngine.UIElements;
 /// </summary>
 public partial class SelriliaScenarioEditor : MonoBehaviour
 {
-    enum GizmoMode { Move, Rotate, Scale }
-    enum Handle { None, X, Y, Z, PlaneXZ, RingY, RingX, RingZ, ScaleAll }
-
     // ---------------------------------------------------- gizmo scene drawing
 
     void DrawGizmo(Painter2D painter, JObj e)

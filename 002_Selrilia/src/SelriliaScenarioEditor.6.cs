@@ -24,7 +24,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     private int shownRevision = -1;
 
     private string shownSimSignature = "", librarySignature = "";
-    private List<(string name, string path, uint size)> extraFiles = new List<(string, string, uint)>();
+    private List<(string name, string kind, uint kb)> extraFiles = new List<(string, string, uint)>();
     private bool headsetView = true;
     private Matrix4x4 sceneToWorld = Matrix4x4.identity;
     private Quaternion sceneRotation = Quaternion.identity;

@@ -31,7 +31,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     private string savedText, fileName, selectedElement, selectedRule;
     private bool editing, shownPlaying;
     private float nextSlow;
-    private Task<List<(string file, string kind, uint bytes)>> scanTask;
+    private Task<List<(string name, string kind, uint kb)>> scanTask;
     private string scannedFolder;
     private float nextScan;
     private Camera cam;
@@ -47,7 +47,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     private bool pointerMoved;
     private int draggingPlayer;
     private bool draggingPlayerActive;
-    private (string id, bool playing)? pendingOpen;
+    private (string name, bool play)? pendingOpen;
     private string pendingSelect;
     private bool selfTest;
     // Whether headset 1 counts as having walked through the portal while the
@@ -197,16 +197,16 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             if (arg == "--selrilia-editor") startEditing = true;
             else if (arg == "--selrilia-scenario-play") startPlaying = true;
             else if (arg.StartsWith("--selrilia-scenario=", StringComparison.Ordinal))
-                openName = arg.Substring(17).Trim('"');
+                openName = arg.Substring("--selrilia-scenario=".Length).Trim('"');
             else if (arg.StartsWith("--selrilia-editor-select=", StringComparison.Ordinal))
-                pendingSelect = arg.Substring(22).Trim('"');
+                pendingSelect = arg.Substring("--selrilia-editor-select=".Length).Trim('"');
             else if (arg == "--selrilia-editor-selftest") selfTest = true;
             else if (arg.StartsWith("--selrilia-editor-view=", StringComparison.Ordinal))
             {
                 // For example, "--selrilia-editor-view=30,20,8" gives yaw 30, pitch 20, distance 8.
                 // One value that is not a number rejects the whole view, and values after the
                 // third are ignored.
-                var view = arg.Substring(20).Split(',')
+                var view = arg.Substring("--selrilia-editor-view=".Length).Split(',')
                     .Select(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : float.NaN)
                     .ToArray();
                 if (view.Length >= 3 && !view.Any(float.IsNaN))

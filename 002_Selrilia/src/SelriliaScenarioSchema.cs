@@ -555,7 +555,7 @@ public static class SelriliaScenarioSchema
     }
 
     /// <summary>Its position in the scene (its groups' transforms applied in order).</summary>
-    public static (Vector3, Quaternion, float) WorldPose(JObj scenario, JObj e,
+    public static (Vector3 position, Quaternion rotation, float scale) WorldPose(JObj scenario, JObj e,
         Func<JObj, (Vector3, Quaternion, float)> local = null)
     {
         var pose = local != null ? local(e) : LocalPose(e);

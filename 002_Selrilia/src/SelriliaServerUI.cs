@@ -33,7 +33,7 @@ public class SelriliaServerUI : MonoBehaviour
     /// When set from code, this texture replaces the headset previews and grid.
     /// </summary>
     [NonSerialized]
-    public RenderTexture PreviewOverride;
+    public Texture PreviewOverride;
 
     const string ResourceDir = "SelriliaServerUI/";
     const float LiveInterval = 0.1f;
@@ -1052,7 +1052,11 @@ public class SelriliaServerUI : MonoBehaviour
             position = current.position,
             yaw = current.yaw,
             scale = current.scale,
-            coordinates = current.coordinates
+            coordinates = current.coordinates,
+            hasView = current.hasView,
+            viewPosition = current.viewPosition,
+            viewDirection = current.viewDirection,
+            viewTanHalf = current.viewTanHalf
         };
         switch (axis)
         {

@@ -6,14 +6,14 @@ static class Scenes
 {
 	public static void RegisterServer()
 	{
-		Engine.RegisterScene("SelriliaServer", () => Server());
-		Engine.RegisterScene("NebulaScene", () => Nebula(Server()));
+		Engine.RegisterScene("SelriliaServer", () => Server(true));
+		Engine.RegisterScene("NebulaScene", () => Nebula(Server(false)));
 	}
 
 	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the stream
 	/// plugin, the controller, the pairing server, the splat manager (which adds the library and the
-	/// CUDA splats) and the input.</summary>
-	static Transform Server()
+	/// CUDA splats), the input, and in SelriliaServer the window (NebulaScene has its own).</summary>
+	static Transform Server(bool window)
 	{
 		var rig = new GameObject("CameraRig");
 		var cam = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -28,6 +28,7 @@ static class Scenes
 		server.AddComponent<SelriliaSplatManager>();
 		var input = server.AddComponent<SelriliaInputDispatcher>();
 		server.AddComponent<SelriliaLocalInputSource>();
+		if (window) server.AddComponent<SelriliaServerUI>();
 		// The console shows what reaches the dispatcher's listeners (the per-frame position aside).
 		input.OnInputEvent += e =>
 		{

@@ -45,6 +45,8 @@ namespace UnityEngine
 		public static string persistentDataPath { get; set; }
 		public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
+		/// <summary>The player's version (the build settings' bundle version); Unity's default until the host sets one.</summary>
+		public static string version { get; set; } = "1.0";
 		/// <summary>Paces the frame loop; 60 frames a second when unset.</summary>
 		public static int targetFrameRate { get; set; } = -1;
 		public static event Action quitting;
@@ -68,6 +70,8 @@ namespace UnityEngine
 	{
 		public static int width => 1920;
 		public static int height => 1080;
+		/// <summary>A plain desktop monitor's.</summary>
+		public static float dpi => 96f;
 	}
 
 	/// <summary>Set by the host per program, as the player reports its device.</summary>
@@ -80,7 +84,8 @@ namespace UnityEngine
 
 	public enum KeyCode
 	{
-		Space = 32, R = 114, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, LeftControl = 306,
+		Escape = 27, Space = 32, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,
+		Delete = 127, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, RightControl = 305, LeftControl = 306,
 	}
 
 	/// <summary>Keys and mouse as the host's commands set them: a press is down for one frame and up the next.</summary>
@@ -93,8 +98,10 @@ namespace UnityEngine
 
 		public static Vector3 mousePosition { get; private set; }
 		public static Vector2 mouseScrollDelta { get; private set; }
+		public static bool GetKey(KeyCode key) => held.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 		public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+		public static bool GetMouseButton(int button) => buttonHeld[button];
 		public static bool GetMouseButtonDown(int button) => buttonDown[button];
 		public static bool GetMouseButtonUp(int button) => buttonUp[button];
 

@@ -69,13 +69,15 @@ namespace UnityEngine
 			SceneManager.RaiseLoaded(activeScene);
 		}
 
-		/// <summary>One frame: Start, Update, the coroutines and awaits that resume, the animations,
-		/// LateUpdate, the cameras, OnGUI, then the destroy queue.</summary>
+		/// <summary>One frame: the UI panels' input events, Start, Update, the coroutines and awaits that
+		/// resume, the animations, LateUpdate, the cameras, the UI panels' scheduler and repaint, OnGUI,
+		/// then the destroy queue.</summary>
 		static void Frame()
 		{
 			if (pendingScene != null) { string s = pendingScene; pendingScene = null; LoadNow(s); }
 			Time.Advance((float)clock.Elapsed.TotalSeconds);
 			Input.BeginFrame();
+			UIElements.RuntimePanels.DispatchInput();
 			foreach (MonoBehaviour b in Behaviours())
 				if (!b.started) { b.started = true; Send(b, "Start"); }
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "Update");
@@ -84,6 +86,7 @@ namespace UnityEngine
 			foreach (Animation a in Live<Animation>()) if (a.enabled) Call(() => a.Step(Time.deltaTime));
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
 			UnityEngine.Rendering.RenderPipelineManager.RenderCameras();
+			UIElements.RuntimePanels.Update();
 			GUI.BeginFrame();
 			Event.current = new Event { type = EventType.Repaint };
 			foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "OnGUI");

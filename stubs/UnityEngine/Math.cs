@@ -16,6 +16,8 @@ namespace UnityEngine
 		public static float Tan(float f) => (float)Math.Tan(f);
 		public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 		public static float Atan(float f) => (float)Math.Atan(f);
+		public static float Asin(float f) => (float)Math.Asin(f);
+		public static float Exp(float power) => (float)Math.Exp(power);
 		public static float Sign(float f) => f >= 0f ? 1f : -1f;
 		public static float Abs(float f) => Math.Abs(f);
 		public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -38,6 +40,7 @@ namespace UnityEngine
 		public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
 		public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
 		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
+		public static float Ceil(float f) => (float)Math.Ceiling(f);
 		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 		public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 		/// <summary>The shortest difference between two angles, in -180..180.</summary>
@@ -54,6 +57,9 @@ namespace UnityEngine
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero => new Vector2(0f, 0f);
 		public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+		public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+		public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 		public float sqrMagnitude => x * x + y * y;
 		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
@@ -88,6 +94,8 @@ namespace UnityEngine
 		public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 		public static float Angle(Vector3 from, Vector3 to) =>
 			(float)Math.Acos(Mathf.Clamp((from.x * to.x + from.y * to.y + from.z * to.z) / Math.Max(1e-15f, from.magnitude * to.magnitude), -1f, 1f)) * Mathf.Rad2Deg;
+		/// <summary>The angle, signed by which way it turns about the axis.</summary>
+		public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
 		public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 		public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
@@ -104,6 +112,12 @@ namespace UnityEngine
 		public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
 		public override int GetHashCode() => HashCode.Combine(x, y, z);
 		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2})", x, y, z);
+	}
+
+	public struct Vector2Int
+	{
+		public int x, y;
+		public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 	}
 
 	public struct Vector3Int : IEquatable<Vector3Int>
@@ -343,6 +357,7 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 		public static Color black => new Color(0f, 0f, 0f, 1f);
 		public static Color white => new Color(1f, 1f, 1f, 1f);
+		public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 		public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 		public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
 		public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -360,25 +375,74 @@ namespace UnityEngine
 	{
 		public Vector3 origin, direction;
 		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+		public Vector3 GetPoint(float distance) => origin + direction * distance;
 	}
 
 	public struct Rect
 	{
 		public float x, y, width, height;
 		public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+		public float xMin => x;
+		public float yMin => y;
+		public float xMax => x + width;
+		public float yMax => y + height;
+		public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 	}
 
 	public struct Bounds
 	{
 		public Vector3 center, size;
 		public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-		Vector3 extents => size * 0.5f;
+		public Vector3 extents => size * 0.5f;
 		public Vector3 min => center - extents;
 		public Vector3 max => center + extents;
 		public bool Contains(Vector3 p) =>
 			p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 		internal static Bounds FromMinMax(Vector3 min, Vector3 max) => new Bounds((min + max) * 0.5f, max - min);
 		public void Encapsulate(Bounds b) => this = FromMinMax(Vector3.Min(min, b.min), Vector3.Max(max, b.max));
+
+		/// <summary>Slab test; the distance is where the ray enters (0 when it starts inside).</summary>
+		public bool IntersectRay(Ray ray, out float distance)
+		{
+			float near = 0f, far = float.MaxValue;
+			distance = 0f;
+			for (int i = 0; i < 3; i++)
+			{
+				float o = ray.origin[i], d = ray.direction[i], lo = min[i], hi = max[i];
+				if (Math.Abs(d) < 1e-8f)
+				{
+					if (o < lo || o > hi) return false;
+					continue;
+				}
+				float t0 = (lo - o) / d, t1 = (hi - o) / d;
+				if (t0 > t1) (t0, t1) = (t1, t0);
+				near = Math.Max(near, t0);
+				far = Math.Min(far, t1);
+				if (near > far) return false;
+			}
+			distance = near;
+			return true;
+		}
+	}
+
+	public struct Plane
+	{
+		Vector3 normal;
+		float distance;
+		public Plane(Vector3 inNormal, Vector3 inPoint)
+		{
+			normal = inNormal.normalized;
+			distance = -Vector3.Dot(normal, inPoint);
+		}
+
+		/// <summary>True when the ray meets the plane ahead of its origin; enter is the distance along it.</summary>
+		public bool Raycast(Ray ray, out float enter)
+		{
+			float along = Vector3.Dot(ray.direction, normal);
+			if (Math.Abs(along) < 1e-6f) { enter = 0f; return false; }
+			enter = (-Vector3.Dot(ray.origin, normal) - distance) / along;
+			return enter > 0f;
+		}
 	}
 
 	public static class GeometryUtility

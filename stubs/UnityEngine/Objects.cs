@@ -191,6 +191,7 @@ namespace UnityEngine
 
 		public Vector3 eulerAngles => rotation.eulerAngles;
 		public Vector3 forward => rotation * Vector3.forward;
+		public Vector3 right => rotation * Vector3.right;
 
 		public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
 		{

@@ -15,7 +15,7 @@ namespace UnityEngine
 	public enum FilterMode { Point, Bilinear, Trilinear }
 	public enum TextureWrapMode { Repeat, Clamp, Mirror }
 	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
-	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15 }
+	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15, RGB111110Float = 22 }
 	public enum RenderTextureReadWrite { Default, Linear, sRGB }
 	[Flags] public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
@@ -108,11 +108,13 @@ namespace UnityEngine
 		public int antiAliasing = 1;
 		public bool useMipMap;
 		public bool sRGB { get; }
+		public RenderTextureFormat format { get; }
 
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
 		{
 			this.width = width;
 			this.height = height;
+			this.format = format;
 			sRGB = readWrite == RenderTextureReadWrite.sRGB;
 			name = "";
 		}
@@ -140,8 +142,10 @@ namespace UnityEngine
 
 	public static class Resources
 	{
-		/// <summary>Shaders only: the stand-in renderer holds every shader, so any name is found.</summary>
-		public static T Load<T>(string path) where T : Object => Shader.Find(path) as T;
+		/// <summary>UI Toolkit assets (UXML, USS, TSS) from <output>/Resources, null when absent; shaders by any
+		/// name, as the stand-in renderer holds every shader.</summary>
+		public static T Load<T>(string path) where T : Object =>
+			UIElements.UIAssets.Handles(typeof(T)) ? UIElements.UIAssets.Load(typeof(T), path) as T : Shader.Find(path) as T;
 	}
 
 	public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
@@ -208,6 +212,14 @@ namespace UnityEngine
 			float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 			var local = new Vector3((2f * pos.x - 1f) * tan * aspect, (2f * pos.y - 1f) * tan, 1f);
 			return new Ray(transform.position, (transform.rotation * local).normalized);
+		}
+		/// <summary>The inverse of ViewportPointToRay: x and y in 0..1 from the bottom left, z the depth in
+		/// front of the camera (negative behind it).</summary>
+		public Vector3 WorldToViewportPoint(Vector3 position)
+		{
+			Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+			float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+			return new Vector3(0.5f + 0.5f * local.x / (local.z * tan * aspect), 0.5f + 0.5f * local.y / (local.z * tan), local.z);
 		}
 		public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 		/// <summary>Camera space looks down -z, as in OpenGL.</summary>
@@ -315,6 +327,7 @@ namespace UnityEngine.Rendering.Universal
 		public AntialiasingMode antialiasing;
 		public bool allowXRRendering = true;
 		public CameraOverrideOption requiresDepthOption = CameraOverrideOption.UsePipelineSettings;
+		public bool requiresDepthTexture;
 		public bool renderShadows = true;
 	}
 

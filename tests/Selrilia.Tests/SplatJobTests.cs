@@ -139,12 +139,12 @@ public class SplatJobTests
 	public void EyeCamerasAndTheStereoTargetTakeThePresetAndTheFlags()
 	{
 		string dir = HostRun.TempDir();
-		// The screen holds what the first frame drew.
 		string standard = HostRun.Run(Server(dir), "wait 0.1\nshow\n");
 		Assert.Contains("LeftEyeCamera pos (-0.03, 0.00, 0.00) rot (0.00, 0.00, 0.00) scale (1.00, 1.00, 1.00) [Camera(depth -1, 1152x1152 LeftEyeRT)", standard);
-		Assert.Contains("screen: texture StereoSBSTargetRT 3840x2048", standard);
 
-		string flagged = HostRun.Run($"{Server(dir)} --selrilia-eye-res=1024 --selrilia-eye-res=100 --selrilia-foveation=0 --selrilia-no-depth --selrilia-depth", "show\n");
+		// The nebula scene's panel leaves the stereo target on the screen (the server window draws its own preview).
+		string flagged = HostRun.Run($"{Server(dir)} --selrilia-scene nebula --selrilia-eye-res=1024 --selrilia-eye-res=100 --selrilia-foveation=0 --selrilia-no-depth --selrilia-depth", "wait 0.3\nshow\n");
+		Assert.Contains("screen: texture StereoSBSTargetRT 3840x2048", flagged);
 		Assert.Contains("[Camera(depth 0, 1024x1024 RightEyeRT)", flagged);
 		Assert.Contains("[Camera(depth -3, 1920x1080 screen)(off)", flagged);
 		Assert.Contains("--selrilia-no-depth: depth export disabled", flagged);
