@@ -23,7 +23,7 @@ public class ServerControllerTests
 	}
 
 	/// <summary>The headset's side of pairing: one datagram out, one answer back.</summary>
-	sealed class PairingHeadset : IDisposable
+	internal sealed class PairingHeadset : IDisposable
 	{
 		readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 		public readonly byte[] pairId = P.Random(16), privateKey = X25519.NewPrivateKey(), nonce = P.Random(16);
