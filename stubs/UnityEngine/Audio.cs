@@ -46,7 +46,7 @@ namespace UnityEngine.Networking
 {
 	public class UnityWebRequest : IDisposable
 	{
-		public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+		public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
 		readonly string path;
 		readonly AudioType type;

@@ -7,8 +7,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-	public enum Space { World, Self }
-	public enum FindObjectsSortMode { None, InstanceID }
+	public enum Space { Self }
+	public enum FindObjectsSortMode { None }
 
 	public class Object
 	{
@@ -52,7 +52,6 @@ namespace UnityEngine
 		}
 
 		public Transform transform => (Transform)components[0];
-		public GameObject gameObject => this;
 		public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
 		public void SetActive(bool value)

@@ -11,13 +11,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+	public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 	public enum FilterMode { Point, Bilinear, Trilinear }
 	public enum TextureWrapMode { Repeat, Clamp, Mirror }
 	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RFloat = 18 }
 	public enum RenderTextureFormat { ARGB32 = 0, BGRA32 = 20, Default = 7, ARGBHalf = 2, RFloat = 14, RHalf = 15, RGB111110Float = 22 }
 	public enum RenderTextureReadWrite { Default, Linear, sRGB }
-	[Flags] public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+	[Flags] public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
 	public class Texture : Object
 	{
@@ -277,7 +277,7 @@ namespace UnityEngine.Rendering
 	public enum RenderQueue { AlphaTest = 2450, Transparent = 3000 }
 	public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 	public enum CullMode { Back = 2 }
-	[Flags] public enum CopyTextureSupport { None = 0, Basic = 1 }
+	[Flags] public enum CopyTextureSupport { Basic = 1 }
 
 	public struct ScriptableRenderContext
 	{
@@ -316,9 +316,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-	public enum CameraRenderType { Base, Overlay }
-	public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
-	public enum CameraOverrideOption { Off, On, UsePipelineSettings }
+	public enum CameraRenderType { Base }
+	public enum AntialiasingMode { None }
+	public enum CameraOverrideOption { On, UsePipelineSettings }
 
 	public class UniversalAdditionalCameraData : MonoBehaviour
 	{

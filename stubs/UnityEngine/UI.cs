@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
 	public enum EventType { Repaint = 7 }
-	public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+	public enum ScaleMode { ScaleAndCrop, ScaleToFit }
 
 	public class Event
 	{

@@ -210,11 +210,7 @@ namespace UnityEngine.UIElements
 			callbacks.Add((typeof(T), e => callback((T)e), useTrickleDown == TrickleDown.TrickleDown));
 	}
 
-	public interface INotifyValueChanged<T>
-	{
-		T value { get; set; }
-		void SetValueWithoutNotify(T newValue);
-	}
+	public interface INotifyValueChanged<T> { }
 
 	public static class INotifyValueChangedExtensions
 	{
@@ -603,32 +599,19 @@ namespace UnityEngine.UIElements
 		IVisualElementScheduledItem Execute(Action timerUpdateEvent);
 	}
 
-	public interface IVisualElementScheduledItem
-	{
-		IVisualElementScheduledItem Every(long intervalMs);
-		IVisualElementScheduledItem StartingIn(long delayMs);
-	}
+	public interface IVisualElementScheduledItem { }
 
-	/// <summary>Runs in the panel's update once its delay has passed (the next update without one), then
-	/// every interval when it repeats; only while its element is in a panel.</summary>
+	/// <summary>Runs once, in the panel's next update; only while its element is in a panel.</summary>
 	sealed class ScheduledItem : IVisualElementScheduledItem
 	{
 		readonly Action action;
-		readonly long created = Now;
-		long delay, interval = -1, lastRun = -1;
 		internal ScheduledItem(Action action) { this.action = action; }
-		static long Now => (long)Engine.Clock.Elapsed.TotalMilliseconds;
-		public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
-		public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
 
-		/// <summary>Runs when due; false once it is done for good.</summary>
+		/// <summary>Runs it; false: it is done for good.</summary>
 		internal bool Tick()
 		{
-			long now = Now;
-			if (now - created < delay || (lastRun >= 0 && now - lastRun < interval)) return true;
-			lastRun = now;
 			Engine.Call(action);
-			return interval >= 0;
+			return false;
 		}
 	}
 
