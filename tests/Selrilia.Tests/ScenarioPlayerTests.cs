@@ -144,7 +144,9 @@ public class ScenarioPlayerTests
 		File.WriteAllText(Path.Combine(lib, "bad.wav"), "not a sound");
 		Play(Scenario($"{{\"id\": \"w\", \"type\": \"sound\", \"file\": \"{Wav("short.wav", 0.3)}\"}}, {{\"id\": \"o\", \"type\": \"sound\", \"file\": \"half.ogg\"}},"
 			+ " {\"id\": \"m\", \"type\": \"sound\", \"file\": \"half.mp3\"}, {\"id\": \"bad\", \"type\": \"sound\", \"file\": \"bad.wav\", \"duration\": 0.2}",
-			"{\"id\": \"r\", \"trigger\": {\"type\": \"time\", \"at\": 0.3}, \"actions\": [{\"type\": \"playSound\", \"target\": \"bad\"}]}"), 0.6);
+			"{\"id\": \"r\", \"trigger\": {\"type\": \"time\", \"at\": 0.3}, \"actions\": [{\"type\": \"playSound\", \"target\": \"bad\"}]}"), 0);
+		// Decoding runs off the main thread, slower on a loaded machine.
+		Engine.RunFor(10, () => Log.Contains("\"bad\" ended") && new[] { "w", "o", "m" }.All(s => player.LoadedSoundLength(s) > 0));
 		Assert.Equal((0.3f, 0.5f, 0f), (R(player.LoadedSoundLength("w")), R(player.LoadedSoundLength("o")), player.LoadedSoundLength("bad")));
 		// An MP3 holds whole frames, with the encoder's delay and padding.
 		Assert.InRange(player.LoadedSoundLength("m"), 0.5f, 0.6f);
