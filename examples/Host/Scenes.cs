@@ -10,6 +10,19 @@ static class Scenes
 		Engine.RegisterScene("NebulaScene", () => Nebula(Server(false)));
 	}
 
+	/// <summary>The headset scene: the builder, on an object that the scene holds inactive until its server
+	/// address is set, makes the rig when it wakes.</summary>
+	public static void RegisterQuest(string serverIp)
+	{
+		Engine.RegisterScene("SelriliaQuestClient", () =>
+		{
+			var scene = new GameObject("Selrilia Quest Scene");
+			scene.SetActive(false);
+			scene.AddComponent<Selrilia.VR.SelriliaQuestSceneBuilder>().defaultServerIp = serverIp;
+			scene.SetActive(true);
+		});
+	}
+
 	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the stream
 	/// plugin, the controller, the pairing server, the splat manager (which adds the library and the
 	/// CUDA splats), the input, and in SelriliaServer the window (NebulaScene has its own).</summary>

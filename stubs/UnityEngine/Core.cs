@@ -1,6 +1,6 @@
 // Stand-in for the engine's services (UnityEngine): Time from a real clock, Application paths set by
 // the host, Debug to the console, Input from the host's commands, Screen, and PlayerPrefs kept in a
-// file of persistentDataPath.
+// file of persistentDataPath; and Unity.Collections' NativeArray over a managed array.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +38,7 @@ namespace UnityEngine
 		public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
 	}
 
-	public enum RuntimePlatform { WindowsPlayer = 2 }
+	public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
 
 	public static class Application
 	{
@@ -63,7 +63,7 @@ namespace UnityEngine
 		public static void Log(object message) => Write(message?.ToString());
 		public static void LogWarning(object message) => Write("Warning: " + message);
 		public static void LogError(object message) => Write("Error: " + message);
-		internal static void LogException(Exception e) => Write("Exception: " + e);
+		public static void LogException(Exception exception) => Write("Exception: " + exception);
 	}
 
 	public static class Screen
@@ -74,17 +74,27 @@ namespace UnityEngine
 		public static float dpi => 96f;
 	}
 
-	/// <summary>Set by the host per program, as the player reports its device.</summary>
+	public enum BatteryStatus { Unknown, Charging, Discharging, Full = 4 }
+
+	/// <summary>The graphics device is set by the host per program, as the player reports it; the device
+	/// follows the platform: a Quest headset in use (off its cable) on Android, a desktop PC without a
+	/// battery otherwise.</summary>
 	public static class SystemInfo
 	{
+		static bool Headset => Application.platform == RuntimePlatform.Android;
 		public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = UnityEngine.Rendering.GraphicsDeviceType.Direct3D12;
+		public static string deviceModel => Headset ? "Oculus Quest" : "PC";
+		public static string operatingSystem => Headset ? "Android OS 14 / API-34" : "Windows 11  (10.0.22631) 64bit";
+		/// <summary>0 to 1; -1 where there is no battery.</summary>
+		public static float batteryLevel => Headset ? 0.8f : -1f;
+		public static BatteryStatus batteryStatus => Headset ? BatteryStatus.Discharging : BatteryStatus.Unknown;
 		public static UnityEngine.Rendering.CopyTextureSupport copyTextureSupport => UnityEngine.Rendering.CopyTextureSupport.Basic;
 		public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
 	}
 
 	public enum KeyCode
 	{
-		Escape = 27, Space = 32, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,
+		Escape = 27, Space = 32, A = 97, D = 100, E = 101, F = 102, H = 104, R = 114, S = 115, T = 116, W = 119, Y = 121, Z = 122,
 		Delete = 127, F1 = 282, F5 = 286, F6 = 287, F7 = 288, F8 = 289, LeftShift = 304, RightControl = 305, LeftControl = 306,
 	}
 
@@ -95,6 +105,7 @@ namespace UnityEngine
 		static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
 		static readonly bool[] buttonHeld = new bool[3], buttonDown = new bool[3], buttonUp = new bool[3], buttonPressed = new bool[3];
 		static Vector2 pendingScroll;
+		static Vector3 lastMouse, mouseDelta;
 
 		public static Vector3 mousePosition { get; private set; }
 		public static Vector2 mouseScrollDelta { get; private set; }
@@ -104,6 +115,19 @@ namespace UnityEngine
 		public static bool GetMouseButton(int button) => buttonHeld[button];
 		public static bool GetMouseButtonDown(int button) => buttonDown[button];
 		public static bool GetMouseButtonUp(int button) => buttonUp[button];
+
+		/// <summary>The engine's default axes: the mouse's move this frame (0.1 a pixel), and the keys a/d and
+		/// s/w (-1, 0 or 1; the engine eases GetAxis toward them, here they apply at once).</summary>
+		static float Axis(string axisName) => axisName switch
+		{
+			"Mouse X" => mouseDelta.x * 0.1f,
+			"Mouse Y" => mouseDelta.y * 0.1f,
+			"Horizontal" => (GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.A) ? 1f : 0f),
+			"Vertical" => (GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.S) ? 1f : 0f),
+			_ => throw new ArgumentException($"Input Axis {axisName} is not setup."),
+		};
+		public static float GetAxis(string axisName) => Axis(axisName);
+		public static float GetAxisRaw(string axisName) => Axis(axisName);
 
 		/// <summary>The host's hand on the keyboard and mouse.</summary>
 		public static void Press(KeyCode key) { lock (pressed) pressed.Add(key); }
@@ -129,6 +153,8 @@ namespace UnityEngine
 				}
 				mouseScrollDelta = pendingScroll;
 				pendingScroll = Vector2.zero;
+				mouseDelta = mousePosition - lastMouse;
+				lastMouse = mousePosition;
 			}
 		}
 	}
@@ -158,6 +184,7 @@ namespace UnityEngine
 			Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue;
 		public static int GetInt(string key, int defaultValue = 0) =>
 			Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : defaultValue;
+		public static bool HasKey(string key) => Values.ContainsKey(key);
 		public static void DeleteKey(string key) => Values.Remove(key);
 
 		public static void Save()
@@ -166,5 +193,24 @@ namespace UnityEngine
 			Directory.CreateDirectory(Application.persistentDataPath);
 			File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
 		}
+	}
+}
+
+namespace Unity.Collections
+{
+	public enum Allocator { Temp = 2 }
+
+	/// <summary>The engine's native buffer, here a managed array: disposing of it leaves it to the collector.</summary>
+	public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+	{
+		readonly T[] items;
+		public NativeArray(int length, Allocator allocator) { items = new T[length]; }
+		internal NativeArray(T[] items) { this.items = items; }
+
+		public int Length => items.Length;
+		public T this[int index] { get => items[index]; set => items[index] = value; }
+		public void Dispose() { }
+		public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
 	}
 }

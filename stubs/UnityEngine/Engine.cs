@@ -56,7 +56,7 @@ namespace UnityEngine
 
 		static void LoadNow(string name)
 		{
-			foreach (GameObject go in objects.ToArray()) DestroyNow(go);
+			foreach (GameObject go in Roots) if (!go.keptAcrossScenes) DestroyNow(go);
 			string key = scenes.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
 			activeScene = new Scene(key);
 			// Objects of a scene wake together once all of them and their fields are in place.
@@ -172,16 +172,18 @@ namespace UnityEngine
 			Send(b, "OnDisable");
 		}
 
+		/// <summary>While a scene is built, its objects wake once it is whole.</summary>
 		internal static void ActiveChanged(GameObject go, bool active)
 		{
-			if (active) Wake(go);
+			if (active) { if (!loading) Wake(go); }
 			else foreach (MonoBehaviour b in Descendants(go).SelectMany(g => g.components).OfType<MonoBehaviour>()) Disable(b);
 		}
 
 		internal static void EnabledChanged(Behaviour c, bool on)
 		{
 			if (!(c is MonoBehaviour b)) return;
-			if (on) Wake(b); else Disable(b);
+			if (on) { if (!loading) Wake(b); }
+			else Disable(b);
 		}
 
 		static IEnumerable<GameObject> Descendants(GameObject go) =>

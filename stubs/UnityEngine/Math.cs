@@ -1,5 +1,6 @@
 // Stand-in for the engine's math types (UnityEngine): left-handed, Euler order Z, X, Y, and a
-// Matrix4x4 laid out column by column as native plugins receive it. Only members that the project calls.
+// Matrix4x4 laid out column by column as native plugins receive it; and its random numbers. Only
+// members that the project calls.
 using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -20,6 +21,7 @@ namespace UnityEngine
 		public static float Exp(float power) => (float)Math.Exp(power);
 		public static float Sign(float f) => f >= 0f ? 1f : -1f;
 		public static float Abs(float f) => Math.Abs(f);
+		public static int Abs(int value) => Math.Abs(value);
 		public static float Sqrt(float f) => (float)Math.Sqrt(f);
 		public static float Log(float f) => (float)Math.Log(f);
 		public static float Min(float a, float b) => a < b ? a : b;
@@ -42,6 +44,8 @@ namespace UnityEngine
 		public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 		public static float Ceil(float f) => (float)Math.Ceiling(f);
 		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+		public static float MoveTowards(float current, float target, float maxDelta) =>
+			Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
 		public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 		/// <summary>The shortest difference between two angles, in -180..180.</summary>
 		public static float DeltaAngle(float current, float target)
@@ -56,13 +60,16 @@ namespace UnityEngine
 		public float x, y;
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero => new Vector2(0f, 0f);
+		public static Vector2 one => new Vector2(1f, 1f);
 		public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 		public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
 		public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 		public float sqrMagnitude => x * x + y * y;
 		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+		public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+		public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
 		public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 		public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
@@ -77,6 +84,8 @@ namespace UnityEngine
 		public static Vector3 zero => new Vector3(0f, 0f, 0f);
 		public static Vector3 one => new Vector3(1f, 1f, 1f);
 		public static Vector3 up => new Vector3(0f, 1f, 0f);
+		public static Vector3 down => new Vector3(0f, -1f, 0f);
+		public static Vector3 back => new Vector3(0f, 0f, -1f);
 		public static Vector3 right => new Vector3(1f, 0f, 0f);
 		public static Vector3 forward => new Vector3(0f, 0f, 1f);
 		public float this[int i]
@@ -103,7 +112,9 @@ namespace UnityEngine
 		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 		public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+		public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
 		public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+		public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
 		public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 		public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
 		public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -131,6 +142,8 @@ namespace UnityEngine
 		public float x, y, z, w;
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 		public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
+		public float sqrMagnitude => x * x + y * y + z * z + w * w;
+		public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
 		public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 		public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 		public override string ToString() => Text.Format("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
@@ -143,6 +156,17 @@ namespace UnityEngine
 		public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 		public float this[int i] => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException();
 		public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+		/// <summary>Equal when they turn alike to within the engine's tolerance (a dot product above 1 - 1e-6).</summary>
+		public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
+		public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+		public override bool Equals(object o) => o is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
+		public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+		/// <summary>Degrees between the two, 0 when they are equal.</summary>
+		public static float Angle(Quaternion a, Quaternion b)
+		{
+			float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+			return dot > 1f - 1e-6f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+		}
 
 		/// <summary>z along forward, y as near upwards as that allows (x is up cross forward).</summary>
 		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -356,6 +380,12 @@ namespace UnityEngine
 		public static Color black => new Color(0f, 0f, 0f, 1f);
 		public static Color white => new Color(1f, 1f, 1f, 1f);
 		public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+		public static Color clear => new Color(0f, 0f, 0f, 0f);
+		public static Color Lerp(Color a, Color b, float t)
+		{
+			t = Mathf.Clamp01(t);
+			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+		}
 		public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 		public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
 		public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -374,6 +404,13 @@ namespace UnityEngine
 		public Vector3 origin, direction;
 		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 		public Vector3 GetPoint(float distance) => origin + direction * distance;
+	}
+
+	public struct Pose
+	{
+		public Vector3 position;
+		public Quaternion rotation;
+		public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 	}
 
 	public struct Rect
@@ -455,6 +492,34 @@ namespace UnityEngine
 				max = Vector3.Max(max, w);
 			}
 			return Bounds.FromMinMax(min, max);
+		}
+	}
+
+	/// <summary>The engine's random numbers, from one generator.</summary>
+	public static class Random
+	{
+		static readonly System.Random generator = new System.Random();
+		static float Next() { lock (generator) return (float)generator.NextDouble(); }
+
+		/// <summary>From min up to max, both included.</summary>
+		public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * Next();
+
+		public static Vector2 insideUnitCircle
+		{
+			get
+			{
+				float angle = Next() * 2f * Mathf.PI, r = Mathf.Sqrt(Next());
+				return new Vector2(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r);
+			}
+		}
+
+		public static Vector3 onUnitSphere
+		{
+			get
+			{
+				float z = Range(-1f, 1f), angle = Next() * 2f * Mathf.PI, r = Mathf.Sqrt(1f - z * z);
+				return new Vector3(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r, z);
+			}
 		}
 	}
 

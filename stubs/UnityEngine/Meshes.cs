@@ -1,10 +1,11 @@
 // Stand-in for the engine's meshes and their renderers (UnityEngine): a Mesh holds its vertex data,
 // submeshes, bones' weights and bind poses and recalculates normals and bounds; renderers hold their
-// mesh and materials and give world bounds (a skinned one from its bones' pose); primitives are the
-// engine's quad and cube. There is no GPU: nothing is drawn.
+// mesh and materials and give world bounds (a skinned one from its bones' pose), a line renderer its
+// points; primitives are the engine's quad and cube. There is no GPU: nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Unity.Collections;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -22,19 +23,40 @@ namespace UnityEngine
 	{
 		Vector3[] positions = new Vector3[0];
 		internal Vector3[] normals = new Vector3[0];
-		internal Vector2[] uv = new Vector2[0];
+		Vector2[] uvs = new Vector2[0];
 		internal Color[] colors = new Color[0];
 		readonly List<(int[] indices, MeshTopology topology)> subMeshes = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
 		public IndexFormat indexFormat;
 		public BoneWeight[] boneWeights = new BoneWeight[0];
 		public Matrix4x4[] bindposes = new Matrix4x4[0];
-		internal Bounds bounds;
+		public Bounds bounds;
 		public bool isReadable => true;
 
-		public Vector3[] vertices => (Vector3[])positions.Clone();
+		public Vector3[] vertices { get => (Vector3[])positions.Clone(); set => positions = (Vector3[])value.Clone(); }
+		public int vertexCount => positions.Length;
+		public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
+		public Color32[] colors32 { set => colors = value.Select(c => (Color)c).ToArray(); }
+		/// <summary>All submeshes' triangles; set, the mesh becomes one submesh of them (its bounds recalculated).</summary>
+		public int[] triangles
+		{
+			get => Enumerable.Range(0, subMeshCount).SelectMany(GetTriangles).ToArray();
+			set { subMeshCount = 1; SetTriangles(value, 0); }
+		}
+		public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(positions); }
 		public void SetVertices(List<Vector3> inVertices) => positions = inVertices.ToArray();
+		public void SetVertices(NativeArray<Vector3> inVertices) => positions = inVertices.ToArray();
+		/// <summary>Updated often: a hint for the GPU buffers, which there are none of.</summary>
+		public void MarkDynamic() { }
+
+		/// <summary>No vertex data and one empty submesh.</summary>
+		public void Clear()
+		{
+			(positions, normals, uvs, colors) = (new Vector3[0], new Vector3[0], new Vector2[0], new Color[0]);
+			subMeshes.Clear();
+			subMeshes.Add((new int[0], MeshTopology.Triangles));
+		}
 		public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-		public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+		public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) this.uvs = uvs.ToArray(); }
 		public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
 
 		public int subMeshCount
@@ -49,6 +71,10 @@ namespace UnityEngine
 
 		public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) =>
 			SetIndices(triangles.ToList(), MeshTopology.Triangles, submesh, calculateBounds);
+		public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) =>
+			SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
+		public void SetIndices(NativeArray<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
+			SetIndices(indices.ToList(), topology, submesh, calculateBounds, baseVertex);
 		public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
 		{
 			if (indices.Any(i => i + baseVertex < 0 || i + baseVertex >= positions.Length))
@@ -121,6 +147,12 @@ namespace UnityEngine
 	/// <summary>The collider that a primitive comes with; nothing here simulates physics.</summary>
 	public class Collider : Component { }
 
+	public static class Physics
+	{
+		/// <summary>The engine's default.</summary>
+		public static Vector3 gravity => new Vector3(0f, -9.81f, 0f);
+	}
+
 	public class Renderer : Component
 	{
 		public bool enabled = true;
@@ -149,6 +181,28 @@ namespace UnityEngine
 	}
 
 	public class MeshRenderer : Renderer { }
+
+	/// <summary>A line through its positions (local ones unless useWorldSpace), with its widths and colours.</summary>
+	public class LineRenderer : Renderer
+	{
+		// The engine's new line: two points one unit apart along z.
+		Vector3[] points = { Vector3.zero, Vector3.forward };
+		public bool useWorldSpace = true, loop;
+		public float widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
+		public int numCapVertices;
+		public Color startColor = Color.white, endColor = Color.white;
+
+		/// <summary>A new count keeps the first points; added ones are at the origin.</summary>
+		public int positionCount
+		{
+			get => points.Length;
+			set => Array.Resize(ref points, Math.Max(0, value));
+		}
+
+		public void SetPosition(int index, Vector3 position) => points[index] = position;
+		/// <summary>The first positionCount points of the array (fewer when it is shorter); the count stays.</summary>
+		public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
+	}
 
 	public class SkinnedMeshRenderer : Renderer
 	{

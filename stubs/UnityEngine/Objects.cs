@@ -1,5 +1,5 @@
 // Stand-in for the engine's object model (UnityEngine): objects, components and their lifecycle as
-// the engine runs them. Destroyed objects compare equal to null.
+// the engine runs them, and their copies. Destroyed objects compare equal to null.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,20 +35,41 @@ namespace UnityEngine
 
 		public static T FindAnyObjectByType<T>() where T : Object => Engine.Live<T>().FirstOrDefault();
 		public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Live<T>().ToArray();
+
+		/// <summary>A copy of a GameObject (or of a component's, returning the copy's component), made as the
+		/// engine makes it: named "(Clone)", its children copied too, each component with its fields (a
+		/// script's serialized ones) copied and object references kept as they are; it wakes once whole.</summary>
+		public static T Instantiate<T>(T original) where T : Object
+		{
+			if (original is GameObject go) return (T)(Object)go.Clone(go.name + "(Clone)");
+			var c = (Component)(Object)original;
+			return (T)(Object)c.gameObject.Clone(c.gameObject.name + "(Clone)").components[c.gameObject.components.IndexOf(c)];
+		}
+
+		/// <summary>The root object (of the component) stays when the next scene loads.</summary>
+		public static void DontDestroyOnLoad(Object target)
+		{
+			GameObject go = target as GameObject ?? ((Component)target).gameObject;
+			if (go.transform.parent != null) Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+			else go.keptAcrossScenes = true;
+		}
 	}
 
 	public class GameObject : Object
 	{
 		internal readonly List<Component> components = new List<Component>();
+		internal bool keptAcrossScenes;
 		public bool activeSelf { get; private set; } = true;
 		public string tag = "Untagged";
 		public int layer;
 
-		public GameObject(string name = "New Game Object")
+		/// <summary>With the components given; a RectTransform among them is its transform.</summary>
+		public GameObject(string name = "New Game Object", params Type[] components)
 		{
 			this.name = name;
 			Engine.Register(this);
-			AddComponent<Transform>();
+			AddComponent(Array.Find(components, typeof(Transform).IsAssignableFrom) ?? typeof(Transform));
+			foreach (Type type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
 		}
 
 		public Transform transform => (Transform)components[0];
@@ -70,12 +91,64 @@ namespace UnityEngine
 				if (GetComponent(need.m_Type0) == null) AddComponent(need.m_Type0);
 			var c = (Component)Activator.CreateInstance(type, true);
 			c.owner = this;
+			// A RectTransform takes the plain transform's place, its pose, parent and children.
+			if (c is Transform t && components.Count > 0)
+			{
+				components[0].destroyed = true;
+				t.TakePlaceOf(transform);
+				components[0] = c;
+				return c;
+			}
 			components.Add(c);
 			Engine.Added(c);
 			return c;
 		}
 
 		public static GameObject Find(string name) => Engine.Live<GameObject>().FirstOrDefault(g => g.name == name);
+		public static GameObject FindWithTag(string tag) => Engine.Live<GameObject>().FirstOrDefault(g => g.tag == tag);
+
+		/// <summary>Built inactive so that nothing wakes before the copy is whole; then as active as this one.</summary>
+		internal GameObject Clone(string cloneName)
+		{
+			var copy = new GameObject(cloneName, transform.GetType()) { tag = tag, layer = layer };
+			copy.SetActive(false);
+			Transform t = copy.transform;
+			(t.localPosition, t.localRotation, t.localScale) = (transform.localPosition, transform.localRotation, transform.localScale);
+			CopyFields(transform, t, typeof(Transform));
+			// In their order, so that a component's required ones are there before it (and not added twice).
+			foreach (Component c in components.Skip(1).Where(c => !c.destroyed))
+			{
+				Component twin = copy.AddComponent(c.GetType());
+				CopyFields(c, twin, c is MonoBehaviour ? typeof(MonoBehaviour) : c is Behaviour ? typeof(Behaviour) : typeof(Component));
+				if (c is Behaviour b) ((Behaviour)twin).enabled = b.enabled;
+			}
+			foreach (Transform child in transform.children.ToArray())
+				child.gameObject.Clone(child.gameObject.name).transform.SetParent(t, false);
+			copy.SetActive(activeSelf);
+			return copy;
+		}
+
+		/// <summary>The fields declared below the given base type (all of an engine component's, a script's
+		/// serialized ones), as the engine's serialization copies them: values, texts and object references as
+		/// they are, arrays and lists as copies; any other object (an event's listeners added at run time,
+		/// say) stays the new component's own.</summary>
+		static void CopyFields(Component from, Component to, Type below)
+		{
+			bool script = from.GetType().Assembly != typeof(Object).Assembly;
+			const System.Reflection.BindingFlags declared = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+				| System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+			for (Type type = from.GetType(); type != below; type = type.BaseType)
+				foreach (var f in type.GetFields(declared))
+				{
+					if (f.IsInitOnly || (script && (!(f.IsPublic || f.IsDefined(typeof(SerializeField), false)) || f.IsDefined(typeof(NonSerializedAttribute), false))))
+						continue;
+					object value = f.GetValue(from);
+					if (value is Array array) f.SetValue(to, array.Clone());
+					else if (value is IList && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+						f.SetValue(to, Activator.CreateInstance(f.FieldType, value));
+					else if (value == null || value is string || value is Object || f.FieldType.IsValueType) f.SetValue(to, value);
+				}
+		}
 
 		/// <summary>With the engine's mesh, a renderer with the default material, and a collider.</summary>
 		public static GameObject CreatePrimitive(PrimitiveType type)
@@ -102,6 +175,7 @@ namespace UnityEngine
 		public Transform transform => owner.transform;
 		public override string name { get => owner.name; set => owner.name = value; }
 		public T GetComponent<T>() => owner.GetComponent<T>();
+		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
 		public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 		/// <summary>On this object or an active child, depth first.</summary>
 		public T GetComponentInChildren<T>() where T : Component =>
@@ -148,6 +222,15 @@ namespace UnityEngine
 		public Quaternion localRotation = Quaternion.identity;
 		public Vector3 localScale = Vector3.one;
 
+		internal void TakePlaceOf(Transform old)
+		{
+			(localPosition, localRotation, localScale) = (old.localPosition, old.localRotation, old.localScale);
+			parentTransform = old.parentTransform;
+			if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(old)] = this;
+			children.AddRange(old.children);
+			foreach (Transform child in children) child.parentTransform = this;
+		}
+
 		public Transform parent
 		{
 			get => parentTransform;
@@ -191,6 +274,7 @@ namespace UnityEngine
 		public Vector3 eulerAngles => rotation.eulerAngles;
 		public Vector3 forward => rotation * Vector3.forward;
 		public Vector3 right => rotation * Vector3.right;
+		public Vector3 up => rotation * Vector3.up;
 
 		public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
 		{

@@ -780,12 +780,12 @@ namespace Selrilia.VR
             {
                 // In Portal view the rows' parent group is hidden, so activeInHierarchy is false
                 // and this loop finds nothing. The Forget badge sits inside its row, so it is
-                // tested before the row itself.
+                // tested before the row itself, in the row's own units.
                 foreach (var row in serverRows)
                 {
                     if (row.forget.background.gameObject.activeInHierarchy
                         && row.id != null
-                        && Contains(row.forget.background.rectTransform, point, 0f))
+                        && Contains(row.forget.background.rectTransform, point - row.background.rectTransform.anchoredPosition, 0f))
                     {
                         return row.forget;
                     }
@@ -1989,7 +1989,7 @@ namespace Selrilia.VR
         private void DrawPairing()
         {
             var pairing = servers != null ? servers.Current : default;
-            bool shown = pairing.step != SelriliaQuestServers.Step.Idle;
+            bool shown = pairing.step != SelriliaQuestServers.Step.None;
             pairingCard.SetActive(shown);
             if (!shown)
             {

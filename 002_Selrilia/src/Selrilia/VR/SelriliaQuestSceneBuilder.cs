@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
 
 namespace Selrilia.VR
 {
@@ -116,9 +117,43 @@ namespace Selrilia.VR
             SelriliaQuestUI ui = uiCanvasGo.AddComponent<SelriliaQuestUI>();
             ui.client = client;
             ui.videoReceiver = videoReceiver;
+            client.videoReceiver = videoReceiver;
             ui.hmdCamera = cameraGo.transform;
+            BuildHud(uiCanvasGo, ui);
 
             Debug.Log("[SelriliaQuestSceneBuilder] Quest 3 OpenXR Client scene initialized successfully.");
+        }
+
+        // 7. The HUD the UI drives: a world-space canvas (1 mm a unit) with the title and hint lines it
+        // finds by name, the status, video and rate lines, the server address field and its buttons.
+        static void BuildHud(GameObject canvasGo, SelriliaQuestUI ui)
+        {
+            canvasGo.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            canvasGo.transform.localScale = Vector3.one * 0.001f;
+            GameObject Place(string name, float x, float y, float width)
+            {
+                var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+                rect.SetParent(canvasGo.transform, false);
+                rect.anchoredPosition = new Vector2(x, y);
+                rect.sizeDelta = new Vector2(width, 60f);
+                return rect.gameObject;
+            }
+            Text Line(string name, float x, float y, float width = 1200f, string text = "")
+            {
+                Text label = Place(name, x, y, width).AddComponent<Text>();
+                label.fontSize = 36;
+                label.alignment = TextAnchor.MiddleCenter;
+                label.text = text;
+                return label;
+            }
+            Line("TitleText", 0f, 300f);
+            Line("HintText", 0f, 230f);
+            ui.statusText = Line("StatusText", 0f, 120f);
+            ui.latencyText = Line("LatencyText", 0f, 50f);
+            ui.fpsText = Line("FpsText", 0f, -20f);
+            ui.ipInputField = Place("ServerIpField", -300f, -130f, 280f).AddComponent<InputField>();
+            Line("LocalhostButton", 0f, -130f, 280f, "Localhost").gameObject.AddComponent<Button>().onClick.AddListener(ui.SetLocalhost);
+            Line("RecenterButton", 300f, -130f, 280f, "Recenter").gameObject.AddComponent<Button>().onClick.AddListener(ui.RecenterScreen);
         }
     }
 }

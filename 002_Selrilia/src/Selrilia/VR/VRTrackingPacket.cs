@@ -517,6 +517,14 @@ namespace Selrilia.VR {
         }
     }
 
+    /// <summary>The packet types under the names the headset client reads them by; LibraryChanged is
+    /// the thumbnail chunk the library menu takes.</summary>
+    public enum VRTelemetryType : byte {
+        TrackingState = VRTrackingPacket.PacketTypeTracking, Ping = VRTrackingPacket.PacketTypePing,
+        Pong = VRTrackingPacket.PacketTypePong, LibraryState = VRTrackingPacket.PacketTypeLibraryState,
+        LibraryChanged = VRTrackingPacket.PacketTypeThumbChunk,
+    }
+
     /// <summary>Portal control command payload: op byte followed by a float value.</summary>
     public static class SelriliaPortalCommand {
         public const byte Enable = 1, AtHand = 2, Distance = 3, Place = 4;
