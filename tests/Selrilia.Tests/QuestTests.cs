@@ -1,0 +1,370 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Selrilia.VR;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The headset program (quest) as the README runs it, beside a server on loopback, driven as a
+/// player drives it: the head and controllers through `xr`, the HUD through click/set, the menu by laser.</summary>
+public class QuestTests : IDisposable
+{
+	readonly string dir = HostRun.TempDir();
+
+	public void Dispose() => VRTrackingAuth.SetKeyHex(null);
+
+	HostRun.Session Server()
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "lib"));
+		var server = new HostRun.Session($"server --data {dir}/pc --selrilia-library={dir}/lib");
+		server.WaitFor("[SelriliaSplatLibrary] folder");
+		return server;
+	}
+
+	/// <summary>The headset, after a provisioning file of these lines (none: no file).</summary>
+	HostRun.Session Quest(params string[] provision)
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "hs"));
+		if (provision.Length > 0) File.WriteAllLines(Path.Combine(dir, "hs", "selrilia-provision.txt"), provision);
+		var quest = new HostRun.Session($"quest --data {dir}/hs");
+		quest.WaitFor("scene initialized");
+		return quest;
+	}
+
+	/// <summary>A tracking key for a headset that talks to no server or to this test.</summary>
+	static readonly string FixedKey = string.Concat(Enumerable.Repeat("00112233445566778899aabbccddeeff", 2));
+
+	/// <summary>A token marks the headset as paired, so the menu does not open on the servers view by itself.</summary>
+	const string Token = "selrilia_token=a.b.c";
+
+	/// <summary>The provisioning line with the server's tracking key.</summary>
+	string Key => "selrilia_tracking_key=" + File.ReadAllText(Path.Combine(dir, "pc", "secure", "tracking.key"));
+
+	/// <summary>The right controller at its rest pose points at a point of the menu panel (in canvas units,
+	/// the head at rest) and pulls its trigger.</summary>
+	static string Press(float x, float y)
+	{
+		Vector3 from = new Vector3(0.2f, -0.5f, 0.3f), to = new Vector3(x / 1000f, -0.08f + y / 1000f, 1.4f);
+		Vector3 d = (to - from).normalized;
+		float pitch = -Mathf.Asin(d.y) * Mathf.Rad2Deg, yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+		return string.Format(CultureInfo.InvariantCulture, "xr right deviceRotation {0} {1} 0\nwait 0.05\nxr right trigger 1\nwait 0.05\nxr right trigger 0\nwait 0.1\n", pitch, yaw);
+	}
+
+	const string OpenMenu = "xr left menuButton true\nwait 0.1\nxr left menuButton false\nwait 0.5\n";
+
+	/// <summary>What one `show` printed now.</summary>
+	static string Screen(HostRun.Session s)
+	{
+		int shown = Regex.Matches(s.Output, @"\[show\]").Count;
+		s.Send("show\nshow\n");
+		s.WaitFor("[show]", shown + 2);
+		return s.Output.Split("[show]")[shown + 1];
+	}
+
+	/// <summary>The screen once it shows the text (within 10 s).</summary>
+	static string ScreenWith(HostRun.Session s, string text)
+	{
+		string screen = Screen(s);
+		for (int i = 0; i < 50 && !screen.Contains(text); i++, Thread.Sleep(200)) screen = Screen(s);
+		Assert.True(screen.Contains(text), screen);
+		return screen;
+	}
+
+	[Fact]
+	public void TheBuilderMakesTheRig()
+	{
+		using var quest = Quest();
+		string screen = Screen(quest);
+		Assert.Contains("XR Origin pos (0.00, 0.00, 0.00) rot (0.00, 0.00, 0.00) scale (1.00, 1.00, 1.00) [SelriliaQuestClient,", screen);
+		Assert.Contains("    Camera Offset", screen);
+		Assert.Matches(@"      Main Camera #MainCamera .*\[Camera", screen);
+		Assert.Contains("        VR Video Screen pos (0.00, 0.00, 1.00) rot (0.00, 0.00, 0.00) scale (1.00, 1.00, 1.00) [SelriliaQuestVideoReceiver, MeshFilter, MeshRenderer]", screen);
+		Assert.Contains("      Left Controller", screen);
+		Assert.Contains("      Right Controller", screen);
+		Assert.Contains("    VR UI Canvas pos (0.00, 0.40, 2.20) rot (15.00, 0.00, 0.00) scale (0.00, 0.00, 0.00) [SelriliaQuestUI, Canvas(off)]", screen);
+	}
+
+	[Fact]
+	public void AProvisioningFileIsAppliedAndDeleted()
+	{
+		string key = string.Concat(Enumerable.Repeat("0123456789abcdef", 4));
+		using var quest = Quest("selrilia_token=", "a line without its sign", "=orphan", "selrilia_tracking_key= " + key, "selrilia_remote=10.0.0.7");
+		quest.WaitFor("tracking signed");
+		Assert.Contains("[SelriliaProvisioning] Provisioning file consumed", quest.Output);
+		Assert.Contains("remote servers: 10.0.0.7", quest.Output);
+		Assert.Contains("JWT absent", quest.Output);
+		Assert.False(File.Exists(Path.Combine(dir, "hs", "selrilia-provision.txt")));
+		Assert.Contains($"\"Selrilia_Tracking_Key\":\"{key}\"", File.ReadAllText(Path.Combine(dir, "hs", "playerprefs.json")));
+	}
+
+	[Fact]
+	public void TheTrackingLinkConnectsAndReconnectsAfterTheServerRestarts()
+	{
+		var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("[SelriliaQuestClient] Connected to server at 127.0.0.1:7777");
+		server.WaitFor("[SelriliaVRServerReceiver] player 0 (client ");
+		server.Dispose();
+		quest.WaitFor("no answer from 127.0.0.1:7777 for 5 s: reopening the UDP socket");
+		using var again = Server();
+		quest.WaitFor("[SelriliaQuestClient] Connected to server at 127.0.0.1:7777", 2);
+		again.WaitFor("[SelriliaVRServerReceiver] player 0 (client ");
+	}
+
+	[Fact]
+	public void PairingRunsWithTheCodeOnBothSidesRefusedThenAccepted()
+	{
+		using var server = Server();
+		using var quest = Quest("selrilia_remote=127.0.0.1");
+		// Unpaired, the menu opens on the servers view by itself.
+		quest.Send("wait 4\n");
+		ScreenWith(quest, "#Address \"127.0.0.1  ·  remote\"");
+		quest.Send(Press(0, 230));
+		server.WaitFor("asks to pair: code ");
+		string code = Regex.Match(server.Output, @"asks to pair: code (\d{3} \d{3})").Groups[1].Value;
+		ScreenWith(quest, $"#Code \"{code}\"");
+		server.Send("click pairing-refuse\n");
+		quest.WaitFor("pairing failed: refused on the PC");
+		quest.Send(Press(0, -140) + Press(0, 230));
+		server.WaitFor("asks to pair: code ", 2);
+		server.Send("wait 0.3\nclick pairing-accept\n");
+		quest.WaitFor("[SelriliaProvisioning] Paired with '");
+		string prefs = File.ReadAllText(Path.Combine(dir, "hs", "playerprefs.json"));
+		Assert.Contains("\"Selrilia_Jwt\":\"ey", prefs);
+		Assert.Contains("\"Selrilia_Tls_Fingerprint\":\"sha256:", prefs);
+		// With the new credentials the client links to the PC it paired with.
+		quest.WaitFor("[SelriliaQuestClient] Connected to server at 127.0.0.1:7777");
+	}
+
+	[Fact]
+	public void TheLibraryMenuPagesLoadsUnloadsAndShowsThumbnails()
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "lib"));
+		for (int i = 1; i <= 13; i++) SplatFiles.Ply(Path.Combine(dir, "lib", $"s{i:00}.ply"), 8);
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		quest.Send(OpenMenu);
+		ScreenWith(quest, "#Label \"s12\"");
+		Assert.DoesNotContain("#Label \"s13\"", Screen(quest));
+		quest.Send("xr right primary2DAxis 1 0\nwait 0.2\nxr right primary2DAxis 0 0\nwait 0.5\n");
+		Assert.Contains("#Label \"s13\"", Screen(quest));
+		quest.Send("xr right primary2DAxis -1 0\nwait 0.2\nxr right primary2DAxis 0 0\nwait 0.2\n" + Press(-450, 300));
+		server.WaitFor("[SelriliaSplatLibrary] headset: Load 's01.ply'");
+		server.WaitFor("[SelriliaSplatLibrary] thumbnail of s01.ply saved");
+		// The thumbnail replaces the tile's initials.
+		const string initialsOfS01 = "#Initials \"S0\"\\s+screen: text #Label \"s01\"";
+		quest.Send("wait 2\n" + OpenMenu);
+		string screen = Screen(quest);
+		for (int i = 0; i < 50 && (!screen.Contains("#Label \"s01\"") || Regex.IsMatch(screen, initialsOfS01)); i++, Thread.Sleep(100)) screen = Screen(quest);
+		Assert.DoesNotMatch(initialsOfS01, screen);
+		Assert.True(Regex.IsMatch(screen, "#Initials \"S0\"\\s+screen: text #Label \"s02\""), screen);
+		quest.Send(Press(-20, -450));
+		server.WaitFor("[SelriliaSplatLibrary] headset: UnloadAll ''");
+	}
+
+	[Fact]
+	public void TheServersViewAddsAPcByAddressAndForgetsIt()
+	{
+		using var quest = Quest("selrilia_tracking_key=" + FixedKey, Token);
+		quest.Send(OpenMenu + Press(-350, -450) + Press(0, -320));
+		ScreenWith(quest, "#Title \"Add a PC by its address\"");
+		// Keys 1, '.', 2 and '.' again; the address is refused.
+		foreach (var (x, y) in new[] { (-186, 170), (-186, -118), (0, 170), (-186, -118) }) quest.Send(Press(x, y));
+		quest.Send(Press(129, -300));
+		ScreenWith(quest, "Four numbers from 0 to 255 separated by dots");
+		quest.Send(Press(186, -118) + Press(186, -118) + Press(186, -118) + Press(186, -118));
+		foreach (char c in "127.0.0.1")
+			quest.Send(c == '.' ? Press(-186, -118) : c == '0' ? Press(0, -118) : Press(-186 + (c - '1') % 3 * 186, 170 - (c - '1') / 3 * 96));
+		quest.Send(Press(129, -300));
+		quest.WaitFor("[SelriliaProvisioning] remote server added: 127.0.0.1");
+		ScreenWith(quest, "#Label \"Forget\"");
+		// The badge on the first row: once to confirm, once to forget.
+		quest.Send(Press(415, 230));
+		ScreenWith(quest, "#Label \"Sure?\"");
+		quest.Send(Press(415, 230));
+		quest.WaitFor("remote server removed: 127.0.0.1");
+		Assert.DoesNotContain("pairing with", quest.Output);
+	}
+
+	[Fact]
+	public void TheHudShowsTheLinkAndTakesAnAddress()
+	{
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		quest.Send("key h\nwait 0.6\n");
+		ScreenWith(quest, "screen: text #StatusText \"CONNECTED to 127.0.0.1  ·  player 1  ·  round trip");
+		Assert.Contains("screen: text #TitleText \"SPLATARA\"", quest.Output);
+		Assert.Contains("screen: field #ServerIpField: 127.0.0.1", quest.Output);
+		quest.Send("set ServerIpField 127.0.0.9\nwait 0.6\n");
+		ScreenWith(quest, "#StatusText \"WAITING FOR THE PC... (127.0.0.9:7777)\"");
+		quest.Send("click LocalhostButton\nwait 1\n");
+		quest.WaitFor("[SelriliaQuestClient] Connected to server", 2);
+		quest.Send("key h\nwait 0.3\n");
+		Assert.DoesNotContain("#StatusText", Screen(quest));
+	}
+
+	[Fact]
+	public void TheVideoStreamsFromThePcsControllerAndRecenters()
+	{
+		using var server = Server();
+		string fingerprint = "sha256:" + string.Join(":", Enumerable.Repeat("ab", 32));
+		using var quest = Quest(Key, Token, "selrilia_tls_fp=" + fingerprint);
+		quest.WaitFor("[SelriliaVideo] streaming from 127.0.0.1:8080");
+		server.WaitFor("[selrilia] session 0: client 127.0.0.1:");
+		Assert.Contains("[SelriliaClient] Created client for 127.0.0.1:8080", quest.Output);
+		Assert.DoesNotContain("No JWT provisioned", quest.Output);
+		Assert.DoesNotContain("No TLS fingerprint provisioned", quest.Output);
+		server.WaitFor("session 0 (Streaming)");
+		quest.Send("xr head devicePosition 0 1.6 0\nxr head deviceRotation 0 90 0\nkey h\nwait 0.1\nclick RecenterButton\nwait 0.1\n");
+		Assert.Contains("VR Video Screen pos (1.00, 1.60, 0.00) rot (0.00, 90.00, 0.00)", Screen(quest));
+	}
+
+	[Fact]
+	public void TheTeleportArcLandsWhereThePcMovesThePlayer()
+	{
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		// Aimed 20° down from 1.1 m above the floor (the head at rest counts as 1.6 m up) at 8 m/s.
+		quest.Send("xr right deviceRotation 20 0 0\nxr right trigger 1\nwait 0.3\n");
+		Assert.Matches(@"SelriliaTeleportArc .*\[LineRenderer\]", Screen(quest));
+		quest.Send("xr right trigger 0\nwait 0.5\n");
+		server.WaitFor(" teleported ");
+		server.Send("show\n");
+		server.WaitFor("[show]");
+		server.WaitFor(" packets");
+		Match offset = Regex.Match(server.Output, @"offset \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+		// The parabola meets the floor 0.30 + 7.52 t ahead, where 1.1 = 2.74 t + 4.905 t² (t = 0.271 s).
+		Assert.Equal(0.2, double.Parse(offset.Groups[1].Value, CultureInfo.InvariantCulture), 2);
+		Assert.InRange(double.Parse(offset.Groups[3].Value, CultureInfo.InvariantCulture), 2.3, 2.45);
+	}
+
+	[Fact]
+	public void TheVignetteFollowsTheServersMotion()
+	{
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		quest.Send("wait 0.3\n");
+		Assert.Contains("SelriliaComfortVignette pos (0.00, 0.00, 1.00) rot (0.00, 0.00, 0.00) scale (3.60, 3.60, 1.00) [MeshFilter, MeshRenderer(off)]", Screen(quest));
+		quest.Send("xr left primary2DAxis 0 1\nwait 0.5\n");
+		Assert.Contains("[MeshFilter, MeshRenderer]", Screen(quest));
+		quest.Send("xr left primary2DAxis 0 0\nwait 1\n");
+		Assert.Contains("[MeshFilter, MeshRenderer(off)]", Screen(quest));
+		server.WaitFor("[SelriliaLoco] 1 player(s)");
+	}
+
+	[Fact]
+	public void WithoutThePcTheVignetteFollowsTheSticksPastTheirDeadzone()
+	{
+		using var quest = Quest();
+		quest.Send("xr left primary2DAxis 0 0.1\nwait 0.5\n");
+		Assert.Contains("[MeshFilter, MeshRenderer(off)]", Screen(quest));
+		quest.Send("xr right primary2DAxis 0 1\nwait 0.5\n");
+		Assert.Contains("SelriliaComfortVignette pos (0.00, 0.00, 1.00) rot (0.00, 0.00, 0.00) scale (3.60, 3.60, 1.00) [MeshFilter, MeshRenderer]", Screen(quest));
+	}
+
+	[Fact]
+	public void APortalOpenedFromTheMenuShowsAndItsCrossingIsReported()
+	{
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		quest.Send(OpenMenu + Press(-200, -450) + Press(0, 200));
+		server.WaitFor("[SelriliaPortal] placed 1.0 m in front of player 0");
+		quest.WaitFor("[SelriliaRoomPortal] open");
+		quest.Send(OpenMenu + "xr head devicePosition 0 0 0.5\nwait 0.3\nxr head devicePosition 0 0 1.5\nwait 0.5\n");
+		server.WaitFor("[SelriliaPortal] all 1 headset(s) through: closed");
+		quest.WaitFor("[SelriliaRoomPortal] closed");
+	}
+
+	[Fact]
+	public void TheClientUpdateIsProbed()
+	{
+		using var quest = Quest();
+		double Ms(string screen) => double.Parse(Regex.Match(screen, @"alloc probe cliupd: \d+ bytes, ([\d.]+) ms").Groups[1].Value, CultureInfo.InvariantCulture);
+		double first = Ms(Screen(quest));
+		quest.Send("wait 0.5\n");
+		Assert.True(Ms(Screen(quest)) > first);
+	}
+
+	/// <summary>This test plays the PC on UDP 7777: the headset's packets as it reads them, and pongs of its own.</summary>
+	sealed class FakePc : IDisposable
+	{
+		readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 7777));
+		public FakePc() { udp.Client.ReceiveTimeout = 3000; }
+		public void Dispose() => udp.Dispose();
+
+		public VRTrackingPacket Next(byte type, Func<VRTrackingPacket, bool> until, out IPEndPoint from)
+		{
+			from = new IPEndPoint(IPAddress.Any, 0);
+			for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000;)
+			{
+				byte[] d = udp.Receive(ref from);
+				if (VRTrackingPacket.TryDeserialize(d, d.Length, out VRTrackingPacket p) && p.packetType == type && until(p)) return p;
+			}
+			throw new TimeoutException($"no packet of type {type}");
+		}
+
+		public void Send(VRTrackingPacket p, IPEndPoint to)
+		{
+			var b = new byte[1500];
+			udp.Send(b, p.Serialize(b), to);
+		}
+	}
+
+	[Fact]
+	public void TrackingPacketsCarryThePoseAndButtonsSignedWithTheProvisionedKey()
+	{
+		using var pc = new FakePc();
+		using var quest = Quest("selrilia_tracking_key=" + FixedKey);
+		quest.Send("xr head devicePosition 0.1 1.7 0.2\nxr right primaryButton true\nxr right trigger 0.5\nwait 0.3\n");
+		VRTrackingAuth.SetKeyHex(FixedKey);
+		VRTrackingPacket p = pc.Next(VRTrackingPacket.PacketTypeTracking, t => t.headPose.position.y > 1.6f, out _);
+		// Past the frames that predict the jump to the new pose.
+		for (int i = 0; i < 10; i++) p = pc.Next(VRTrackingPacket.PacketTypeTracking, _ => true, out _);
+		Assert.Equal((0.1f, 1.7f, 0.2f), (p.headPose.position.x, p.headPose.position.y, p.headPose.position.z));
+		Assert.True(p.rightController.HasButton(VRButtonFlags.PrimaryButton));
+		Assert.Equal(0.5f, p.rightController.trigger);
+		// Checked with another key, the headset's packets do not verify.
+		VRTrackingAuth.SetKeyHex(string.Concat(Enumerable.Repeat("ff", 32)));
+		Assert.Throws<TimeoutException>(() => pc.Next(VRTrackingPacket.PacketTypeTracking, _ => true, out _));
+	}
+
+	[Fact]
+	public void PongsGiveTheSlotTheMotionAndThePortal()
+	{
+		using var pc = new FakePc();
+		using var quest = Quest("selrilia_tracking_key=" + FixedKey, Token);
+		VRTrackingAuth.SetKeyHex(FixedKey);
+		VRTrackingPacket ping = pc.Next(VRTrackingPacket.PacketTypePing, _ => true, out IPEndPoint headset);
+		var pong = new VRTrackingPacket
+		{
+			packetType = VRTrackingPacket.PacketTypePong, clientId = ping.clientId, clientTimestamp = ping.clientTimestamp, assignedSlot = 2,
+			hasMotion = true, motionLevel = 1f, motionFlags = VRTrackingPacket.MotionCanMove,
+			hasPortal = true, portalState = VRTrackingPacket.PortalOpen, portalPosition = new Vector3(0f, 0f, 2f), portalRadius = 0.6f,
+			portalFlags = VRTrackingPacket.PortalFlagEnabled, portalDistance = 2f,
+		};
+		for (int i = 0; i < 10; i++, Thread.Sleep(100)) pc.Send(pong, headset);
+		quest.WaitFor("[SelriliaQuestClient] Connected to server at 127.0.0.1:7777");
+		quest.WaitFor("[SelriliaRoomPortal] open");
+		quest.Send("key h\nwait 0.6\n");
+		string screen = Screen(quest);
+		Assert.Contains("player 3", screen);
+		Assert.Contains("[MeshFilter, MeshRenderer]", screen);
+		// A full server: slot -2.
+		pong.assignedSlot = VRTrackingPacket.SlotServerFull;
+		pong.hasPortal = false;
+		const string full = "#Status \"This PC is full: every headset slot is in use";
+		quest.Send(OpenMenu);
+		for (int i = 0; i < 50 && !screen.Contains(full); i++) { pc.Send(pong, headset); screen = Screen(quest); }
+		Assert.True(screen.Contains(full), screen);
+	}
+}
