@@ -11,7 +11,7 @@ static class Scenes
 	}
 
 	/// <summary>The headset scene: the builder, on an object that the scene holds inactive until its server
-	/// address is set, makes the rig when it wakes.</summary>
+	/// address is set, makes the rig when it wakes; the passthrough occlusion is the scene's own.</summary>
 	public static void RegisterQuest(string serverIp)
 	{
 		Engine.RegisterScene("SelriliaQuestClient", () =>
@@ -20,6 +20,7 @@ static class Scenes
 			scene.SetActive(false);
 			scene.AddComponent<Selrilia.VR.SelriliaQuestSceneBuilder>().defaultServerIp = serverIp;
 			scene.SetActive(true);
+			new GameObject("Passthrough Occlusion").AddComponent<Selrilia.VR.SelriliaPassthroughOcclusion>();
 		});
 	}
 

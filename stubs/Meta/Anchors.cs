@@ -1,6 +1,6 @@
 // Stand-in for the headset SDK's anchors (OVRAnchor and its components, OVRSpatialAnchor): the scene
-// describes one plain room, 4 x 4 m and 2.5 m high, centred on the tracking origin (a floor and four
-// walls, each a plane anchor); spatial anchors are saved and shared in a folder of this machine that
+// describes one plain room, 4 x 4 m and 2.5 m high, centred on the tracking origin (a floor, a ceiling
+// and four walls, each a plane anchor, and the room's global mesh, a closed box); spatial anchors are saved and shared in a folder of this machine that
 // every headset process uses, so two headsets on one machine see the same anchors at the same place.
 // Poses are in tracking space, which lies in the world where the main camera, as the head, puts it.
 using System;
@@ -52,7 +52,7 @@ static class HeadsetSpace
 		return a;
 	}
 
-	/// <summary>The room's plane anchors, with fixed ids as the device keeps its scanned room. Their
+	/// <summary>The room's plane anchors and its global mesh, with fixed ids as the device keeps its scanned room. Their
 	/// locatable component starts disabled, as the SDK has it. The floor is at the tracking origin's
 	/// height when the XR input tracks from the floor, else 1.6 m below it (the origin at eye level).</summary>
 	internal static List<Anchor> Room()
@@ -77,6 +77,13 @@ static class HeadsetSpace
 		AddPlane("5e1a0000-0000-4000-8000-000000000003", new Vector3(0f, wall, -half), Quaternion.identity, 2f * half, height);
 		AddPlane("5e1a0000-0000-4000-8000-000000000004", new Vector3(half, wall, 0f), Quaternion.Euler(0f, -90f, 0f), 2f * half, height);
 		AddPlane("5e1a0000-0000-4000-8000-000000000005", new Vector3(-half, wall, 0f), Quaternion.Euler(0f, 90f, 0f), 2f * half, height);
+		AddPlane("5e1a0000-0000-4000-8000-000000000006", new Vector3(0f, floor + height, 0f), Quaternion.Euler(90f, 0f, 0f), 2f * half, 2f * half);
+		// The global mesh: the box's eight corners (bit 0 x, bit 1 y, bit 2 z), two triangles a side.
+		Anchor mesh = Add(new Guid("5e1a0000-0000-4000-8000-000000000007"), Vector3.zero, Quaternion.identity);
+		mesh.localized = true;
+		Vector3[] corners = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) == 0 ? -half : half, (i & 2) == 0 ? floor : floor + height, (i & 4) == 0 ? -half : half)).ToArray();
+		mesh.triangles = (corners, new[] { 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6 });
+		room.Add(mesh);
 		return room;
 	}
 
@@ -256,7 +263,7 @@ public readonly struct OVRBounded3D : IOVRAnchorComponent<OVRBounded3D>
 	public Bounds BoundingBox => anchor?.volume ?? default;
 }
 
-/// <summary>A scanned mesh (the room has none).</summary>
+/// <summary>A scanned mesh: the room's global mesh.</summary>
 public readonly struct OVRTriangleMesh : IOVRAnchorComponent<OVRTriangleMesh>
 {
 	readonly HeadsetSpace.Anchor anchor;

@@ -1,5 +1,5 @@
 // Stand-in for the headset SDK's hand components (OVRHand, OVRSkeleton, OVRMesh, OVRMeshRenderer).
-// Hands are not tracked, so no skeleton or hand mesh ever initializes. The serialized fields keep the
+// A hand is tracked while the host tracks it (OVRPlugin); no skeleton or hand mesh ever initializes. The serialized fields keep the
 // SDK's names, as scripts set them by reflection before the components wake.
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,8 +11,8 @@ public class OVRHand : MonoBehaviour, OVRSkeleton.IOVRSkeletonDataProvider
 
 	[SerializeField] private Hand HandType = Hand.None;
 
-	public bool IsTracked => false;
-	public TrackingConfidence HandConfidence => TrackingConfidence.Low;
+	public bool IsTracked => HandType != Hand.None && OVRPlugin.hands[(int)HandType] != null;
+	public TrackingConfidence HandConfidence => IsTracked ? TrackingConfidence.High : TrackingConfidence.Low;
 
 	OVRSkeleton.SkeletonType OVRSkeleton.IOVRSkeletonDataProvider.GetSkeletonType() =>
 		HandType == Hand.HandLeft ? OVRSkeleton.SkeletonType.HandLeft

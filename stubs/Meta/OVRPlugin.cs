@@ -1,8 +1,9 @@
 // Stand-in for the headset SDK's device interface (OVRPlugin, OVRInput, OVRPose): the device of this
 // machine, read through the engine's XR input. Node poses are those of the XR head and controllers,
 // given in the runtime's right-handed tracking space (z toward the viewer), so ToOVRPose flips them
-// into the engine's space as the SDK does. Hands are not tracked: the controllers are held, and their
-// buttons are the XR controllers' buttons.
+// into the engine's space as the SDK does. A hand is tracked only while the host says so (its `hand`
+// command: the pointer pose, the index pinch's strength, the menu gesture, one microgesture at a time);
+// then it has put its controller down. The buttons are the XR controllers' buttons.
 using UnityEngine;
 using UnityEngine.XR;
 
@@ -48,24 +49,60 @@ public static class OVRPlugin
 		public MicrogestureType Microgesture;
 	}
 
-	/// <summary>The XR device's pose; identity where there is no device.</summary>
+	/// <summary>A hand that the host tracks: its pointer pose in the engine's tracking space.</summary>
+	internal sealed class TrackedHand
+	{
+		public Vector3 position;
+		public Quaternion rotation = Quaternion.identity;
+		public float pinch;
+		public bool menu;
+		/// <summary>Reported once, then none.</summary>
+		public MicrogestureType gesture;
+	}
+
+	/// <summary>Left and right; null while untracked.</summary>
+	internal static readonly TrackedHand[] hands = new TrackedHand[2];
+	/// <summary>The runtime reports the index pinch from this strength on.</summary>
+	internal const float PinchStrength = 0.5f;
+
+	static Posef ToPosef(Vector3 p, Quaternion q) => new Posef
+	{
+		Orientation = new Quatf { x = -q.x, y = -q.y, z = q.z, w = q.w },
+		Position = new Vector3f { x = p.x, y = p.y, z = -p.z },
+	};
+
+	static TrackedHand Of(Hand hand) => hand == Hand.None ? null : hands[(int)hand];
+
+	/// <summary>The XR device's pose (a tracked hand's own); identity where there is no device.</summary>
 	public static Posef GetNodePose(Node nodeId, Step stepId)
 	{
+		if (nodeId != Node.Head && Of(nodeId == Node.HandLeft ? Hand.HandLeft : Hand.HandRight) is TrackedHand h) return ToPosef(h.position, h.rotation);
 		InputDevice device = InputDevices.GetDeviceAtXRNode(nodeId == Node.Head ? XRNode.CenterEye
 			: nodeId == Node.HandLeft ? XRNode.LeftHand : XRNode.RightHand);
 		if (!device.TryGetFeatureValue(CommonUsages.devicePosition, out Vector3 p)) p = Vector3.zero;
 		if (!device.TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion q)) q = Quaternion.identity;
-		return new Posef
-		{
-			Orientation = new Quatf { x = -q.x, y = -q.y, z = q.z, w = q.w },
-			Position = new Vector3f { x = p.x, y = p.y, z = -p.z },
-		};
+		return ToPosef(p, q);
 	}
 
-	/// <summary>False while the hand is not tracked, and the state is left as it was.</summary>
-	public static bool GetHandState(Step stepId, Hand hand, ref HandState handState) => false;
+	/// <summary>False while the hand is not tracked, and the state is left as it was; else the caller's
+	/// instance is filled (made first when it has none).</summary>
+	public static bool GetHandState(Step stepId, Hand hand, ref HandState handState)
+	{
+		if (!(Of(hand) is TrackedHand h)) return false;
+		handState ??= new HandState();
+		handState.Status = HandStatus.HandTracked | HandStatus.InputStateValid | (h.menu ? HandStatus.MenuPressed : 0);
+		handState.Pinches = h.pinch >= PinchStrength ? HandFingerPinch.Index : 0;
+		handState.PointerPose = ToPosef(h.position, h.rotation);
+		return true;
+	}
 
-	public static bool GetHandTrackingState(Step stepId, Hand hand, ref HandTrackingState handTrackingState) => false;
+	public static bool GetHandTrackingState(Step stepId, Hand hand, ref HandTrackingState handTrackingState)
+	{
+		if (!(Of(hand) is TrackedHand h)) return false;
+		handTrackingState.Microgesture = h.gesture;
+		h.gesture = MicrogestureType.NoGesture;
+		return true;
+	}
 
 	/// <summary>Tells the runtime that microgestures are wanted this frame; accepted.</summary>
 	public static bool SendMicrogestureHint() => true;
@@ -89,8 +126,7 @@ public static class OVRExtensions
 	};
 }
 
-/// <summary>Buttons of the Touch controllers (the XR controllers' buttons) and of the tracked hands
-/// (none, as no hand is tracked).</summary>
+/// <summary>Buttons of the Touch controllers (the XR controllers' buttons); the tracked hands have none.</summary>
 public static class OVRInput
 {
 	[System.Flags]
@@ -118,8 +154,9 @@ public static class OVRInput
 	static bool Pressed(Controller mask, Controller controller, XRNode node, InputFeatureUsage<bool> button) =>
 		(mask & controller) != 0 && InputDevices.GetDeviceAtXRNode(node).TryGetFeatureValue(button, out bool down) && down;
 
-	/// <summary>A hand holds its controller while the controller is there.</summary>
+	/// <summary>A hand holds its controller while the controller is there and the hand is not tracked.</summary>
 	public static ControllerInHandState GetControllerIsInHandState(Hand hand) =>
-		hand != Hand.None && InputDevices.GetDeviceAtXRNode(hand == Hand.HandLeft ? XRNode.LeftHand : XRNode.RightHand).isValid
+		hand != Hand.None && OVRPlugin.hands[(int)hand] != null ? ControllerInHandState.ControllerNotInHand
+		: hand != Hand.None && InputDevices.GetDeviceAtXRNode(hand == Hand.HandLeft ? XRNode.LeftHand : XRNode.RightHand).isValid
 			? ControllerInHandState.ControllerInHand : ControllerInHandState.NoHand;
 }

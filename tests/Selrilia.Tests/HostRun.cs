@@ -44,7 +44,8 @@ static class HostRun
 		readonly Process process;
 		readonly StringBuilder output = new StringBuilder();
 
-		public Session(string args)
+		/// <param name="tempDir">The program's temporary folder (TMPDIR), where given.</param>
+		public Session(string args, string tempDir = null)
 		{
 			var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(HostRun.Output, "Host.dll")}\" {args}")
 			{
@@ -52,6 +53,7 @@ static class HostRun
 				// The default library folder (Documents/Splatara) falls back to the working folder here.
 				UseShellExecute = false, WorkingDirectory = TempDir(),
 			};
+			if (tempDir != null) info.Environment["TMPDIR"] = tempDir;
 			process = new Process { StartInfo = info };
 			DataReceivedEventHandler add = (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
 			process.OutputDataReceived += add;

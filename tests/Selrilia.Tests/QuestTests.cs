@@ -26,12 +26,15 @@ public class QuestTests : IDisposable
 		return server;
 	}
 
-	/// <summary>The headset, after a provisioning file of these lines (none: no file).</summary>
-	HostRun.Session Quest(params string[] provision)
+	/// <summary>The headset, after a provisioning file of these lines (none: no file); the headsets of a test
+	/// share their anchors and sessions in its folder.</summary>
+	HostRun.Session Quest(params string[] provision) => QuestIn("hs", provision);
+
+	HostRun.Session QuestIn(string data, params string[] provision)
 	{
-		Directory.CreateDirectory(Path.Combine(dir, "hs"));
-		if (provision.Length > 0) File.WriteAllLines(Path.Combine(dir, "hs", "selrilia-provision.txt"), provision);
-		var quest = new HostRun.Session($"quest --data {dir}/hs");
+		Directory.CreateDirectory(Path.Combine(dir, data));
+		if (provision.Length > 0) File.WriteAllLines(Path.Combine(dir, data, "selrilia-provision.txt"), provision);
+		var quest = new HostRun.Session($"quest --data {dir}/{data}", dir);
 		quest.WaitFor("scene initialized");
 		return quest;
 	}
@@ -47,12 +50,15 @@ public class QuestTests : IDisposable
 
 	/// <summary>The right controller at its rest pose points at a point of the menu panel (in canvas units,
 	/// the head at rest) and pulls its trigger.</summary>
-	static string Press(float x, float y)
+	static string Press(float x, float y) =>
+		$"xr right deviceRotation {Aim(x, y)}\nwait 0.05\nxr right trigger 1\nwait 0.05\nxr right trigger 0\nwait 0.1\n";
+
+	/// <summary>The euler angles that point from the right controller's rest position at a panel point.</summary>
+	static string Aim(float x, float y)
 	{
 		Vector3 from = new Vector3(0.2f, -0.5f, 0.3f), to = new Vector3(x / 1000f, -0.08f + y / 1000f, 1.4f);
 		Vector3 d = (to - from).normalized;
-		float pitch = -Mathf.Asin(d.y) * Mathf.Rad2Deg, yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-		return string.Format(CultureInfo.InvariantCulture, "xr right deviceRotation {0} {1} 0\nwait 0.05\nxr right trigger 1\nwait 0.05\nxr right trigger 0\nwait 0.1\n", pitch, yaw);
+		return string.Format(CultureInfo.InvariantCulture, "{0} {1} 0", -Mathf.Asin(d.y) * Mathf.Rad2Deg, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg);
 	}
 
 	const string OpenMenu = "xr left menuButton true\nwait 0.1\nxr left menuButton false\nwait 0.5\n";
@@ -366,5 +372,177 @@ public class QuestTests : IDisposable
 		quest.Send(OpenMenu);
 		for (int i = 0; i < 50 && !screen.Contains(full); i++) { pc.Send(pong, headset); screen = Screen(quest); }
 		Assert.True(screen.Contains(full), screen);
+	}
+
+	// The device features: colocation and the room scan, hands, passthrough occlusion.
+
+	[Fact]
+	public void TwoHeadsetsColocateAndTheHostUploadsTheRoomScan()
+	{
+		using var server = Server();
+		using var host = QuestIn("h1", Key, Token);
+		host.WaitFor("[SelriliaColoc] role Pending -> Host (slot 0)");
+		host.WaitFor("[SelriliaColoc] hosting group ");
+		using var guest = QuestIn("h2", Key, Token);
+		guest.WaitFor("[SelriliaColoc] role Pending -> Guest (slot 1)");
+		guest.WaitFor("[SelriliaColoc] joined group ");
+		string group = Regex.Match(host.Output, @"hosting group ([0-9a-f-]+)").Groups[1].Value;
+		Assert.Contains("joined group " + group, guest.Output);
+		// Both headsets report the same anchor in their packets.
+		server.WaitFor(") colocated: anchor ", 2);
+		Assert.Single(Regex.Matches(server.Output, @"colocated: anchor ([0-9A-F]{8})").Select(m => m.Groups[1].Value).Distinct());
+		server.WaitFor("[SelriliaRoomScan] room scan from player 0");
+		Match scan = Regex.Match(server.Output, @"(\d+ vertices, \d+ triangles), anchor ([0-9A-F]{8}) -> (.+\.glb)");
+		Assert.Contains("sending the room scan: " + scan.Groups[1].Value, host.Output);
+		Assert.Equal(Path.Combine(dir, "lib", "rooms", $"room-scan-{scan.Groups[2].Value}.glb"), scan.Groups[3].Value);
+		var (bytes, folder) = SelriliaGltf.ReadFile(scan.Groups[3].Value);
+		SelriliaGltf room = SelriliaGltf.Build(bytes, folder, "room", 0);
+		Assert.Equal(8, room.Root.GetComponentsInChildren<MeshFilter>().Sum(f => f.sharedMesh.vertexCount));
+		UnityEngine.Object.DestroyImmediate(room.Root);
+	}
+
+	[Fact]
+	public void TheHostsPacketsCarryTheAnchorBlockAndWithColocationOffNone()
+	{
+		using (var pc = new FakePc())
+		using (var quest = Quest("selrilia_tracking_key=" + FixedKey, Token))
+		{
+			VRTrackingAuth.SetKeyHex(FixedKey);
+			VRTrackingPacket ping = pc.Next(VRTrackingPacket.PacketTypePing, _ => true, out IPEndPoint headset);
+			var pong = new VRTrackingPacket { packetType = VRTrackingPacket.PacketTypePong, clientId = ping.clientId, assignedSlot = 0 };
+			for (int i = 0; i < 5; i++, Thread.Sleep(100)) pc.Send(pong, headset);
+			quest.WaitFor("[SelriliaColoc] role Pending -> Host (slot 0)");
+			VRTrackingPacket p = pc.Next(VRTrackingPacket.PacketTypeTracking, t => t.hasAnchor && t.colocState != VRTrackingPacket.ColocHostPreparing, out _);
+			Assert.Equal((true, VRTrackingPacket.ColocHosting, Vector3.zero, 0f), (p.hasColoc, p.colocState, p.anchorPosition, p.anchorYaw));
+			Assert.NotEqual(0u, p.anchorId);
+			// A slot the PC hands over later turns the host into a guest.
+			pong.assignedSlot = 1;
+			for (int i = 0; i < 5; i++, Thread.Sleep(100)) pc.Send(pong, headset);
+			quest.WaitFor("[SelriliaColoc] role Host -> Guest (slot 1)");
+		}
+		File.WriteAllText(Path.Combine(dir, "hs", "playerprefs.json"), "{\"Selrilia_Coloc\": 0}");
+		using (var pc = new FakePc())
+		using (var quest = Quest("selrilia_tracking_key=" + FixedKey, Token))
+		{
+			VRTrackingPacket ping = pc.Next(VRTrackingPacket.PacketTypePing, _ => true, out IPEndPoint headset);
+			pc.Send(new VRTrackingPacket { packetType = VRTrackingPacket.PacketTypePong, clientId = ping.clientId, assignedSlot = 0 }, headset);
+			quest.WaitFor("colocation off");
+			VRTrackingPacket p = pc.Next(VRTrackingPacket.PacketTypeTracking, _ => true, out _);
+			Assert.False(p.hasColoc || p.hasAnchor);
+			Assert.DoesNotContain("[SelriliaColoc]", quest.Output);
+		}
+	}
+
+	[Fact]
+	public void AGuestRetriesUntilTheHostHasSharedItsAnchor()
+	{
+		using var pc = new FakePc();
+		using var quest = Quest("selrilia_tracking_key=" + FixedKey, Token);
+		VRTrackingAuth.SetKeyHex(FixedKey);
+		VRTrackingPacket ping = pc.Next(VRTrackingPacket.PacketTypePing, _ => true, out IPEndPoint headset);
+		var pong = new VRTrackingPacket { packetType = VRTrackingPacket.PacketTypePong, clientId = ping.clientId, assignedSlot = 1 };
+		pc.Send(pong, headset);
+		quest.WaitFor("[SelriliaColoc] looking for the host");
+		// A host's advertisement (this live process) whose group holds no anchor yet.
+		string shared = Path.Combine(dir, "selrilia-headset");
+		Guid group = Guid.NewGuid();
+		Directory.CreateDirectory(Path.Combine(shared, "sessions"));
+		File.WriteAllLines(Path.Combine(shared, "sessions", group.ToString()), new[] { Environment.ProcessId.ToString(), "" });
+		quest.WaitFor("[SelriliaColoc] found session " + group);
+		quest.WaitFor("Guest: no shared anchor yet");
+		Assert.DoesNotContain("joined group", quest.Output);
+		Directory.CreateDirectory(Path.Combine(shared, "groups", group.ToString()));
+		File.WriteAllText(Path.Combine(shared, "groups", group.ToString(), Guid.NewGuid().ToString()), "0.5 -1.6 1 0 0 0 1");
+		quest.WaitFor("[SelriliaColoc] joined group " + group);
+	}
+
+	[Fact]
+	public void TrackedHandsOpenTheMenuSwipePagesPinchAStepAndATeleport()
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "lib"));
+		for (int i = 1; i <= 13; i++) SplatFiles.Ply(Path.Combine(dir, "lib", $"s{i:00}.ply"), 8);
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		quest.Send("hand left -0.2 -0.5 0.3 0 0 0 0\nhand left menu true\nwait 0.1\nhand left menu false\nwait 0.3\n");
+		quest.WaitFor("[SelriliaLibraryMenu] open (Library)");
+		ScreenWith(quest, "#Label \"s12\"");
+		quest.Send("hand right 0.2 -0.5 0.3 0 0 0 0\nhand right swipe right\nwait 0.3\n");
+		ScreenWith(quest, "#Label \"s13\"");
+		string at = $"hand right 0.2 -0.5 0.3 {Aim(-450, 300)}";
+		quest.Send($"{at} 0\nwait 0.1\n{at} 1\nwait 0.1\n{at} 0\nwait 0.3\n");
+		server.WaitFor("[SelriliaSplatLibrary] headset: Load 's13.ply'");
+		quest.Send("hand left off\nwait 2\nhand right swipe forward\nwait 0.5\n");
+		server.WaitFor(" teleported 1.0 m");
+		quest.Send("hand right 0.2 -0.5 0.3 20 0 0 1\nwait 0.6\nhand right 0.2 -0.5 0.3 20 0 0 0\nwait 0.3\n");
+		server.WaitFor(" teleported 2.4 m");
+	}
+
+	[Fact]
+	public void OnlyAPinchHeldPastItsTimeTeleportsAndLosingTheHandCancels()
+	{
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("Connected to server");
+		const string down = "hand right 0.2 -0.5 0.3 20 0 0 ";
+		quest.Send($"{down}0\nwait 0.1\n{down}1\nwait 0.2\n{down}0\nwait 0.3\n{down}1\nwait 0.6\nhand right off\nwait 0.5\n");
+		quest.Send($"{down}0\nwait 0.1\n{down}1\nwait 0.6\n{down}0\nwait 0.3\n");
+		server.WaitFor(" teleported ");
+		Assert.Single(Regex.Matches(server.Output, " teleported "));
+	}
+
+	[Fact]
+	public void OcclusionBuildsTheRoomRefinesWithTheCameraAndDumpsOnRequest()
+	{
+		SplatFiles.Ply(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "lib")).FullName, "s01.ply"), 8);
+		Directory.CreateDirectory(Path.Combine(dir, "hs"));
+		File.WriteAllText(Path.Combine(dir, "hs", "playerprefs.json"), "{\"Selrilia_Guided\": 1, \"Selrilia_Dump\": 1}");
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("[SelriliaOcclusion] edges: camera, shared depth True, lab captures True");
+		quest.WaitFor("[SelriliaOcclusion] scene mesh: 8 vertices, 12 triangles");
+		quest.WaitFor("[SelriliaOcclusion] 1 room occluder(s)");
+		quest.Send(OpenMenu + Press(-450, 300));
+		quest.WaitFor("[SelriliaOcclusion] scene shown, occlusion on");
+		quest.WaitFor("[SelriliaPassthroughCamera] first frame 1280x960");
+		quest.WaitFor("[SelriliaOcclusion] prediction: ");
+		// Per pixel with the camera, the occluder draws itself.
+		Assert.Matches(@"SelriliaOccluder GlobalMesh .*\[MeshFilter, MeshRenderer\]", Screen(quest));
+		File.WriteAllText(Path.Combine(dir, "hs", "selrilia_dump_request"), "");
+		quest.WaitFor("[SelriliaOcclusionDump] capture written to ");
+		string capture = Regex.Match(quest.Output, @"capture written to (\S+)").Groups[1].Value;
+		Assert.False(File.Exists(Path.Combine(dir, "hs", "selrilia_dump_request")));
+		Assert.Equal(320 * 320 * 4, new FileInfo(Path.Combine(capture, "coarse.f32")).Length);
+		Assert.Equal(1280 * 1280 * 4, new FileInfo(Path.Combine(capture, "refined.f32")).Length);
+		var cam = new Texture2D(2, 2);
+		Assert.True(cam.LoadImage(File.ReadAllBytes(Path.Combine(capture, "cam.png"))) && cam.width == 1280 && cam.height == 960);
+		var meta = JsonUtility.FromJson<SelriliaOcclusionDumpMeta>(File.ReadAllText(Path.Combine(capture, "meta.json")));
+		Assert.Equal((1280, 960, 320, 320, 1280), (meta.camWidth, meta.camHeight, meta.envWidth, meta.envHeight, meta.refinedSize));
+		Assert.Equal(8, File.ReadAllLines(Path.Combine(capture, "occluder0.obj")).Count(l => l.StartsWith("v ")));
+		Assert.Contains("\"name\": \"SelriliaOccluder GlobalMesh\"", File.ReadAllText(Path.Combine(capture, "occluders.json")));
+		// The PC's window reads the diagnosis from the packets.
+		server.Send("click tab-headsets\nwait 0.5\nshow\n");
+		server.WaitFor("occlusion on (1 room surfaces)");
+	}
+
+	[Fact]
+	public void OnDepthAloneTheKeepMapStandsInForTheOccluderAndTheMenuTurnsItOff()
+	{
+		SplatFiles.Ply(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "lib")).FullName, "s01.ply"), 8);
+		using var server = Server();
+		using var quest = Quest(Key, Token);
+		quest.WaitFor("[SelriliaOcclusion] edges: depth only, shared depth True, lab captures False");
+		quest.WaitFor("[SelriliaOcclusion] 1 room occluder(s)");
+		quest.Send(OpenMenu + Press(-450, 300));
+		quest.WaitFor("[SelriliaOcclusion] scene shown, occlusion on");
+		// Merged: the room feeds the keep map; its renderer stays off.
+		Assert.Matches(@"SelriliaOccluder GlobalMesh .*\[MeshFilter, MeshRenderer\(off\)\]", Screen(quest));
+		Assert.DoesNotContain("SelriliaPassthroughCamera", quest.Output);
+		// Without lab captures a request is left where it is.
+		File.WriteAllText(Path.Combine(dir, "hs", "selrilia_dump_request"), "");
+		quest.Send("wait 2\n" + OpenMenu + Press(170, -450));
+		quest.WaitFor("[SelriliaOcclusion] scene shown, occlusion off");
+		Assert.DoesNotContain("SelriliaOccluder GlobalMesh", Screen(quest));
+		Assert.True(File.Exists(Path.Combine(dir, "hs", "selrilia_dump_request")));
 	}
 }

@@ -72,7 +72,9 @@ public class ScenarioPlayerTests
 			+ " {\"type\": \"soundPlaying\", \"sound\": \"bell\", \"state\": false}]}, \"actions\": [{\"type\": \"show\", \"target\": \"b\", \"fade\": 0}, {\"type\": \"show\", \"target\": \"m\", \"fade\": 0},"
 			+ " {\"type\": \"playAnimation\", \"target\": \"m\"}, {\"type\": \"openPortal\", \"target\": \"door\"}]},"
 			+ " {\"id\": \"r4\", \"trigger\": {\"type\": \"soundEnded\", \"sound\": \"bell\"}, \"actions\": [{\"type\": \"end\"}]}",
-			"[{\"name\": \"score\", \"value\": 1}]"), 1.5);
+			"[{\"name\": \"score\", \"value\": 1}]"), 0);
+		// Until the bell, loaded off the main thread, has played to its end.
+		Engine.RunFor(10, () => player.Ended);
 
 		Assert.Equal(3d, player.Variables["score"]);
 		Assert.False(player.Fired.ContainsKey("r2"));

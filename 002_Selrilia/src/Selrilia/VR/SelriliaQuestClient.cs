@@ -108,6 +108,8 @@ namespace Selrilia.VR
             if (GetComponent<SelriliaQuestTeleport>() == null)
                 gameObject.AddComponent<SelriliaQuestTeleport>();
             roomPortal = GetComponent<SelriliaQuestRoomPortal>() ?? gameObject.AddComponent<SelriliaQuestRoomPortal>();
+            if (SelriliaQuestProvisioning.ColocationEnabled)
+                colocation = GetComponent<SelriliaColocation>() ?? gameObject.AddComponent<SelriliaColocation>();
         }
 
         // The slot this headset holds on the streaming server.
@@ -582,6 +584,13 @@ namespace Selrilia.VR
                 packet.colocState = colocation.State;
                 packet.colocText = colocation.Status;
             }
+
+            // The occlusion's diagnosis, for the PC window; started once it has run one.
+            packet.hasOccl = true;
+            packet.occlFlags = (byte)(SelriliaPassthroughOcclusion.DiagnosisFlags
+                | (SelriliaPassthroughOcclusion.DiagnosisText != null ? VRTrackingPacket.OcclStarted : 0));
+            packet.occlRoomSurfaces = (byte)Mathf.Min(SelriliaPassthroughOcclusion.DiagnosisRoomSurfaces, 255);
+            packet.occlText = SelriliaPassthroughOcclusion.DiagnosisText ?? "not started";
 
             // Room scan upload, in the shared space's coordinates.
             if (colocation != null && packet.hasAnchor)
