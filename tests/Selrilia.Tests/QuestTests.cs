@@ -85,6 +85,8 @@ public class QuestTests : IDisposable
 	public void TheBuilderMakesTheRig()
 	{
 		using var quest = Quest();
+		// Once the objects have started.
+		quest.Send("wait 0.3\n");
 		string screen = Screen(quest);
 		Assert.Contains("XR Origin pos (0.00, 0.00, 0.00) rot (0.00, 0.00, 0.00) scale (1.00, 1.00, 1.00) [SelriliaQuestClient,", screen);
 		Assert.Contains("    Camera Offset", screen);
@@ -244,8 +246,7 @@ public class QuestTests : IDisposable
 		quest.Send("xr right trigger 0\nwait 0.5\n");
 		server.WaitFor(" teleported ");
 		server.Send("show\n");
-		server.WaitFor("[show]");
-		server.WaitFor(" packets");
+		server.WaitFor("), offset (");
 		Match offset = Regex.Match(server.Output, @"offset \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
 		// The parabola meets the floor 0.30 + 7.52 t ahead, where 1.1 = 2.74 t + 4.905 t² (t = 0.271 s).
 		Assert.Equal(0.2, double.Parse(offset.Groups[1].Value, CultureInfo.InvariantCulture), 2);
@@ -296,6 +297,7 @@ public class QuestTests : IDisposable
 	{
 		using var quest = Quest();
 		double Ms(string screen) => double.Parse(Regex.Match(screen, @"alloc probe cliupd: \d+ bytes, ([\d.]+) ms").Groups[1].Value, CultureInfo.InvariantCulture);
+		quest.Send("wait 0.3\n");
 		double first = Ms(Screen(quest));
 		quest.Send("wait 0.5\n");
 		Assert.True(Ms(Screen(quest)) > first);
