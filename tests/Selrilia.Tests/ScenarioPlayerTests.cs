@@ -73,8 +73,8 @@ public class ScenarioPlayerTests
 			+ " {\"type\": \"playAnimation\", \"target\": \"m\"}, {\"type\": \"openPortal\", \"target\": \"door\"}]},"
 			+ " {\"id\": \"r4\", \"trigger\": {\"type\": \"soundEnded\", \"sound\": \"bell\"}, \"actions\": [{\"type\": \"end\"}]}",
 			"[{\"name\": \"score\", \"value\": 1}]"), 0);
-		// Until the bell, loaded off the main thread, has played to its end.
-		Engine.RunFor(10, () => player.Ended);
+		// Until the bell, loaded off the main thread, has played to its end and the model has loaded.
+		Engine.RunFor(10, () => player.Ended && player.ModelClips("m").Any());
 
 		Assert.Equal(3d, player.Variables["score"]);
 		Assert.False(player.Fired.ContainsKey("r2"));
