@@ -97,7 +97,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                             Btn(parent, "Use its current place", "k-button k-button--small", () => Edit(delegate
                             {
                                 v3["x"] = Position(moved)[0]; v3["y"] = Position(moved)[1];
-                                v3["z"] = Position(moved)[2];
+                                v3["z"] = Position(moved)[2]; obj["yaw"] = moved.Obj("transform").Num("yaw", 0);
                             })).tooltip = "Copy the element's position and heading here";
                         }
                     }

@@ -25,8 +25,8 @@ static class Scenes
 	}
 
 	/// <summary>CameraRig holding Main Camera with the stereo rig, and the server object with the stream
-	/// plugin, the controller, the pairing server, the splat manager (which adds the library and the
-	/// CUDA splats), the input, and in SelriliaServer the window (NebulaScene has its own).</summary>
+	/// plugin, the controller, the pairing server, the splat manager (which adds the library), the CUDA
+	/// splats, the input, and in SelriliaServer the window (NebulaScene has its own).</summary>
 	static Transform Server(bool window)
 	{
 		var rig = new GameObject("CameraRig");
@@ -40,6 +40,7 @@ static class Scenes
 		server.AddComponent<SelriliaServerController>();
 		server.AddComponent<SelriliaPairingServer>();
 		server.AddComponent<SelriliaSplatManager>();
+		server.AddComponent<SelriliaCudaSplats>();
 		var input = server.AddComponent<SelriliaInputDispatcher>();
 		server.AddComponent<SelriliaLocalInputSource>();
 		if (window) server.AddComponent<SelriliaServerUI>();

@@ -11,17 +11,20 @@ namespace UnityEngine
 	public static class Time
 	{
 		public static float time { get; private set; }
-		public static float unscaledTime => time;
+		public static float unscaledTime { get; private set; }
 		public static float deltaTime { get; private set; }
-		public static float unscaledDeltaTime => deltaTime;
+		public static float unscaledDeltaTime { get; private set; }
 		public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
 		public static int frameCount { get; private set; }
 		public static double realtimeSinceStartupAsDouble => Engine.Clock.Elapsed.TotalSeconds;
 
 		internal static void Advance(float now)
 		{
-			deltaTime = frameCount == 0 ? 0.02f : now - time;
-			time = now;
+			unscaledDeltaTime = frameCount == 0 ? 0.02f : now - unscaledTime;
+			// A long frame steps game time by at most Time.maximumDeltaTime (1/3 s by default).
+			deltaTime = Math.Min(unscaledDeltaTime, 1f / 3f);
+			time = frameCount == 0 ? now : time + deltaTime;
+			unscaledTime = now;
 			frameCount++;
 		}
 	}

@@ -91,7 +91,7 @@ namespace UnityEngine
 		public bool LoadImage(byte[] data)
 		{
 			StbImageSharp.ImageResult image;
-			try { image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+			try { image = StbImageSharp.ImageResult.FromStream(new EndBoundStream(data), StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
 			catch (Exception) { return false; }
 			(width, height, pixels) = (image.Width, image.Height, new Color32[image.Width * image.Height]);
 			for (int i = 0; i < pixels.Length; i++)
@@ -120,6 +120,15 @@ namespace UnityEngine
 			write(new StbImageWriteSharp.ImageWriter(), rgba, stream);
 			return stream.ToArray();
 		}
+	}
+
+	/// <summary>The image package skips a segment by seeking, and never sees the end once it has sought
+	/// past it (a JPEG segment longer than the file): this stream's skips stop at the end.</summary>
+	sealed class EndBoundStream : System.IO.MemoryStream
+	{
+		public EndBoundStream(byte[] data) : base(data) { }
+		public override long Seek(long offset, System.IO.SeekOrigin origin) =>
+			base.Seek(origin == System.IO.SeekOrigin.Current ? Math.Min(offset, Length - Position) : offset, origin);
 	}
 
 	public static class ImageConversion

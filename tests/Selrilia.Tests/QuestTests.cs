@@ -401,6 +401,9 @@ public class QuestTests : IDisposable
 		SelriliaGltf room = SelriliaGltf.Build(bytes, folder, "room", 0);
 		Assert.Equal(8, room.Root.GetComponentsInChildren<MeshFilter>().Sum(f => f.sharedMesh.vertexCount));
 		UnityEngine.Object.DestroyImmediate(room.Root);
+		// The host's pose of the frame that sent the scan kept its rising number; the guest streams from slot 1's controller.
+		Assert.DoesNotContain("replayed or out-of-order", server.Output);
+		guest.WaitFor("[SelriliaVideo] streaming from 127.0.0.1:8081");
 	}
 
 	[Fact]

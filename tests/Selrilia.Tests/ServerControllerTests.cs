@@ -101,13 +101,14 @@ public class ServerControllerTests
 		string old = Path.Combine(dir, "Selrilia", "Selrilia Quest Client"), data = Path.Combine(dir, "Selrilia", "Kessel Link");
 		string settings = Path.Combine(data, "selrilia-pc-settings.json");
 		Directory.CreateDirectory(old);
-		File.WriteAllText(Path.Combine(old, "selrilia-pc-settings.json"), "{\"captureFps\": 45, \"players\": 1, \"locomotionSpeed\": 3}");
+		File.WriteAllText(Path.Combine(old, "selrilia-pc-settings.json"), "{\"captureFps\": 45, \"players\": 1, \"locomotionSpeed\": 3, \"lodBudgetMillions\": 3.5}");
 		using (var server = new HostRun.Session($"server --data \"{data}\" --selrilia-scene nebula"))
 		{
 			server.Send("wait 0.5\nshow\n");
 			server.WaitFor("slider Speed: 3.0 m/s");
 			Assert.Contains("selrilia-pc-settings.json copied from " + old, server.Output);
 			Assert.Contains("[SelriliaStreamPlugin] encoder hevc, 1 slot(s), capture 45 fps", server.Output);
+			Assert.Contains("LoD budget: 3.5 M splats", server.Output);
 			server.Send("set Speed 4\nwait 0.1\nshow\n");
 			server.WaitFor("label Speed: 4.0 m/s");
 			Assert.DoesNotContain("\"locomotionSpeed\": 4", File.ReadAllText(settings));

@@ -592,14 +592,6 @@ namespace Selrilia.VR
             packet.occlRoomSurfaces = (byte)Mathf.Min(SelriliaPassthroughOcclusion.DiagnosisRoomSurfaces, 255);
             packet.occlText = SelriliaPassthroughOcclusion.DiagnosisText ?? "not started";
 
-            // Room scan upload, in the shared space's coordinates.
-            if (colocation != null && packet.hasAnchor)
-            {
-                // This runs after the anchor fields are filled, so the scan uses this frame's
-                // anchor.
-                UpdateRoomScanUpload(packet.anchorPosition, packet.anchorYaw, packet.anchorId);
-            }
-
             // This client's game build, every pose, so the launcher's client
             // lines can spot an outdated build.
             packet.hasBuild = true;
@@ -649,6 +641,15 @@ namespace Selrilia.VR
             float sendMs = (System.Diagnostics.Stopwatch.GetTimestamp() - sendT0) * 1000f
                            / System.Diagnostics.Stopwatch.Frequency;
             if (sendMs > maxSendMs) maxSendMs = sendMs;
+
+            // Room scan upload, in the shared space's coordinates.
+            if (colocation != null && packet.hasAnchor)
+            {
+                // This runs after the anchor fields are filled, so the scan uses this frame's
+                // anchor, and after the pose has gone out, so its chunks take later sequence
+                // numbers than the pose.
+                UpdateRoomScanUpload(packet.anchorPosition, packet.anchorYaw, packet.anchorId);
+            }
         }
 
         private float maxSendMs;

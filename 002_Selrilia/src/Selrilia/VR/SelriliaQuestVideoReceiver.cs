@@ -36,6 +36,8 @@ namespace Selrilia.VR
         public float AppFps { get; private set; }
 
         IntPtr client = IntPtr.Zero;
+        SelriliaQuestClient questClient;
+        int slot = -1;
         bool connected;
         float nextConnect, windowStart;
         int appFrames;
@@ -79,8 +81,7 @@ namespace Selrilia.VR
             transform.SetPositionAndRotation(head.position + forward.normalized * screenDistance, Quaternion.LookRotation(forward.normalized, Vector3.up));
         }
 
-        /// <summary>A quad of the screen's size, or for full immersion a sphere's inside strip the
-        /// side-by-side image wraps around.</summary>
+        /// <summary>A quad of the screen's size, in every display mode.</summary>
         public void SetupMesh()
         {
             var filter = GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
@@ -108,12 +109,22 @@ namespace Selrilia.VR
                 while (events.Count > 0) Handle(events.Dequeue());
             SelriliaNativeClient.DrainNativeLogs();
 
-            if (useNativeSelriliaClient && client == IntPtr.Zero && Time.unscaledTime >= nextConnect)
+            // Slot N's controller serves TCP controllerPort + N: wait for the PC to give this headset
+            // a slot, and follow a new one.
+            if (questClient == null) questClient = FindAnyObjectByType<SelriliaQuestClient>();
+            int assigned = questClient != null ? questClient.AssignedSlot : 0;
+            if (assigned != slot)
+            {
+                if (client != IntPtr.Zero) Drop("slot changed");
+                slot = assigned;
+            }
+
+            if (useNativeSelriliaClient && slot >= 0 && client == IntPtr.Zero && Time.unscaledTime >= nextConnect)
             {
                 // A failed attempt waits 3 s before the next.
                 nextConnect = Time.unscaledTime + 3f;
                 SelriliaNativeClient.Initialize();
-                client = SelriliaNativeClient.CreateClient(serverIp, controllerPort, SelriliaQuestProvisioning.Token, SelriliaQuestProvisioning.TlsFingerprint);
+                client = SelriliaNativeClient.CreateClient(serverIp, controllerPort + slot, SelriliaQuestProvisioning.Token, SelriliaQuestProvisioning.TlsFingerprint);
                 if (client != IntPtr.Zero && !SelriliaNativeClient.Connect(client)) Drop("connect failed");
             }
 
@@ -142,7 +153,7 @@ namespace Selrilia.VR
                     break;
                 case SelriliaNativeClient.EventType.StreamingStarted:
                     IsReceivingStream = true;
-                    Debug.Log($"[SelriliaVideo] streaming from {serverIp}:{controllerPort}");
+                    Debug.Log($"[SelriliaVideo] streaming from {serverIp}:{controllerPort + slot}");
                     break;
                 case SelriliaNativeClient.EventType.StreamingStopped:
                     IsReceivingStream = false;
