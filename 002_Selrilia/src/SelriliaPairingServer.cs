@@ -66,7 +66,6 @@ public class SelriliaPairingServer : MonoBehaviour
     /// <summary>The headset gives up after 130 s; a little longer here, so its last polls still get
     /// the answer.</summary>
     static readonly TimeSpan RequestLifetime = TimeSpan.FromSeconds(150);
-    const int MaxRequests = 16;
     /// <summary>The pairing lasts until the JWT key changes; some HS256 validators refuse a token
     /// without exp.</summary>
     const long TokenLifetimeSeconds = 10L * 365 * 24 * 3600;
@@ -207,8 +206,8 @@ public class SelriliaPairingServer : MonoBehaviour
         }
     }
 
-    /// <summary>The reply to one datagram, or null. Each step only answers the address that said
-    /// Hello, and repeats of a step get the same answer, since UDP may drop either side.</summary>
+    /// <summary>The reply to one datagram, or null. Repeats of a step get the same answer, since UDP
+    /// may drop either side.</summary>
     Protocol.Message Handle(Protocol.Message m, IPEndPoint from)
     {
         lock (sync)
@@ -231,7 +230,6 @@ public class SelriliaPairingServer : MonoBehaviour
             {
                 return m.type == Protocol.Type.Poll ? new Protocol.Message { type = Protocol.Type.Result, pairId = m.pairId, status = Protocol.Status.Forgotten } : null;
             }
-            if (!r.address.Equals(from.Address)) return null;
             switch (m.type)
             {
                 case Protocol.Type.Hello:
@@ -253,19 +251,17 @@ public class SelriliaPairingServer : MonoBehaviour
         }
     }
 
-    /// <summary>Caller holds the lock. Null when the headset's key is unusable or too many requests
-    /// are open.</summary>
+    /// <summary>Caller holds the lock. Null when the headset's key is unusable.</summary>
     Request NewRequest(Protocol.Message hello, IPAddress address)
     {
         // A new attempt from the same headset replaces its earlier ones.
         requests.RemoveAll(x => x.questId == hello.questId && x.address.Equals(address));
         byte[] privateKey = X25519.NewPrivateKey();
         byte[] secret = X25519.SharedSecret(privateKey, hello.publicKey);
-        if (secret == null || requests.Count >= MaxRequests) return null;
-        string name = string.IsNullOrWhiteSpace(hello.name) ? "headset" : hello.name.Trim();
+        if (secret == null) return null;
         var r = new Request
         {
-            questName = name.Length > 64 ? name.Substring(0, 64) : name,
+            questName = string.IsNullOrWhiteSpace(hello.name) ? "headset" : hello.name.Trim(),
             questId = hello.questId,
             address = address,
             pairId = hello.pairId,

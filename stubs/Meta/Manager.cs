@@ -7,13 +7,13 @@ using UnityEngine.XR;
 
 public class OVRManager : MonoBehaviour
 {
-	public enum ProcessorPerformanceLevel { SustainedLow = 1, SustainedHigh = 2 }
+    public enum ProcessorPerformanceLevel { SustainedLow = 1, SustainedHigh = 2 }
 
-	public static bool isHmdPresent => InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid;
-	public static ProcessorPerformanceLevel suggestedCpuPerfLevel { get; set; } = ProcessorPerformanceLevel.SustainedLow;
-	public static ProcessorPerformanceLevel suggestedGpuPerfLevel { get; set; } = ProcessorPerformanceLevel.SustainedLow;
+    public static bool isHmdPresent => InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid;
+    public static ProcessorPerformanceLevel suggestedCpuPerfLevel { get; set; } = ProcessorPerformanceLevel.SustainedLow;
+    public static ProcessorPerformanceLevel suggestedGpuPerfLevel { get; set; } = ProcessorPerformanceLevel.SustainedLow;
 
-	public bool isInsightPassthroughEnabled;
+    public bool isInsightPassthroughEnabled;
 
-	void Update() => OVRColocationSession.Poll();
+    void Update() => OVRColocationSession.Poll();
 }

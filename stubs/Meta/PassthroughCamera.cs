@@ -8,66 +8,66 @@ using UnityEngine.XR;
 
 namespace Meta.XR
 {
-	public class PassthroughCameraAccess : MonoBehaviour
-	{
-		public struct CameraIntrinsics
-		{
-			public Vector2 FocalLength;
-			public Vector2 PrincipalPoint;
-			public Vector2Int SensorResolution;
-		}
+    public class PassthroughCameraAccess : MonoBehaviour
+    {
+        public struct CameraIntrinsics
+        {
+            public Vector2 FocalLength;
+            public Vector2 PrincipalPoint;
+            public Vector2Int SensorResolution;
+        }
 
-		const int Width = 1280, Height = 960;
-		const float Fps = 30f;
-		static readonly Vector3 LensOffset = new Vector3(-0.032f, -0.02f, 0.06f);
+        const int Width = 1280, Height = 960;
+        const float Fps = 30f;
+        static readonly Vector3 LensOffset = new Vector3(-0.032f, -0.02f, 0.06f);
 
-		Texture2D frame;
-		float startedAt;
-		int lastFrame = -1, updatedIn = -1;
+        Texture2D frame;
+        float startedAt;
+        int lastFrame = -1, updatedIn = -1;
 
-		public static bool IsSupported => InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid;
+        public static bool IsSupported => InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid;
 
-		public bool IsPlaying => frame != null;
-		public CameraIntrinsics Intrinsics => new CameraIntrinsics
-		{
-			FocalLength = new Vector2(866f, 866f),
-			PrincipalPoint = new Vector2(Width / 2f, Height / 2f),
-			SensorResolution = new Vector2Int(Width, Height),
-		};
-		public DateTime Timestamp { get; private set; }
+        public bool IsPlaying => frame != null;
+        public CameraIntrinsics Intrinsics => new CameraIntrinsics
+        {
+            FocalLength = new Vector2(866f, 866f),
+            PrincipalPoint = new Vector2(Width / 2f, Height / 2f),
+            SensorResolution = new Vector2Int(Width, Height),
+        };
+        public DateTime Timestamp { get; private set; }
 
-		/// <summary>True in the engine frame in which a new camera frame arrived.</summary>
-		public bool IsUpdatedThisFrame
-		{
-			get
-			{
-				if (frame == null) return false;
-				int n = (int)((Time.unscaledTime - startedAt) * Fps);
-				if (n != lastFrame && updatedIn != Time.frameCount)
-				{
-					lastFrame = n;
-					updatedIn = Time.frameCount;
-					Timestamp = DateTime.UtcNow - TimeSpan.FromMilliseconds(30);
-				}
-				return updatedIn == Time.frameCount;
-			}
-		}
+        /// <summary>True in the engine frame in which a new camera frame arrived.</summary>
+        public bool IsUpdatedThisFrame
+        {
+            get
+            {
+                if (frame == null) return false;
+                int n = (int)((Time.unscaledTime - startedAt) * Fps);
+                if (n != lastFrame && updatedIn != Time.frameCount)
+                {
+                    lastFrame = n;
+                    updatedIn = Time.frameCount;
+                    Timestamp = DateTime.UtcNow - TimeSpan.FromMilliseconds(30);
+                }
+                return updatedIn == Time.frameCount;
+            }
+        }
 
-		void OnEnable()
-		{
-			frame = new Texture2D(Width, Height, TextureFormat.RGBA32, false) { name = "PassthroughCamera" };
-			startedAt = Time.unscaledTime;
-		}
+        void OnEnable()
+        {
+            frame = new Texture2D(Width, Height, TextureFormat.RGBA32, false) { name = "PassthroughCamera" };
+            startedAt = Time.unscaledTime;
+        }
 
-		void OnDisable() => frame = null;
+        void OnDisable() => frame = null;
 
-		public Texture GetTexture() => frame;
+        public Texture GetTexture() => frame;
 
-		/// <summary>The lens's pose in the world.</summary>
-		public Pose GetCameraPose()
-		{
-			Transform head = Camera.main != null ? Camera.main.transform : transform;
-			return new Pose(head.position + head.rotation * LensOffset, head.rotation);
-		}
-	}
+        /// <summary>The lens's pose in the world.</summary>
+        public Pose GetCameraPose()
+        {
+            Transform head = Camera.main != null ? Camera.main.transform : transform;
+            return new Pose(head.position + head.rotation * LensOffset, head.rotation);
+        }
+    }
 }
