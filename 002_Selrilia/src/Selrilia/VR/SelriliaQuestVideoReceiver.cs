@@ -5,10 +5,10 @@ using UnityEngine;
 namespace Selrilia.VR
 {
     /// <summary>
-    /// The headset's video: the native streaming client connects to the PC's controller with the
-    /// provisioned token and pinned certificate and starts the stream, shown on a screen mesh in
-    /// front of the head (a curved screen) or all around it (full immersion, side by side). The poses
-    /// sent under each tracking sequence are kept by the tag the PC stamps into its frames.
+    /// The headset's video: the native streaming client connects to the controller of this headset's
+    /// slot on the PC with the provisioned token and pinned certificate and starts the stream, shown
+    /// on a screen quad (side by side for full immersion). The poses sent under each tracking
+    /// sequence are kept by the tag the PC stamps into its frames.
     /// </summary>
     public class SelriliaQuestVideoReceiver : MonoBehaviour
     {
