@@ -104,6 +104,8 @@ public class SelriliaServerController : MonoBehaviour
             receiver.portalAtHand = settings.portalAtHand;
             // The same range as PortalDistanceMin and PortalDistanceMax.
             receiver.portalDistance = Mathf.Clamp(settings.portalDistance, 0.5f, 4f);
+            // One headset a stream slot: one more is told the server is full.
+            receiver.maxPlayers = Players;
             // The receiver can change these on its own: it clamps a walk-in portal to this PC's
             // play area. Keep the saved setting in step with what it actually ended up with.
             receiver.PortalChanged += () =>

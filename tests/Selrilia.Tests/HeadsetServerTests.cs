@@ -107,6 +107,9 @@ public class HeadsetServerTests : IDisposable
         // A replayed packet is refused: its time and sequence do not move forward.
         Assert.Empty(a.Resend());
         Assert.Equal(1, b.Track(Standing).assignedSlot);
+        // The saved two players fill the server: a third is told it is full.
+        using var c = new Headset(0xC3);
+        Assert.Equal(VRTrackingPacket.SlotServerFull, c.Track(Standing).assignedSlot);
         server.Send("wait 0.2\nshow\n");
         server.WaitFor("[show]");
         Assert.Contains("Main Camera #MainCamera pos (0.50, 1.70, 0.20) rot (0.00, 90.00, 0.00)", server.Output);
@@ -116,7 +119,6 @@ public class HeadsetServerTests : IDisposable
         server.WaitFor(") left (no tracking for 5 s)");
         Assert.Matches(@"player 0 \(client 000000A1, [\d.:]+\) left", server.Output);
         Assert.DoesNotMatch(@"client 000000B2, [\d.:]+\) left", server.Output);
-        using var c = new Headset(0xC3);
         Assert.Equal(0, c.Track(Standing).assignedSlot);
     }
 
@@ -150,6 +152,15 @@ public class HeadsetServerTests : IDisposable
         var teleported = Locomotion(server, 0xA1);
         Assert.Equal(2f * Mathf.Cos(30f * Mathf.Deg2Rad), teleported.offset.x - walked.offset.x, 2);
         Assert.Equal(teleported, Locomotion(server, 0xB2));
+
+        // When everyone steers, a held stick still turns the group once while the guest's rests.
+        server.Send("click tab-movement\nset host-steers false\n");
+        Locomotion(server, 0xA1);
+        host.Track(Standing, 0f, default, new Vector2(1f, 0f));
+        guest.Track(Standing);
+        Thread.Sleep(100);
+        host.Track(Standing);
+        Assert.Equal(60f, Locomotion(server, 0xB2).yaw);
     }
 
     [Fact]

@@ -104,6 +104,7 @@ public class QuestTests : IDisposable
         using var quest = Quest("selrilia_token=", "a line without its sign", "=orphan", "selrilia_tracking_key= " + key, "selrilia_tls_fp=sha256:00:11",
             "selrilia_server=127.0.0.7", "selrilia_remote=127.0.0.7");
         quest.WaitFor("tracking signed");
+        quest.WaitFor("UDP client bound to 127.0.0.7:7777");
         Assert.Contains("[SelriliaProvisioning] Provisioning file consumed", quest.Output);
         Assert.Contains("remote servers: 127.0.0.7", quest.Output);
         Assert.Contains("JWT absent", quest.Output);

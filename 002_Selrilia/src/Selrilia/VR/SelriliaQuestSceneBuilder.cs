@@ -65,7 +65,8 @@ namespace Selrilia.VR
 
             // 4. Add Client Controller to Origin
             SelriliaQuestClient client = xrOrigin.AddComponent<SelriliaQuestClient>();
-            client.serverIp = defaultServerIp;
+            // The client's Awake has read a saved or provisioned address, which wins over this default.
+            if (!PlayerPrefs.HasKey("Selrilia_Server_IP")) client.serverIp = defaultServerIp;
             client.serverPort = defaultServerPort;
             client.headTransform = cameraGo.transform;
             client.leftHandTransform = leftController.transform;

@@ -96,7 +96,6 @@ namespace Selrilia.VR
         private Vector3 groupOffset;
         private float groupYaw;
         private bool groupActive;
-        private bool groupSnapArmed = true;
 
         private readonly object teleportLock = new object();
         private readonly List<(SelriliaTrackedPlayer player, uint id, Vector3 scenePosition)> pendingTeleports =
@@ -748,7 +747,7 @@ namespace Selrilia.VR
                         var packet = p.LatestPacket;
                         UpdateLocomotion(p, packet, packet.headPose.position,
                                          packet.headPose.rotation, ref groupOffset,
-                                         ref groupYaw, ref groupSnapArmed);
+                                         ref groupYaw, ref p.snapTurnArmed);
                     }
                 }
             }
