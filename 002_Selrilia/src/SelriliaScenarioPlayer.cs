@@ -1200,6 +1200,16 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         }
     }
 
+    // Until a player walks through the open portal, only what it reveals shows inside the ring,
+    // hidden or not. Null when it reveals nothing, or someone is through.
+    bool? Revealed(string id)
+    {
+        var portal = Element(openPortal);
+        var reveals = SelriliaScenarioSchema.LeadsSomewhere(portal) ? null : portal?.Arr("reveals");
+        if (reveals is not { Count: > 0 } || State(openPortal) is not { crossed.Count: 0 }) return null;
+        return reveals.Any(x => SelriliaJson.ValueText(x) == id);
+    }
+
     void ClosePortal(string id)
     {
         var st = State(id);
@@ -1432,7 +1442,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                     if (objectSide != 0) SelriliaCudaSplats.Instance.SetRevealView(full, Vector3.zero, Vector3.forward, -1f);
                 }
                 // visibility: what lies beyond the sided portal is always there while playing
-                bool visible = Playing ? st.visible || objectSide == 2 : EditorVisible == null || EditorVisible(e);
+                bool visible = Playing ? (Revealed(id) ?? st.visible) || objectSide == 2 : EditorVisible == null || EditorVisible(e);
                 // Nothing is toggled while the manager hides all splats.
                 if (h.GameObject != null && h.GameObject.activeSelf != visible && manager.Visible) h.GameObject.SetActive(visible);
             }
@@ -1454,6 +1464,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         public bool transparent;
         public float shownOpacity = -1f;
         public readonly List<Color> baseColors = new List<Color>();
+        public readonly List<bool> blendedInFile = new List<bool>();   // BLEND in the file: stays transparent after a fade
     }
     readonly Dictionary<string, Model> models = new Dictionary<string, Model>();
 
@@ -1561,6 +1572,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 // baseColors lines up with Materials by index. A material with no base colour
                 // counts as white.
                 foreach (var mat in m.gltf.Materials) m.baseColors.Add(mat.HasProperty("_BaseColor") ? mat.GetColor("_BaseColor") : Color.white);
+                foreach (var mat in m.gltf.Materials) m.blendedInFile.Add(mat.GetFloat("_Surface") >= 0.5f);
                 if (m.gltf.Warnings.Count > 0) Debug.LogWarning("[SelriliaScenario] model " + file + ": " + string.Join(" ", m.gltf.Warnings.Distinct()));
             }
             catch (Exception ex) { m.problem = (ex is AggregateException agg ? agg.InnerException ?? ex : ex).Message; Debug.LogWarning("[SelriliaScenario] model " + file + " not loaded: " + m.problem); }
@@ -1575,7 +1587,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         var root = m.gltf.Root.transform;
         root.SetPositionAndRotation(portalToWorld.GetColumn(3), portalToWorld.rotation);
         root.localScale = Vector3.one * Mathf.Max(0.0001f, pose.scale);
-        float opacity = Playing ? (SideOf(sidedNow, e.Str("id", "")) == 2 ? 1f : st.opacity) : (EditorVisible == null || EditorVisible(e) ? 1f : 0f);
+        float opacity = Playing ? (SideOf(sidedNow, e.Str("id", "")) == 2 ? 1f : Revealed(e.Str("id", "")) is bool r ? (r ? 1f : 0f) : st.opacity) : (EditorVisible == null || EditorVisible(e) ? 1f : 0f);
         // A model below 0.002 opacity is switched off altogether.
         bool seen = opacity > 0.002f;
         if (m.gltf.Root.activeSelf != seen) m.gltf.Root.SetActive(seen);
@@ -1589,8 +1601,8 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         {
             var mat = m.gltf.Materials[i];
             // The surface mode is switched only when blending changes and the material is still in
-            // the other mode: a _Surface below 0.5 is opaque.
-            if (blended != m.transparent && mat.GetFloat("_Surface") < 0.5f == blended) SelriliaGltf.SetTransparent(mat, blended);
+            // the other mode: a _Surface below 0.5 is opaque. One the file made transparent stays so.
+            if (blended != m.transparent && !m.blendedInFile[i] && mat.GetFloat("_Surface") < 0.5f == blended) SelriliaGltf.SetTransparent(mat, blended);
             // Alpha always scales the file's own colour, so repeated fades do not compound.
             var c = m.baseColors[i]; c.a *= opacity;
             if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", c);

@@ -138,6 +138,22 @@ public class ScenarioPlayerTests
     }
 
     [Fact]
+    public void APortalShowsOnlyWhatItRevealsUntilAPlayerIsThrough()
+    {
+        SplatFiles.Ply(Path.Combine(lib, "b.ply"), 20);
+        File.Copy(new GltfTests().Write(".glb"), Path.Combine(lib, "m.glb"));
+        Play(Scenario("{\"id\": \"b\", \"type\": \"splat\", \"file\": \"b.ply\"}, {\"id\": \"m\", \"type\": \"model\", \"file\": \"m.glb\", \"visibleAtStart\": true},"
+            + " {\"id\": \"door\", \"type\": \"portal\", \"openAtStart\": true, \"reveals\": [\"b\"]}", ""), 0);
+        Engine.RunFor(10, () => player.ModelClips("m").Any() && SelriliaSplatManagerLoaded().Any(p => p.EndsWith("b.ply")));
+        Engine.RunFor(0.1);
+        bool SplatShown() => UnityEngine.Object.FindAnyObjectByType<SelriliaSplatManager>().Loaded.Single().GameObject.activeSelf;
+        Assert.True(SplatShown() && GameObject.Find("Scenario model m") == null);
+        player.ForceCross("door", -1);
+        Engine.RunFor(0.1);
+        Assert.True(!SplatShown() && GameObject.Find("Scenario model m") != null);
+    }
+
+    [Fact]
     public void ThePreviewBuildsItsRoomAndSaysWhatThePortalMaskShows()
     {
         var cam = new GameObject("Editor camera").AddComponent<Camera>();

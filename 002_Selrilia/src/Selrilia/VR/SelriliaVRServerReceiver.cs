@@ -783,7 +783,12 @@ namespace Selrilia.VR
             var primaryPlayer = PrimaryPlayer;
             connectedClientEndPoint = primaryPlayer?.EndPoint?.ToString();
 
-            if (primaryPlayer == null || !primaryPlayer.HasPose) return;
+            if (primaryPlayer == null || !primaryPlayer.HasPose)
+            {
+                // With no headset tracked, the nebula camera drifts again.
+                if (nebulaFly != null) nebulaFly.isVRControlled = false;
+                return;
+            }
 
             VRTrackingPacket activeData = primaryPlayer.LatestPacket;
 
