@@ -529,6 +529,7 @@ public class QuestTests : IDisposable
         var meta = JsonUtility.FromJson<SelriliaOcclusionDumpMeta>(File.ReadAllText(Path.Combine(capture, "meta.json")));
         Assert.Equal((1280, 960, 320, 320, 1280), (meta.camWidth, meta.camHeight, meta.envWidth, meta.envHeight, meta.refinedSize));
         Assert.Equal(8, File.ReadAllLines(Path.Combine(capture, "occluder0.obj")).Count(l => l.StartsWith("v ")));
+        Assert.False(File.Exists(Path.Combine(capture, "occluder1.obj")));
         Assert.Contains("\"name\": \"SelriliaOccluder GlobalMesh\"", File.ReadAllText(Path.Combine(capture, "occluders.json")));
         // The PC's window reads the diagnosis from the packets.
         server.Send("click tab-headsets\nwait 0.5\nshow\n");

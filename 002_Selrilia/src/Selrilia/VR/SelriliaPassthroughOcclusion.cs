@@ -645,9 +645,10 @@ namespace Selrilia.VR
             }
 
             var occluderList = new List<(Transform, Mesh)>();
-            foreach ((OVRLocatable, Transform) p in placed)
+            // The occluders alone: placed also holds each anchor's halo host, which occludes nothing.
+            foreach (GameObject o in occluders)
             {
-                Transform t = p.Item2;
+                Transform t = o != null ? o.transform : null;
                 if (t != null && t.TryGetComponent(out MeshFilter filter))
                 {
                     occluderList.Add((t, filter.sharedMesh));
