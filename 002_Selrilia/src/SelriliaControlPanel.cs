@@ -343,10 +343,12 @@ public class SelriliaControlPanel : MonoBehaviour
         GUILayout.Label(label, labelStyle, GUILayout.Width(170f));
         if (GUILayout.Button("−", smallButtonStyle, GUILayout.Width(32f)))
             value -= step;
-        string text = GUILayout.TextField(value.ToString("0.##", CultureInfo.InvariantCulture), fieldStyle, GUILayout.Width(80f));
+        string shown = value.ToString("0.##", CultureInfo.InvariantCulture);
+        string text = GUILayout.TextField(shown, fieldStyle, GUILayout.Width(80f));
         // Accepts a comma as the decimal mark, so "1,5" parses as 1.5 whatever the system culture.
-        // Text that doesn't parse leaves the value unchanged.
-        if (float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
+        // Text that doesn't parse leaves the value unchanged, and so does text left as shown: the
+        // two decimals shown would otherwise replace a finer saved value.
+        if (text != shown && float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
             value = parsed;
         if (GUILayout.Button("+", smallButtonStyle, GUILayout.Width(32f)))
             value += step;

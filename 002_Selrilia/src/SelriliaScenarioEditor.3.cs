@@ -42,26 +42,26 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             switch (f.kind)
             {
                 case ScenarioFieldKind.Number:
-                    Nudge(parent, f.label, obj.Num(key, (double)0), f.step, v => obj[key] = v, f.help);
+                    Nudge(parent, f.label, obj.Num(key, (double)0), f.step, v => Edit(() => obj[key] = v, false), f.help);
                     break;
                 case ScenarioFieldKind.Bool:
-                    Switch(parent, f.label, obj.Bool(key, false), v => obj[key] = v, f.help);
+                    Switch(parent, f.label, obj.Bool(key, false), v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.Select:
-                    Choice(parent, f.label, f.options.Select(o => (o[0], o[1])), obj.Str(key, ""), v => obj[key] = v, f.help);
+                    Choice(parent, f.label, f.options.Select(o => (o[0], o[1])), obj.Str(key, ""), v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.File:
                     // This key gets no control in this panel.
                     if (key == "previewFile") continue;
                     // The empty value stands for no file and comes first.
-                    Choice(parent, f.label, new[] { ("", "(none)") }.Concat(LibraryFiles().Where(x => f.fileKind == null || x.kind == f.fileKind).Select(x => (x.name, x.name))), obj.Str(key, ""), v => obj[key] = v, f.help);
+                    Choice(parent, f.label, new[] { ("", "(none)") }.Concat(LibraryFiles().Where(x => f.fileKind == null || x.kind == f.fileKind).Select(x => (x.name, x.name))), obj.Str(key, ""), v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.Element:
-                    Choice(parent, f.label, Elements.Where(e => f.elementTypes == null || f.elementTypes.Contains(e.Str("type", ""))).Select(e => (e.Str("id", ""), e.Str("name", ""))), obj.Str(key, ""), v => obj[key] = v, f.help);
+                    Choice(parent, f.label, Elements.Where(e => f.elementTypes == null || f.elementTypes.Contains(e.Str("type", ""))).Select(e => (e.Str("id", ""), e.Str("name", ""))), obj.Str(key, ""), v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.Elements:
                     Text(parent, f.label + (f.help != null ? "  ·  " + f.help : ""), "k-hint");
-                    foreach (JObj e in Elements.Where(e => e.Str("type", "") != "root"))
+                    foreach (JObj e in Elements.Where(e => e.Str("type", "") != "root" && (f.elementTypes == null || f.elementTypes.Contains(e.Str("type", "")))))
                     {
                         string id = e.Str("id", "");
                         Switch(parent, e.Str("name", ""), obj.List(key).Contains(id), on =>
@@ -78,7 +78,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                     }
                     break;
                 case ScenarioFieldKind.Value:
-                    TextInput(parent, f.label, SelriliaJson.ValueText(obj[key]), v => obj[key] = SelriliaJson.ParseValue(v), "A number, true / false, or text");
+                    TextInput(parent, f.label, SelriliaJson.ValueText(obj[key]), v => Edit(() => obj[key] = SelriliaJson.ParseValue(v), false), "A number, true / false, or text");
                     break;
                 case ScenarioFieldKind.Vec3:
                 {
@@ -86,7 +86,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                     // object stored in obj. This happens on display, outside Edit.
                     if (obj.Obj(key) == null) obj[key] = SelriliaJson.Parse("{\"x\":0,\"y\":0,\"z\":0}");
                     JObj v3 = obj.Obj(key);
-                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, (double)0), 0.1f, v => v3[a] = v);
+                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, (double)0), 0.1f, v => Edit(() => v3[a] = v, false));
                     if (!Locked)
                     {
                         // The button needs the element named by the same part's "target" key. It
@@ -104,13 +104,13 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                     break;
                 }
                 case ScenarioFieldKind.Variable:
-                    TextInput(parent, f.label, obj.Str(key, ""), v => obj[key] = v, f.help, VariableNames());
+                    TextInput(parent, f.label, obj.Str(key, ""), v => Edit(() => obj[key] = v, false), f.help, VariableNames());
                     break;
                 default:
                     // For a clip field, the part's "target" element supplies its animation clips
                     // as completions. A signal's name field gets the signal names instead.
                     JObj dialog = key == "name" && obj.Str("type", "") == "signal" ? null : key == "clip" ? Element(obj.Str("target", "")) : null;
-                    TextInput(parent, f.label, obj.Str(key, ""), v => obj[key] = v, f.help, key == "name" && obj.Str("type", "") == "signal" ? SignalNames() : key == "clip" && dialog != null ? player.ModelClips(dialog.Str("id", "")) : null);
+                    TextInput(parent, f.label, obj.Str(key, ""), v => Edit(() => obj[key] = v, false), f.help, key == "name" && obj.Str("type", "") == "signal" ? SignalNames() : key == "clip" && dialog != null ? player.ModelClips(dialog.Str("id", "")) : null);
                     break;
             }
         }

@@ -146,16 +146,17 @@ public class ServerControllerTests
         string lib = Path.Combine(dir, "lib");
         Directory.CreateDirectory(lib);
         SplatFiles.Ply(Path.Combine(lib, "b.ply"), 20);
-        File.WriteAllText(Path.Combine(lib, "b.ply.selrilia.json"), "{\"hasView\":true,\"viewPosition\":{\"x\":1,\"y\":1.5,\"z\":4},\"viewTanHalf\":0.5}");
+        File.WriteAllText(Path.Combine(lib, "b.ply.selrilia.json"), "{\"position\":{\"y\":1.004},\"hasView\":true,\"viewPosition\":{\"x\":1,\"y\":1.5,\"z\":4},\"viewTanHalf\":0.5}");
         using var server = Nebula($"--selrilia-library={lib}");
         server.Send("click Bitrate chosen\nset Bitrate: 80\nclick Only the host steers\nclick b.ply Load\nwait 0.5\nclick b.ply Place\n"
             + "click Left / right (m) +\nclick Source frame\nwait 0.5\nshow\n");
         server.WaitFor("stream slot 1: state 2, bitrate 80 Mbit/s");
         Assert.Contains("label Every headset's sticks move the whole group.", server.Output.Split("[show]")[^1]);
-        Assert.Contains("b.ply Loaded 2 KB pos (0.10, 0.00, 0.00)", server.Output);
+        Assert.Contains("b.ply Loaded 2 KB pos (0.10, 1.00, 0.00)", server.Output);
         string placement = File.ReadAllText(Path.Combine(lib, "b.ply.selrilia.json"));
         Assert.Contains("\"coordinates\": \"RDF\"", placement);
         Assert.Contains("\"hasView\": true", placement);
         Assert.Contains("\"viewTanHalf\": 0.5", placement);
+        Assert.Contains("\"y\": 1.004", placement);
     }
 }

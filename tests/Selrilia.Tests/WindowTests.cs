@@ -108,17 +108,21 @@ public class WindowTests
         window.WaitFor("[SelriliaScenarioEditor] self test:");
         Assert.Equal("self test: 6 forms built, add ok, undo ok, redo ok, save and reopen identical, scenario unchanged, "
             + "drop into a group ok, back out ok, undo ok", System.Text.RegularExpressions.Regex.Match(window.Output, "self test: .*").Value.Trim());
-        window.Send("click + Rule\nclick + Zone\nwait 0.3\nshow\n");
+        // Once the editor has taken its first scan of the library, which the checks read.
+        window.Send("wait 1\nclick + Rule\nclick + Zone\nwait 0.3\nshow\n");
         window.WaitFor("label \"CHECKS (1)\"");
         Assert.Contains("Rule \"rule-3\": no action", LastShow(window));
         Assert.Contains("label \"Zone 1\"", LastShow(window));
-        window.Send("key z ctrl\nkey z ctrl\nwait 0.3\nshow\n");
+        // A settings field is an edit of its own that rebuilds the fields it shows or hides.
+        window.Send("click circle ▾\nclick rectangle\nwait 0.3\nshow\n");
+        window.WaitFor("label \"Width X (m)\"");
+        window.Send("key z ctrl\nkey z ctrl\nkey z ctrl\nwait 0.3\nshow\n");
         window.WaitFor("CHECKS: nothing to report");
         // The selected portal duplicated (the copy selected), then the copy deleted.
         window.Send("click Door\nkey d ctrl\nwait 0.2\nshow\n");
         window.WaitFor("label \"Door copy\"");
         window.Send("key delete\nwait 0.2\nshow\n");
-        window.WaitFor("[show]", 5);
+        window.WaitFor("[show]", 6);
         Assert.DoesNotContain("label \"Door copy\"", LastShow(window));
         window.Send("click Save\nwait 0.2\nclick Open\nwait 0.2\nclick tour\nwait 0.2\nshow\n");
         window.WaitFor("\"tour\" opened.");
