@@ -42,7 +42,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             switch (f.kind)
             {
                 case ScenarioFieldKind.Number:
-                    Nudge(parent, f.label, obj.Num(key, (double)0), f.step, v => Edit(() => obj[key] = v, false), f.help);
+                    Nudge(parent, f.label, obj.Num(key, (double)0), f.step, v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.Bool:
                     Switch(parent, f.label, obj.Bool(key, false), v => Edit(() => obj[key] = v), f.help);
@@ -86,7 +86,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                     // object stored in obj. This happens on display, outside Edit.
                     if (obj.Obj(key) == null) obj[key] = SelriliaJson.Parse("{\"x\":0,\"y\":0,\"z\":0}");
                     JObj v3 = obj.Obj(key);
-                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, (double)0), 0.1f, v => Edit(() => v3[a] = v, false));
+                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, (double)0), 0.1f, v => Edit(() => v3[a] = v));
                     if (!Locked)
                     {
                         // The button needs the element named by the same part's "target" key. It
@@ -147,7 +147,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     {
         InspectorHead("Scenario settings", "Select an element or a rule to edit it. Positions are in meters from the scene origin (the room's shared anchor): X right, Y up, Z forward.");
         VisualElement card = Div(inspector, "k-card");
-        TextInput(card, "Description", scenario.Str("description", ""), v => Edit(() => scenario["description"] = v));
+        TextInput(card, "Description", scenario.Str("description", ""), v => Edit(() => scenario["description"] = v, false));
         JObj settings = scenario.Obj("settings");
         // Rounded, then kept to 1–6: 7.4 gives 6, 0 gives 1, 2.6 gives 3, and 2.5 gives 2 because
         // Math.Round rounds halves to even.
@@ -162,8 +162,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         {
             VisualElement card2 = Div(inspector, "k-card");
             // Blank names are ignored and others are trimmed: "  hp " is stored as "hp".
-            TextInput(card2, "Name", v.Str("name", ""), x => Edit(delegate { if (x.Trim().Length > 0) v["name"] = x.Trim(); }));
-            TextInput(card2, "Starts at", SelriliaJson.ValueText(v["value"]), x => Edit(() => v["value"] = SelriliaJson.ParseValue(x)));
+            TextInput(card2, "Name", v.Str("name", ""), x => Edit(delegate { if (x.Trim().Length > 0) v["name"] = x.Trim(); }, false));
+            TextInput(card2, "Starts at", SelriliaJson.ValueText(v["value"]), x => Edit(() => v["value"] = SelriliaJson.ParseValue(x), false));
             Btn(card2, "Remove", "k-button k-button--small k-button--danger", () => Edit(() => vars.Remove(v), true));
         }
         Btn(inspector, "+ Variable", "k-button k-button--small", () => Edit(delegate
@@ -211,7 +211,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         ScenarioType def = SelriliaScenarioSchema.Find(SelriliaScenarioSchema.ElementTypes, type);
         InspectorHead(def != null ? def.label : "Type \"" + type + "\"", def != null ? def.help : null);
         VisualElement card = Div(inspector, "k-card");
-        TextInput(card, "Name", e.Str("name", ""), v => Edit(() => e["name"] = v));
+        TextInput(card, "Name", e.Str("name", ""), v => Edit(() => e["name"] = v, false));
         IEnumerable<(string, string)> groups = Elements.Where(x => x.Str("type", "") == "group" && !SelriliaScenarioSchema.IsInside(scenario, x, e)).Select(x => (x.Str("id", ""), x.Str("name", "")));
         Choice(card, "Group", new[] { ("", "(none)") }.Concat(groups), e.Str("parent", ""), v => Reparent(e, v), "Put it in a group: it then moves, turns, scales and hides with the group");
         // Switching it off removes the key instead of storing false. This goes past Edit, so it
@@ -288,7 +288,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     {
         InspectorHead("Rule", SelriliaScenarioSchema.RuleText(scenario, r));
         VisualElement card = Div(inspector, "k-card");
-        TextInput(card, "Name", r.Str("name", ""), v => Edit(() => r["name"] = v));
+        TextInput(card, "Name", r.Str("name", ""), v => Edit(() => r["name"] = v, false));
         Switch(card, "Enabled", r.Bool("enabled", true), v => Edit(() => r["enabled"] = v, true));
         Switch(card, "Only once", r.Bool("once", true), v => Edit(() => r["once"] = v, true));
 

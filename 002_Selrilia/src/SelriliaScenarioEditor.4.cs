@@ -109,9 +109,9 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             foreach (float sp in new[] { 0.5f, 1f, 2f, 5f }) {
                 var s = sp;
                 Btn(speed, "×" + s.ToString(CultureInfo.InvariantCulture), "k-tab",
-                    () => player.Speed = s).EnableInClassList("k-tab--selected", Mathf.Approximately(player.Speed, s));
+                    () => { player.Speed = s; dirtyBottom = true; }).EnableInClassList("k-tab--selected", Mathf.Approximately(player.Speed, s));
             }
-            Btn(bottomHead, player.Paused ? "Resume" : "Pause", "k-button k-button--small", () => player.Paused = !player.Paused).tooltip = "Space";
+            Btn(bottomHead, player.Paused ? "Resume" : "Pause", "k-button k-button--small", () => { player.Paused = !player.Paused; dirtyBottom = true; }).tooltip = "Space";
             Btn(bottomHead, "Restart", "k-button k-button--small", StartPlaying);
             Btn(bottomHead, "Back to editing", "k-button k-button--small k-button--primary", StopPlaying);
         } else {
@@ -189,7 +189,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             var fired = player.Playing && player.Fired.ContainsKey(id);
             at ??= fired ? player.FiredAt(id) : null;
             if (at is not double t0) continue;
-            var mark = r.Str("name").Length > 0 ? r.Str("name") : SelriliaScenarioSchema.PartText(scenario, SelriliaScenarioSchema.Actions, r.Objects("actions").FirstOrDefault() ?? NoAction);
+            var mark = r.Str("name").Length > 0 ? r.Str("name") : r.Objects("actions").FirstOrDefault() is JObj first ? SelriliaScenarioSchema.PartText(scenario, SelriliaScenarioSchema.Actions, first) : "no action";
             var label = Text(lane, mark, "ed-mark" + (fired ? " ed-mark--fired" : ""));
             label.style.left = Length.Percent(TimeX(t0));
             label.tooltip = SelriliaScenarioSchema.RuleText(scenario, r);

@@ -14,8 +14,6 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
     private static readonly Color AxisZ = new Color(0.04f, 0.52f, 1f);
     private static readonly Color[] PlayerColors = { new Color(0.31f, 0.76f, 0.97f), new Color(1f, 0.54f, 0.40f), new Color(0.68f, 0.84f, 0.51f), new Color(0.73f, 0.41f, 0.78f), new Color(1f, 0.84f, 0.31f), new Color(0.56f, 0.64f, 0.68f) };
 
-    private static readonly JObj NoAction = SelriliaScenarioSchema.NewPart(SelriliaScenarioSchema.Actions, "end");
-
     private JObj scenario = SelriliaScenarioSchema.Empty();
     private readonly List<string> undo = new List<string>();
     private readonly List<string> redo = new List<string>();

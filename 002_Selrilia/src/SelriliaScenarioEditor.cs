@@ -147,6 +147,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         nameField = Add(left, new TextField(), "k-field");
         // No rebuild, so the field keeps its caret, and typing merges into one undo step.
         nameField.RegisterValueChangedCallback(e => Edit(() => scenario["name"] = e.newValue, false));
+        nameField.SetValueWithoutNotify(scenario.Str("name", ""));
         var commands = Div(left, "k-row");
         Btn(commands, "Undo", "k-button k-button--small", Undo).tooltip = "Undo (Ctrl+Z)";
         Btn(commands, "Redo", "k-button k-button--small", Redo).tooltip = "Redo (Ctrl+Y)";
@@ -377,6 +378,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         // This is set without notifying, because the name callback would otherwise make an Edit:
         // that would push an undo step and empty redo during an undo.
         nameField.SetValueWithoutNotify(scenario.Str("name", ""));
+        // The next edit is a step of its own, not merged into the one before this document.
+        lastEdit = -10f;
         dirtyLists = dirtyInspector = dirtyBottom = true;
     }
     /// 'New' and 'Open': the document leaves undo/redo, because what preceded it
