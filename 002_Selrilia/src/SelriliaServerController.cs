@@ -909,6 +909,8 @@ public class SelriliaServerController : MonoBehaviour
             if (!loadedSince.TryGetValue(item.Name, out float since)) loadedSince[item.Name] = since = Time.unscaledTime;
             if (item.ThumbVersion != 0 || autoThumbDone.Contains(item.Name)) continue;
             if (Time.unscaledTime - since < AutoThumbnailDelay) continue; // let it snap into place first
+            // One capture at a time: a second one would replace it, so the next item waits for it.
+            if (pendingThumb != null) break;
             autoThumbDone.Add(item.Name); // only try once
             CaptureThumbnail(item);
         }
