@@ -48,8 +48,9 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
     void Update() {
         if (root == null) return;
 
-        // Deferred opening: the viewer is being loaded.
-        if (pendingOpen.HasValue && c.LibraryItems.Count > 0 && Time.unscaledTime > 2f) {
+        // Deferred opening: the viewer is being loaded. A library with no splat has been scanned
+        // by 6 s.
+        if (pendingOpen.HasValue && (c.LibraryItems.Count > 0 || Time.unscaledTime > 6f) && Time.unscaledTime > 2f) {
             var p = pendingOpen.Value;
             pendingOpen = null;
             OpenScenario(p.name);

@@ -109,6 +109,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
     readonly Dictionary<string, string> failedSplats = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> appliedPlacement = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, AudioSource> sounds = new Dictionary<string, AudioSource>();
+    readonly Dictionary<AudioSource, int> plays = new Dictionary<AudioSource, int>();   // counted, so a fade leaves a later play alone
     readonly Dictionary<string, string> soundFiles = new Dictionary<string, string>();
 
     /// <summary>
@@ -476,6 +477,11 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         fired.Clear();
         firedAt.Clear();
         varTruth.Clear();
+        // Each variable trigger starts from its truth at the start, so only a change that makes it
+        // true fires it.
+        foreach (var r in Scenario.Objects("rules"))
+            if (r.Obj("trigger").Str("type", "") == "variable")
+                varTruth[r.Str("id", "")] = SelriliaScenarioSchema.Compare(Var(r.Obj("trigger").Str("name", "")), r.Obj("trigger").Str("op", ""), r.Obj("trigger")["value"]);
         pending.Clear();
         events.Clear();
         warned.Clear();
@@ -1052,7 +1058,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 s.moveFrom = s.position;
                 s.moveTo = new Vector3(to.F("x"), to.F("y"), to.F("z"));
                 s.yawFrom = s.yaw;
-                s.yawTo = a.F("yaw");
+                s.yawTo = s.yawFrom + Mathf.DeltaAngle(s.yawFrom, a.F("yaw"));   // the short way round to the final heading
                 // A negative duration counts as 0, and Animate finishes the move on its next pass.
                 s.moveStart = Clock; s.moveDuration = Math.Max(0, a.Num("duration"));
                 break;
@@ -1313,19 +1319,23 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         source.loop = e.Bool("loop", false);
         source.volume = Mathf.Clamp01(e.F("volume", 1f));
         source.spatialBlend = e.Bool("spatial", false) ? 1f : 0f;
+        plays[source] = plays.GetValueOrDefault(source) + 1;
         source.Play();
     }
 
     IEnumerator FadeOut(AudioSource source, float seconds)
     {
         float from = source.volume;
+        int play = plays.GetValueOrDefault(source);
         // A fade of 0 or less stops at once. The loop also ends when the source stops by itself.
         // Real time is used, so Pause and Speed have no effect.
-        for (float t = 0; t < seconds && source.isPlaying; t += Time.unscaledDeltaTime)
+        for (float t = 0; t < seconds && source.isPlaying && plays.GetValueOrDefault(source) == play; t += Time.unscaledDeltaTime)
         {
             source.volume = from * (1 - t / seconds);
             yield return null;
         }
+        // A play that began during the fade goes on, at its own volume.
+        if (plays.GetValueOrDefault(source) != play) yield break;
         source.Stop();
         // The volume is restored after stopping, so the next play does not start silent.
         source.volume = from;

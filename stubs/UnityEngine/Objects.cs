@@ -239,6 +239,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
+            // Like the engine, a parent inside this object's own hierarchy is refused.
+            if (p != null && p.IsChildOf(this)) { Debug.LogError($"Cannot make {p.name} the parent of {name}: it is inside it"); return; }
             Vector3 pos = position;
             Quaternion rot = rotation;
             parentTransform?.children.Remove(this);

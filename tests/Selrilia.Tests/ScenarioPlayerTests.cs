@@ -97,7 +97,8 @@ public class ScenarioPlayerTests
             + " {\"id\": \"sig\", \"trigger\": {\"type\": \"signal\", \"name\": \"entered\"}, \"conditions\": {\"items\": [{\"type\": \"playersInZone\", \"zone\": \"z\", \"who\": \"none\"}]},"
             + " \"actions\": [{\"type\": \"setVariable\", \"name\": \"odd\", \"value\": 1}]},"
             + " {\"id\": \"op\", \"once\": false, \"trigger\": {\"type\": \"operator\", \"label\": \"Next\"}, \"actions\": [{\"type\": \"setVariable\", \"name\": \"presses\", \"op\": \"add\", \"value\": 1}]},"
-            + " {\"id\": \"two\", \"trigger\": {\"type\": \"variable\", \"name\": \"presses\", \"op\": \">=\", \"value\": 2}, \"actions\": [{\"type\": \"end\", \"delay\": 0.2}]}",
+            + " {\"id\": \"two\", \"trigger\": {\"type\": \"variable\", \"name\": \"presses\", \"op\": \">=\", \"value\": 2}, \"actions\": [{\"type\": \"end\", \"delay\": 0.2}]},"
+            + " {\"id\": \"already\", \"trigger\": {\"type\": \"variable\", \"name\": \"presses\", \"op\": \">=\", \"value\": 0}, \"actions\": []}",
             "[{\"name\": \"presses\", \"value\": 0}]"), 0.5);
         Assert.Equal("rang", player.Variables["timer"]);
 
@@ -116,6 +117,8 @@ public class ScenarioPlayerTests
         player.PressOperator("op");
         Engine.RunFor(0.4);
         Assert.Equal((2d, 2, true), (player.Variables["presses"], player.Fired["op"], player.Ended));
+        // True from the start, so no change made it true.
+        Assert.False(player.Fired.ContainsKey("already"));
     }
 
     [Fact]
