@@ -152,7 +152,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             float d = player.LoadedSoundLength(e.Str("id"));
             // The duration is stored rounded to 2 decimals and only rewritten when it differs by
             // more than .005. A loaded length of 3.14159 stores 3.14 once and leaves it there.
-            if (d > 0 && Math.Abs(e.Num("duration") - Math.Round(d, 2)) > .005) e["duration"] = Math.Round(d, 2);
+            if (d > 0 && Math.Abs(e.Num("duration") - Math.Round(d, 2)) > .005) { e["duration"] = Math.Round(d, 2); dirtyInspector |= e.Str("id") == selectedElement; }
         }
 
         // A model finishing its load is the inspector's business: its status line, its clip list.

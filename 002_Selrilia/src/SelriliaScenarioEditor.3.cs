@@ -274,7 +274,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         VisualElement card = Div(parent, "k-card");
         VisualElement head = Div(card, "ed-field");
         ScenarioType def = SelriliaScenarioSchema.Find(registry, part.Str("type", ""));
-        Choice(head, null, registry.Select(t => (t.id, t.label)), part.Str("type", ""), setType);
+        // Picking the type it already has keeps the part as it is.
+        Choice(head, null, registry.Select(t => (t.id, t.label)), part.Str("type", ""), t => { if (t != part.Str("type", "")) setType(t); });
         if (move != null) { Btn(head, "↑", "ed-x", () => move(-1)); Btn(head, "↓", "ed-x", () => move(1)); }
         if (remove != null) Btn(head, "✕", "ed-x", remove);
         if (def != null && def.help != null) Text(card, def.help, "k-hint");

@@ -342,7 +342,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             // Any new step makes the redo history meaningless, so it is emptied.
             redo.Clear();
         }
-        lastEdit = Time.unscaledTime;
+        // An edit that rebuilds is a step of its own: the next one does not merge into it.
+        lastEdit = rebuild ? -10f : Time.unscaledTime;
         change();
         player.ScenarioEdited();
         dirtyLists = dirtyBottom = true;
