@@ -752,8 +752,9 @@ public class SelriliaScenarioPlayer : MonoBehaviour
             if (alreadyOpen) CrossPortal(openPortal, p.Slot);
         }
         // For the first second after an open, a closed receiver portal is not taken as a close,
-        // which gives the receiver time to catch up.
-        if (!receiver.RoomPortalOpen && Time.unscaledTime - portalOpenedAt > 1f)
+        // which gives the receiver time to catch up. One still waiting to be placed (in front of
+        // the host, at its hand) is not closed.
+        if (!receiver.walkInPortal && Time.unscaledTime - portalOpenedAt > 1f)
         {
             var portal = State(openPortal);
             if (portal != null && portal.open)
@@ -1121,7 +1122,8 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         if (openPortal != null)
         {
             var portal = Element(openPortal);
-            if (portal != null && portal.Str("placement", "") == "scene" && receiver != null)
+            // A sided portal has no room portal on the headsets to follow it.
+            if (portal != null && portal.Str("placement", "") == "scene" && receiver != null && !SelriliaScenarioSchema.LeadsSomewhere(portal))
             {
                 var pose = Pose(portal);
                 // The room portal is placed again only after a move of more than 1 mm or a turn of
