@@ -266,7 +266,7 @@ public class SelriliaSplatLibrary : MonoBehaviour
         // `this != null` uses Unity's destroyed-object check, so no failure is recorded once the
         // component is gone after the await. A null handle counts as a failure only if the path
         // did not end up loaded anyway.
-        if (handle == null && this != null && !manager.IsLoaded(fullPath)) failed.Add(fullPath);
+        if (handle == null && this != null && !manager.IsLoaded(fullPath) && !cancelled.Remove(fullPath)) failed.Add(fullPath);
     }
 
     public void Unload(string name)
@@ -275,6 +275,7 @@ public class SelriliaSplatLibrary : MonoBehaviour
         if (item == null || manager == null) return;
         // Clearing the failure lets a failed entry return to Unloaded.
         failed.Remove(item.FullPath);
+        if (manager.IsLoading(item.FullPath)) cancelled.Add(item.FullPath);
         manager.Unload(item.FullPath);
         RefreshStates();
     }
@@ -284,7 +285,10 @@ public class SelriliaSplatLibrary : MonoBehaviour
         if (manager == null) return;
         foreach (var item in items)
             if (manager.IsLoaded(item.FullPath) || manager.IsLoading(item.FullPath))
+            {
+                if (manager.IsLoading(item.FullPath)) cancelled.Add(item.FullPath);
                 manager.Unload(item.FullPath);
+            }
         failed.Clear();
         RefreshStates();
     }
@@ -440,6 +444,8 @@ public class SelriliaSplatLibrary : MonoBehaviour
     float nextScan, nextPublish;
     List<Item> items = new List<Item>();
     readonly HashSet<string> failed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    // Loads unloaded before they finished: their null handle is no failure.
+    readonly HashSet<string> cancelled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     // ---- Library protocol ----
     // One immutable chunk set rebuilt only when the published signature changes, swapped by reference.

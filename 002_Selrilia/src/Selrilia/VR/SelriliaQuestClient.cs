@@ -1064,6 +1064,11 @@ namespace Selrilia.VR
                 // Re-arm receiving
                 udpClient.BeginReceive(OnUdpReceive, null);
             }
+            catch (SocketException)
+            {
+                // A "port unreachable" while the server was briefly gone: keep receiving.
+                try { udpClient?.BeginReceive(OnUdpReceive, null); } catch { }
+            }
             catch { }
         }
     }
