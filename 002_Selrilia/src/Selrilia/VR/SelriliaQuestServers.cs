@@ -649,6 +649,8 @@ namespace Selrilia.VR
                         server.pairedWithMe = true;
                     }
                     client?.SetServerIP(server.address.ToString(), true);
+                    // The PC just paired with gets a full SwitchAfter period to connect, as in SwitchTo.
+                    disconnectedSince = Time.unscaledTime;
                     Paired?.Invoke();
                 }
                 else
