@@ -238,7 +238,8 @@ namespace Selrilia.VR
             if (recv != null) recv.SetServerIP(serverIp, reconnectVideo);
 
             // Rebinding resets liveness, so the link shows disconnected until the new server
-            // answers.
+            // answers. The old server's slot goes too: the video waits for the new one's.
+            assignedSlot = -1;
             InitializeNetwork();
         }
         private float lastSocketOpen = 0f;
