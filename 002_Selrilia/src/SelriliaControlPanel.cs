@@ -109,7 +109,9 @@ public class SelriliaControlPanel : MonoBehaviour
         GUILayout.Space(6f);
 
         foreach (SelriliaPairingServer.Request request in c.PendingPairings()) {
-            GUILayout.Label("<b>" + request.questName + "</b> wants to pair. Code: <size=22><b>" +
+            // The name is the headset's own text: a zero-width space after each '<' keeps it from
+            // being read as markup that could hide or fake the code.
+            GUILayout.Label("<b>" + request.questName.Replace("<", "<\u200B") + "</b> wants to pair. Code: <size=22><b>" +
                 SelriliaServerController.FormatCode(request.code) + "</b></size>", labelStyle);
             GUILayout.Label("Accept only if the headset shows the same code.", dimStyle);
             GUILayout.BeginHorizontal();
@@ -337,26 +339,43 @@ public class SelriliaControlPanel : MonoBehaviour
         GUILayout.Label("Saved next to the file (.selrilia.json) and applied on the next load. Changing the frame reloads the file (upside down: try RDF / RUB).", dimStyle);
     }
 
+    // Each placement field's text as typed: a start such as "-" or "1." that doesn't parse yet, or
+    // parses to the value, stays in the field instead of the value's own text.
+    readonly Dictionary<string, string> typing = new Dictionary<string, string>();
+
     float Nudge(string label, float value, float step)
     {
         GUILayout.BeginHorizontal();
         GUILayout.Label(label, labelStyle, GUILayout.Width(170f));
-        if (GUILayout.Button("−", smallButtonStyle, GUILayout.Width(32f)))
+        string key = expanded + "/" + label;
+        if (GUILayout.Button("−", smallButtonStyle, GUILayout.Width(32f))) {
             value -= step;
+            typing.Remove(key);
+        }
         string shown = value.ToString("0.##", CultureInfo.InvariantCulture);
+        if (typing.TryGetValue(key, out string typed) && (!TryNumber(typed, out float was) || was == value))
+            shown = typed;
         string text = GUILayout.TextField(shown, fieldStyle, GUILayout.Width(80f));
         // Accepts a comma as the decimal mark, so "1,5" parses as 1.5 whatever the system culture.
         // Text that doesn't parse leaves the value unchanged, and so does text left as shown: the
         // two decimals shown would otherwise replace a finer saved value.
-        if (text != shown && float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
-            value = parsed;
-        if (GUILayout.Button("+", smallButtonStyle, GUILayout.Width(32f)))
+        if (text != shown) {
+            typing[key] = text;
+            if (TryNumber(text, out float parsed))
+                value = parsed;
+        }
+        if (GUILayout.Button("+", smallButtonStyle, GUILayout.Width(32f))) {
             value += step;
+            typing.Remove(key);
+        }
         GUILayout.EndHorizontal();
         // Rounds to three decimals so repeated ±step clicks don't pile up float error. For
         // example, 0.1 added three times would otherwise show up as 0.30000001.
         return Mathf.Round(value * 1000f) / 1000f;
     }
+
+    static bool TryNumber(string text, out float value) =>
+        float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
     static string LodLabel(SelriliaServerController.LodInfo lod)
     {

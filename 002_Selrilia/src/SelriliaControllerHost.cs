@@ -95,8 +95,8 @@ public static class SelriliaControllerHost {
          if (PipeExists(pipe)) { UnityEngine.Debug.Log($"[SelriliaControllerHost] a controller already serves {pipe}: kept"); continue; }
          string config = Path.Combine(runDir, $"controller-{i}.toml");
          File.WriteAllText(config, SlotConfig(baseText, pipe, 8080 + i));
-         Start(config, Path.Combine(logsDir, $"controller-{i}.log"), runDir);
-         pending.Add(pipe);
+         // A controller that failed to start is not waited for.
+         if (Start(config, Path.Combine(logsDir, $"controller-{i}.log"), runDir)) pending.Add(pipe);
       }
 
       // Wait only for the controllers we started, up to 10 s.
@@ -127,10 +127,11 @@ public static class SelriliaControllerHost {
          text, $"[kycontroller]\n{pipeToml}\nport = {port}\ntray = false", 1);
    }
 
-   static void Start(string config, string logPath, string workDir) {
+   static bool Start(string config, string logPath, string workDir) {
+      StreamWriter log = null;
       try {
          // Each start truncates this slot's previous log.
-         var log = new StreamWriter(logPath, false, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
+         log = new StreamWriter(logPath, false, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
          var p = new Process {
             StartInfo = new ProcessStartInfo(ControllerExe, $"--config \"{config}\"") {
                UseShellExecute = false, CreateNoWindow = true,
@@ -148,6 +149,8 @@ public static class SelriliaControllerHost {
          };
          p.OutputDataReceived += copy;
          p.ErrorDataReceived += copy;
+         // The log is closed when the controller exits, so a later start of the slot can open it.
+         p.Exited += (_, _) => { lock (log) { log.Dispose(); } };
          p.Start();
          // Reading must begin after Start. Unread redirected output fills its pipe and blocks the
          // controller's writes.
@@ -157,8 +160,11 @@ public static class SelriliaControllerHost {
          AddToJob(p);
          processes.Add(p);
          UnityEngine.Debug.Log($"[SelriliaControllerHost] controller started ({Path.GetFileName(config)}, log {logPath})");
+         return true;
       } catch (Exception e) {
+         log?.Dispose();
          UnityEngine.Debug.LogError($"[SelriliaControllerHost] controller not started: {e.Message}");
+         return false;
       }
    }
 
@@ -397,9 +403,9 @@ enabled = false
    }
 
    /// <summary>
-   /// yyMMddHHmmss plus Z, so the caller must pass a UTC time.
+   /// yyMMddHHmmss plus Z in the Gregorian calendar, so the caller must pass a UTC time.
    /// </summary>
-   static byte[] Time(DateTime t) => Der(0x17, System.Text.Encoding.ASCII.GetBytes(t.ToString("yyMMddHHmmss") + "Z"));
+   static byte[] Time(DateTime t) => Der(0x17, System.Text.Encoding.ASCII.GetBytes(t.ToString("yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + "Z"));
    static byte[] BitString(byte[] bytes) {
       // The leading byte is the unused-bit count, always 0 here because whole bytes are wrapped.
       var v = new byte[bytes.Length + 1];

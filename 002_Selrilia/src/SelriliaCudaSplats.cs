@@ -463,6 +463,10 @@ public class SelriliaCudaSplats : MonoBehaviour
 
     void LateUpdate()
     {
+        // A camera destroyed since its last frame, such as a bonus screen's, leaves its view
+        // behind: released here rather than at the component's end.
+        foreach (var gone in new List<Camera>(views.Keys))
+            if (gone == null) { ReleaseView(views[gone]); views.Remove(gone); }
         if (!Active) return;
 
         // Uses unscaled time so the two-second report continues while the game is paused.
@@ -532,7 +536,8 @@ public class SelriliaCudaSplats : MonoBehaviour
         {
             if (view != null) ReleaseView(view);
             view = CreateView(w, h);
-            if (view == null) return null;
+            // The released view must not stay in the map to be released again.
+            if (view == null) { views.Remove(cam); return null; }
             views[cam] = view;
         }
 

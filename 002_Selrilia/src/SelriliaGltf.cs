@@ -51,7 +51,9 @@ public class SelriliaGltf
 	{
 		var g = new SelriliaGltf { folder = folder };
 		g.Parse(data);
-		g.Instantiate(name, layer);
+		// A failed instance destroys what it got to, so nothing of it stays in the scene.
+		try { g.Instantiate(name, layer); }
+		catch { g.Destroy(); throw; }
 		return g;
 	}
 

@@ -59,6 +59,7 @@ public class SelriliaInputDispatcher : MonoBehaviour {
       // isn't loaded.
       WheelDelta = Vector2.zero;
       textInputBuilder.Length = 0;
+      TextInput = string.Empty;
 
       // The native poll drains the events received from the remote client.
       if (!SelriliaNative.IsLoaded) {

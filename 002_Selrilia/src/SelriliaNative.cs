@@ -232,8 +232,9 @@ public static class SelriliaNative
         SetDllDirectory(pluginDir);
 
         string dllPath = Path.Combine(pluginDir, "selrilia_unity.dll");
-        // A missing DLL returns silently with no warning; IsLoaded stays false.
-        if (!File.Exists(dllPath)) return;
+        // A missing DLL returns silently with no warning; IsLoaded stays false and the default
+        // search order is back.
+        if (!File.Exists(dllPath)) { SetDllDirectory(null); return; }
 
         _dll = LoadLibrary(dllPath);
         // Passing null restores the default DLL search order for the rest of the process.

@@ -110,7 +110,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             { ".glb", "model" }, { ".gltf", "model" }, { ".wav", "sound" }, { ".mp3", "sound" }, { ".ogg", "sound" },
         };
         try {
-            foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)) {
+            foreach (var file in Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true })) {
                 if (!kinds.TryGetValue(Path.GetExtension(file).ToLowerInvariant(), out var kind)) continue;
                 // The name is relative to the folder with forward slashes: "C:\lib\sub\a.glb"
                 // under "C:\lib" becomes "sub/a.glb".

@@ -261,7 +261,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         // The texture is rebuilt only when the screen size changes, and the old one is released
         // first.
         if (camTarget != null && camTarget.width == w && camTarget.height == h) return;
-        if (camTarget != null) camTarget.Release();
+        if (camTarget != null) { camTarget.Release(); Destroy(camTarget); }
         camTarget = new RenderTexture(w, h, 24, RenderTextureFormat.Default) {
             name = "Scenario editor view",
             antiAliasing = 1,
@@ -278,6 +278,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         if (ui != null) ui.PreviewOverride = null;
         preview?.Dispose();
         if (camTarget != null) camTarget.Release();
+        if (cam != null) Destroy(cam.gameObject);
     }
 
     void UpdateCamera() {

@@ -112,8 +112,10 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             // Write the scenario to disk, reread it and check it serializes back to the same text, then delete the test
             // file and restore the name and saved state of the scenario that was open.
             var name = scenario.Str("name");
-            // Taken before the rename, so it holds the original name and can serve as both the
-            // saved text and the reference for the intact check.
+            var wasSaved = savedText;
+            var wasFile = fileName;
+            // Taken before the rename, so it holds the original name and serves as the reference
+            // for the intact check.
             var snapshotText = SelriliaScenarioSchema.Serialize(scenario);
             scenario["name"] = "Self test";
             Save();
@@ -123,10 +125,10 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             var identical = SelriliaScenarioSchema.Serialize(SelriliaScenarioSchema.Parse(reread)) == reread;
             File.Delete(tested);
             scenario["name"] = name;
-            // Marks the restored scenario as saved under its own name rather than under the test
-            // file.
-            savedText = snapshotText;
-            fileName = name;
+            // The saved state and file name are those from before the test's save, so unsaved
+            // edits still count as unsaved.
+            savedText = wasSaved;
+            fileName = wasFile;
             var intact = SelriliaScenarioSchema.Serialize(scenario) == snapshotText;
 
             Debug.Log($"[SelriliaScenarioEditor] self test: {forms} forms built, add {(added ? "ok" : "FAILED")}, undo {(back ? "ok" : "FAILED")}, redo {(redone ? "ok" : "FAILED")}, save and reopen {(identical ? "identical" : "DIFFERENT")}, scenario {(intact ? "unchanged" : "CHANGED")}, {group}");

@@ -797,7 +797,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 if (dBefore == dAfter || dBefore * dAfter > 0) continue;
                 var t = dBefore / (dBefore - dAfter);
                 var hit = Vector2.Lerp(before, after, t) - new Vector2(centre.x, centre.z);
-                if (hit.magnitude <= e.F("radius", 1f)) CrossPortal(e.Str("id", ""), key);
+                if (hit.magnitude <= e.F("radius", 1f) * pose.scale) CrossPortal(e.Str("id", ""), key);
             }
         }
     }
@@ -1132,7 +1132,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 {
                     placedPortalAt = pose.position;
                     placedPortalYaw = Heading(pose.rotation);
-                    receiver.PlaceRoomPortalAt(placedPortalAt, placedPortalYaw, portal.F("radius", 1f));
+                    receiver.PlaceRoomPortalAt(placedPortalAt, placedPortalYaw, portal.F("radius", 1f) * pose.scale);
                 }
             }
         }
@@ -1203,7 +1203,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
                 var pose = Pose(e);
                 placedPortalAt = pose.position;
                 placedPortalYaw = Heading(pose.rotation);
-                receiver.PlaceRoomPortalAt(placedPortalAt, placedPortalYaw, e.F("radius", 1f));
+                receiver.PlaceRoomPortalAt(placedPortalAt, placedPortalYaw, e.F("radius", 1f) * pose.scale);
                 break;
         }
     }

@@ -127,7 +127,7 @@ public class SelriliaScenarioPreview {
         // Only the size is compared. Each caller always passes the same format and depth for its
         // texture, so a size match is enough to reuse it.
         if (rt != null && rt.width == w && rt.height == h) return rt;
-        if (rt != null) rt.Release();
+        if (rt != null) { rt.Release(); UnityEngine.Object.Destroy(rt); }
         rt = new RenderTexture(w, h, depth, format) { name = name, antiAliasing = 1 };
         rt.Create();
         return rt;
@@ -434,6 +434,8 @@ public class SelriliaScenarioPreview {
             roomKey = key;
             DestroyRoom();
             RoomProblem = null;
+            // A read still running for the room before is dropped with it.
+            roomReading = null;
             if (model.Length > 0) {
                 string full = null;
                 // A path that GetFullPath rejects is reported as not found.

@@ -639,8 +639,11 @@ public static class SelriliaScenarioSchema
     public static List<string> Validate(JObj scenario, Func<string, bool> fileExists)
     {
         var issues = new List<string>();
-        // Element ids must be unique: ToDictionary throws ArgumentException on a repeated id.
-        var byId = scenario.Objects("elements").ToDictionary(e => e.Str("id", ""), e => e);
+        // Element ids must be unique: a repeated id is reported, and references reach its first
+        // element, as FindElement does.
+        var byId = new Dictionary<string, JObj>();
+        foreach (var e in scenario.Objects("elements"))
+            if (!byId.TryAdd(e.Str("id", ""), e)) issues.Add("\"" + e.Str("name", "") + "\": its id \"" + e.Str("id", "") + "\" is already used");
         Action<JObj, ScenarioType[], JObj, string> check = (rule, registry, p, what) =>
         {
             var rname = rule.Str("name", "").Length > 0 ? rule.Str("name", "") : rule.Str("id", "");

@@ -781,7 +781,7 @@ public class SelriliaServerUI : MonoBehaviour
         shownRequest = pending.Count > 0 ? pending[0] : null;
         root.Q("pairing-modal").EnableInClassList("k-modal--visible", shownRequest != null);
         if (shownRequest == null) return;
-        SetText("pairing-name", "\"" + shownRequest.questName + "\" wants to pair with " + controller.ServerName + ".");
+        SetText("pairing-name", "\"" + shownRequest.questName.Replace("<", "<\u200B") + "\" wants to pair with " + controller.ServerName + ".");
         SetText("pairing-code", SelriliaServerController.FormatCode(shownRequest.code));
     }
 

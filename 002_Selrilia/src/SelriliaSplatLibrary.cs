@@ -180,6 +180,8 @@ public class SelriliaSplatLibrary : MonoBehaviour
         // The old listing is cleared at once, so the headset sees an empty list until the first
         // scan merges.
         items = new List<Item>();
+        // A scan of the folder before is dropped, so its files never merge into this one.
+        scanTask = null;
         nextScan = 0; // force a scan on the next update
         if (save) { SelriliaPcSettings.Current.libraryFolder = path; SelriliaPcSettings.Save(); }
         Debug.Log($"[SelriliaSplatLibrary] folder '{path}'");

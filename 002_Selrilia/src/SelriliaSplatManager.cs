@@ -470,6 +470,9 @@ public class SelriliaSplatManager : MonoBehaviour
 
         if (handle.GameObject != null) Destroy(handle.GameObject);
         if (handle.Asset != null) Destroy(handle.Asset);
+        // A file not yet handed to the rasterizer is released here; a streamed one is released
+        // by its stream.
+        handle.Rad?.Dispose();
         handle.Rad = null;
         Report("Splat déchargé : " + Path.GetFileName(fullPath));
         SplatUnloaded?.Invoke(fullPath);
@@ -599,7 +602,7 @@ public class SelriliaSplatManager : MonoBehaviour
             int badKeys = keys.Count(k => float.IsNaN(k) || float.IsInfinity(k));
             // Positive depth keys are counted as behind the camera.
             int behind = keys.Count(k => k > 0);
-            sb.AppendLine($"    depth keys: min={keys.Min():F2} max={keys.Max():F2} nan/inf={badKeys:N0} behind camera(z>0)={behind:N0} " +
+            sb.AppendLine($"    depth keys: min={keys.DefaultIfEmpty().Min():F2} max={keys.DefaultIfEmpty().Max():F2} nan/inf={badKeys:N0} behind camera(z>0)={behind:N0} " +
                           $"sorted ascending={IsMostlyAscending(keys):P1}");
             // All-zero keys together with repeated indices are taken as a sign that the sort pass
             // never wrote its keys.

@@ -123,7 +123,8 @@ namespace UnityEngine
             return keep;
         }
 
-        internal static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]+>", "").Trim();
+        /// <summary>The text as rich text shows it: its tags drawn as styles, anything else kept.</summary>
+        internal static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", @"</?(b|i|size|color|material|quad)\b[^>]*>", "").Trim();
 
         public static bool Button(Rect position, string text, GUIStyle style) => Control("button", text, null) != null;
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }

@@ -110,9 +110,13 @@ public class HeadsetServerTests : IDisposable
         // The saved two players fill the server: a third is told it is full.
         using var c = new Headset(0xC3);
         Assert.Equal(VRTrackingPacket.SlotServerFull, c.Track(Standing).assignedSlot);
+        // Its library command is taken, with no player behind it, and a replay of it is refused.
+        c.Control(VRTrackingPacket.PacketTypeLibraryCommand, SelriliaLibraryProtocol.EncodeCommand(SelriliaLibraryProtocol.Command.UnloadAll, ""));
+        c.Resend(0);
         server.Send("wait 0.2\nshow\n");
         server.WaitFor("[show]");
         Assert.Contains("Main Camera #MainCamera pos (0.50, 1.70, 0.20) rot (0.00, 90.00, 0.00)", server.Output);
+        Assert.Single(Regex.Matches(server.Output, "headset: UnloadAll"));
 
         // b keeps tracking while a is silent: a leaves after 5 s, and a newcomer takes the free slot 0.
         for (int i = 0; i < 14; i++) { b.Track(Standing); Thread.Sleep(400); }

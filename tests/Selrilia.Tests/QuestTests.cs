@@ -45,6 +45,9 @@ public class QuestTests : IDisposable
     /// <summary>A token marks the headset as paired, so the menu does not open on the servers view by itself.</summary>
     const string Token = "selrilia_token=a.b.c";
 
+    /// <summary>The TLS pin that the video's connection needs.</summary>
+    static readonly string Fingerprint = "selrilia_tls_fp=sha256:" + string.Join(":", Enumerable.Repeat("ab", 32));
+
     /// <summary>The provisioning line with the server's tracking key.</summary>
     string Key => "selrilia_tracking_key=" + File.ReadAllText(Path.Combine(dir, "pc", "secure", "tracking.key"));
 
@@ -122,6 +125,9 @@ public class QuestTests : IDisposable
         using var quest = Quest(Key, Token);
         quest.WaitFor("[SelriliaQuestClient] Connected to server at 127.0.0.1:7777");
         server.WaitFor("[SelriliaVRServerReceiver] player 0 (client ");
+        // Without a TLS pin the server cannot be verified: the video does not connect.
+        quest.WaitFor("No TLS fingerprint provisioned: server certificate cannot be verified; not connecting");
+        Assert.DoesNotContain("Created client for", quest.Output);
         server.Dispose();
         quest.WaitFor("no answer from 127.0.0.1:7777 for 5 s: reopening the UDP socket");
         using var again = Server();
@@ -184,7 +190,10 @@ public class QuestTests : IDisposable
     [Fact]
     public void TheServersViewAddsAPcByAddressAndForgetsIt()
     {
-        using var quest = Quest("selrilia_tracking_key=" + FixedKey, Token);
+        // Cleared credentials take the former server's identity with them, so the new ones are not kept as its pairing.
+        Directory.CreateDirectory(Path.Combine(dir, "hs"));
+        File.WriteAllText(Path.Combine(dir, "hs", "playerprefs.json"), "{\"Selrilia_Server_Id\": \"pc-old\", \"Selrilia_Server_Name\": \"Old PC\"}");
+        using var quest = Quest("selrilia_clear_credentials=1", "selrilia_tracking_key=" + FixedKey, Token);
         quest.Send(OpenMenu + Press(-350, -450) + Press(0, -320));
         ScreenWith(quest, "#Title \"Add a PC by its address\"");
         // Keys 1, '.', 2 and '.' again; the address is refused.
@@ -227,8 +236,7 @@ public class QuestTests : IDisposable
     public void TheVideoStreamsFromThePcsControllerAndRecenters()
     {
         using var server = Server();
-        string fingerprint = "sha256:" + string.Join(":", Enumerable.Repeat("ab", 32));
-        using var quest = Quest(Key, Token, "selrilia_tls_fp=" + fingerprint);
+        using var quest = Quest(Key, Token, Fingerprint);
         quest.WaitFor("[SelriliaVideo] streaming from 127.0.0.1:8080");
         server.WaitFor("[selrilia] session 0: client 127.0.0.1:");
         Assert.Contains("[SelriliaClient] Created client for 127.0.0.1:8080", quest.Output);
@@ -390,7 +398,7 @@ public class QuestTests : IDisposable
         using var host = QuestIn("h1", Key, Token);
         host.WaitFor("[SelriliaColoc] role Pending -> Host (slot 0)");
         host.WaitFor("[SelriliaColoc] hosting group ");
-        using var guest = QuestIn("h2", Key, Token);
+        using var guest = QuestIn("h2", Key, Token, Fingerprint);
         guest.WaitFor("[SelriliaColoc] role Pending -> Guest (slot 1)");
         guest.WaitFor("[SelriliaColoc] joined group ");
         string group = Regex.Match(host.Output, @"hosting group ([0-9a-f-]+)").Groups[1].Value;

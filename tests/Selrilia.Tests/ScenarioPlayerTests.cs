@@ -85,6 +85,19 @@ public class ScenarioPlayerTests
         Assert.Equal(0.4f, player.LoadedSoundLength("bell"), 2);
         Assert.True(player.Ended);
         Assert.Contains("\"bell\" ended", Log);
+
+        // A sound played again while it fades out goes on after the fade's time.
+        Wav("hum.wav", 5);
+        Play(Scenario("{\"id\": \"hum\", \"type\": \"sound\", \"file\": \"hum.wav\"}",
+            "{\"id\": \"play\", \"trigger\": {\"type\": \"operator\", \"label\": \"Play\"}, \"actions\": [{\"type\": \"playSound\", \"target\": \"hum\"}]},"
+            + " {\"id\": \"again\", \"trigger\": {\"type\": \"operator\", \"label\": \"Again\"}, \"actions\": [{\"type\": \"stopSound\", \"target\": \"hum\", \"fade\": 1.5},"
+            + " {\"type\": \"playSound\", \"target\": \"hum\", \"delay\": 0.2}]}"), 0);
+        Engine.RunFor(10, () => player.LoadedSoundLength("hum") > 0);
+        player.PressOperator("play");
+        Engine.RunFor(0.2);
+        player.PressOperator("again");
+        Engine.RunFor(2);
+        Assert.True(GameObject.Find("Scenario sound hum").GetComponent<AudioSource>().isPlaying, Log);
     }
 
     [Fact]
@@ -125,11 +138,14 @@ public class ScenarioPlayerTests
     public void APortalThatLeadsSomewhereSwapsTheSidesOnceEveryoneIsThrough()
     {
         Play(Scenario("{\"id\": \"here\", \"type\": \"splat\", \"visibleAtStart\": true}, {\"id\": \"there\", \"type\": \"model\"},"
-            + " {\"id\": \"door\", \"type\": \"portal\", \"leadsTo\": [\"there\"], \"openAtStart\": true}",
+            + " {\"id\": \"door\", \"type\": \"portal\", \"leadsTo\": [\"there\"], \"openAtStart\": true, \"transform\": {\"position\": {\"z\": 2}, \"scale\": 2}}",
             "{\"id\": \"c\", \"trigger\": {\"type\": \"portalCrossed\", \"portal\": \"door\", \"who\": \"any\"}, \"conditions\": {\"items\": "
             + "[{\"type\": \"portalOpen\", \"portal\": \"door\"}]}, \"actions\": [{\"type\": \"setVariable\", \"name\": \"first\", \"value\": true}]}"), 0.2);
         Assert.True(player.State("door").open);
-        player.ForceCross("door", -1);
+        // Player 1 walks through the ring 1.5 m from its centre: inside it at scale 2.
+        player.MoveSimulated(-1, 1.5f, 1f);
+        Engine.RunFor(0.1);
+        player.MoveSimulated(-1, 1.5f, 3f);
         Engine.RunFor(0.1);
         Assert.Equal(true, player.Variables["first"]);
         Assert.True(player.State("here").visible && !player.State("there").visible);

@@ -43,6 +43,10 @@ public class ScenarioRuleTests
         string text = SelriliaScenarioSchema.Serialize(s);
         Assert.Equal(text, SelriliaScenarioSchema.Serialize(SelriliaScenarioSchema.Parse(text)));
         Assert.Contains("Rule \"r\": action \"Show\" has no element", SelriliaScenarioSchema.Validate(s, null));
+        // A repeated id is one of the problems, not a failure of the check.
+        JObj twice = SelriliaScenarioSchema.Parse("{\"format\": \"splatara-scenario\", \"version\": 1,"
+            + " \"elements\": [{\"id\": \"z\", \"type\": \"zone\"}, {\"id\": \"z\", \"name\": \"Other\", \"type\": \"zone\"}]}");
+        Assert.Contains("\"Other\": its id \"z\" is already used", SelriliaScenarioSchema.Validate(twice, null));
 
         Assert.Throws<FormatException>(() => SelriliaScenarioSchema.Parse("{\"format\": \"other\", \"version\": 1}"));
         Assert.Throws<FormatException>(() => SelriliaScenarioSchema.Parse("{\"format\": \"splatara-scenario\", \"version\": 2}"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,10 +20,16 @@ public class SecureTests : IDisposable
     [Fact]
     public void SecureProfileFilesAreBoundTogetherAndRegeneratedAsAPair()
     {
-        string dir = SelriliaSecureProfile.Ensure(Path.Combine(HostRun.TempDir(), "secure"));
+        // Made under a culture whose calendar is not the Gregorian one, it is still valid now.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        string dir;
+        try { dir = SelriliaSecureProfile.Ensure(Path.Combine(HostRun.TempDir(), "secure")); }
+        finally { CultureInfo.CurrentCulture = culture; }
         string certPath = Path.Combine(dir, "server_cert.pem");
         var cert = X509Certificate2.CreateFromPemFile(certPath, Path.Combine(dir, "server_key.pem"));
         Assert.True(cert.HasPrivateKey);
+        Assert.InRange(DateTime.Now, cert.NotBefore, cert.NotAfter);
         Assert.Equal("sha256:" + string.Join(":", Array.ConvertAll(SHA256.HashData(cert.RawData), b => b.ToString("x2"))),
             File.ReadAllText(Path.Combine(dir, "tls-fingerprint.txt")));
         Assert.Contains($"tls_cert = \"{certPath}\"", File.ReadAllText(Path.Combine(dir, "selrilia_secure.toml")));

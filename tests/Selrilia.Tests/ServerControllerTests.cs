@@ -77,7 +77,10 @@ public class ServerControllerTests
             Assert.Equal(3, credentials["selrilia_token"].Split('.').Length);
             Assert.True(headset.Ask(new P.Message { type = P.Type.Discover, questId = 0x51 }).paired);
 
-            refused.Start(0x52, "Quest 3 · 0052");
+            // Its name's markup is shown as text, so it cannot hide or fake the code.
+            refused.Start(0x52, "Quest 3 · <b>0052</b>");
+            server.Send("wait 0.2\nshow\n");
+            server.WaitFor("label Quest 3 · <\u200Bb>0052<\u200B/b> wants to pair.");
             server.Send("click Refuse\n");
             P.Message refusal = refused.Poll();
             for (int i = 0; i < 25 && refusal.status == P.Status.None; i++, Thread.Sleep(200)) refusal = refused.Poll();
@@ -149,8 +152,11 @@ public class ServerControllerTests
         File.WriteAllText(Path.Combine(lib, "b.ply.selrilia.json"), "{\"position\":{\"y\":1.004},\"hasView\":true,\"viewPosition\":{\"x\":1,\"y\":1.5,\"z\":4},\"viewTanHalf\":0.5}");
         using var server = Nebula($"--selrilia-library={lib}");
         server.Send("click Bitrate chosen\nset Bitrate: 80\nclick Only the host steers\nclick b.ply Load\nwait 0.5\nclick b.ply Place\n"
-            + "click Left / right (m) +\nclick Source frame\nwait 0.5\nshow\n");
+            + "click Left / right (m) +\nset Forward / back (m) -\nwait 0.1\nshow\nclick Source frame\nwait 0.5\nshow\n");
         server.WaitFor("stream slot 1: state 2, bitrate 80 Mbit/s");
+        // A number being typed keeps its start in the field.
+        server.WaitFor("[show]", 3);
+        Assert.Matches(@"field Forward / back \(m\): -\r?\n", server.Output.Split("[show]")[2]);
         Assert.Contains("label Every headset's sticks move the whole group.", server.Output.Split("[show]")[^1]);
         Assert.Contains("b.ply Loaded 2 KB pos (0.10, 1.00, 0.00)", server.Output);
         string placement = File.ReadAllText(Path.Combine(lib, "b.ply.selrilia.json"));

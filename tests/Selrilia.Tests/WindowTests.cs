@@ -104,7 +104,7 @@ public class WindowTests
     public void TheEditorOpensEditsChecksAndPassesItsSelfTest()
     {
         WriteScenario();
-        using var window = Window("--selrilia-editor --selrilia-scenario=tour --selrilia-editor-selftest --selrilia-editor-select=door");
+        using var window = Window("--selrilia-editor --selrilia-scenario=tour --selrilia-editor-selftest --selrilia-editor-select=door --selrilia-editor-view=30,20,8");
         window.WaitFor("[SelriliaScenarioEditor] self test:");
         Assert.Equal("self test: 6 forms built, add ok, undo ok, redo ok, save and reopen identical, scenario unchanged, "
             + "drop into a group ok, back out ok, undo ok", System.Text.RegularExpressions.Regex.Match(window.Output, "self test: .*").Value.Trim());
@@ -113,6 +113,7 @@ public class WindowTests
         window.WaitFor("label \"CHECKS (1)\"");
         Assert.Contains("Rule \"rule-3\": no action", LastShow(window));
         Assert.Contains("label \"Zone 1\"", LastShow(window));
+        Assert.Matches(@"Scenario editor camera pos \S+ \S+ \S+ rot \(20\.00, 30\.00, 0\.00\)", LastShow(window));
         // A settings field is an edit of its own that rebuilds the fields it shows or hides.
         window.Send("click circle ▾\nclick rectangle\nwait 0.3\nshow\n");
         window.WaitFor("label \"Width X (m)\"");

@@ -293,7 +293,7 @@ namespace Selrilia
                 }
 
                 // Server certificate: verify against the provisioned fingerprint.
-                // Without it (development login), fall back to no verification (LAN only).
+                // Without it the server cannot be told from an impostor, so no connection.
                 if (!string.IsNullOrEmpty(tlsFingerprint))
                 {
                     int cfRes = kyclient_connect_config_set_tls_fingerprint(config, tlsFingerprint);
@@ -305,8 +305,8 @@ namespace Selrilia
                 }
                 else
                 {
-                    Debug.LogWarning("[SelriliaClient] No TLS fingerprint provisioned: server certificate NOT verified (LAN only)");
-                    kyclient_connect_config_skip_tls_verification(config);
+                    Debug.LogError("[SelriliaClient] No TLS fingerprint provisioned: server certificate cannot be verified; not connecting");
+                    return IntPtr.Zero;
                 }
 
                 // Streamer port override

@@ -275,8 +275,12 @@ public class SelriliaColocation : MonoBehaviour
                 return;
             }
             // A role switch during advertisement ends this run before the group is stored or the
-            // anchor is shared.
-            if (gen != generation) { return; }
+            // anchor is shared, and stops the advertisement unless the device is host again.
+            if (gen != generation)
+            {
+                if (CurrentRole != Role.Host) await OVRColocationSession.StopAdvertisementAsync();
+                return;
+            }
             // The advertisement's uuid is the group the anchor is shared to and the one guests
             // load from.
             groupUuid = adv.Value;
@@ -300,6 +304,7 @@ public class SelriliaColocation : MonoBehaviour
     {
         if (CurrentRole != Role.Host || reanchoring) return;
         reanchoring = true;
+        int gen = generation;
         try
         {
             Debug.Log("[SelriliaColoc] re-anchoring at the current head pose");
@@ -316,6 +321,8 @@ public class SelriliaColocation : MonoBehaviour
             // pointing at the erased anchor.
             PlayerPrefs.DeleteKey(PrefsAnchorKey);
             var fresh = await CreateAnchor();
+            // The role changed while creating: the anchor belongs to a stale run, as in RunHost.
+            if (gen != generation) { if (fresh != null) Destroy(fresh.gameObject); return; }
             anchor = fresh;
             if (anchor == null) return;
             SetAnchorId(anchor.Uuid);

@@ -1775,6 +1775,15 @@ namespace Selrilia.VR
             {
                 Destroy(occludeMaterial);
             }
+            // The guided edges' and merged mode's own targets and materials.
+            foreach (RenderTexture rt in new[] { roomUV, coarseCamDepth, refinedCamDepth, camHalf, camLow })
+            {
+                if (rt != null) rt.Release();
+            }
+            foreach (Material m in new[] { refineMaterial, roomDebugMaterial, proximityMaterial, proximityCoarseMaterial })
+            {
+                if (m != null) Destroy(m);
+            }
         }
     }
 }

@@ -107,6 +107,8 @@ namespace Selrilia.VR
             if (SelriliaNative.selrilia_session_init((uint)slot, $"{controllerAddress}-{slot}") != 0)
             {
                 Debug.LogError($"[SelriliaPlayerViews] native session init failed for slot {slot}: {SelriliaNative.GetError()}");
+                // The capture set up above is released with the session.
+                SelriliaNative.selrilia_session_destroy((uint)slot);
                 return view;
             }
             view.sessionStarted = true;

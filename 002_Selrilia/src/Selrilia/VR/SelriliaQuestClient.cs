@@ -1065,12 +1065,14 @@ namespace Selrilia.VR
                 // Re-arm receiving
                 udpClient.BeginReceive(OnUdpReceive, null);
             }
-            catch (SocketException)
+            catch (ObjectDisposedException) { }
+            catch (Exception e)
             {
-                // A "port unreachable" while the server was briefly gone: keep receiving.
+                // A "port unreachable" while the server was briefly gone, or a handler that
+                // failed: keep receiving.
+                if (!(e is SocketException)) Debug.LogException(e);
                 try { udpClient?.BeginReceive(OnUdpReceive, null); } catch { }
             }
-            catch { }
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Selrilia.VR
 
         private void EnsureQuad()
         {
-            if (cam == null)
+            if (cam != Camera.main)
             {
                 cam = Camera.main;
             }
@@ -75,6 +75,7 @@ namespace Selrilia.VR
 
             if (quad != null)
             {
+                Destroy(quad.GetComponent<MeshFilter>().sharedMesh);
                 Destroy(quad.gameObject);
             }
 
@@ -226,6 +227,7 @@ namespace Selrilia.VR
         {
             if (quad != null)
             {
+                Destroy(quad.GetComponent<MeshFilter>().sharedMesh);
                 Destroy(quad.gameObject);
             }
             if (material != null)

@@ -300,13 +300,16 @@ namespace Selrilia.VR
             applied = true;
 
             // Clearing runs before the file and the extras, so credentials delivered in the same
-            // launch survive it. The server IP, id, name and remote list are not cleared.
+            // launch survive it. The server id and name go with the credentials, so new ones are
+            // never kept under the old server; the server IP and remote list are not cleared.
             if (GetIntExtra("selrilia_clear_credentials", 0) == 1)
             {
                 PlayerPrefs.DeleteKey(TokenKey);
                 PlayerPrefs.DeleteKey(FingerprintKey);
                 PlayerPrefs.DeleteKey(TrackingKeyKey);
                 PlayerPrefs.DeleteKey(PairedServersKey);
+                PlayerPrefs.DeleteKey(ServerIdKey);
+                PlayerPrefs.DeleteKey(ServerNameKey);
                 Debug.Log("[SelriliaProvisioning] Credentials cleared");
             }
             // The file is read first and the extras afterwards, so an extra overrides the same key
@@ -344,7 +347,7 @@ namespace Selrilia.VR
                 VRTrackingAuth.SetKeyHex(null);
             }
             Debug.Log("[SelriliaProvisioning] JWT " + (IsProvisioned ? "present" : "absent (dev Basic login)")
-                      + ", TLS pin " + (TlsFingerprint.Length > 0 ? "present" : "absent (TLS NOT verified)")
+                      + ", TLS pin " + (TlsFingerprint.Length > 0 ? "present" : "absent (no video connection)")
                       + ", tracking " + (VRTrackingAuth.Enabled ? "signed" : "unsigned"));
         }
 
@@ -373,6 +376,8 @@ namespace Selrilia.VR
                         PlayerPrefs.DeleteKey(FingerprintKey);
                         PlayerPrefs.DeleteKey(TrackingKeyKey);
                         PlayerPrefs.DeleteKey(PairedServersKey);
+                        PlayerPrefs.DeleteKey(ServerIdKey);
+                        PlayerPrefs.DeleteKey(ServerNameKey);
                         nonEmpty = true;
                         Debug.Log("[SelriliaProvisioning] Credentials cleared");
                         continue;

@@ -11,7 +11,7 @@ namespace Selrilia.VR
         [Header("Client Configuration")]
         public string defaultServerIp = "192.168.1.97";
         public int defaultServerPort = 7777;
-        public SelriliaQuestVideoReceiver.DisplayMode displayMode = SelriliaQuestVideoReceiver.DisplayMode.CurvedScreen;
+        public SelriliaQuestVideoReceiver.DisplayMode displayMode = SelriliaQuestVideoReceiver.DisplayMode.FullImmersionVR;
 
         void Awake()
         {
@@ -86,7 +86,7 @@ namespace Selrilia.VR
             videoReceiver.serverIp = client.serverIp;
             videoReceiver.useNativeSelriliaClient = true;
             videoReceiver.controllerPort = 8080;
-            videoReceiver.displayMode = SelriliaQuestVideoReceiver.DisplayMode.FullImmersionVR;
+            videoReceiver.displayMode = displayMode;
             videoReceiver.screenDistance = 1.0f;
             videoReceiver.screenWidth = 3.5f;
             videoReceiver.screenHeight = 3.5f;

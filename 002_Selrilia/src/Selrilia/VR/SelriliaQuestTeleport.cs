@@ -166,6 +166,8 @@ namespace Selrilia.VR
                 // The hand's pointer pose.
                 if (!SelriliaHandInput.TryPointer(false, out origin, out rotation))
                 {
+                    // No pose, no landing point: a release now must not teleport to an old one.
+                    hasTarget = false;
                     Show(false);
                     return;
                 }
@@ -176,6 +178,7 @@ namespace Selrilia.VR
                 {
                     if (!right.TryGetFeatureValue(CommonUsages.devicePosition, out origin) || !right.TryGetFeatureValue(CommonUsages.deviceRotation, out rotation))
                     {
+                        hasTarget = false;
                         Show(false);
                         return;
                     }

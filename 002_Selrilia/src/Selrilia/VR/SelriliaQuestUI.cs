@@ -217,8 +217,8 @@ namespace Selrilia.VR
 
         public void OnIpSubmitted(string newIp)
         {
-            // An empty submission, such as a cleared field, keeps the current address.
-            if (string.IsNullOrEmpty(newIp))
+            // An empty submission, such as a cleared field or only spaces, keeps the current address.
+            if (string.IsNullOrWhiteSpace(newIp))
                 return;
             newIp = newIp.Trim();
 

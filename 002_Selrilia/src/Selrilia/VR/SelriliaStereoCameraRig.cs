@@ -796,6 +796,17 @@ namespace Selrilia.VR
                 rightDepthRT = null;
             }
 
+            // The scene depth targets come back on demand through SceneDepthTarget.
+            foreach (RenderTexture rt in new[] { leftSceneDepthRT, rightSceneDepthRT })
+            {
+                if (rt != null)
+                {
+                    rt.Release();
+                    DestroyImmediate(rt);
+                }
+            }
+            leftSceneDepthRT = rightSceneDepthRT = null;
+
             if (stereoTargetTexture != null)
             {
                 stereoTargetTexture.Release();

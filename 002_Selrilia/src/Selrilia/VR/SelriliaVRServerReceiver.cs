@@ -291,6 +291,8 @@ namespace Selrilia.VR
             {
                 Debug.LogError($"[SelriliaVRServerReceiver] Failed to bind port {listenPort}: {e.Message}");
                 isListening = false;
+                udpServer?.Close();
+                udpServer = null;
             }
         }
 
@@ -318,6 +320,10 @@ namespace Selrilia.VR
         /// <summary>Scans already finished: their re-sent chunks are
         /// acknowledged but never saved twice.</summary>
         private readonly HashSet<uint> roomScansDone = new HashSet<uint>();
+        /// <summary>The newest signed packet taken from each client id: kept past its player,
+        /// which a client that never registered or timed out has not.</summary>
+        private readonly Dictionary<uint, (long unixMs, uint sequence)> acceptedStamps =
+            new Dictionary<uint, (long unixMs, uint sequence)>();
 
         private void ReceiveWorker()
         {
@@ -409,21 +415,27 @@ namespace Selrilia.VR
                         }
                         // After the full-server refusal and before any tracked
                         // state changes.
-                        if (VRTrackingAuth.Enabled && player != null)
+                        if (VRTrackingAuth.Enabled)
                         {
                             // The MAC proves authenticity; the timestamp and sequence
                             // number prove freshness. Equal timestamps fall back to
                             // the sequence number; a timestamp must never move
-                            // backwards.
-                            if (sentAt < player.lastAcceptedUnixMs ||
-                                (sentAt == player.lastAcceptedUnixMs
-                                    && packet.sequenceNumber <= player.lastAcceptedSequence))
+                            // backwards. Kept by client id, so that the control
+                            // packets of a client without a player are checked too.
+                            acceptedStamps.TryGetValue(packet.clientId, out var last);
+                            if (sentAt < last.unixMs ||
+                                (sentAt == last.unixMs
+                                    && packet.sequenceNumber <= last.sequence))
                             {
                                 RejectPacket(remote, "replayed or out-of-order", skewMs);
                                 continue;
                             }
-                            player.lastAcceptedUnixMs = sentAt;
-                            player.lastAcceptedSequence = packet.sequenceNumber;
+                            acceptedStamps[packet.clientId] = (sentAt, packet.sequenceNumber);
+                            if (player != null)
+                            {
+                                player.lastAcceptedUnixMs = sentAt;
+                                player.lastAcceptedSequence = packet.sequenceNumber;
+                            }
                         }
                         if (player == null)
                         {
@@ -681,8 +693,12 @@ namespace Selrilia.VR
             // Throughput counter.
             if (Time.unscaledTime - lastFpsCheckTime >= 1.0f)
             {
-                packetsPerSecond = (float)packetCounter / (Time.unscaledTime - lastFpsCheckTime);
-                packetCounter = 0;
+                // Under the lock that the receive thread counts under, so no count is lost.
+                lock (packetLock)
+                {
+                    packetsPerSecond = (float)packetCounter / (Time.unscaledTime - lastFpsCheckTime);
+                    packetCounter = 0;
+                }
                 lastFpsCheckTime = Time.unscaledTime;
             }
 
