@@ -25,8 +25,6 @@ namespace Selrilia.VR {
         internal bool snapTurnArmed = true;
         internal ulong packetsReceived;
         internal double lastReceiveSeconds;
-        internal long lastAcceptedUnixMs;
-        internal uint lastAcceptedSequence;
         internal Vector3 locomotionOffset;
         internal float locomotionYaw;
         internal uint lastTeleportId;

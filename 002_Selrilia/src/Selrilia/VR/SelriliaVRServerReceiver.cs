@@ -431,11 +431,6 @@ namespace Selrilia.VR
                                 continue;
                             }
                             acceptedStamps[packet.clientId] = (sentAt, packet.sequenceNumber);
-                            if (player != null)
-                            {
-                                player.lastAcceptedUnixMs = sentAt;
-                                player.lastAcceptedSequence = packet.sequenceNumber;
-                            }
                         }
                         if (player == null)
                         {
