@@ -48,7 +48,6 @@ typedef struct { int jwt; char *user, *password, *token; } Credentials;
 typedef struct {
     char *host, *fingerprint;
     uint16_t port, streamerPort;
-    bool skipTlsVerification;
     Credentials *credentials;
 } ConnectConfig;
 typedef struct { int video, audio; } Protocol;
@@ -160,12 +159,6 @@ int kyclient_connect_config_default(const char *host, Credentials *credentials, 
     c->credentials = credentials;
     *out_config = c;
     return OK;
-}
-
-void kyclient_connect_config_skip_tls_verification(ConnectConfig *config) {
-    if (!config) return;
-    config->skipTlsVerification = true;
-    say(LOG_INFO, "connect config: server certificate verification off");
 }
 
 /* "sha256:" and 32 colon-separated hex pairs, as the caller provisions it. */
@@ -540,7 +533,7 @@ Client *kyclient_client_new(ConnectConfig *connect_config, bool metrics) {
     Credentials *cr = connect_config->credentials;
     say(LOG_INFO, "client for %s:%u (%s, %s)", connect_config->host, port_of(c),
         !cr ? "no credentials" : cr->jwt ? "JWT token set" : "Basic login set",
-        connect_config->fingerprint ? "TLS fingerprint set" : connect_config->skipTlsVerification ? "no TLS fingerprint" : "TLS defaults");
+        connect_config->fingerprint ? "TLS fingerprint set" : "TLS defaults");
     return c;
 }
 

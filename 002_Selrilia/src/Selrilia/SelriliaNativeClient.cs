@@ -35,8 +35,6 @@ namespace Selrilia
             IntPtr credentials,
             out IntPtr out_config);
 
-        [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)] private static extern void kyclient_connect_config_skip_tls_verification(IntPtr config);
-
         // Server certificate fingerprint
         [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)] private static extern int kyclient_connect_config_set_tls_fingerprint(
             IntPtr config, [MarshalAs(UnmanagedType.LPUTF8Str)] string fingerprint);
