@@ -32,8 +32,6 @@ namespace Meta.XR.AI.AgentBridge.Telemetry
             // sending the event is swallowed, and the event is dropped.
             try
             {
-                string eventId = Guid.NewGuid().ToString();
-
                 UnifiedEventData eventData = new UnifiedEventData(eventName)
                 {
                     isEssential = isEssential,
