@@ -335,13 +335,13 @@ namespace Selrilia.VR
         {
             // Read before the loader initializes: the extra decides whether
             // the feature ever starts.
-            int disabled = SelriliaQuestProvisioning.GetIntExtra(
+            int fromExtra = SelriliaQuestProvisioning.GetIntExtra(
                 "selrilia_occlusion", -1);
             // -1 means the extra is absent and the stored setting stands. 0 turns occlusion off;
             // any other value turns it on.
-            if (disabled >= 0)
+            if (fromExtra >= 0)
             {
-                SelriliaQuestScene.OcclusionEnabled = disabled != 0;
+                SelriliaQuestScene.OcclusionEnabled = fromExtra != 0;
             }
             occlusionEnabled = SelriliaQuestScene.OcclusionEnabled;
         }
@@ -745,15 +745,15 @@ namespace Selrilia.VR
                                !reprojectionNow[0].Equals(depthMatricesNow[0]);
                 if (depthChanged)
                 {
-                    float fresh = now - depthFrameAt;
-                    bool gapOk = hasDepthFrame && fresh < 0.25f;
+                    float gap = now - depthFrameAt;
+                    bool gapOk = hasDepthFrame && gap < 0.25f;
                     if (gapOk)
                     {
                         // This is a running estimate of the depth cadence. Each gap is clamped to
                         // 1/120..0.1 s and blended in at 10%. Example: an estimate of 33.3 ms and
                         // a new gap of 50 ms give 33.3 + 0.1 * (50 - 33.3) = 35.0 ms.
                         depthInterval = Mathf.Lerp(depthInterval,
-                            Mathf.Clamp(fresh, 1.0f / 120.0f, 0.100f), 0.1f);
+                            Mathf.Clamp(gap, 1.0f / 120.0f, 0.100f), 0.1f);
                     }
                     else
                     {
@@ -957,10 +957,10 @@ namespace Selrilia.VR
                 }
                 // Without stereo, both eyes fall back to the camera position.
                 keepCommands.SetGlobalVector(RoomEye0Id, cam.stereoEnabled
-                    ? (Vector4)cam.GetStereoViewMatrix(Camera.StereoscopicEye.Left).inverse.GetColumn(3)
+                    ? cam.GetStereoViewMatrix(Camera.StereoscopicEye.Left).inverse.GetColumn(3)
                     : (Vector4)cam.transform.position);
                 keepCommands.SetGlobalVector(RoomEye1Id, cam.stereoEnabled
-                    ? (Vector4)cam.GetStereoViewMatrix(Camera.StereoscopicEye.Right).inverse.GetColumn(3)
+                    ? cam.GetStereoViewMatrix(Camera.StereoscopicEye.Right).inverse.GetColumn(3)
                     : (Vector4)cam.transform.position);
                 keepCommands.SetRenderTarget(roomUV);
                 keepCommands.DrawProcedural(Matrix4x4.identity, keepMaterial, 2,
