@@ -264,7 +264,7 @@ namespace Selrilia.VR
             try
             {
                 udpServer = new UdpClient();
-                // BINARY PARITY (SPEC4b.md): the native host sets SO_REUSEADDR
+                // The native host sets SO_REUSEADDR
                 // before binding and ignores the Windows ICMP port-unreachable
                 // reset; without them the Unity host failed at startup whenever a
                 // previous instance still held the port (TIME_WAIT), and one stray
@@ -351,14 +351,14 @@ namespace Selrilia.VR
                         continue;
                     }
 
-                    bool motion = packet.packetType == 1;
-                    bool keepAlive = packet.packetType == 2;
-                    bool splatList = packet.packetType == 4;
-                    bool libraryCommand = packet.packetType == 5;
-                    bool teleport = packet.packetType == 7;
-                    bool thumbRequest = packet.packetType == 8;
-                    bool portalCommand = packet.packetType == 10;
-                    bool roomScan = packet.packetType == 11;
+                    bool motion = packet.packetType == VRTrackingPacket.PacketTypeTracking;
+                    bool keepAlive = packet.packetType == VRTrackingPacket.PacketTypePing;
+                    bool splatList = packet.packetType == VRTrackingPacket.PacketTypeLibraryRequest;
+                    bool libraryCommand = packet.packetType == VRTrackingPacket.PacketTypeLibraryCommand;
+                    bool teleport = packet.packetType == VRTrackingPacket.PacketTypeTeleport;
+                    bool thumbRequest = packet.packetType == VRTrackingPacket.PacketTypeThumbRequest;
+                    bool portalCommand = packet.packetType == VRTrackingPacket.PacketTypePortalCommand;
+                    bool roomScan = packet.packetType == VRTrackingPacket.PacketTypeRoomScanChunk;
                     if (!motion && !keepAlive && !splatList && !libraryCommand && !teleport
                         && !thumbRequest && !portalCommand && !roomScan)
                         continue;
@@ -404,11 +404,11 @@ namespace Selrilia.VR
                             RejectPacket(remote, $"server full ({maxPlayers} players)");
                             VRTrackingPacket resp = new VRTrackingPacket
                             {
-                                packetType = 3,
+                                packetType = VRTrackingPacket.PacketTypePong,
                                 sequenceNumber = packet.sequenceNumber,
                                 clientTimestamp = packet.clientTimestamp,
                                 clientId = packet.clientId,
-                                assignedSlot = -2,
+                                assignedSlot = VRTrackingPacket.SlotServerFull,
                             };
                             udpServer.Send(responseBuffer, resp.Serialize(responseBuffer), remote);
                             continue;
@@ -466,7 +466,7 @@ namespace Selrilia.VR
                         {
                             var reply = new VRTrackingPacket
                             {
-                                packetType = 6,
+                                packetType = VRTrackingPacket.PacketTypeLibraryState,
                                 sequenceNumber = packet.sequenceNumber,
                                 clientTimestamp = packet.clientTimestamp,
                                 clientId = packet.clientId,
@@ -490,7 +490,7 @@ namespace Selrilia.VR
                             {
                                 var reply = new VRTrackingPacket
                                 {
-                                    packetType = 9,
+                                    packetType = VRTrackingPacket.PacketTypeThumbChunk,
                                     sequenceNumber = packet.sequenceNumber,
                                     clientTimestamp = packet.clientTimestamp,
                                     clientId = packet.clientId,
@@ -536,7 +536,7 @@ namespace Selrilia.VR
                             byte[] ack = SelriliaRoomScan.EncodeAck(scanId, next);
                             var reply = new VRTrackingPacket
                             {
-                                packetType = 12,
+                                packetType = VRTrackingPacket.PacketTypeRoomScanAck,
                                 sequenceNumber = packet.sequenceNumber,
                                 clientTimestamp = packet.clientTimestamp,
                                 clientId = packet.clientId,
@@ -594,7 +594,7 @@ namespace Selrilia.VR
 
                     VRTrackingPacket response = new VRTrackingPacket
                     {
-                        packetType = 3,
+                        packetType = VRTrackingPacket.PacketTypePong,
                         sequenceNumber = packet.sequenceNumber,
                         clientTimestamp = packet.clientTimestamp,
                         clientId = packet.clientId,
@@ -691,7 +691,7 @@ namespace Selrilia.VR
                 // Under the lock that the receive thread counts under, so no count is lost.
                 lock (packetLock)
                 {
-                    packetsPerSecond = (float)packetCounter / (Time.unscaledTime - lastFpsCheckTime);
+                    packetsPerSecond = packetCounter / (Time.unscaledTime - lastFpsCheckTime);
                     packetCounter = 0;
                 }
                 lastFpsCheckTime = Time.unscaledTime;
@@ -716,7 +716,7 @@ namespace Selrilia.VR
             {
                 if (!player.HasPose) continue;
                 var packet = player.LatestPacket;
-                uint loggedId = (uint)(packet.hasAnchor ? packet.anchorId : 0);
+                uint loggedId = packet.hasAnchor ? packet.anchorId : 0;
                 if (loggedId != player.loggedAnchorId)
                 {
                     player.loggedAnchorId = loggedId;
@@ -785,9 +785,9 @@ namespace Selrilia.VR
                                      packet.headPose.rotation, ref player.locomotionOffset,
                                      ref player.locomotionYaw, ref player.snapTurnArmed);
                 }
-                var ply = Quaternion.Euler(0, player.locomotionYaw, 0);
-                player.HeadPosition = ply * packet.headPose.position + positionOffset + player.locomotionOffset;
-                player.HeadRotation = ply * packet.headPose.rotation;
+                var yaw = Quaternion.Euler(0, player.locomotionYaw, 0);
+                player.HeadPosition = yaw * packet.headPose.position + positionOffset + player.locomotionOffset;
+                player.HeadRotation = yaw * packet.headPose.rotation;
                 UpdateMotionFeedback(player, groupAnchor);
             }
 
@@ -1155,20 +1155,20 @@ namespace Selrilia.VR
                 // 4: open now (place, or replace the hand placement).
                 switch (kind)
                 {
-                    case 1:
+                    case SelriliaPortalCommand.Enable:
                         walkInPortal = value > 0.5f;
                         if (!walkInPortal) portalPlaced = false;
                         break;
-                    case 2:
+                    case SelriliaPortalCommand.AtHand:
                         portalAtHand = value > 0.5f;
                         break;
-                    case 3:
+                    case SelriliaPortalCommand.Distance:
                         portalDistance = Mathf.Clamp(value, PortalDistanceMin, PortalDistanceMax);
                         // Moves the commanded placement without reopening a
                         // closed portal.
                         if (walkInPortal && !portalAtHand) PlaceRoomPortal();
                         break;
-                    case 4:
+                    case SelriliaPortalCommand.Place:
                         walkInPortal = true;
                         if (portalAtHand) PlaceRoomPortalAtHand();
                         else PlaceRoomPortal();
@@ -1207,7 +1207,7 @@ namespace Selrilia.VR
                 {
                     if (!p.HasPose) continue;
                     total++;
-                    if (p.LatestPacket.hasStatus && (p.LatestPacket.statusFlags & 2) != 0)
+                    if (p.LatestPacket.hasStatus && (p.LatestPacket.statusFlags & VRTrackingPacket.StatusPortalCrossed) != 0)
                         through++;
                 }
                 if (total > 0 && through == total && portalAutoClose)
@@ -1221,13 +1221,13 @@ namespace Selrilia.VR
             }
             if (!walkInPortal) portalPlaced = false;
 
-            byte flags = (byte)((walkInPortal ? 1 : 0) | (portalAtHand ? 2 : 0) | (showRoomDebug ? 8 : 0));
+            byte flags = (byte)((walkInPortal ? VRTrackingPacket.PortalFlagEnabled : 0) | (portalAtHand ? VRTrackingPacket.PortalFlagAtHand : 0) | (showRoomDebug ? VRTrackingPacket.PortalFlagShowRoom : 0));
 
             // Per headset: the portal expressed in each client's own frame.
             foreach (var p in playerList)
             {
-                p.portalFlags = (byte)(flags | (p == portalHost ? 4 : 0));
-                p.portalState = (byte)(open ? 1 : 0);
+                p.portalFlags = (byte)(flags | (p == portalHost ? VRTrackingPacket.PortalFlagHost : 0));
+                p.portalState = open ? VRTrackingPacket.PortalOpen : VRTrackingPacket.PortalOff;
                 if (open && p.HasPose)
                 {
                     var packet = p.LatestPacket;
@@ -1282,12 +1282,12 @@ namespace Selrilia.VR
                     forward = targetHeadTransform.parent.InverseTransformDirection(forward);
                 }
                 var packet = player.LatestPacket;
-                Vector3 removeView = packet.headPose.rotation * Vector3.forward;
+                Vector3 headForward = packet.headPose.rotation * Vector3.forward;
                 // Yaw turning the head's forward onto the view's.
                 float yawDelta = (Mathf.Atan2(forward.x, forward.z)
-                                  - Mathf.Atan2(removeView.x, removeView.z)) * Mathf.Rad2Deg;
-                var player_yaw = Quaternion.Euler(0, yawDelta, 0);
-                Vector3 newOffset = focus - positionOffset - player_yaw * packet.headPose.position;
+                                  - Mathf.Atan2(headForward.x, headForward.z)) * Mathf.Rad2Deg;
+                var playerYaw = Quaternion.Euler(0, yawDelta, 0);
+                Vector3 newOffset = focus - positionOffset - playerYaw * packet.headPose.position;
                 if (host != null)
                 {
                     groupYaw = yawDelta;
@@ -1329,8 +1329,8 @@ namespace Selrilia.VR
             p.hasPreviousMotion = true;
 
             p.motionLevel = level;
-            p.motionFlags = (byte)((Time.unscaledTime < p.flashUntil ? 1 : 0)
-                                 | (CanMove(p, host) ? 2 : 0));
+            p.motionFlags = (byte)((Time.unscaledTime < p.flashUntil ? VRTrackingPacket.MotionFlash : 0)
+                                 | (CanMove(p, host) ? VRTrackingPacket.MotionCanMove : 0));
         }
 
         private void UpdateLocomotion(SelriliaTrackedPlayer player, VRTrackingPacket packet, Vector3 headPos, Quaternion headRot, ref Vector3 offset, ref float yawDegrees, ref bool snapArmed)
@@ -1376,10 +1376,10 @@ namespace Selrilia.VR
             float sx = turnStick.x;
             if (snapArmed && Mathf.Abs(sx) > 0.7f)
             {
-                Vector3 grasp = snapTurn * headPos + offset;
+                Vector3 before = snapTurn * headPos + offset;
                 yawDegrees = Mathf.Repeat(yawDegrees + Mathf.Sign(sx) * snapTurnDegrees, 360f);
                 Vector3 landed = Quaternion.Euler(0, yawDegrees, 0) * headPos + offset;
-                offset += grasp - landed;
+                offset += before - landed;
                 snapArmed = false;
             }
             else if (Mathf.Abs(sx) < 0.3f)
