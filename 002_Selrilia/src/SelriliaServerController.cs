@@ -103,7 +103,7 @@ public class SelriliaServerController : MonoBehaviour
                 ? SelriliaVRServerReceiver.GroupSteering.Host : SelriliaVRServerReceiver.GroupSteering.Everyone;
             receiver.portalAtHand = settings.portalAtHand;
             // The same range as PortalDistanceMin and PortalDistanceMax.
-            receiver.portalDistance = Mathf.Clamp(settings.portalDistance, 0.5f, 4f);
+            receiver.portalDistance = Mathf.Clamp(settings.portalDistance, PortalDistanceMin, PortalDistanceMax);
             // One headset a stream slot: one more is told the server is full.
             receiver.maxPlayers = Players;
             // The receiver can change these on its own: it clamps a walk-in portal to this PC's
@@ -572,7 +572,7 @@ public class SelriliaServerController : MonoBehaviour
         if (!pk.hasAnchor)
             return pk.hasColoc ? $"own space: {ColocHint(pk)}" : "own space (room not shared yet)";
         if (host == null || host == player)
-            return pk.hasColoc && pk.colocState == 4
+            return pk.hasColoc && pk.colocState == VRTrackingPacket.ColocHostFailed
                 ? $"room anchor {pk.anchorId:X4}, NOT shared: {ColocHint(pk)}"
                 : $"room anchor {pk.anchorId:X4}";
         VRTrackingPacket hp = host.LatestPacket;
@@ -593,11 +593,11 @@ public class SelriliaServerController : MonoBehaviour
         byte f = pk.occlFlags;
         // Bits are tested in this order, and the first cleared bit decides the text. With every
         // bit set, the room surface count decides.
-        if ((f & 16) == 0) return "occlusion " + pk.occlText;
-        if ((f & 1) == 0) return "occlusion unavailable (button greyed): " + pk.occlText;
-        if ((f & 2) == 0) return "occlusion: spatial data permission not granted to the app";
-        if ((f & 8) == 0) return "occlusion off (headset menu)";
-        if ((f & 4) == 0) return "occlusion on, but no depth images from the headset yet";
+        if ((f & VRTrackingPacket.OcclStarted) == 0) return "occlusion " + pk.occlText;
+        if ((f & VRTrackingPacket.OcclSupported) == 0) return "occlusion unavailable (button greyed): " + pk.occlText;
+        if ((f & VRTrackingPacket.OcclPermission) == 0) return "occlusion: spatial data permission not granted to the app";
+        if ((f & VRTrackingPacket.OcclEnabled) == 0) return "occlusion off (headset menu)";
+        if ((f & VRTrackingPacket.OcclDepth) == 0) return "occlusion on, but no depth images from the headset yet";
         return pk.occlRoomSurfaces == 0
             ? "occlusion on, room scan not loaded (Space Setup done on this headset?)"
             : $"occlusion on ({pk.occlRoomSurfaces} room surfaces)";
@@ -609,14 +609,14 @@ public class SelriliaServerController : MonoBehaviour
         // States without a case show the headset's own text.
         return pk.colocState switch
         {
-            1 => "waiting for the PC",
-            2 => text,
-            5 => "looking for the host: Bluetooth on, both headsets on the same Wi-Fi, host app open",
-            6 => "host found, loading its anchor",
-            7 => $"{text}: turn on Enhanced spatial services (Settings > Privacy) on both headsets, then relaunch the host",
-            8 => "anchor received but not found in this room: walk to the host's spot, look around in good light",
-            4 => $"{text}: check Enhanced spatial services (Settings > Privacy) on this headset",
-            10 => $"{text}: check Bluetooth and the app's spatial data permission",
+            VRTrackingPacket.ColocWaiting => "waiting for the PC",
+            VRTrackingPacket.ColocHostPreparing => text,
+            VRTrackingPacket.ColocGuestLooking => "looking for the host: Bluetooth on, both headsets on the same Wi-Fi, host app open",
+            VRTrackingPacket.ColocGuestLoading => "host found, loading its anchor",
+            VRTrackingPacket.ColocGuestNoAnchor => $"{text}: turn on Enhanced spatial services (Settings > Privacy) on both headsets, then relaunch the host",
+            VRTrackingPacket.ColocGuestNotLocalized => "anchor received but not found in this room: walk to the host's spot, look around in good light",
+            VRTrackingPacket.ColocHostFailed => $"{text}: check Enhanced spatial services (Settings > Privacy) on this headset",
+            VRTrackingPacket.ColocGuestFailed => $"{text}: check Bluetooth and the app's spatial data permission",
             _ => text,
         };
     }
@@ -691,7 +691,7 @@ public class SelriliaServerController : MonoBehaviour
             SelriliaCudaSplats cuda = SelriliaCudaSplats.Instance;
             // Rounds to 0.5 million, then clamps to 0.5–12. Example: 3.3 → 6.6 → 7 → 3.5, sent as
             // 3,500,000.
-            float v = Mathf.Clamp(Mathf.Round(value / 0.5f) * 0.5f, LodBudgetMinMillions, LodBudgetMaxMillions);
+            float v = Mathf.Clamp(Mathf.Round(value / LodBudgetStepMillions) * LodBudgetStepMillions, LodBudgetMinMillions, LodBudgetMaxMillions);
             if (cuda == null || Mathf.Approximately(v, LodBudgetMillions)) return;
             cuda.SetLodBudget(Mathf.RoundToInt(v * 1_000_000f)); settings.lodBudgetMillions = v; Notify();
         }
@@ -948,14 +948,14 @@ public class SelriliaServerController : MonoBehaviour
         RenderTexture source = PreviewTexture;
         SelriliaSplatLibrary library = SelriliaSplatLibrary.Instance;
         if (source == null || library == null) return;
-        Rect alloc = PreviewUV;
+        Rect uv = PreviewUV;
         // Takes the largest square centred in the part of the preview the headsets display.
         // Example: a 1920 × 1080 source with PreviewUV (0, 0, 0.5, 1) gives px 960 and py 1080.
         // The square is 960 wide, offset (1080 - 960) / 2 / 1080 ≈ 0.056 down, giving (0, 0.056,
         // 0.5, 0.889).
-        float px = alloc.width * source.width, py = alloc.height * source.height;
+        float px = uv.width * source.width, py = uv.height * source.height;
         float side = Mathf.Min(px, py);
-        Rect square = new(alloc.x + (px - side) * 0.5f / source.width, alloc.y + (py - side) * 0.5f / source.height,
+        Rect square = new(uv.x + (px - side) * 0.5f / source.width, uv.y + (py - side) * 0.5f / source.height,
             side / source.width, side / source.height);
         // The colour shot is sRGB; the depth target below is linear, so depth values are not
         // gamma-converted.
