@@ -663,8 +663,8 @@ namespace Selrilia.VR
 
                 // Foveated layout: the center comes from the inner RTs, or from the GPU splat textures when that path is active.
                 bool cudaFovea = foveated && leftCudaEye != null && rightCudaEye != null && CudaFovea;
-                bool useInnerFiles = foveated && (cudaFovea || (leftInnerRT != null && rightInnerRT != null));
-                sbsMaterial.SetFloat("_Foveated", useInnerFiles ? 1f : 0f);
+                bool useInner = foveated && (cudaFovea || (leftInnerRT != null && rightInnerRT != null));
+                sbsMaterial.SetFloat("_Foveated", useInner ? 1f : 0f);
                 sbsMaterial.SetFloat("_CudaFovea", cudaFovea ? 1f : 0f);
                 if (cudaFovea)
                 {
@@ -686,7 +686,7 @@ namespace Selrilia.VR
                     sbsMaterial.SetTexture("_LeftCudaDepth", cuda.DepthOf(leftEyeCamera));
                     sbsMaterial.SetTexture("_RightCudaDepth", cuda.DepthOf(rightEyeCamera));
                 }
-                if (useInnerFiles)
+                if (useInner)
                 {
                     if (!cudaFovea)
                     {
