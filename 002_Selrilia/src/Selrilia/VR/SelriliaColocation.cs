@@ -23,7 +23,7 @@ public class SelriliaColocation : MonoBehaviour
     /// 4 host failure, 5 searching, 6 loading the host's anchor, 7 no shared anchor yet, 8 not
     /// localized, 9 joined, 10 guest error.
     /// </summary>
-    public byte State { get; private set; } = 1;
+    public byte State { get; private set; } = VRTrackingPacket.ColocWaiting;
 
     private OVRSpatialAnchor anchor;
     private System.Guid groupUuid;
@@ -191,7 +191,7 @@ public class SelriliaColocation : MonoBehaviour
         // The awaits above let Update switch the role again; only the latest requested role may
         // continue.
         if (CurrentRole != wanted) return; // switched again meanwhile
-        SetStatus(wanted == Role.Host ? (byte)2 : (byte)5,
+        SetStatus(wanted == Role.Host ? VRTrackingPacket.ColocHostPreparing : VRTrackingPacket.ColocGuestLooking,
                   wanted == Role.Host ? "preparing the room anchor" : "starting the host search");
         switch (wanted)
         {
@@ -270,7 +270,7 @@ public class SelriliaColocation : MonoBehaviour
             var adv = await OVRColocationSession.StartAdvertisementAsync(anchor.Uuid.ToByteArray());
             if (!adv.Success)
             {
-                SetStatus(4, $"advertisement failed: {adv.Status}");
+                SetStatus(VRTrackingPacket.ColocHostFailed, $"advertisement failed: {adv.Status}");
                 Debug.LogWarning("[SelriliaColoc] " + Status);
                 return;
             }
@@ -285,13 +285,13 @@ public class SelriliaColocation : MonoBehaviour
             // load from.
             groupUuid = adv.Value;
             var shared = await OVRSpatialAnchor.ShareAsync(new[] { anchor }, groupUuid);
-            SetStatus(shared.Success ? (byte)3 : (byte)4,
+            SetStatus(shared.Success ? VRTrackingPacket.ColocHosting : VRTrackingPacket.ColocHostFailed,
                       shared.Success ? $"hosting group {groupUuid}" : $"anchor sharing failed: {shared.Status} (Enhanced spatial services on?)");
             Debug.Log("[SelriliaColoc] " + Status);
         }
         catch (Exception e)
         {
-            SetStatus(4, "host error: " + e.Message);
+            SetStatus(VRTrackingPacket.ColocHostFailed, "host error: " + e.Message);
             Debug.LogException(e);
         }
     }
@@ -330,13 +330,13 @@ public class SelriliaColocation : MonoBehaviour
             if (groupUuid != System.Guid.Empty)
             {
                 var shared = await OVRSpatialAnchor.ShareAsync(new[] { anchor }, groupUuid);
-                SetStatus(shared.Success ? (byte)3 : (byte)4,
+                SetStatus(shared.Success ? VRTrackingPacket.ColocHosting : VRTrackingPacket.ColocHostFailed,
                           shared.Success ? $"hosting group {groupUuid} (re-anchored)" : $"anchor sharing failed: {shared.Status}");
             }
         }
         catch (Exception e)
         {
-            SetStatus(4, "re-anchor error: " + e.Message);
+            SetStatus(VRTrackingPacket.ColocHostFailed, "re-anchor error: " + e.Message);
             Debug.LogException(e);
         }
         finally
@@ -366,7 +366,7 @@ public class SelriliaColocation : MonoBehaviour
         var go = new GameObject("SelriliaSharedAnchor");
         var sa = go.AddComponent<OVRSpatialAnchor>();
         ua.BindTo(sa);
-        SetStatus(2, "saved anchor loaded");
+        SetStatus(VRTrackingPacket.ColocHostPreparing, "saved anchor loaded");
         Debug.Log($"[SelriliaColoc] saved anchor {saved} loaded");
         return sa;
     }
@@ -384,7 +384,7 @@ public class SelriliaColocation : MonoBehaviour
         var sa = go.AddComponent<OVRSpatialAnchor>();
         if (!await sa.WhenLocalizedAsync())
         {
-            SetStatus(4, "anchor creation failed");
+            SetStatus(VRTrackingPacket.ColocHostFailed, "anchor creation failed");
             Debug.LogWarning("[SelriliaColoc] " + Status);
             Destroy(go);
             return null;
@@ -397,7 +397,7 @@ public class SelriliaColocation : MonoBehaviour
             PlayerPrefs.SetString(PrefsAnchorKey, sa.Uuid.ToString());
             PlayerPrefs.Save();
         }
-        SetStatus(2, $"anchor created (saved: {save.Status})");
+        SetStatus(VRTrackingPacket.ColocHostPreparing, $"anchor created (saved: {save.Status})");
         Debug.Log($"[SelriliaColoc] anchor {sa.Uuid} created, save {save.Status}");
         return sa;
     }
@@ -406,7 +406,7 @@ public class SelriliaColocation : MonoBehaviour
     {
         OVRColocationSession.ColocationSessionDiscovered += OnSessionDiscovered;
         var start = await OVRColocationSession.StartDiscoveryAsync();
-        SetStatus(start.Success ? (byte)5 : (byte)10,
+        SetStatus(start.Success ? VRTrackingPacket.ColocGuestLooking : VRTrackingPacket.ColocGuestFailed,
                   start.Success ? "looking for the host" : $"discovery failed: {start.Status}");
         Debug.Log("[SelriliaColoc] " + Status);
     }
@@ -428,9 +428,9 @@ public class SelriliaColocation : MonoBehaviour
         loadingShared = true;
         // On a retry, keep the "no anchor yet" and "did not localize" messages instead of flicking
         // back to "loading" every few seconds.
-        if (State != 7 && State != 8)
+        if (State != VRTrackingPacket.ColocGuestNoAnchor && State != VRTrackingPacket.ColocGuestNotLocalized)
         {
-            SetStatus(6, "host found, loading its anchor");
+            SetStatus(VRTrackingPacket.ColocGuestLoading, "host found, loading its anchor");
         }
         try
         {
@@ -438,14 +438,14 @@ public class SelriliaColocation : MonoBehaviour
             var result = await OVRSpatialAnchor.LoadUnboundSharedAnchorsAsync(group, unbound);
             if (!result.Success || unbound.Count == 0)
             {
-                SetStatus(7, $"no shared anchor yet ({result.Status})");
+                SetStatus(VRTrackingPacket.ColocGuestNoAnchor, $"no shared anchor yet ({result.Status})");
                 nextGuestRetry = Time.unscaledTime + 3f;
                 return;
             }
             var ua = unbound[0];
             if (!ua.Localized && !await ua.LocalizeAsync(10d))
             {
-                SetStatus(8, "shared anchor did not localize (same room as the host?)");
+                SetStatus(VRTrackingPacket.ColocGuestNotLocalized, "shared anchor did not localize (same room as the host?)");
                 nextGuestRetry = Time.unscaledTime + 3f;
                 return;
             }
@@ -457,7 +457,7 @@ public class SelriliaColocation : MonoBehaviour
             ua.BindTo(sa);
             anchor = sa;
             SetAnchorId(sa.Uuid);
-            SetStatus(9, $"joined group {group}");
+            SetStatus(VRTrackingPacket.ColocGuestJoined, $"joined group {group}");
             Debug.Log("[SelriliaColoc] " + Status);
             // Joined; later sessions are ignored, so discovery can stop.
             OVRColocationSession.ColocationSessionDiscovered -= OnSessionDiscovered;
@@ -465,7 +465,7 @@ public class SelriliaColocation : MonoBehaviour
         }
         catch (Exception e)
         {
-            SetStatus(10, "guest error: " + e.Message);
+            SetStatus(VRTrackingPacket.ColocGuestFailed, "guest error: " + e.Message);
             nextGuestRetry = Time.unscaledTime + 3f;
             Debug.LogException(e);
         }
