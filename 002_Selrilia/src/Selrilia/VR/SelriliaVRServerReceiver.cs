@@ -507,7 +507,7 @@ namespace Selrilia.VR
                     if (roomScan)
                     {
                         if (player != null && SelriliaRoomScan.TryDecodeChunk(packet.control, packet.controlLength,
-                                out uint scanId, out int idx, out int count, out int total, out int vCount))
+                                out uint scanId, out int idx, out int count, out int offset, out int size))
                         {
                             // Reassemble; every datagram is acknowledged with the
                             // first missing chunk so the sender fills the list
@@ -520,7 +520,7 @@ namespace Selrilia.VR
                                 if (!roomScans.TryGetValue(packet.clientId, out var assembly)
                                     || assembly.id != scanId || assembly.Count != count)
                                     roomScans[packet.clientId] = assembly = new SelriliaRoomScan.Assembly(scanId, count);
-                                assembly.Add(idx, packet.control, total, vCount);
+                                assembly.Add(idx, packet.control, offset, size);
                                 next = assembly.FirstMissing;
                                 if (assembly.Complete)
                                 {
