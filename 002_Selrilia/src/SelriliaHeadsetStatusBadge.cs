@@ -58,7 +58,7 @@ public class SelriliaHeadsetStatusBadge : VisualElement {
         if (!packet.hasStatus) return;
 
         int level = packet.batteryPercent;
-        bool charging = (packet.statusFlags & 1) != 0;
+        bool charging = (packet.statusFlags & VRTrackingPacket.StatusCharging) != 0;
         // A negative percent means unknown: the fill is empty and the text is a dash.
         bool known = level >= 0;
         batteryFill.style.width = Length.Percent(known ? level : 0);
@@ -71,12 +71,12 @@ public class SelriliaHeadsetStatusBadge : VisualElement {
 
         int rssi = packet.wifiRssi;
         // 0 dBm means no reading. -60 gives 3 bars, -72 gives 2 and -80 gives 1.
-        int bars = rssi == 0 ? 0 : rssi >= -55 ? 4 : rssi >= -65 ? 3 : rssi >= -72 ? 2 : 1;
-        for (int i = 0; i < this.bars.Length; i++) {
-            this.bars[i].EnableInClassList("k-status__bar--on", i < bars);
+        int litBars = rssi == 0 ? 0 : rssi >= -55 ? 4 : rssi >= -65 ? 3 : rssi >= -72 ? 2 : 1;
+        for (int i = 0; i < bars.Length; i++) {
+            bars[i].EnableInClassList("k-status__bar--on", i < litBars);
         }
-        EnableInClassList("k-status--signal-weak", bars == 1);
-        EnableInClassList("k-status--signal-fair", bars == 2);
+        EnableInClassList("k-status--signal-weak", litBars == 1);
+        EnableInClassList("k-status--signal-fair", litBars == 2);
 
         int freq = packet.wifiFrequencyMHz;
         bool is24 = freq > 0 && freq < 3000;

@@ -48,7 +48,7 @@ public class SelriliaStreamPlugin : MonoBehaviour
     {
         SelriliaPcSettings settings = SelriliaPcSettings.Current;
         // The same range as SelriliaServerController.Players.
-        playerCount = Mathf.Clamp(settings.players, 1, 4);
+        playerCount = Mathf.Clamp(settings.players, SelriliaServerController.PlayersMin, SelriliaServerController.PlayersMax);
         if (stereoRig == null) stereoRig = FindAnyObjectByType<SelriliaStereoCameraRig>();
         if (stereoRig != null) stereoRig.drawPreview = drawPreview;
 
