@@ -102,7 +102,6 @@ public class SelriliaServerController : MonoBehaviour
             receiver.groupSteering = settings.groupHostSteers
                 ? SelriliaVRServerReceiver.GroupSteering.Host : SelriliaVRServerReceiver.GroupSteering.Everyone;
             receiver.portalAtHand = settings.portalAtHand;
-            // The same range as PortalDistanceMin and PortalDistanceMax.
             receiver.portalDistance = Mathf.Clamp(settings.portalDistance, PortalDistanceMin, PortalDistanceMax);
             // One headset a stream slot: one more is told the server is full.
             receiver.maxPlayers = Players;

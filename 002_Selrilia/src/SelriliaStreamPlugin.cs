@@ -47,7 +47,6 @@ public class SelriliaStreamPlugin : MonoBehaviour
     void Start()
     {
         SelriliaPcSettings settings = SelriliaPcSettings.Current;
-        // The same range as SelriliaServerController.Players.
         playerCount = Mathf.Clamp(settings.players, SelriliaServerController.PlayersMin, SelriliaServerController.PlayersMax);
         if (stereoRig == null) stereoRig = FindAnyObjectByType<SelriliaStereoCameraRig>();
         if (stereoRig != null) stereoRig.drawPreview = drawPreview;
