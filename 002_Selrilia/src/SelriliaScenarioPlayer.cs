@@ -747,9 +747,9 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         foreach (var p in receiver.Players)
         {
             if (!p.HasPose || !p.LatestPacket.hasStatus) continue;
-            bool alreadyOpen = (p.LatestPacket.statusFlags & 2) != 0;
+            bool crossed = (p.LatestPacket.statusFlags & 2) != 0;
             // Repeats are ignored by CrossPortal, so reporting on every frame is harmless.
-            if (alreadyOpen) CrossPortal(openPortal, p.Slot);
+            if (crossed) CrossPortal(openPortal, p.Slot);
         }
         // For the first second after an open, a closed receiver portal is not taken as a close,
         // which gives the receiver time to catch up. One still waiting to be placed (in front of
