@@ -1595,9 +1595,9 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         if (m.gltf == null || m.gltf.Root == null) return;
 
         // the scenario's placement, like a loaded splat's
-        var portalToWorld = manager.PlacementToWorld(pose.position, pose.rotation, 1f);
+        var modelToWorld = manager.PlacementToWorld(pose.position, pose.rotation, 1f);
         var root = m.gltf.Root.transform;
-        root.SetPositionAndRotation(portalToWorld.GetColumn(3), portalToWorld.rotation);
+        root.SetPositionAndRotation(modelToWorld.GetColumn(3), modelToWorld.rotation);
         root.localScale = Vector3.one * Mathf.Max(0.0001f, pose.scale);
         float opacity = Playing ? (SideOf(sidedNow, e.Str("id", "")) == 2 ? 1f : Revealed(e.Str("id", "")) is bool r ? (r ? 1f : 0f) : st.opacity) : (EditorVisible == null || EditorVisible(e) ? 1f : 0f);
         // A model below 0.002 opacity is switched off altogether.
