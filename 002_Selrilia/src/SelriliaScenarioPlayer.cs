@@ -1577,8 +1577,8 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         {
             try
             {
-                var (bin, json) = m.reading.Result;
-                m.gltf = SelriliaGltf.Build(bin, json, "Scenario model " + id, ModelLayer());
+                var (bin, folder) = m.reading.Result;
+                m.gltf = SelriliaGltf.Build(bin, folder, "Scenario model " + id, ModelLayer());
                 m.gltf.Root.transform.SetParent(transform, false);   // scene-local, like everything placed here
                 SetLayer(m.gltf.Root.transform, ModelLayer());
                 // baseColors lines up with Materials by index. A material with no base colour

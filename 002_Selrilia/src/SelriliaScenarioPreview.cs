@@ -402,7 +402,7 @@ public class SelriliaScenarioPreview {
     private GameObject room;
     private string roomKey;
     private SelriliaGltf roomModel;
-    private Task<(byte[] binary, string json)> roomReading;
+    private Task<(byte[] binary, string folder)> roomReading;
     public string RoomProblem { get; private set; }
     private Material fillMaterial, lineMaterial;
     private static readonly Color WireFill = new Color(0.055f, 0.065f, 0.08f), WireLine = new Color(0.55f, 0.72f, 0.8f);
@@ -455,8 +455,8 @@ public class SelriliaScenarioPreview {
         // which is unwrapped below.
         if (roomReading != null && roomReading.IsCompleted) {
             try {
-                var (binary, json) = roomReading.Result;
-                roomModel = SelriliaGltf.Build(binary, json, "Scenario preview room model", RoomLayer);
+                var (binary, folder) = roomReading.Result;
+                roomModel = SelriliaGltf.Build(binary, folder, "Scenario preview room model", RoomLayer);
                 room = new GameObject("Scenario preview room");
                 roomModel.Root.transform.SetParent(room.transform, false);
                 RegisterRoom(room);
