@@ -353,19 +353,19 @@ public class SelriliaScenarioPreview {
     private void UpdateMask(JObj scenario, SelriliaScenarioPlayer player, Matrix4x4 sceneToWorld,
                             string selected, Vector3 eye, ref Frame f) {
         JObj masked = null;
-        var portal = scenario.Objects("elements").Where(x => x.Str("type", "") == "portal").ToList();
+        var candidates = scenario.Objects("elements").Where(x => x.Str("type", "") == "portal").ToList();
         // While playing, this is the first portal in element order that is still visible, and a
         // portal that is closing counts.
         if (player.Playing)
-            masked = portal.FirstOrDefault(x => portals.TryGetValue(x.Str("id", ""), out var p)
-                                             && p.openness > 0.001f);
+            masked = candidates.FirstOrDefault(x => portals.TryGetValue(x.Str("id", ""), out var p)
+                                                 && p.openness > 0.001f);
         else
-            masked = portal.FirstOrDefault(x => x.Str("id", "") == selected)
-                     ?? portal.FirstOrDefault();
+            masked = candidates.FirstOrDefault(x => x.Str("id", "") == selected)
+                     ?? candidates.FirstOrDefault();
         if (masked == null || !portals.TryGetValue(masked.Str("id", ""), out var m) || m.openness <= 0.001f) {
             MaskPortalId = null;
-            MaskState = portal.Count == 0 ? "no portal: the scene shows everywhere"
-                                          : "no open portal: the scene shows everywhere";
+            MaskState = candidates.Count == 0 ? "no portal: the scene shows everywhere"
+                                              : "no open portal: the scene shows everywhere";
             if (roomKey != null && roomKey.StartsWith("model:"))
                 MaskState += room != null ? " (the room model's edges over it)" : " (loading the room model…)";
             return;
