@@ -371,7 +371,6 @@ public class SelriliaScenarioPreview {
             return;
         }
         string id = masked.Str("id", "");
-        if (player.Playing) player.State(id);
         var maskPose = PortalPose(scenario, player, masked);
         var pos = maskPose.position;
         float yaw = maskPose.yaw;
