@@ -574,8 +574,8 @@ public class SelriliaGltf
 		// Without a sampler both axes repeat, as in glTF.
 		if (s == null) { tex.wrapMode = TextureWrapMode.Repeat; return; }
 		tex.wrapModeU = Wrap(s.Num("wrapS", 10497)); tex.wrapModeV = Wrap(s.Num("wrapT", 10497));
-		double min = s.Num("magFilter", 9729);
-		tex.filterMode = min == 9728 ? FilterMode.Point : FilterMode.Trilinear;
+		double mag = s.Num("magFilter", 9729);
+		tex.filterMode = mag == 9728 ? FilterMode.Point : FilterMode.Trilinear;
 	}
 
 	// ---------------------------------------------------------------- animation
