@@ -42,7 +42,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             switch (f.kind)
             {
                 case ScenarioFieldKind.Number:
-                    Nudge(parent, f.label, obj.Num(key, (double)0), f.step, v => Edit(() => obj[key] = v), f.help);
+                    Nudge(parent, f.label, obj.Num(key, 0), f.step, v => Edit(() => obj[key] = v), f.help);
                     break;
                 case ScenarioFieldKind.Bool:
                     Switch(parent, f.label, obj.Bool(key, false), v => Edit(() => obj[key] = v), f.help);
@@ -86,7 +86,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                     // object stored in obj. This happens on display, outside Edit.
                     if (obj.Obj(key) == null) obj[key] = SelriliaJson.Parse("{\"x\":0,\"y\":0,\"z\":0}");
                     JObj v3 = obj.Obj(key);
-                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, (double)0), 0.1f, v => Edit(() => v3[a] = v));
+                    foreach (string a in new[] { "x", "y", "z" }) Nudge(parent, f.label + "  " + a.ToUpperInvariant(), v3.Num(a, 0), 0.1f, v => Edit(() => v3[a] = v));
                     if (!Locked)
                     {
                         // The button needs the element named by the same part's "target" key. It
@@ -151,8 +151,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         JObj settings = scenario.Obj("settings");
         // Rounded, then kept to 1–6: 7.4 gives 6, 0 gives 1, 2.6 gives 3, and 2.5 gives 2 because
         // Math.Round rounds halves to even.
-        Nudge(card, "Simulated players", settings.Num("players", (double)2), 1, v => Edit(() => settings["players"] = Math.Max(1.0, Math.Min(6.0, Math.Round(v)))), "Players of the simulation in this editor. In the viewer, \"every player\" means every connected headset.");
-        Nudge(card, "Floor height (m)", settings.Num("floorY", (double)0), 0.1f, v => Edit(() => settings["floorY"] = v), "Height of the floor in the scene's frame");
+        Nudge(card, "Simulated players", settings.Num("players", 2), 1, v => Edit(() => settings["players"] = Math.Max(1.0, Math.Min(6.0, Math.Round(v)))), "Players of the simulation in this editor. In the viewer, \"every player\" means every connected headset.");
+        Nudge(card, "Floor height (m)", settings.Num("floorY", 0), 0.1f, v => Edit(() => settings["floorY"] = v), "Height of the floor in the scene's frame");
 
         Text(inspector, "VARIABLES", "k-section");
         Text(inspector, "Counters or flags the rules use (starting value).", "k-hint");
@@ -192,14 +192,14 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         {
             // Minimum sizes are 1 m for width and depth and 1.8 m for height. Entering 0.5 for
             // width stores 1.
-            Nudge(card3, "Width X (m)", room.Num("width", (double)6), 0.5f, v => Edit(() => room["width"] = Math.Max(1.0, v)));
-            Nudge(card3, "Depth Z (m)", room.Num("depth", (double)6), 0.5f, v => Edit(() => room["depth"] = Math.Max(1.0, v)));
-            Nudge(card3, "Height (m)", room.Num("height", (double)2.7), 0.1f, v => Edit(() => room["height"] = Math.Max(1.8, v)));
+            Nudge(card3, "Width X (m)", room.Num("width", 6), 0.5f, v => Edit(() => room["width"] = Math.Max(1.0, v)));
+            Nudge(card3, "Depth Z (m)", room.Num("depth", 6), 0.5f, v => Edit(() => room["depth"] = Math.Max(1.0, v)));
+            Nudge(card3, "Height (m)", room.Num("height", 2.7), 0.1f, v => Edit(() => room["height"] = Math.Max(1.8, v)));
         }
-        Nudge(card3, "Center X (m)", room.Num("x", (double)0), 0.25f, v => Edit(() => room["x"] = v));
+        Nudge(card3, "Center X (m)", room.Num("x", 0), 0.25f, v => Edit(() => room["x"] = v));
         // The default room center sits 1 m forward of the origin, where X defaults to 0.
-        Nudge(card3, "Center Z (m)", room.Num("z", (double)1), 0.25f, v => Edit(() => room["z"] = v));
-        Nudge(card3, "Heading (°)", room.Num("yaw", (double)0), 15, v => Edit(() => room["yaw"] = v));
+        Nudge(card3, "Center Z (m)", room.Num("z", 1), 0.25f, v => Edit(() => room["z"] = v));
+        Nudge(card3, "Heading (°)", room.Num("yaw", 0), 15, v => Edit(() => room["yaw"] = v));
 
         Text(inspector, "CONTROLS", "k-section");
         Text(inspector, "View: left drag orbits, right or middle drag pans, the wheel zooms, F frames the selection, double click in the list frames an element.\nSelected element: W move (arrows, the yellow square slides on the floor), E rotate (rings), R scale; hold Ctrl to snap.\nH: headset view on / off.\nKeys: Delete, Ctrl+D duplicate, Ctrl+Z / Ctrl+Y, Ctrl+S, Esc.", "k-hint");
@@ -229,16 +229,16 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         JObj pnt = SelriliaScenarioSchema.Parent(scenario, e);
         if (pnt != null) Text(inspector, "Relative to the group \"" + pnt.Str("name", "") + "\".", "k-hint");
         VisualElement card2 = Div(inspector, "k-card");
-        Nudge(card2, "Left / right (m)", p.Num("x", (double)0), 0.1f, v => Edit(() => p["x"] = v));
-        Nudge(card2, "Height (m)", p.Num("y", (double)0), 0.1f, v => Edit(() => p["y"] = v));
-        Nudge(card2, "Forward / back (m)", p.Num("z", (double)0), 0.1f, v => Edit(() => p["z"] = v));
-        Nudge(card2, "Heading (°)", t.Num("yaw", (double)0), 15, v => Edit(() => t["yaw"] = v));
+        Nudge(card2, "Left / right (m)", p.Num("x", 0), 0.1f, v => Edit(() => p["x"] = v));
+        Nudge(card2, "Height (m)", p.Num("y", 0), 0.1f, v => Edit(() => p["y"] = v));
+        Nudge(card2, "Forward / back (m)", p.Num("z", 0), 0.1f, v => Edit(() => p["z"] = v));
+        Nudge(card2, "Heading (°)", t.Num("yaw", 0), 15, v => Edit(() => t["yaw"] = v));
         // Kept above zero: 0 or -1 becomes 0.001.
-        Nudge(card2, "Scale", t.Num("scale", (double)1), 0.1f, v => Edit(() => t["scale"] = Math.Max(0.001, v)));
+        Nudge(card2, "Scale", t.Num("scale", 1), 0.1f, v => Edit(() => t["scale"] = Math.Max(0.001, v)));
         // Opens by itself when the element already has any pitch or roll.
-        Foldout fold = Add(card2, new Foldout { text = "Tilt (advanced)", value = Math.Abs(t.Num("pitch", (double)0)) > 0 || Math.Abs(t.Num("roll", (double)0)) > 0 }, "ed-foldout");
-        Nudge(fold, "Pitch (°)", t.Num("pitch", (double)0), 5, v => Edit(() => t["pitch"] = v));
-        Nudge(fold, "Roll (°)", t.Num("roll", (double)0), 5, v => Edit(() => t["roll"] = v));
+        Foldout fold = Add(card2, new Foldout { text = "Tilt (advanced)", value = Math.Abs(t.Num("pitch", 0)) > 0 || Math.Abs(t.Num("roll", 0)) > 0 }, "ed-foldout");
+        Nudge(fold, "Pitch (°)", t.Num("pitch", 0), 5, v => Edit(() => t["pitch"] = v));
+        Nudge(fold, "Roll (°)", t.Num("roll", 0), 5, v => Edit(() => t["roll"] = v));
         VisualElement row = Div(card2, "k-row k-row--tight");
         Btn(row, "Frame it", "k-button k-button--small", () => Focus(id));
         if (type == "splat")
@@ -280,7 +280,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
         if (remove != null) Btn(head, "✕", "ed-x", remove);
         if (def != null && def.help != null) Text(card, def.help, "k-hint");
         // Negative delays become 0: -0.5 is stored as 0.
-        if (delay) Nudge(card, "After (s)", part.Num("delay", (double)0), 0.5f, v => Edit(() => part["delay"] = Math.Max(0.0, v)), "Delay after the rule fires");
+        if (delay) Nudge(card, "After (s)", part.Num("delay", 0), 0.5f, v => Edit(() => part["delay"] = Math.Max(0.0, v)), "Delay after the rule fires");
         Fields(card, def, part);
     }
 
@@ -323,7 +323,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             JObj action = (JObj)actions[i];
             // A new type starts from a fresh part, so only the delay survives the change and every
             // other field is dropped.
-            PartCard(inspector, SelriliaScenarioSchema.Actions, action, type => Edit(delegate { JObj n = SelriliaScenarioSchema.NewPart(SelriliaScenarioSchema.Actions, type); n["delay"] = action.Num("delay", (double)0); actions[index] = n; }, true), () => Edit(() => actions.RemoveAt(index), true), dir =>
+            PartCard(inspector, SelriliaScenarioSchema.Actions, action, type => Edit(delegate { JObj n = SelriliaScenarioSchema.NewPart(SelriliaScenarioSchema.Actions, type); n["delay"] = action.Num("delay", 0); actions[index] = n; }, true), () => Edit(() => actions.RemoveAt(index), true), dir =>
             {
                 Edit(delegate
                 {
