@@ -109,8 +109,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
                 default:
                     // For a clip field, the part's "target" element supplies its animation clips
                     // as completions. A signal's name field gets the signal names instead.
-                    JObj dialog = key == "name" && obj.Str("type", "") == "signal" ? null : key == "clip" ? Element(obj.Str("target", "")) : null;
-                    TextInput(parent, f.label, obj.Str(key, ""), v => Edit(() => obj[key] = v, false), f.help, key == "name" && obj.Str("type", "") == "signal" ? SignalNames() : key == "clip" && dialog != null ? player.ModelClips(dialog.Str("id", "")) : null);
+                    JObj model = key == "name" && obj.Str("type", "") == "signal" ? null : key == "clip" ? Element(obj.Str("target", "")) : null;
+                    TextInput(parent, f.label, obj.Str(key, ""), v => Edit(() => obj[key] = v, false), f.help, key == "name" && obj.Str("type", "") == "signal" ? SignalNames() : key == "clip" && model != null ? player.ModelClips(model.Str("id", "")) : null);
                     break;
             }
         }
