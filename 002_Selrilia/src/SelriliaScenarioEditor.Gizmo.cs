@@ -292,13 +292,13 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
 
             case Handle.ScaleAll:
                 // Drag right / up to grow; snapping rounds to one decimal.
-                var delta01 = pointer - dragStartPointer;
+                var travel = pointer - dragStartPointer;
                 // Scale grows exponentially with pointer travel, so equal drags give equal ratios:
                 // 100 px right gives exp(0.6), about 1.82 times. Panel y grows downward, so
                 // dragging up also grows it. The result never drops below 0.01.
-                var value2 = Math.Round(Math.Max(0.01,
-                    dragStartScale * Mathf.Exp((delta01.x - delta01.y) * 0.006f)), snap ? 1 : 3);
-                ApplyDrag(() => t.Set("scale", value2));
+                var scale = Math.Round(Math.Max(0.01,
+                    dragStartScale * Mathf.Exp((travel.x - travel.y) * 0.006f)), snap ? 1 : 3);
+                ApplyDrag(() => t.Set("scale", scale));
                 return;
 
             default:
