@@ -442,8 +442,8 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             Project(feet + cam.transform.right * 0.2f, out var edge);
             // The body width on screen is the projected 0.2 offset doubled and clamped to 6–80 px.
             // A hit allows half of that plus 6 px.
-            float film = Mathf.Clamp((edge - a).magnitude * 2f, 6f, 80f);
-            if (SegmentDistance(pointer, a, b) <= film * 0.5f + 6f) return key;
+            float bodyWidth = Mathf.Clamp((edge - a).magnitude * 2f, 6f, 80f);
+            if (SegmentDistance(pointer, a, b) <= bodyWidth * 0.5f + 6f) return key;
         }
         return 0;
     }
