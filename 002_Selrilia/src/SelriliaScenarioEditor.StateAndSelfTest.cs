@@ -93,15 +93,15 @@ public partial class SelriliaScenarioEditor : MonoBehaviour
             {
                 var id = start.Str("id");
                 var snapshot = SelriliaScenarioSchema.Serialize(scenario);
-                var before2 = SelriliaScenarioSchema.WorldPose(scenario, start).position;
+                var positionBefore = SelriliaScenarioSchema.WorldPose(scenario, start).position;
                 MoveInTree(id, "into", g.Str("id"));
                 var moved = Element(id);
                 var grouped = moved.Str("parent") == g.Str("id");
                 // Reparenting must keep the part where it was in the world, to within a
                 // centimetre, not only change its parent.
-                var stayed = Vector3.Distance(SelriliaScenarioSchema.WorldPose(scenario, moved).position, before2) < 1e-2f;
+                var stayed = Vector3.Distance(SelriliaScenarioSchema.WorldPose(scenario, moved).position, positionBefore) < 1e-2f;
                 MoveInTree(id, "end", null);
-                var lifted = Element(id).Str("parent").Length == 0 && Vector3.Distance(SelriliaScenarioSchema.WorldPose(scenario, Element(id)).position, before2) < 1e-2f;
+                var lifted = Element(id).Str("parent").Length == 0 && Vector3.Distance(SelriliaScenarioSchema.WorldPose(scenario, Element(id)).position, positionBefore) < 1e-2f;
                 // Two undos because each of the two moves above is expected to be one undo step.
                 Undo();
                 Undo();
