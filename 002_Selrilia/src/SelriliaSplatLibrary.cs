@@ -151,8 +151,8 @@ public class SelriliaSplatLibrary : MonoBehaviour
             : !string.IsNullOrWhiteSpace(remembered) ? remembered
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Splatara");
         // Only the default folder is created when missing.
-        bool typed = string.IsNullOrWhiteSpace(arg) && string.IsNullOrWhiteSpace(remembered);
-        SetFolder(path, save: false, create: typed);
+        bool isDefault = string.IsNullOrWhiteSpace(arg) && string.IsNullOrWhiteSpace(remembered);
+        SetFolder(path, save: false, create: isDefault);
     }
 
     void OnConverted(string source) => Rescan();
