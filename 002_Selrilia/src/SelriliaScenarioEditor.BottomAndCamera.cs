@@ -237,7 +237,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         // The extra camera renders the splat set too.
         SelriliaCudaSplats.SetExtraCamera(cam, on);
         // The window shows this camera instead of the main one.
-        ui.PreviewOverride = on ? camTarget : (Texture)null;
+        ui.PreviewOverride = on ? camTarget : null;
         // A near-black GPU clear is invisible; the preview is what really sits
         // in the black, with its own sky.
         if (on && preview == null) preview = new SelriliaScenarioPreview(transform);
@@ -269,7 +269,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
         camTarget.Create();
         cam.targetTexture = camTarget;
         // The UI only shows the texture while editing.
-        ui.PreviewOverride = editing ? camTarget : (Texture)null;
+        ui.PreviewOverride = editing ? camTarget : null;
     }
 
     void OnDestroy() {
