@@ -601,7 +601,7 @@ public static class SelriliaScenarioSchema
     {
         // Reference equality: group must be the very object in the scenario's list, not a copy.
         // The element itself counts, so a group cannot be moved into itself.
-        return SelfAndGroups(scenario, candidate).Any(x => (object)x == (object)group);
+        return SelfAndGroups(scenario, candidate).Any(x => x == group);
     }
 
     // -------------------------------------------------------------- reports
