@@ -258,7 +258,7 @@ public partial class SelriliaScenarioEditor : MonoBehaviour {
             Button pick = null;
             // The button anchors its own menu. A choice fills the field and also calls set
             // directly.
-            pick = Btn(f.parent, "▾", "k-button k-button--small ed-pick", () => OpenMenu(pick, list.Select(s => (s, s)), (string)null, chosen => { f.value = chosen; set(chosen); }));
+            pick = Btn(f.parent, "▾", "k-button k-button--small ed-pick", () => OpenMenu(pick, list.Select(s => (s, s)), null, chosen => { f.value = chosen; set(chosen); }));
             pick.tooltip = "Choose an existing one";
         }
         return f;
