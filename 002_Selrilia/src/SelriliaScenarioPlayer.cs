@@ -747,7 +747,7 @@ public class SelriliaScenarioPlayer : MonoBehaviour
         foreach (var p in receiver.Players)
         {
             if (!p.HasPose || !p.LatestPacket.hasStatus) continue;
-            bool crossed = (p.LatestPacket.statusFlags & 2) != 0;
+            bool crossed = (p.LatestPacket.statusFlags & VRTrackingPacket.StatusPortalCrossed) != 0;
             // Repeats are ignored by CrossPortal, so reporting on every frame is harmless.
             if (crossed) CrossPortal(openPortal, p.Slot);
         }
