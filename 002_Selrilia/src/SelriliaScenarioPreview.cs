@@ -282,9 +282,9 @@ public class SelriliaScenarioPreview {
             // Portals are created lazily per id. Elements sharing an id share one entry, and the
             // later element's pose wins.
             if (!portals.TryGetValue(id, out p)) portals[id] = p = MakePortal(id);
-            var element = player.Playing ? player.State(id) : null;
+            var state = player.Playing ? player.State(id) : null;
             // While editing, or when the player has no state for the portal, it counts as open.
-            bool open = element == null || element.open;
+            bool open = state == null || state.open;
             if (open != p.open) {
                 p.open = open;
                 if (open) p.openedAt = Time.unscaledTime; else p.closedAt = Time.unscaledTime;
