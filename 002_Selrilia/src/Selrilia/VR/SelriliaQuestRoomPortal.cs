@@ -73,13 +73,13 @@ namespace Selrilia.VR
             // Only selector 1 shows the window. Any other selector, or no portal, starts the close
             // animation.
             if (client.TryGetRoomPortal(out byte sel, out Vector3 pos,
-                                        out float yaw, out float dia) && sel == 1)
+                                        out float yaw, out float portalRadius) && sel == 1)
             {
                 if (!shown) Show();
                 closing = false;
                 position = pos;
                 rotation = Quaternion.Euler(0f, yaw, 0f);
-                radius = dia;
+                radius = portalRadius;
             }
             else if (shown && !closing)
             {
