@@ -118,7 +118,7 @@ namespace Selrilia.VR
         /// <summary>
         /// -1 means no slot assigned yet; -2 is read as the server being full.
         /// </summary>
-        public bool ServerFull => assignedSlot == -2;
+        public bool ServerFull => assignedSlot == VRTrackingPacket.SlotServerFull;
 
         /// <summary>
         /// Volatile because the receive callback writes it off the main thread.
@@ -133,9 +133,9 @@ namespace Selrilia.VR
             double t;
             lock (portalLock) { ps = serverPortalSettings; t = serverPortal.time; }
             // Flag bits: 1 enabled, 2 at hand, 4 host; bit 8 is read by ShowRoomDebug.
-            host = (ps.flags & 4) != 0;
-            enabled = (ps.flags & 1) != 0;
-            atHand = (ps.flags & 2) != 0;
+            host = (ps.flags & VRTrackingPacket.PortalFlagHost) != 0;
+            enabled = (ps.flags & VRTrackingPacket.PortalFlagEnabled) != 0;
+            atHand = (ps.flags & VRTrackingPacket.PortalFlagAtHand) != 0;
             distance = ps.distance;
             // Settings count only if pushed within the last 1.5 s and with a positive distance. A
             // time of 0 means nothing has been received yet.
@@ -144,14 +144,14 @@ namespace Selrilia.VR
 
         public bool ShowRoomDebug
         {
-            get { lock (portalLock) return serverPortal.time > 0 && NetNow - serverPortal.time < 1.5 && (serverPortalSettings.flags & 8) != 0; }
+            get { lock (portalLock) return serverPortal.time > 0 && NetNow - serverPortal.time < 1.5 && (serverPortalSettings.flags & VRTrackingPacket.PortalFlagShowRoom) != 0; }
         }
 
         // Sends a room portal command to the server.
         public void SendPortalCommand(byte op, float value)
         {
             byte[] body = SelriliaPortalCommand.Encode(op, value);
-            SendControl(10, body, body.Length);
+            SendControl(VRTrackingPacket.PacketTypePortalCommand, body, body.Length);
         }
 
         // The room portal state the server is pushing (for the portal quad),
@@ -175,12 +175,12 @@ namespace Selrilia.VR
 
         public bool HasServerMotion => hasServerMotion && IsConnected;
         public float ServerMotionLevel => serverMotionLevel;
-        public bool ServerMotionFlash => (serverMotionFlags & 1) != 0;
+        public bool ServerMotionFlash => (serverMotionFlags & VRTrackingPacket.MotionFlash) != 0;
         /// <summary>
         /// Until the server sends motion settings, movement is allowed; after that, flag bit 2
         /// decides.
         /// </summary>
-        public bool CanMove => !hasServerMotion || (serverMotionFlags & 2) != 0;
+        public bool CanMove => !hasServerMotion || (serverMotionFlags & VRTrackingPacket.MotionCanMove) != 0;
 
         private void OnApplicationPause(bool paused)
         {
@@ -243,7 +243,7 @@ namespace Selrilia.VR
             InitializeNetwork();
         }
         private float lastSocketOpen = 0f;
-        private readonly byte[] roomScanPayload = new byte[1010];
+        private readonly byte[] roomScanPayload = new byte[SelriliaRoomScan.MaxChunkPayload];
         private float roomScanReadyAt = -1f;
 
         private void InitializeNetwork()
@@ -505,7 +505,7 @@ namespace Selrilia.VR
                                    : (sbyte)Mathf.Clamp(Mathf.RoundToInt(b * 100f), 0, 100);
             var bs = SystemInfo.batteryStatus;
             // Bit 1 means charging or full; bit 2 is added per pose for a portal crossing.
-            statusFlags = (byte)(bs == BatteryStatus.Charging || bs == BatteryStatus.Full ? 1 : 0);
+            statusFlags = (byte)(bs == BatteryStatus.Charging || bs == BatteryStatus.Full ? VRTrackingPacket.StatusCharging : 0);
         }
 
         private void SampleAndSendTracking()
@@ -605,7 +605,7 @@ namespace Selrilia.VR
             packet.hasStatus = true;
             packet.batteryPercent = statusBattery;
             packet.statusFlags = (byte)(statusFlags
-                | (roomPortal != null && roomPortal.Crossed ? 2 : 0));
+                | (roomPortal != null && roomPortal.Crossed ? VRTrackingPacket.StatusPortalCrossed : 0));
             packet.wifiRssi = statusRssi;
             packet.wifiLinkMbps = statusLinkMbps;
             packet.wifiFrequencyMHz = statusFrequencyMHz;
@@ -860,7 +860,7 @@ namespace Selrilia.VR
                 roomScanBlob = SelriliaRoomScan.Encode(anchorId, verts, indices);
                 roomScanCount = SelriliaRoomScan.ChunkCount(roomScanBlob);
                 // Scans needing more than 4000 chunks are dropped for this anchor and not retried.
-                if (roomScanCount > 4000)
+                if (roomScanCount > SelriliaRoomScan.MaxChunks)
                 {
                     Debug.LogWarning($"[SelriliaRoomScan] scan too large to send ({roomScanBlob.Length / 1024} KB)");
                     roomScanDone = true;
@@ -912,7 +912,7 @@ namespace Selrilia.VR
             while (sent < 6 && roomScanCursor < roomScanCount)
             {
                 int payloadLen = SelriliaRoomScan.EncodeChunk(roomScanBlob, roomScanId, roomScanCursor, roomScanPayload);
-                SendControl(11, roomScanPayload, payloadLen);
+                SendControl(VRTrackingPacket.PacketTypeRoomScanChunk, roomScanPayload, payloadLen);
                 sent++;
                 roomScanCursor++;
             }
@@ -1045,7 +1045,7 @@ namespace Selrilia.VR
                         roundTripLatencyMs = (float)((now - resp.clientTimestamp) * 1000.0);
                         lastPongTime = now;
                     }
-                    else if (resp.packetType == 12)
+                    else if (resp.packetType == VRTrackingPacket.PacketTypeRoomScanAck)
                     {
                         if (SelriliaRoomScan.TryDecodeAck(resp.control, resp.controlLength, out uint scanId, out int missing)
                             && scanId == roomScanId)
