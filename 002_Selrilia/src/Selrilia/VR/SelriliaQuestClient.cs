@@ -812,7 +812,7 @@ namespace Selrilia.VR
         // One room scan per colocation anchor: re-arm when the anchor changes.
         private uint roomScanAnchor = 0;
         private volatile uint roomScanId = 0;
-        private volatile int roomScanMissing = 0;
+        private volatile int roomScanFirstMissing = 0;
         private byte[] roomScanBlob = null;         // the encoded scan awaiting delivery
         private int roomScanCursor = 0;             // next chunk of the current send round
         private int roomScanCount = 0;
@@ -866,7 +866,7 @@ namespace Selrilia.VR
                     roomScanDone = true;
                     return;
                 }
-                roomScanMissing = 0;
+                roomScanFirstMissing = 0;
                 roomScanId = SelriliaRoomScan.Id(roomScanBlob);
                 roomScanCursor = 0;
                 // The 60 s limit counts from when the scan is encoded, not from the last
@@ -876,8 +876,8 @@ namespace Selrilia.VR
                           $"{roomScanBlob.Length / 1024} KB in {roomScanCount} chunks (anchor {anchorId:X8})");
             }
 
-            int missing = roomScanMissing;
-            if (missing >= roomScanCount)
+            int firstMissing = roomScanFirstMissing;
+            if (firstMissing >= roomScanCount)
             {
                 roomScanDone = true;
                 roomScanBlob = null;   // give the memory back
@@ -888,7 +888,7 @@ namespace Selrilia.VR
             {
                 roomScanDone = true;
                 roomScanBlob = null;
-                Debug.LogWarning($"[SelriliaRoomScan] gave up: the PC acknowledged {missing}/{roomScanCount} chunks (an older server?)");
+                Debug.LogWarning($"[SelriliaRoomScan] gave up: the PC acknowledged {firstMissing}/{roomScanCount} chunks (an older server?)");
                 return;
             }
 
@@ -903,7 +903,7 @@ namespace Selrilia.VR
                 // The acknowledgement value is used as the number of chunks acknowledged from the
                 // start, so each new round resends from the first unacknowledged chunk. With 100
                 // chunks and 60 acknowledged, the round restarts at chunk 60.
-                roomScanCursor = roomScanMissing;
+                roomScanCursor = roomScanFirstMissing;
             }
 
             int sent = 0;
@@ -1047,12 +1047,12 @@ namespace Selrilia.VR
                     }
                     else if (resp.packetType == VRTrackingPacket.PacketTypeRoomScanAck)
                     {
-                        if (SelriliaRoomScan.TryDecodeAck(resp.control, resp.controlLength, out uint scanId, out int missing)
+                        if (SelriliaRoomScan.TryDecodeAck(resp.control, resp.controlLength, out uint scanId, out int firstMissing)
                             && scanId == roomScanId)
                         {
                             // Acks are matched by scan id, so acks for an earlier scan cannot
                             // advance the current one.
-                            roomScanMissing = missing;
+                            roomScanFirstMissing = firstMissing;
                         }
                     }
                     else if (resp.packetType == (byte)VRTelemetryType.LibraryState ||
