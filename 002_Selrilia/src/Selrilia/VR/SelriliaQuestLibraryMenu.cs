@@ -242,7 +242,7 @@ namespace Selrilia.VR
 
         private void OnLibraryPacket(VRTrackingPacket packet)
         {
-            if (packet.packetType == 9)
+            if (packet.packetType == VRTrackingPacket.PacketTypeThumbChunk)
             {
                 OnThumbChunk(packet);
                 return;
@@ -401,7 +401,7 @@ namespace Selrilia.VR
                 nextRequest = Time.unscaledTime + (open ? 0.5f : 1.5f);
                 // The request carries the revision already held.
                 byte[] request = SelriliaLibraryProtocol.EncodeRequest(listingRevision);
-                client.SendControl(4, request, request.Length);
+                client.SendControl(VRTrackingPacket.PacketTypeLibraryRequest, request, request.Length);
             }
             // The resend goes out once, then clears. A second press within 200 ms replaces the
             // pending resend.
@@ -918,7 +918,7 @@ namespace Selrilia.VR
                 return;
             }
             byte[] buffer = SelriliaLibraryProtocol.EncodeCommand(op, name);
-            client.SendControl(5, buffer, buffer.Length);
+            client.SendControl(VRTrackingPacket.PacketTypeLibraryCommand, buffer, buffer.Length);
             // Pulling the listing 150 ms later lets the server's answer replace the local guess
             // soon after a press.
             nextRequest = Time.unscaledTime + 0.15f; // pull the listing right after our own change
@@ -990,7 +990,7 @@ namespace Selrilia.VR
                 }
                 thumbAskedAt[entry.name] = Time.unscaledTime;
                 byte[] request = SelriliaLibraryProtocol.EncodeThumbRequest(entry.name, entry.thumb);
-                client.SendControl(8, request, request.Length);
+                client.SendControl(VRTrackingPacket.PacketTypeThumbRequest, request, request.Length);
                 sent++;
             }
         }
@@ -1556,17 +1556,17 @@ namespace Selrilia.VR
             portalTitle.fontStyle = FontStyle.Bold;
 
             float x = -230;
-            portalToggle = AddButton(portalView.transform, "Portal", ref x, 460, () => client?.SendPortalCommand(1, portalEnabled ? 0f : 1f), 200);
+            portalToggle = AddButton(portalView.transform, "Portal", ref x, 460, () => client?.SendPortalCommand(SelriliaPortalCommand.Enable, portalEnabled ? 0f : 1f), 200);
             x = -400;
-            portalFront = AddButton(portalView.transform, "In front of me", ref x, 390, () => client?.SendPortalCommand(2, 0f), 80);
-            portalHand = AddButton(portalView.transform, "At my right hand (B)", ref x, 390, () => client?.SendPortalCommand(2, 1f), 80);
+            portalFront = AddButton(portalView.transform, "In front of me", ref x, 390, () => client?.SendPortalCommand(SelriliaPortalCommand.AtHand, 0f), 80);
+            portalHand = AddButton(portalView.transform, "At my right hand (B)", ref x, 390, () => client?.SendPortalCommand(SelriliaPortalCommand.AtHand, 1f), 80);
             x = -240;
-            portalNearer = AddButton(portalView.transform, "-", ref x, 100, () => client?.SendPortalCommand(3, portalDistance - 0.25f), -40);
+            portalNearer = AddButton(portalView.transform, "-", ref x, 100, () => client?.SendPortalCommand(SelriliaPortalCommand.Distance, portalDistance - 0.25f), -40);
             portalDistanceText = MakeLabel(portalView.transform, font, "Distance", new Vector2(0, -40), 260, UiLayer, TextAnchor.MiddleCenter, Color.white);
             x = 140;
-            portalFarther = AddButton(portalView.transform, "+", ref x, 100, () => client?.SendPortalCommand(3, portalDistance + 0.25f), -40);
+            portalFarther = AddButton(portalView.transform, "+", ref x, 100, () => client?.SendPortalCommand(SelriliaPortalCommand.Distance, portalDistance + 0.25f), -40);
             x = -160;
-            portalPlace = AddButton(portalView.transform, "Place it now", ref x, 320, () => client?.SendPortalCommand(4, 0f), -150);
+            portalPlace = AddButton(portalView.transform, "Place it now", ref x, 320, () => client?.SendPortalCommand(SelriliaPortalCommand.Place, 0f), -150);
             portalHint = MakeLabel(portalView.transform, font, "Hint", new Vector2(0, -235), 900, 22, TextAnchor.MiddleCenter,
                 new Color(1, 1, 1, 0.6f));
             portalHint.horizontalOverflow = HorizontalWrapMode.Wrap;
