@@ -1377,7 +1377,7 @@ namespace Selrilia.VR
         private void BuildServers(Transform parent)
         {
             serversView = MakeGroup(parent, "Servers");
-            serversTitle = MakeLabel(serversView.transform, font, "Title", new Vector2(0, 330), CanvasHeight, UiLayer, TextAnchor.MiddleCenter, Color.white);
+            serversTitle = MakeLabel(serversView.transform, font, "Title", new Vector2(0, 330), 1000, 30, TextAnchor.MiddleCenter, Color.white);
             serversTitle.fontStyle = FontStyle.Bold;
 
             for (int i = 0; i < ServerRows; i++)
@@ -1410,7 +1410,7 @@ namespace Selrilia.VR
             addressCard = MakeGroup(parent, "Address");
             MakeRounded(addressCard.transform, "Dim", Vector2.zero, new Vector2(CanvasWidth, CanvasHeight), new Color(0, 0, 0, 0.35f), 60);
             MakeRounded(addressCard.transform, "Card", new Vector2(0, 10), new Vector2(760, 900), new Color(0.13f, 0.13f, 0.15f, 0.96f), 40);
-            var title = MakeLabel(addressCard.transform, font, "Title", new Vector2(0, 410), 700, UiLayer, TextAnchor.MiddleCenter, Color.white);
+            var title = MakeLabel(addressCard.transform, font, "Title", new Vector2(0, 410), 700, 30, TextAnchor.MiddleCenter, Color.white);
             title.fontStyle = FontStyle.Bold;
             title.text = "Add a PC by its address";
             MakeRounded(addressCard.transform, "Field", new Vector2(0, 330), new Vector2(560, 76), new Color(1, 1, 1, 0.1f), 20);
@@ -1551,8 +1551,8 @@ namespace Selrilia.VR
         private void BuildPortal(Transform parent)
         {
             portalView = MakeGroup(parent, "Portal");
-            MakeRounded(portalView.transform, "Card", new Vector2(0, 40), new Vector2(CanvasHeight, 640), Glass, 40);
-            portalTitle = MakeLabel(portalView.transform, font, "Title", new Vector2(0, 300), 900, UiLayer, TextAnchor.MiddleCenter, Color.white);
+            MakeRounded(portalView.transform, "Card", new Vector2(0, 40), new Vector2(1000, 640), Glass, 40);
+            portalTitle = MakeLabel(portalView.transform, font, "Title", new Vector2(0, 300), 900, 30, TextAnchor.MiddleCenter, Color.white);
             portalTitle.fontStyle = FontStyle.Bold;
 
             float x = -230;
@@ -1562,7 +1562,7 @@ namespace Selrilia.VR
             portalHand = AddButton(portalView.transform, "At my right hand (B)", ref x, 390, () => client?.SendPortalCommand(SelriliaPortalCommand.AtHand, 1f), 80);
             x = -240;
             portalNearer = AddButton(portalView.transform, "-", ref x, 100, () => client?.SendPortalCommand(SelriliaPortalCommand.Distance, portalDistance - 0.25f), -40);
-            portalDistanceText = MakeLabel(portalView.transform, font, "Distance", new Vector2(0, -40), 260, UiLayer, TextAnchor.MiddleCenter, Color.white);
+            portalDistanceText = MakeLabel(portalView.transform, font, "Distance", new Vector2(0, -40), 260, 30, TextAnchor.MiddleCenter, Color.white);
             x = 140;
             portalFarther = AddButton(portalView.transform, "+", ref x, 100, () => client?.SendPortalCommand(SelriliaPortalCommand.Distance, portalDistance + 0.25f), -40);
             x = -160;
@@ -1609,7 +1609,7 @@ namespace Selrilia.VR
                 new Color(0, 0, 0, 0.35f), 60);
             MakeRounded(pairingCard.transform, "Card", new Vector2(0, 20), new Vector2(760, 480),
                 new Color(0.13f, 0.13f, 0.15f, 0.96f), 40);
-            pairingTitle = MakeLabel(pairingCard.transform, font, "Title", new Vector2(0, 190), 700, UiLayer, TextAnchor.MiddleCenter, Color.white);
+            pairingTitle = MakeLabel(pairingCard.transform, font, "Title", new Vector2(0, 190), 700, 30, TextAnchor.MiddleCenter, Color.white);
             pairingTitle.fontStyle = FontStyle.Bold;
             pairingCode = MakeLabel(pairingCard.transform, font, "Code", new Vector2(0, 70), 700, 88, TextAnchor.MiddleCenter, Color.white);
             pairingCode.fontStyle = FontStyle.Bold;
