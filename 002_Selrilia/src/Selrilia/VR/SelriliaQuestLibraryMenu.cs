@@ -1516,7 +1516,7 @@ namespace Selrilia.VR
                 : "The PC's address on your VPN (Tailscale: shown in the PC window, Headsets tab). Then pair it like a PC on this Wi-Fi.";
             foreach (var button in addressButtons)
             {
-                bool hot = hovered == (object)button;
+                bool hot = hovered == button;
                 bool add = ReferenceEquals(button, addressAdd);
                 button.background.color = add
                     ? (hot ? new Color(0.25f, 0.62f, 1f) : Blue)
@@ -1808,7 +1808,7 @@ namespace Selrilia.VR
                 {
                     continue;
                 }
-                bool hot = hovered == (object)button && button.enabled;
+                bool hot = hovered == button && button.enabled;
                 button.background.color = button.selected ? new Color(1, 1, 1, 0.2f)
                                          : hot ? new Color(1, 1, 1, 0.14f)
                                          : Color.clear;
@@ -1871,7 +1871,7 @@ namespace Selrilia.VR
                          + (entry.name.EndsWith(".rad", StringComparison.OrdinalIgnoreCase) ? "  •  LoD" : "") + "</color>",
                 };
 
-                bool hot = hovered == (object)tile;
+                bool hot = hovered == tile;
                 bool isActive = shownState == SelriliaLibraryProtocol.EntryState.Loaded;
                 // Portal icon: a thumbnail with a depth map is drawn with
                 // the portal shader, larger than the card.
@@ -1966,7 +1966,7 @@ namespace Selrilia.VR
                                  : view.connected ? new Color(Green.r, Green.g, Green.b, 0.9f)
                                  : Blue;
                 // Hover is brightness, not colour: blue is the action hue.
-                bool hot = hovered == (object)row;
+                bool hot = hovered == row;
                 row.background.color = hot && view.online ? new Color(0.22f, 0.22f, 0.26f, 0.9f) : Glass;
                 // Only paired or remote PCs have anything to forget.
                 bool forgettable = view.paired || view.remote;
@@ -1975,13 +1975,13 @@ namespace Selrilia.VR
                 // second (armed) one forgets.
                 bool confirming = forgetArmed == view.id && Time.unscaledTime <= forgetArmedUntil;
                 row.forget.label.text = confirming ? "Sure?" : "Forget";
-                bool hotForget = hovered == (object)row.forget;
+                bool hotForget = hovered == row.forget;
                 row.forget.background.color = confirming ? new Color(1f, 0.27f, 0.23f, 0.9f)
                                               : hotForget ? new Color(1, 1, 1, 0.18f)
                                               : new Color(1, 1, 1, 0.06f);
             }
 
-            bool hotAdd = hovered == (object)addAddressButton;
+            bool hotAdd = hovered == addAddressButton;
             addAddressButton.background.color = hotAdd ? new Color(1, 1, 1, 0.24f) : new Color(1, 1, 1, 0.1f);
             addAddressButton.label.color = Color.white;
         }
@@ -2021,7 +2021,7 @@ namespace Selrilia.VR
                     break;
             }
             // Cancel in the same blue as the Pair/Connect pills.
-            bool hot = hovered == (object)pairingButton;
+            bool hot = hovered == pairingButton;
             pairingButton.background.color = hot ? new Color(0.25f, 0.62f, 1f) : Blue;
         }
 
