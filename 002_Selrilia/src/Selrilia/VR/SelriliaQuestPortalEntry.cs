@@ -148,7 +148,7 @@ namespace Selrilia.VR
             quad.gameObject.SetActive(true);
             Shatter(color, fromPosition, fromRotation, tileWidth);
             // A short right-hand pulse of amplitude 0.7.
-            Buzz(RefDistance, 0.04f, false);
+            Buzz(0.7f, 0.04f, false);
             Debug.Log("[SelriliaPortalEntry] open: " + entryName);
             return true;
         }
@@ -404,7 +404,7 @@ namespace Selrilia.VR
             // Alpha falls as 1 - (t/T)²: at half time 191, then 0 at the end.
             byte alpha = (byte)(255f * (1f - t / ShardSeconds * (t / ShardSeconds)));
             // At 0.9 s the drop is about 1.01 m.
-            Vector3 push = QuadPerPortal * t * t * Vector3.down;    // falling
+            Vector3 push = 1.25f * t * t * Vector3.down;    // falling
             for (int shard = 0; shard < shardCenter.Length; shard++)
             {
                 Quaternion spin = Quaternion.AngleAxis(shardSpin[shard] * t, shardAxis[shard]);
