@@ -108,13 +108,13 @@ namespace Selrilia.VR
             material.SetFloat(RefDistanceId, RefDistance);
 
             // Positions are kept in the head's parent space, so the rig can move underneath.
-            Transform reserved = head.parent;
+            Transform parent = head.parent;
             // Keeps local values; Place sets the real local pose.
-            quad.SetParent(reserved, false);
+            quad.SetParent(parent, false);
             // Tile and hold poses are stored in the head's parent space; with no parent they stay
             // in world space.
-            fromPosition = reserved != null ? reserved.InverseTransformPoint(tilePosition) : tilePosition;
-            fromRotation = reserved != null ? Quaternion.Inverse(reserved.rotation) * tileRotation : tileRotation;
+            fromPosition = parent != null ? parent.InverseTransformPoint(tilePosition) : tilePosition;
+            fromRotation = parent != null ? Quaternion.Inverse(parent.rotation) * tileRotation : tileRotation;
             fromWidth = tileWidth;
 
             Vector3 forward = head.forward;
@@ -124,9 +124,9 @@ namespace Selrilia.VR
             forward.Normalize();
             // 1 m ahead on the level, 5 cm below eye height.
             Vector3 holdWorld = head.position + forward * HoldDistance + Vector3.down * 0.05f;
-            holdPosition = reserved != null ? reserved.InverseTransformPoint(holdWorld) : holdWorld;
+            holdPosition = parent != null ? parent.InverseTransformPoint(holdWorld) : holdWorld;
             Quaternion holdWorldRotation = Quaternion.LookRotation(forward, Vector3.up);
-            holdRotation = reserved != null ? Quaternion.Inverse(reserved.rotation) * holdWorldRotation : holdWorldRotation;
+            holdRotation = parent != null ? Quaternion.Inverse(parent.rotation) * holdWorldRotation : holdWorldRotation;
 
             // The frame held in front of the viewer, turned to face them.
             holdWidth = 1.4285715f;
