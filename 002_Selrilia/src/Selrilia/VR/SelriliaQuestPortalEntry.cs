@@ -291,18 +291,18 @@ namespace Selrilia.VR
         // Two triangles per grid cell.
         private void Shatter(Texture color, Vector3 center, Quaternion rotation, float width)
         {
-            int shard_count = ShardGrid * ShardGrid * 2;
+            int shardCount = ShardGrid * ShardGrid * 2;
             if (shardMesh == null)
             {
                 shardMesh = new Mesh { name = "SplataraShards" };
                 shardMesh.MarkDynamic();
-                shardRest = new Vector3[shard_count * 3];
-                shardVertices = new Vector3[shard_count * 3];
-                shardColors = new Color32[shard_count * 3];
-                shardCenter = new Vector3[shard_count];
-                shardVelocity = new Vector3[shard_count];
-                shardAxis = new Vector3[shard_count];
-                shardSpin = new float[shard_count];
+                shardRest = new Vector3[shardCount * 3];
+                shardVertices = new Vector3[shardCount * 3];
+                shardColors = new Color32[shardCount * 3];
+                shardCenter = new Vector3[shardCount];
+                shardVelocity = new Vector3[shardCount];
+                shardAxis = new Vector3[shardCount];
+                shardSpin = new float[shardCount];
                 Material surface = SelriliaQuestUI.OnTopMaterial();
                 // The mesh already exists after this return, so with no on-top material the shards
                 // stay off on every later call too.
@@ -335,8 +335,8 @@ namespace Selrilia.VR
                     grid[j * (ShardGrid + 1) + i] = p;
                 }
 
-            Vector2[] uvs = new Vector2[shard_count * 3];
-            int[] triangles = new int[shard_count * 3];
+            Vector2[] uvs = new Vector2[shardCount * 3];
+            int[] triangles = new int[shardCount * 3];
             Vector3 toward = rotation * Vector3.back;
             int shard = 0;
             for (int j = 0; j < ShardGrid; j++)
