@@ -65,15 +65,15 @@ namespace Selrilia.VR
                 // counts as pressed.
                 trigger = SelriliaHandInput.PinchHeld(false, aiming ? 0f : HandHoldSeconds) ? 1f : 0f;
             }
-            bool moving = client != null && client.IsConnected && !client.SuppressSticks && client.CanMove;
+            bool canMove = client != null && client.IsConnected && !client.SuppressSticks && client.CanMove;
             // A trigger pressed while movement is blocked disarms it, so movement becoming allowed
             // mid-press does not start aiming.
-            if (!moving && trigger > 0.6f)
+            if (!canMove && trigger > 0.6f)
             {
                 armed = false; // held while moving is not allowed: no teleport until released
             }
             // A thumb flick steps along the gaze.
-            if (moving && !aiming && SelriliaHandInput.Step != 0)
+            if (canMove && !aiming && SelriliaHandInput.Step != 0)
             {
                 StepAlongGaze(SelriliaHandInput.Step * 1.0f);
             }
@@ -88,7 +88,7 @@ namespace Selrilia.VR
             {
                 armed = true;
             }
-            if (!aiming && moving && armed && trigger > 0.6f)
+            if (!aiming && canMove && armed && trigger > 0.6f)
             {
                 aiming = true;
                 aimingWithHand = pinching;
@@ -102,7 +102,7 @@ namespace Selrilia.VR
             bool lostPointer = aimingWithHand && !SelriliaHandInput.TryPointer(false, out _, out _);
             // Losing movement, losing the hand pointer or switching input cancels the aim without
             // teleporting.
-            if (!moving || lostPointer || aimingWithHand != pinching)
+            if (!canMove || lostPointer || aimingWithHand != pinching)
             {
                 aiming = false;
                 Show(false);
