@@ -75,7 +75,7 @@ namespace Selrilia.VR
             // A thumb flick steps along the gaze.
             if (canMove && !aiming && SelriliaHandInput.Step != 0)
             {
-                StepAlongGaze(SelriliaHandInput.Step * 1.0f);
+                StepAlongGaze(SelriliaHandInput.Step * SelriliaHandInput.StepMeters);
             }
             // The delayed second copy of the last teleport.
             if (resend.id != 0 && Time.unscaledTime >= resend.at)
