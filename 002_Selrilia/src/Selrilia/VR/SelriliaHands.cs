@@ -266,10 +266,10 @@ namespace Selrilia.VR
             // Private fields are set by reflection. A renamed field only logs a warning and keeps
             // the SDK default.
             SetPrivate(hand, "HandType", which);
-            var live = go.AddComponent<OVRSkeleton>();
+            var skeleton = go.AddComponent<OVRSkeleton>();
             // The skeleton type is read from the hand, so HandType must be set first.
-            SetPrivate(live, "_skeletonType", ((OVRSkeleton.IOVRSkeletonDataProvider)hand).GetSkeletonType());
-            SetPrivate(live, "_updateRootPose", true);
+            SetPrivate(skeleton, "_skeletonType", ((OVRSkeleton.IOVRSkeletonDataProvider)hand).GetSkeletonType());
+            SetPrivate(skeleton, "_updateRootPose", true);
             // OVRHand and OVRSkeleton run Awake here, with the fields above already set.
             go.SetActive(true);
             return hand;
