@@ -154,7 +154,7 @@ namespace Selrilia
                     Interlocked.Add(ref lostFrames, ParseMissingCount(line));
                     return; // counted; not worth logging each one
                 }
-                if (pendingLogs.Count < 256) pendingLogs.Enqueue(((int)level, line));
+                if (pendingLogs.Count < 256) pendingLogs.Enqueue((level, line));
             }
             catch { /* never throw across FFI */ }
         }
