@@ -531,7 +531,7 @@ namespace Selrilia.VR
             var m = new SelriliaPairingProtocol.Message
             {
                 type = SelriliaPairingProtocol.Type.Discover,
-                questId = (uint)(client != null ? client.ClientId : 0),
+                questId = client != null ? client.ClientId : 0,
             };
             Send(m, new IPEndPoint(IPAddress.Broadcast, PairingPort));
             // Per-network broadcast too: some Quest networks filter the all-ones one.
@@ -686,8 +686,8 @@ namespace Selrilia.VR
                         {
                             type = SelriliaPairingProtocol.Type.Hello,
                             pairId = pairId,
-                            questId = (uint)(client != null ? client.ClientId : 0),
-                            name = $"{SystemInfo.deviceModel} · {(uint)(client != null ? client.ClientId : 0) & 0xFFFF:X4}",
+                            questId = client != null ? client.ClientId : 0,
+                            name = $"{SystemInfo.deviceModel} · {(client != null ? client.ClientId : 0) & 0xFFFF:X4}",
                             publicKey = publicKey,
                         };
                         break;
