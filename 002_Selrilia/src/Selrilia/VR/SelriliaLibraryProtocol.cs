@@ -181,7 +181,7 @@ namespace Selrilia.VR
                 // A new chunk opens before an entry that would pass 1100 bytes or be the 256th.
                 // The Count > 0 guard keeps a chunk's first entry from opening yet another chunk.
                 // One entry is at most 1 + 4 + 4 + 2 + 160 = 171 bytes.
-                if (chunks[chunks.Count - 1].Count > 0 && used + enc.Length > 1100 || chunks[chunks.Count - 1].Count == 255)
+                if (chunks[chunks.Count - 1].Count > 0 && used + enc.Length > VRTrackingPacket.MaxControlBytes || chunks[chunks.Count - 1].Count == 255)
                 {
                     chunks.Add(new List<byte[]>());
                     used = 4 + 1 + 1 + 2 + 1 + Encoding.UTF8.GetByteCount(status) + 2 + 1;
