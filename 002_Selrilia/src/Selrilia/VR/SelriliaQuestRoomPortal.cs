@@ -73,7 +73,7 @@ namespace Selrilia.VR
             // Only selector 1 shows the window. Any other selector, or no portal, starts the close
             // animation.
             if (client.TryGetRoomPortal(out byte sel, out Vector3 pos,
-                                        out float yaw, out float portalRadius) && sel == 1)
+                                        out float yaw, out float portalRadius) && sel == VRTrackingPacket.PortalOpen)
             {
                 if (!shown) Show();
                 closing = false;
