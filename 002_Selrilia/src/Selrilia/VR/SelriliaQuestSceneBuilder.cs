@@ -125,7 +125,7 @@ namespace Selrilia.VR
             Debug.Log("[SelriliaQuestSceneBuilder] Quest 3 OpenXR Client scene initialized successfully.");
         }
 
-        // 7. The HUD the UI drives: a world-space canvas (1 mm a unit) with the title and hint lines it
+        // The HUD the UI drives: a world-space canvas (1 mm a unit) with the title and hint lines it
         // finds by name, the status, video and rate lines, the server address field and its buttons.
         static void BuildHud(GameObject canvasGo, SelriliaQuestUI ui)
         {
