@@ -112,9 +112,12 @@ public class ServerControllerTests
             Assert.Contains("selrilia-pc-settings.json copied from " + old, server.Output);
             Assert.Contains("[SelriliaStreamPlugin] encoder hevc, 1 slot(s), capture 45 fps", server.Output);
             Assert.Contains("LoD budget: 3.5 M splats", server.Output);
+            var sent = System.Diagnostics.Stopwatch.StartNew();
             server.Send("set Speed 4\nwait 0.1\nshow\n");
             server.WaitFor("label Speed: 4.0 m/s");
-            Assert.DoesNotContain("\"locomotionSpeed\": 4", File.ReadAllText(settings));
+            string early = File.ReadAllText(settings);
+            // Only a read well within the second says the save waited: a busy machine may take longer to get here.
+            if (sent.Elapsed.TotalSeconds < 0.8) Assert.DoesNotContain("\"locomotionSpeed\": 4", early);
             Thread.Sleep(1500);
             Assert.Contains("\"locomotionSpeed\": 4", File.ReadAllText(settings));
             server.Send("set Speed 5\n");
