@@ -1007,7 +1007,7 @@ namespace Selrilia.VR
             }
             int width = source.width;
             int height = source.height;
-            var gpu = source.GetPixels32();
+            var pixels = source.GetPixels32();
             Destroy(source);
 
             // A double-width image is the card icon + a depth map on its
@@ -1034,11 +1034,11 @@ namespace Selrilia.VR
                     // Rows from GetPixels32 are width apart. Only the first dim pixels of each
                     // row, the left half, are copied, so the icon array is contiguous at dim per
                     // row.
-                    Array.Copy(gpu, y * width, icon, y * dim, dim);
+                    Array.Copy(pixels, y * width, icon, y * dim, dim);
                     for (int x = 0; x < dim; x++)
                     {
                         // Depth is read from the green channel of the right half.
-                        byte b = gpu[y * width + dim + x].g;
+                        byte b = pixels[y * width + dim + x].g;
                         depth[y * dim + x] = b;
                         if (b > hi)
                         {
@@ -1052,10 +1052,10 @@ namespace Selrilia.VR
                 map.LoadRawTextureData(depth);
                 map.Apply(false, true);
                 thumbDepths[name] = (map, hi / 255f);
-                gpu = icon;
+                pixels = icon;
                 width = dim;
             }
-            var card = RoundedIcon(width, height, gpu, "SelriliaThumb " + name);
+            var card = RoundedIcon(width, height, pixels, "SelriliaThumb " + name);
             if (thumbs.TryGetValue(name, out var had) && had.texture != null)
             {
                 Destroy(had.texture);
@@ -1066,7 +1066,7 @@ namespace Selrilia.VR
         private static Texture2D RoundedIcon(int w, int h, Color32[] pixels, string name, Color top = default, Color bottom = default)
         {
             var texture = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = name, wrapMode = TextureWrapMode.Clamp };
-            var gpu = new Color32[w * h];
+            var result = new Color32[w * h];
             float radius = Mathf.Min(w, h) * 0.22f;
             for (int y = 0; y < h; y++)
             {
@@ -1083,10 +1083,10 @@ namespace Selrilia.VR
                     float dy = Mathf.Max(0, Mathf.Max(radius - (y + 0.5f), y + 0.5f - (h - radius)));
                     float alpha = Mathf.Clamp01(radius + 0.5f - Mathf.Sqrt(dx * dx + dy * dy));
                     c.a = (byte)(alpha * 255);
-                    gpu[y * w + x] = c;
+                    result[y * w + x] = c;
                 }
             }
-            texture.SetPixels32(gpu);
+            texture.SetPixels32(result);
             texture.Apply(false, true);
             return texture;
         }
