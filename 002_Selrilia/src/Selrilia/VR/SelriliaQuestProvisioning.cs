@@ -357,7 +357,7 @@ namespace Selrilia.VR
             if (!File.Exists(path)) return false;
             // Set by the clear line or by any recognised key with a non-empty value, and used by
             // Apply to decide whether to save.
-            bool nonEmpty = false;
+            bool changed = false;
             try
             {
                 foreach (var line in File.ReadAllLines(path))
@@ -378,7 +378,7 @@ namespace Selrilia.VR
                         PlayerPrefs.DeleteKey(PairedServersKey);
                         PlayerPrefs.DeleteKey(ServerIdKey);
                         PlayerPrefs.DeleteKey(ServerNameKey);
-                        nonEmpty = true;
+                        changed = true;
                         Debug.Log("[SelriliaProvisioning] Credentials cleared");
                         continue;
                     }
@@ -398,7 +398,7 @@ namespace Selrilia.VR
                         // Stored unvalidated. The tracking key is checked later in Apply, and the
                         // token is never checked here.
                         PlayerPrefs.SetString(storageKey, value);
-                        nonEmpty = true;
+                        changed = true;
                     }
                 }
                 Debug.Log("[SelriliaProvisioning] Provisioning file consumed");
@@ -413,7 +413,7 @@ namespace Selrilia.VR
                 // leaves the file to be read again on the next launch.
                 try { File.Delete(path); } catch { }
             }
-            return nonEmpty;
+            return changed;
         }
 
         private static bool StoreExtra(string extra, string pref)
